@@ -1,0 +1,42 @@
+using System;
+using System.Runtime.Serialization.Formatters.Soap;
+using System.ServiceProcess;
+using Microsoft.Win32;
+using System.Threading;
+using System.Timers;
+using log4net;
+using dradaria.agent.common;
+
+namespace dradaria.agent.UpdateClient
+{
+    public class UpdateClientTester
+    {
+        private static void Main()
+        {
+            UpdateController c = new UpdateController();
+            bool stopAgentMaintFlag = false;
+
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                Console.WriteLine(" Ctr-C signal received. Stop agent maint and exit.");
+                if (!stopAgentMaintFlag)
+                {
+                    stopAgentMaintFlag = true;
+                }
+            };
+
+            c.start();
+            Console.WriteLine(" Controller started. *************");
+
+
+            while (!stopAgentMaintFlag)
+            {
+                Thread.Sleep(10000);
+            }
+
+            //Finalize and release resource
+            c.stop();
+
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System.Activities;
+using System.Collections.Generic;
+
+namespace PolicyExecutor
+{
+    public sealed class RenameComputer : ScriptActivity
+    {
+        public InArgument<string> Computer { get; set; }
+        public string Computer_DisplayArg { get; set; }
+        public InArgument<object> Computer_Item { get; set; }
+        public string Computer_ItemProp { get; set; }
+        public InArgument<string> NewName { get; set; }
+        public string NewName_DisplayArg { get; set; }
+        public InArgument<object> NewName_Item { get; set; }
+        public string NewName_ItemProp { get; set; }
+
+        public RenameComputer()
+        {
+            this.DisplayName = "Rename Computer";
+        }
+
+        protected override void CacheMetadata(NativeActivityMetadata metadata)
+        {
+            base.CacheMetadata(metadata);
+
+            ValidateRequiredString(metadata, "Computer", Computer_DisplayArg);
+            ValidateRequiredString(metadata, "NewName", NewName_DisplayArg);
+        }
+
+        protected override void Execute(NativeActivityContext context)
+        {
+            #region Context Data
+            // Build the script arguments.
+            List<ScriptArgument> drivers = new List<ScriptArgument>();
+            m_dicRunParameters.Clear();
+            drivers.Add(new ScriptArgument("Computer", Computer_ItemProp, typeof(string), Computer.Get(context), Computer.Direction.ToString(), true));
+            AddLinkedOjbect("Computer", Computer_Item.Get(context));
+
+            drivers.Add(new ScriptArgument("NewName", NewName_ItemProp, typeof(string), NewName.Get(context), NewName.Direction.ToString(), true));
+            AddLinkedOjbect("NewName", NewName_Item.Get(context));
+
+            drivers.Add(new ScriptArgument("Result", typeof(int), context, this.Result, false));
+
+            #endregion
+
+            this.ExecuteDebug(drivers);
+        }
+
+    }
+
+}

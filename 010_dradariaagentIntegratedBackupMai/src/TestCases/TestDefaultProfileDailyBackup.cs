@@ -1,0 +1,8 @@
+using dradaria.agent.IntegratedBackupMaintenance.Profiles;
+
+namespace dradaria.agent.IntegratedBackupMaintenance.TestCases
+{
+    public class TestDefaultProfileDailyBackup
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using dradaria.agent.module.RemoteExecutionModule;
+using dradaria.agent.module.RemoteExecutionModule.NTRCloud;
+using dradaria.agent.framework;
+using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.util;
+using dradaria.agent.framework.PartnerConfig.Query;
+using LogCategories = dradaria.agent.framework.LogCategories;
+
+namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
+{
+    internal class LocalWebPageRCConnectionTask : LocalRCConnectionTask
+    {
+        public LocalWebPageRCConnectionTask()
+        {
+        }
+    }
+
+    internal class RemoteWebPageRCConnectionTask : LocalRCConnectionTask
+    {
+		public RemoteWebPageRCConnectionTask()
+		{
+		}
+    }
+
+    internal class LocalGenericRCConnectionTask : LocalRCConnectionTask
+    {
+		public LocalGenericRCConnectionTask()
+		{
+		}
+    }
+}
