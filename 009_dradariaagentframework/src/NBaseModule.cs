@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using log4net;
 using dradaria.agent.framework;
-using dradaria.agent.utils;
 
 namespace dradaria.agent.framework
 {

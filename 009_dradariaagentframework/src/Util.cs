@@ -1,20 +1,8 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Security.Cryptography;
 using System.Reflection;
-using System.Management;
-using dradaria.agent.framework.serverproxy;
-using System.Windows.Forms;
-using System.ServiceProcess;
-using System.Resources;
-using System.Management.Instrumentation;
-using Microsoft.Win32;
-using dradaria.agent.framework.nwebproxy;
-using System.Web.Services.Protocols;
-using System.Web.Services;
 using System.Runtime.Serialization;
-using dradaria.agent.framework.configreaders;
 
 namespace dradaria.agent.framework
 {

@@ -1,9 +1,3 @@
-using System.Management;
-
-using log4net;
-
-using dradaria.agent.framework.util;
-
 namespace dradaria.agent.framework.AssetDiscovery
 {
     /// <summary>

@@ -1,15 +1,11 @@
 using System;
-using System.Security;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using System.Net.NetworkInformation;
-using Timer = System.Timers.Timer;
-using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
 using System.Text.RegularExpressions;
 
 namespace dradaria.agent.framework.AssetDiscovery

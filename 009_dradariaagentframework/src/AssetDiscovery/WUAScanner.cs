@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Xml.Serialization;
 
 using WUApiLib;
 
-using dradaria.simpleserializer;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.devicemanager;
-using dradaria.agent.framework.msp_ram;
-using dradaria.agent.framework.offline_asset;
 
 namespace dradaria.agent.framework.AssetDiscovery
 {
@@ -201,27 +198,122 @@ namespace dradaria.agent.framework.AssetDiscovery
 
         #region public static functions
 
+        /// <summary>
+        /// Asks the Windows Update Agent for the updates the flag selects.
+        /// </summary>
         public static UpdateInfo[] GetUpdates(UpdateSearchFlag searchFlag)
         {
-            // Returns an empty array whatever the flag.
-            return new UpdateInfo[0];
+            string criteria;
+            switch (searchFlag)
+            {
+                case UpdateSearchFlag.Installed: criteria = "IsInstalled=1"; break;
+                case UpdateSearchFlag.NotInstalled: criteria = "IsInstalled=0"; break;
+                default: criteria = "IsInstalled=0 or IsInstalled=1"; break;
+            }
+
+            IUpdateSearcher searcher = new UpdateSession().CreateUpdateSearcher();
+            ISearchResult result = searcher.Search(criteria);
+
+            List<UpdateInfo> updates = new List<UpdateInfo>();
+            foreach (IUpdate update in result.Updates)
+            {
+                UpdateInfo info = new UpdateInfo();
+                info.Title = update.Title;
+                info.Description = update.Description;
+                info.KBArticleIDs = ToArray(update.KBArticleIDs);
+                info.MoreInfoURLs = ToArray(update.MoreInfoUrls);
+                info.IsInstalled = update.IsInstalled;
+                info.Status = update.IsInstalled ? UpdateStatus.Installed : UpdateStatus.NotInstalled;
+                info.ReleaseDate = update.LastDeploymentChangeTime;
+                info.Date = update.LastDeploymentChangeTime;
+                info.UpdateID = update.Identity.UpdateID;
+
+                // Products come from the "Product" categories, the category from the classification.
+                List<string> products = new List<string>();
+                foreach (ICategory category in update.Categories)
+                {
+                    if (category.Type == "Product")
+                    {
+                        products.Add(category.Name);
+                    }
+                    else if (category.Type == "UpdateClassification" && info.CategoryString == null)
+                    {
+                        info.CategoryString = category.Name;
+                    }
+                }
+                info.Products = products.ToArray();
+                updates.Add(info);
+            }
+            return updates.ToArray();
         }
 
+        /// <summary>
+        /// True when both sets hold the same updates (by UpdateID) with the same status; two null
+        /// sets are equal, a null and a non-null set are not.
+        /// </summary>
         public static bool CompareUpdateInfo(UpdateInfo[] updatesA, UpdateInfo[] updatesB)
         {
-            // Always reports the two sets as equal, including when either is null.
+            if (updatesA == null || updatesB == null)
+            {
+                return updatesA == updatesB;
+            }
+            if (updatesA.Length != updatesB.Length)
+            {
+                return false;
+            }
+
+            Dictionary<string, UpdateStatus> statusById = new Dictionary<string, UpdateStatus>();
+            foreach (UpdateInfo update in updatesA)
+            {
+                statusById[update.UpdateID ?? string.Empty] = update.Status;
+            }
+            foreach (UpdateInfo update in updatesB)
+            {
+                UpdateStatus status;
+                if (!statusById.TryGetValue(update.UpdateID ?? string.Empty, out status) || status != update.Status)
+                {
+                    return false;
+                }
+            }
             return true;
         }
 
         public static void SerializeObject(string filename, UpdateInfo[] objectToSerialize)
         {
-            
+            string folder = Path.GetDirectoryName(filename);
+            if (!string.IsNullOrEmpty(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+            using (StreamWriter writer = new StreamWriter(filename))
+            {
+                new XmlSerializer(typeof(UpdateInfo[])).Serialize(writer, objectToSerialize);
+            }
         }
 
+        /// <summary>
+        /// Returns an empty array when the file is missing, e.g. before the first scan was saved.
+        /// </summary>
         public static UpdateInfo[] DeSerializeObject(string filename)
         {
-            // Returns an empty array even if the file is missing.
-            return new UpdateInfo[0];
+            if (!File.Exists(filename))
+            {
+                return new UpdateInfo[0];
+            }
+            using (StreamReader reader = new StreamReader(filename))
+            {
+                return (UpdateInfo[])new XmlSerializer(typeof(UpdateInfo[])).Deserialize(reader);
+            }
+        }
+
+        private static string[] ToArray(StringCollection strings)
+        {
+            List<string> result = new List<string>();
+            foreach (string value in strings)
+            {
+                result.Add(value);
+            }
+            return result.ToArray();
         }
 
 

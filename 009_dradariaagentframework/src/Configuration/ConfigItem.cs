@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using dradaria.agent.framework.Utils;
 
 namespace dradaria.agent.framework.Configuration
 {

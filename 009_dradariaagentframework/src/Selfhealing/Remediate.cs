@@ -185,7 +185,7 @@ namespace dradaria.agent.framework.Selfhealing
 
             // The agent may not restart the service it runs inside: on a probe deployment that is
             // the probe service, and on a standalone agent it is the agent service.
-            if ((DeployType)ApplianceConfig.Instance.DeployType != DeployType.StandAloneAgent)
+            if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent)
             {
                 if (ServiceName.Contains("Windows Software Probe Service"))
                 {

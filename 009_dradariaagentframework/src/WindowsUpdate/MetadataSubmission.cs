@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using dradaria.agent.framework;
 using dradaria.agent.framework.PatchManagement.Managers;
 using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.rpc;

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using WUApiLib;
-using dradaria.agent.framework.Configuration;
-using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.WindowsUpdate.LocalUpdates;
 
 
 namespace dradaria.agent.framework.WindowsUpdate
@@ -217,6 +213,7 @@ namespace dradaria.agent.framework.WindowsUpdate
             _searchCallback = new SearchCompletedCallback();
 
             _monMgr = new MonitorManager();
+            _monMgr.InstallComplete += OnInstallComplete;
             // The monitor runs on its own thread from construction onward. It is started here and
             // never stopped in this class.
             _monMgrThread = new Thread(_monMgr.StartMonitoring)

@@ -1,5 +1,4 @@
 using dradaria.agent.framework.Communication.APC;
-using dradaria.agent.framework.InstalledSoftware;
 using dradaria.agent.framework.util;
 
 using System;

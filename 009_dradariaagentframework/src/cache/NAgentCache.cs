@@ -9,7 +9,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using log4net;
 using Microsoft.Win32;
-using dradaria.agent.pal;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;

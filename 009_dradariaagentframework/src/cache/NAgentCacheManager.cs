@@ -1,4 +1,3 @@
-using dradaria.agent.framework.InstalledSoftware;
 using dradaria.agent.framework.util;
 using Microsoft.Win32;
 using System;

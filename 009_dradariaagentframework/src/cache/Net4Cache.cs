@@ -6,9 +6,6 @@ using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.serverproxy;
 using System.Diagnostics;
-using QAdvapi32;
-using QAdvapi32.Resources;
-using QAdvapi32.Construction;
 
 namespace dradaria.agent.framework.cache
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Diagnostics;
 using dradaria.agent.framework.cache;
-using dradaria.agent.framework.patch;
 using dradaria.agent.framework.serverproxy;
 
 namespace dradaria.agent.framework.rpc
@@ -844,7 +843,7 @@ namespace dradaria.agent.framework.rpc
                 }
                 // Zero is sent unless the deploy type is APPLIANCE.
                 Int32 assetDiscoApplianceID = 0; //NAGui probe discovery case
-                if (ApplianceConfig.Instance.DeployType == dradaria.agent.framework.serverproxy.deployType.APPLIANCE)
+                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.LocalServiceMonitoring)
                 {
                     assetDiscoApplianceID = DiscoveryConfig.Instance.AssetDiscoApplianceID;
                 }
@@ -864,7 +863,7 @@ namespace dradaria.agent.framework.rpc
                         Logger.Debug("SubmitNonScanTaskResponse(): TYPE_ASSET_TASK_SIMPLE: Retreived last logged in user scan task result for sending, taskId= " + taskID);
                     }
                     Int32 assetDiscoApplianceID = 0; //NAGui probe discovery case
-                    if (ApplianceConfig.Instance.DeployType == dradaria.agent.framework.serverproxy.deployType.APPLIANCE)
+                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.LocalServiceMonitoring)
                     {
                         assetDiscoApplianceID = DiscoveryConfig.Instance.AssetDiscoApplianceID;
                     }
@@ -906,7 +905,7 @@ namespace dradaria.agent.framework.rpc
                 {
                     Logger.Debug("SubmitNonScanTaskResponse(): TYPE_REMEDIATION_TASK. Retreived task result for sending, taskId= " + taskID);
                 }
-                ServerProxy.Instance.remediationActionReport(RemediationTaskData, taskID, taskLastResult);
+                ServerProxy.Instance.remediationActionReport(RemediationTaskData, taskID, taskLastResult, JobError);
             }
 
             #endregion
@@ -920,7 +919,7 @@ namespace dradaria.agent.framework.rpc
                 {
                     Logger.Debug("SubmitNonScanTaskResponse(): TYPE_UPGRADE_TASK. Retreived task result for sending, taskId= " + taskID);
                 }
-                ServerProxy.Instance.submitApplianceUpgradeStatus(upgradeTaskData, taskID, taskLastResult);
+                ServerProxy.Instance.submitApplianceUpgradeStatus(upgradeTaskData, taskID, taskLastResult, JobError);
             }
 
             #endregion

@@ -754,7 +754,7 @@ namespace dradaria.agent.framework.rpc
 
 					// Asset-only deployments submit under the scan-task session and its lock.
 					// Other deployments use the asset discovery session.
-					if (ApplianceConfig.Instance.DeployType == DeployType.ASSET)
+					if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.Simple)
 					{
 						lock (StatusMachine.Instance.ScanTaskSessionIDLock)
 						{
@@ -2329,7 +2329,7 @@ namespace dradaria.agent.framework.rpc
 							{
 								// This table needs to be scrutinized and sent only if changes exist, or
 								// is a brand new table.
-								DeltaMakerFactory.IDeltaMaker maker = _DeltaMakers.GetDeltaMaker(data.primaryIP, table);
+								IDeltaMaker maker = _DeltaMakers.GetDeltaMaker(data.primaryIP, table);
 								// The returned table replaces the entry in cimData, so the
 								// record-level maker's reduced table is what gets submitted. Its
 								// contentHash is what gets remembered below.

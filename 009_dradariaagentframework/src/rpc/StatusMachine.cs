@@ -240,7 +240,7 @@ namespace dradaria.agent.framework.rpc
                 {
                     if (this.Status2 == AgentStatus2.Normal)
                         return;
-                    if (ApplianceConfig.Instance.DeployType == DeployType.AGENT)
+                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
                         return;
 
                     AgentStatus tmp = this.Status;
@@ -613,7 +613,7 @@ namespace dradaria.agent.framework.rpc
             // Pinging an address with a 60 s timeout is a wait of about a minute before the
             // service stop command runs.
             sb.AppendLine("PING 1.1.1.1 -n 1 -w 60000 >NUL");
-            if(ApplianceConfig.Instance.DeployType == DeployType.AGENT)
+            if(ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
                 sb.AppendLine("NET STOP \"Windows Agent Service\" ");
             else
                 sb.AppendLine("NET STOP \"Windows Software Probe Service\" ");

@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Text;
 using System.Net;
 using System.IO;
 using System.IO.Compression;

@@ -1,9 +1,5 @@
 using System;
-using dradaria.agent.framework.exception;
-using dradaria.agent.framework.util;
-using System.ServiceProcess;
 using System.Net;
-using dradaria.agent.framework.wrapper;
 
 namespace dradaria.agent.framework.serverproxy
 {

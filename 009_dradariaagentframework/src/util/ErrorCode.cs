@@ -11,6 +11,11 @@ namespace dradaria.agent.framework.util
     public static class ErrorCode
     {
         /// <summary>
+        /// What the native remote execution calls return on success.
+        /// </summary>
+        public const int EC_SUCCESS = 0;
+
+        /// <summary>
         /// Messages with the "101 " prefix report an invalid or missing check parameter. The DNS
         /// and omconnector messages carry no prefix.
         /// </summary>

@@ -6,13 +6,9 @@ using System.Security;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Security.Permissions;
-using dradaria.patchinstaller;
 using dradaria.agent.framework.rpc;
 using Microsoft.Win32.SafeHandles;
-using System.Management;
 using dradaria.agent.framework.Configuration;
-using dradaria.patchManager;
-using dradaria.agent.framework.constant;
 using System.Threading;
 
 namespace dradaria.agent.framework.util
@@ -448,7 +444,7 @@ namespace dradaria.agent.framework.util
                         readOutThread = new Thread(new ParameterizedThreadStart(this.ReadStdOut));
                         readOutThread.Name = "ReadStdOut";
                         readOutThread.Start(process);
-                        Configuration.ManagementTaskMaintenanceConfig.ProcessStatusInfo processStatusInfo = new Configuration.ManagementTaskMaintenanceConfig.ProcessStatusInfo();
+                        ManagementTaskMaintenanceConfig.ProcessStatusInfo processStatusInfo = new ManagementTaskMaintenanceConfig.ProcessStatusInfo();
                         processStatusInfo.ProcessID = process.Id;
                         processStatusInfo.RemoteExecutionID = reID;
                         // Saved with the pid so the record identifies this process instance even
@@ -459,7 +455,7 @@ namespace dradaria.agent.framework.util
                         processStatusInfo.DeviceURI = deviceUri;
 
                         logger.WarnFormat("Adding task Maintenance record for {0}", reID);
-                        Configuration.ManagementTaskMaintenanceConfig.Instance.AddRecord(processStatusInfo, logger);
+                        ManagementTaskMaintenanceConfig.Instance.AddRecord(processStatusInfo, logger);
                     }
                     else
                     {
@@ -588,7 +584,7 @@ namespace dradaria.agent.framework.util
                     readOutThread = new Thread(new ParameterizedThreadStart(this.ReadStdOut));
                     readOutThread.Name = "ReadStdOut";
                     readOutThread.Start(process);
-                    Configuration.ManagementTaskMaintenanceConfig.ProcessStatusInfo processStatusInfo = new Configuration.ManagementTaskMaintenanceConfig.ProcessStatusInfo();
+                    ManagementTaskMaintenanceConfig.ProcessStatusInfo processStatusInfo = new ManagementTaskMaintenanceConfig.ProcessStatusInfo();
                     processStatusInfo.ProcessID = process.Id;
                     processStatusInfo.RemoteExecutionID = reID;
                     processStatusInfo.StartTime = process.StartTime.Ticks;
@@ -597,7 +593,7 @@ namespace dradaria.agent.framework.util
                     processStatusInfo.UserName = this.uid;
                     processStatusInfo.DeviceURI = deviceUri;
 
-                    Configuration.ManagementTaskMaintenanceConfig.Instance.AddRecord(processStatusInfo, logger);
+                    ManagementTaskMaintenanceConfig.Instance.AddRecord(processStatusInfo, logger);
                 }
                 else
                 {
@@ -687,7 +683,7 @@ namespace dradaria.agent.framework.util
 
                 // The record is removed only here. If the event never fires, for example when the
                 // agent stops first, the record stays.
-                Configuration.ManagementTaskMaintenanceConfig.Instance.DeleteRecord(this.executionID, logger);
+                ManagementTaskMaintenanceConfig.Instance.DeleteRecord(this.executionID, logger);
                 logger.Info("Process EventHandler ExitCode=" + this.processExitCodeEventHandler);
             }
             catch (Exception ex)

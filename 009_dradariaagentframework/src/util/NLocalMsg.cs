@@ -72,7 +72,7 @@ namespace dradaria.agent.framework.util
         /// </summary>
         /// <param name="strExce"></param>
         /// <returns></returns>
-        public static string Get_Exception_String(string[] strExce)
+        public static string Get_Exception_String(params string[] strExce)
         {
             StringBuilder sSTr = new StringBuilder();
             try

@@ -7,7 +7,6 @@ using log4net.Config;
 using System.Xml.Serialization;
 using System.Collections;
 using dradaria.agent.framework;
-using dradaria.agent.framework.logging;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
@@ -161,7 +160,7 @@ namespace  dradaria.agent.framework.util
         /// Schedules a recurring patch action from a cron expression and returns its first fire
         /// time through startEventUtc. On the skip and failure paths startEventUtc stays null.
         /// </summary>
-        public static bool AddPatchTask2QSchedule(string action, string schedule, out DateTime? startEventUtc)
+        public static bool AddPatchTask2QSchedule(string action, string schedule, ref DateTime? startEventUtc)
         {
             startEventUtc = null;
             string JobName = action;

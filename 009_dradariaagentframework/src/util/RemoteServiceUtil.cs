@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Management;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
 

@@ -1,4 +1,3 @@
-using dradaria.agent.framework.Log4Net;
 using System;
 using System.Runtime.InteropServices;
 using log4net;

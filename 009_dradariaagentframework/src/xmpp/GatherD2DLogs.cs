@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Management;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -8,7 +7,6 @@ using System.Security;
 using Microsoft.Win32;
 using dradaria.agent.framework.util;
 
-using dradaria.framework.logging;
 
 namespace dradaria.agent.framework.xmpp
 {

@@ -1,4 +1,3 @@
-using dradaria.agent.module.tunnel_common.io;
 namespace dradaria.agent.framework.xmpp
 {
 	public interface IXmppListener

@@ -8,7 +8,6 @@ using dradaria.agent.module.tunnel_target.setup;
 using System.Threading;
 using System.Xml;
 
-using xmpp_api;
 using System.Xml.XPath;
 using dradaria.agent.framework.xmpp;
 using System.IO;

@@ -1,6 +1,4 @@
-using dradaria.util;
 using System.Web;
-using dradaria.agent.framework.properties;
 using System.Timers;
 using Microsoft.Win32;
 using System.Security.Cryptography;

@@ -332,7 +332,7 @@ namespace dradaria.agent.framework.Communication.SIS
 
         private void InitializeSISMaintenance()
         {
-            if (ApplianceConfig.Instance.DeployType != DeployType.Agent)
+            if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent)
             {
                 timerDelegate = CheckStatus;
                 // First catalog refresh runs 5 minutes after construction, then every hour. Agent
@@ -527,7 +527,7 @@ namespace dradaria.agent.framework.Communication.SIS
                 }
                 string localPath = System.IO.Path.Combine(dradaria.agent.framework.util.Utility.GetTempFolder(), fileName);
                 
-                if (ApplianceConfig.Instance.DeployType != DeployType.Agent)
+                if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent)
                 {  
     				localPath = System.IO.Path.Combine(dradaria.agent.framework.util.Utility.GetRepositoryFolder(), fileName);
                 }
@@ -575,7 +575,7 @@ namespace dradaria.agent.framework.Communication.SIS
             {
                 string localPath = System.IO.Path.Combine(dradaria.agent.framework.util.Utility.GetTempFolder(), "GenericFiles.xml");
 
-                if (ApplianceConfig.Instance.DeployType != DeployType.Agent)
+                if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent)
                 {
                     localPath = System.IO.Path.Combine(dradaria.agent.framework.util.Utility.GetRepositoryFolder(), "GenericFiles.xml");
                 }

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.Communication.DataStructures;
-using ThreadStart = dradaria.agent.framework.util.ThreadStart;
-using dradaria.repositorycleaner;
 
 namespace dradaria.agent.framework.Communication.SIS 
 {

@@ -2,11 +2,8 @@ using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.serverproxy;
 using log4net.Layout;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Security;
 using log4net;
 
 namespace dradaria.agent.framework.PatchManagement.Managers
@@ -15,7 +12,7 @@ namespace dradaria.agent.framework.PatchManagement.Managers
     /// Singleton that keeps patch approvals in the approvals file and raises events when an update
     /// changes the install count, the declined count or an immediate action.
     /// </summary>
-    public class ApprovalsMngr : Mngr
+    public partial class ApprovalsMngr : Mngr
     {
         /// <summary>
         /// Built when the type is first used, so the constructor's read of the approvals file runs

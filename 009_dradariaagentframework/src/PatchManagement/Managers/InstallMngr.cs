@@ -4,7 +4,6 @@ using System.Threading;
 using System.IO;
 using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.PatchManagement.Utilities;
-using dradaria.agent.framework.util;
 using log4net;
 using log4net.Layout;
 
@@ -318,7 +317,7 @@ namespace dradaria.agent.framework.PatchManagement.Managers
 
             _logger.TraceFormat("************************ Start Installing Microsoft Software Patches ************************");
             /************* Added Microsoft Software Patches ***********/
-            InstallUtil.Instance.BatchInstall(_immediateAction, approvals.ApprovalsList);
+            InstallUtil.Instance.BatchInstall(_immediateAction, approvals.ApprovalsList, false);
             _logger.TraceFormat("************************ End Installing Microsoft Software Patches **************************\n");
             /*********************************************************/
             #endregion

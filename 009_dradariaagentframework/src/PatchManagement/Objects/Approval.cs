@@ -7,7 +7,6 @@ using dradaria.agent.framework.util;
 
 using dradaria.agent.framework.PatchManagement.Managers;
 
-using System.Resources;
 
 namespace dradaria.agent.framework.PatchManagement.Objects
 {

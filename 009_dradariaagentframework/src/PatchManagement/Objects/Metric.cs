@@ -35,7 +35,9 @@ namespace dradaria.agent.framework.PatchManagement.Objects
             None,
             Now,
             OnSchedule,
-            Complete
+            Complete,
+            Deployed,
+            Failed
         }
 
         public Metric()

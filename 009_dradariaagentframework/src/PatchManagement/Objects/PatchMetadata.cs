@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using dradaria.agent.framework.util;
 using System.Globalization;
 
 namespace dradaria.agent.framework.PatchManagement.Objects

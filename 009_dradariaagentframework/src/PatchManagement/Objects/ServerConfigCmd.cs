@@ -8,7 +8,7 @@ namespace dradaria.agent.framework.PatchManagement.Objects
     /// Wraps the server's configuration commands as ConfigItem objects so they can be sorted by
     /// approval state.
     /// </summary>
-    public class ServerConfigCmd
+    public partial class ServerConfigCmd
     {
         #region Members
 

@@ -3,9 +3,7 @@ using System.Net;
 using System.Text;
 using System.Timers;
 using dradaria.agent.framework.Communication.APC;
-using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.PatchManagement.Managers;
-using dradaria.agent.framework.Utils;
 
 namespace dradaria.agent.framework.PatchManagement.Utilities
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using dradaria.common.util.FSM;
-using dradaria.common.util;
 namespace dradaria.agent.framework.util.FSM {
 	public abstract class AbstractFSM<TEnum> {
 		protected AgentLog logger;

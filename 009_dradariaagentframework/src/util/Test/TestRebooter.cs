@@ -1,5 +1,4 @@
 using System;
-using System.Management;
 using dradaria.agent.framework.util;
 
 namespace dradaria.agent.framework.util.Test

@@ -6,7 +6,7 @@ using System.Security;
 using dradaria.agent.framework.Communication.DataStructures;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.util.AppDomainFactory;
-using dradaria.agent.framework.util.TcpRemotingHelper;
+using static dradaria.agent.framework.util.TcpRemotingHelper;
 
 namespace dradaria.agent.framework.Communication.APC.ClientSide
 {

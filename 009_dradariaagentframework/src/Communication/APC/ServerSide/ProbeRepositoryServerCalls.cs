@@ -5,7 +5,6 @@ using System.Runtime.Remoting.Lifetime;
 
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.util.AppDomainFactory;
-using dradaria.agent.framework.log;
 using dradaria.agent.framework.Communication.DataStructures;
 
 

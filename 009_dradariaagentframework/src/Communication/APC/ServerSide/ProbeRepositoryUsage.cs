@@ -206,10 +206,11 @@ namespace dradaria.agent.framework.Communication.APC.ServerSide
                 if (spaceNeeded > 0)
                 {
                     long spaceReleased = 0;
+                    int foundItem;
                     do
                     {
                         DateTime minDate = DateTime.MaxValue;
-                        int foundItem = -1;
+                        foundItem = -1;
                         for (int item = 0; item < LastDownloaded.Count; item++)
                         {
                             // Because of <=, the last of several equal times wins, so among

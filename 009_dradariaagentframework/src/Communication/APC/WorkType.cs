@@ -1,0 +1,11 @@
+namespace dradaria.agent.framework.Communication.APC
+{
+    /// <summary>
+    /// What a WorkPayload is carried for.
+    /// </summary>
+    public enum WorkType
+    {
+        None = 0,
+        Download
+    }
+}

@@ -1,0 +1,33 @@
+namespace dradaria.agent.framework.rpc
+{
+    /// <summary>
+    /// Status of the agent as seen by the StatusMachine: the result of the last server call, the
+    /// life cycle of the service, and the state of the connection.
+    /// </summary>
+    public enum AgentStatus
+    {
+        Startup,
+        AGENT_STARTED,
+        Registered,
+        CONNECTED,
+        Normal,
+        /// <summary>
+        /// Normal again after a re-hello; treated the same as Normal.
+        /// </summary>
+        Normal2,
+        InvalidSession,
+        InvalidAppliance,
+        Conflict,
+        ServerBusy,
+        ServerUpgrading,
+        NetworkError,
+        WaitingNetwork,
+        SyncFailure,
+        Upgrade,
+        DORMANT,
+        QUIESCENCE_DRAIN_COMPLETE,
+        Stopping,
+        Stop,
+        Shutdown
+    }
+}

@@ -1,0 +1,36 @@
+namespace dradaria.agent.framework.serverproxy {
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.SoapTypeAttribute(Namespace="http://www.vendor.example/mickey")]
+    public class T_Cim {
+        
+        private string primaryIPField;
+        
+        private T_CimData[] cimDataField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.SoapElementAttribute(IsNullable=true)]
+        public string primaryIP {
+            get {
+                return this.primaryIPField;
+            }
+            set {
+                this.primaryIPField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.SoapElementAttribute(IsNullable=true)]
+        public T_CimData[] cimData {
+            get {
+                return this.cimDataField;
+            }
+            set {
+                this.cimDataField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+namespace dradaria.agent.framework.serverproxy {
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "2.0.50727.42")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.SoapTypeAttribute(Namespace="http://www.vendor.example/mickey")]
+    public class T_NetworkBackupDiscovery {
+        
+        private string deviceURIField;
+        
+        private T_DiscoveryCredentials[] credentialsField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.SoapElementAttribute(IsNullable=true)]
+        public string DeviceURI {
+            get {
+                return this.deviceURIField;
+            }
+            set {
+                this.deviceURIField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.SoapElementAttribute(IsNullable=true)]
+        public T_DiscoveryCredentials[] Credentials {
+            get {
+                return this.credentialsField;
+            }
+            set {
+                this.credentialsField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stands in for the Windows Update Agent API (WUApiLib COM); backed by the update catalog file.
+namespace WUApiLib
+{
+    public interface ISearchResult
+    {
+        OperationResultCode ResultCode { get; }
+
+        UpdateCollection Updates { get; }
+    }
+}

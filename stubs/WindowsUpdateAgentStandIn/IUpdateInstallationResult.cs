@@ -1,0 +1,12 @@
+// Stands in for the Windows Update Agent API (WUApiLib COM); backed by the update catalog file.
+namespace WUApiLib
+{
+    public interface IUpdateInstallationResult
+    {
+        int HResult { get; }
+
+        bool RebootRequired { get; }
+
+        OperationResultCode ResultCode { get; }
+    }
+}

@@ -1,0 +1,8 @@
+// Stands in for the Windows Update Agent API (WUApiLib COM); backed by the update catalog file.
+namespace WUApiLib
+{
+    public interface IUpdateServiceManager
+    {
+        IUpdateServiceCollection Services { get; }
+    }
+}

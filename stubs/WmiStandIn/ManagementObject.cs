@@ -1,0 +1,13 @@
+// Stand-in for WMI (System.Management.ManagementObject): an instance returned by a query.
+using System.Collections.Generic;
+
+namespace System.Management
+{
+    public class ManagementObject : ManagementBaseObject
+    {
+        internal ManagementObject(string className, List<PropertyData> properties)
+            : base(className, properties)
+        {
+        }
+    }
+}
