@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using dradaria.agent.framework;
-using dradaria.agent.framework.scheduling;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.submitter;
 

@@ -23,6 +23,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
             profileApplyQueue = new ProfileApplyQueue();
             thread = new Thread(Work);
             thread.Name = "BitDefenderEventsManager";
+            thread.IsBackground = true;
             thread.Start();
         }
         public static AVDefenderEventsManager Instance {

@@ -133,7 +133,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                     // request changes it again.
                     logger.LogLevel = avDefenderRequestWorkItem.LogLevel;
 
-                    serverWorkResult.WorkResultDataAsJSONString = AVDefenderUtil.Instance.GetProductStatusAsJSONString(logger);
+                    serverWorkResult.WorkResultDataAsJSONString = AVDefenderUtil.Instance.GetProductStatusAsJson(logger);
 
                     serverWorkResult.ServerWorkRequestSucceeded = true;
                 }
@@ -169,7 +169,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                 {
                     logger.LogLevel = avDefenderRequestWorkItem.LogLevel;
 
-                    serverWorkResult.WorkResultDataAsJSONString = AVDefenderUtil.Instance.GetScanSessionAsJSONString(logger);
+                    serverWorkResult.WorkResultDataAsJSONString = AVDefenderUtil.Instance.GetScanSessionAsJson(logger);
 
                     serverWorkResult.ServerWorkRequestSucceeded = true;
                 }
@@ -268,7 +268,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
 
                 logger.LogLevel = avDefenderRequestWorkItem.LogLevel;
 
-                serverWorkResult.AvDefenderEvents = AVDefenderUtil.Instance.ReadMalwareItemsFromFile(logger);
+                serverWorkResult.AvDefenderEvents = AVDefenderServiceUtil.Instance.GeEventsFromFile("*MALWARE_EVENTS*", logger.Log);
 
                 serverWorkResult.ServerWorkRequestSucceeded = true;
 
@@ -326,16 +326,16 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                     string malOrQuar = string.Empty;
                     if (avDefenderRequestWorkItem.Type == "DELETE_SUBMITTED_MALWARE_EVENTS")
                     {
-                        malOrQuar = "MALWARE";
+                        malOrQuar = "MALWARE_EVENTS";
                     }
                     if (avDefenderRequestWorkItem.Type == "DELETE_SUBMITTED_QUAR_EVENTS")
                     {
-                        malOrQuar = "QUAR";
+                        malOrQuar = "QUARANTINE_EVENTS";
                     }
 
                     // The same delete routine serves both the malware store and the quarantine
                     // store, chosen by malOrQuar.
-                    bool deleteResult = AVDefenderUtil.Instance.DeleteSubmitttedQuarantineEvents(submittedEventIDs, malOrQuar, logger);
+                    bool deleteResult = AVDefenderUtil.Instance.DeleteSubmitttedEvents(submittedEventIDs, malOrQuar, logger);
                     if (deleteResult)
                     {
                         serverWorkResult.ServerWorkRequestSucceeded = true;
@@ -385,7 +385,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
 
                 // The file pattern is "*UPDATE*" and 401 is passed as given to the lookup.
                 AVDefenderEvent avDefenderUpdateEvent = AVDefenderServiceUtil.Instance.GeTheNewestEventFile(
-                    "*UPDATE*", 401, logger.Log);
+                    "*UPDATE*", logger.Log);
 
                 if (avDefenderUpdateEvent != null && !string.IsNullOrEmpty(avDefenderUpdateEvent.EventMessage))
                 {

@@ -140,7 +140,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                     // SCAN_LOG and ANTIPHISHING_EVENTS are read with GeEventsFromFileS, not
                     // GeEventsFromFile like the other types.
                     case "SCAN_LOG":
-                        avDefenderEvents = AVDefenderServiceUtil.Instance.GeEventsFromFileS("*_SCAN_LOG_*", _logger.Log);
+                        avDefenderEvents = AVDefenderServiceUtil.Instance.GeEventsFromFileS("*SCAN_LOG*", _logger.Log);
                         break;
                     case "ANTIPHISHING_EVENTS":
                         avDefenderEvents = AVDefenderServiceUtil.Instance.GeEventsFromFileS("*ANTIPHISHING_EVENTS*", _logger.Log);

@@ -13,7 +13,7 @@ using log4net.Appender;
 using log4net.Repository;
 
 using dradaria.agent.AVDefenderUtil;
-using dradaria.agent.AVDefender.Common;
+using ServerWorkResults = dradaria.agent.AVDefenderUtil.ServerWorkResults;
 
 namespace dradaria.agent.AVDefender.AVDefenderEventServer
 {
@@ -31,7 +31,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                 string managedStatus = null;
 
 
-                if (args != null && args.Length > 1)
+                if (args != null && args.Length > 0)
                 {
 
                     try
@@ -48,7 +48,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                         }
 
 
-                        if (!String.IsNullOrEmpty(args[1]))
+                        if (args.Length > 1 && !String.IsNullOrEmpty(args[1]))
                         {
                             managedStatus = args[1].Trim();
                             if (logger.IsInfoEnabled)
@@ -203,7 +203,6 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                 ChannelServices.RegisterChannel(ipcChannel, false);
                 Type IPCMyType = Type.GetType("dradaria.agent.AVDefender.AVDefenderEventServer.AvDefenderEventsPoster");
                 RemotingConfiguration.RegisterWellKnownServiceType(IPCMyType, "dradaria.agent.AVDefender.AVDefenderEventServer.AvDefenderEventsPoster", WellKnownObjectMode.SingleCall);
-                ipcChannel.StartListening(null);
                 if (logger.IsInfoEnabled)
                 {
                     logger.Info("Successfully registered IPC channel. AVDefender Bridege is ready.");

@@ -4,6 +4,7 @@ using System.Threading;
 
 using dradaria.agent.AVDefenderUtil;
 using log4net;
+using ServerWorkResults = dradaria.agent.AVDefenderUtil.ServerWorkResults;
 
 
 

@@ -1,5 +1,4 @@
 using dradaria.agent.framework.util;
-using dradaria.nAVDbridge;
 using log4net;
 using Newtonsoft.Json;
 using System;

@@ -1,0 +1,7 @@
+// Stands in for the creatable coclass of the AV engine's policy manager.
+namespace EpagManagerLib
+{
+    public class EpagManagerClass : EpagManager
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stands in for the creatable coclass of the AV engine's test manager.
+namespace EpagManagerLib
+{
+    public class EpagTestManagerClass : EpagTestManager
+    {
+    }
+}
