@@ -9,7 +9,6 @@ using log4net;
 using dradaria.agent.framework;
 using dradaria.agent.framework.PatchManagement.Utilities;
 using System.Diagnostics;
-using dradaria.parentpathutil;
 using dradaria.agent.framework.WindowsUpdate;
 using PopupController;
 using System.Timers;

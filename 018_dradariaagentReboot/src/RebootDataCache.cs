@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using dradaria.agent.framework.util;
 
 namespace dradaria.agent.Reboot

@@ -34,8 +34,8 @@ namespace dradaria.agent.Reboot
         private static readonly RebootManager _rManager = new RebootManager();
 
         /// <summary>
-        /// Placeholder job used only so the cron trigger can compute its fire times. It does no
-        /// work when executed.
+        /// Job of a reboot window's cron trigger. When it fires, the pending reboot requests are
+        /// checked against the window and acted on, as the two-minute timer does.
         /// </summary>
         public class RebootTask : IStatefulJob
         {
@@ -43,6 +43,7 @@ namespace dradaria.agent.Reboot
 
             public void Execute(JobExecutionContext context)
             {
+                RebootManager.Instance.RebootTimer_Elapsed(this, null);
             }
         }
 
@@ -425,7 +426,7 @@ namespace dradaria.agent.Reboot
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                FileName = AppDomain.CurrentDomain.BaseDirectory + "RebootMessage.exe",
+                FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RebootMessage.exe"),
                 ErrorDialog = false,
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 Arguments = _Type + " " + WaitTimeReached + " " + WaittimeInMinutes

@@ -1,8 +1,6 @@
-using dradaria.agent.Scheduler;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using Newtonsoft.Json;
-using Quartz;
 using System.Threading;
 namespace dradaria.agent.Reboot
 {

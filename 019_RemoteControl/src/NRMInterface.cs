@@ -58,7 +58,7 @@ namespace RemoteControl
         static TimeSpan TimeSpan_2_Min = new TimeSpan(0, 2, 0);
         const int ProcessLaunchMaxWaittime = 1000 * 60 * 5; //5 minutes.
 
-        static private dradaria.agent.framework.AgentLog logger = new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(RSMInterface)));
+        static private dradaria.agent.framework.AgentLog logger = new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(NRMInterface)));
         // Added for Telnet Plugin.
         static bool IsTelnetBased = false;
 
@@ -334,7 +334,7 @@ namespace RemoteControl
                 ZipFile zip = new ZipFile(RSMWINSERVICESETUPZIP);
                 // The archive is extracted one level above the NRM folder, so its entries must
                 // include the NRM folder itself. Existing files are overwritten.
-                zip.ExtractAll(m_InstallLocationPath + "\\..", true);
+                zip.ExtractAll(m_InstallLocationPath + "\\..", ExtractExistingFileAction.OverwriteSilently);
                 ret = true;
             }
             catch (System.Exception e)
