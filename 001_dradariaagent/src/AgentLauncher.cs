@@ -1,8 +1,8 @@
+extern alias mono;
 using System;
-using System.ServiceProcess;
+using mono::System.ServiceProcess;
 
 using log4net;
-using log4net.Config;
 
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;

@@ -1,12 +1,10 @@
 using System;
-using System.Linq;
 using System.Text;
 using TorreDex;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using System.IO;
 using System.Threading;
-using System.Timers;
 
 namespace AutomationManager
 {
@@ -410,7 +408,7 @@ namespace AutomationManager
 
                     int status = -1;
 
-                    int returnCode = agentImpl.GetPolicyInstanceStatus(policyInstanceID, ref status);
+                    int returnCode = agentImpl.GetPolicyInstanceStatus(policyInstanceID, out status);
 
 
                     if (returnCode != 0)

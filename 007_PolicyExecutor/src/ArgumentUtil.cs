@@ -14,7 +14,7 @@ namespace PolicyExecutor
             return (arg != null) && (!string.IsNullOrEmpty(arg.Expression.ToString()) && !string.IsNullOrWhiteSpace(arg.Expression.ToString()));
         }
 
-        public static bool IsInArgumentLinked<T>(InArgument arg)
+        public static bool IsInArgumentLinked<T>(InArgument<T> arg)
         {
             // Linked means the expression is a VisualBasic value of type T, not just any non-empty
             // text.

@@ -1,4 +1,3 @@
-using ExecutionEngineEnums;
 using System;
 using System.Activities;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using ExecutionEngineEnums;
+using PolicyExecutor.ExecutionEngineEnums;
 using System;
 using System.Activities;
 using System.Collections.Generic;

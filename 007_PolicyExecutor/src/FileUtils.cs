@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Xml.XPath;
 using System.Reflection;
-using PolicyExecutionEngineStrings = PolicyExecutor.Resources.Strings;
 
 namespace PolicyExecutor
 {

@@ -43,7 +43,7 @@ namespace PolicyExecutor
             objArgs.Add(new ScriptArgument("ManagedPaths", typeof(IEnumerable<object>), context, ManagedPaths));
             objArgs.Add(new ScriptArgument("ResultString", typeof(string), context, ResultString));
             objArgs.Add(new ScriptArgument("Result", typeof(int), context, this.Result));
-            this.Execute64bit(objArgs);
+            this.Execute64bit(objArgs, ExecutionEngineEnums.RunspaceType.rtNone, OutputType.Xml);
         }
     }
 }

@@ -39,14 +39,14 @@ namespace PolicyExecutor
         /// Policy parameters handed down to every nested element built in Read, so inner branches
         /// share the same parameter set.
         /// </summary>
-        public Policy.Parameters PolicyParameters { get; set; }
+        public Parameters PolicyParameters { get; set; }
 
         /// <summary>
         /// Creates a reader for the supplied If Else node
         /// </summary>
         /// <param name="ifElseNode"></param>
         /// <param name="ifElseAttrs"></param>
-        public IfElseObject(XmlNamespaceManager xmlN, XmlNode ifElseNode, XmlAttributeCollection ifElseAttrs, Policy.Parameters parms)
+        public IfElseObject(XmlNamespaceManager xmlN, XmlNode ifElseNode, XmlAttributeCollection ifElseAttrs, Parameters parms)
             : base(ifElseNode, parms)
         {
             // This constructor only stores the node; nothing is parsed until Read is called.
@@ -60,7 +60,7 @@ namespace PolicyExecutor
         /// </summary>
         /// <param name="ifObj"></param>
         /// <param name="elseObj"></param>
-        private IfElseObject(string strName, string strScript, List<ScriptArgument> scriptArgs, Policy.Parameters parms, string strType,
+        private IfElseObject(string strName, string strScript, List<ScriptArgument> scriptArgs, Parameters parms, string strType,
             List<ScriptElement> ifObj, List<ScriptElement> elseObj, bool bImpersonate)
             : base(strName, strScript, scriptArgs, parms)
         {

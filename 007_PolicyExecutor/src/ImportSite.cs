@@ -1,6 +1,6 @@
 using System;
 using System.Activities;
-using ExecutionEngineEnums;
+using PolicyExecutor.ExecutionEngineEnums;
 using System.Collections.Generic;
 
 

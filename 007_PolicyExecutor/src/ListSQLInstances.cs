@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Activities;
 using System.Management.Automation;
 using System.Security.Principal;
-using PolicyExecutionEngineStrings = PolicyExecutor.Resources.Strings;
-using ActivityStatsLib;
 
 namespace PolicyExecutor
 {

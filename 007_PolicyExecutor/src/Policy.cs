@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Activities;
 using PolicyExecutionEngine;
-using PolicyExecutionEngineStrings = PolicyExecutor.Resources.Strings;
 
 namespace PolicyExecutor
 {

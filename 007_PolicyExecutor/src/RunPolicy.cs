@@ -9,7 +9,6 @@ using System.Activities.Validation;
 using System.Collections.ObjectModel;
 using System.IO;
 
-using PolicyExecutor.Common;
 
 namespace PolicyExecutor
 {

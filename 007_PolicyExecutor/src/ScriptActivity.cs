@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Activities;
-using System.Activities.Debugger;
 using System.Activities.Validation;
 using System.Activities.Statements;
 using System.Windows.Markup;
@@ -252,10 +251,10 @@ namespace PolicyExecutor
             }
         }
 
-        public void ExecuteDebug(List<ScriptArgument> args)
+        public void ExecuteDebug(List<ScriptArgument> execArgs)
         {
             //Create a temp activity with the args for execution.
-            ScriptObject obj = new ScriptObject(this.TypeName, this.DisplayName, args, InteractiveProxy.StartObjParameters);
+            ScriptObject obj = new ScriptObject(this.TypeName, this.DisplayName, execArgs, InteractiveProxy.StartObjParameters);
             InteractiveProxy.CurrentObj = obj;
 
             //  Run the PowerShell script
@@ -274,14 +273,14 @@ namespace PolicyExecutor
 
         //global functions
         /// <param name="otType">Currently support OutputType.TEXT or OutputType.XML</param>
-        public void Execute64bit(List<ScriptArgument> args, ExecutionEngineEnums.RunspaceType runspaceType
-            , OutputType otType)
+        public void Execute64bit(List<ScriptArgument> execArgs, ExecutionEngineEnums.RunspaceType rsType
+            , OutputType outputType)
         {
-            ScriptObject obj = new ScriptObject(this.TypeName, this.DisplayName, args, InteractiveProxy.StartObjParameters, this.m_dicRunParameters, otType.ToString());
+            ScriptObject obj = new ScriptObject(this.TypeName, this.DisplayName, execArgs, InteractiveProxy.StartObjParameters, this.m_dicRunParameters, outputType.ToString());
             InteractiveProxy.CurrentObj = obj;
 
             //  Run the PowerShell script
-            InteractiveProxy.RunWithConfiguration(this.m_dicRunParameters, runspaceType);
+            InteractiveProxy.RunWithConfiguration(this.m_dicRunParameters, rsType);
         }
 
         public void ExecuteAsLoggedOnUser(List<ScriptArgument> args, string strRunAs)

@@ -36,14 +36,14 @@ namespace PolicyExecutor
 
 
         
-        public ScriptArgument(String strName, String strLinkedPropertyName, Type tType, Object objValue, String strDirection, bool bIsRequired)
+        public ScriptArgument(String Name, String strItemProp, Type Type, Object value, String Direction, bool isInArgument)
         {
-            Name = strName;
-            type = tType;
-            Direction = strDirection;
-            IsRequired = bIsRequired;
-            Value = objValue;
-            LinkedPropertyName = strLinkedPropertyName;
+            this.Name = Name;
+            type = Type;
+            this.Direction = Direction;
+            IsRequired = isInArgument;
+            Value = value;
+            LinkedPropertyName = strItemProp;
         }
 
         public ScriptArgument(String strName, String strLinkedPropertyName, Type tType, Object objValue, String strDirection, bool bIsRequired, IResultsFormatter rf)
@@ -57,23 +57,23 @@ namespace PolicyExecutor
             m_rf = rf;
         }
 
-        public ScriptArgument(String strName, Type tType, Object objValue, String strDirection, bool bIsRequired)
+        public ScriptArgument(String Name, Type Type, Object value, String Direction, bool isInArgument)
         {
-            Name = strName;
-            type = tType;
-            Direction = strDirection;
-            IsRequired = bIsRequired;
-            Value = objValue;
+            this.Name = Name;
+            type = Type;
+            this.Direction = Direction;
+            IsRequired = isInArgument;
+            Value = value;
         }
 
-        public ScriptArgument(String strName, Type tType, Object objValue, String strDirection, bool bIsRequired, bool bShowValue)
+        public ScriptArgument(String Name, Type Type, Object value, String Direction, bool isInArgument, bool isAssemblyName)
         {
-            Name = strName;
-            type = tType;
-            Direction = strDirection;
-            IsRequired = bIsRequired;
-            Value = objValue;
-            ShowValue = bShowValue;
+            this.Name = Name;
+            type = Type;
+            this.Direction = Direction;
+            IsRequired = isInArgument;
+            Value = value;
+            ShowValue = isAssemblyName;
         }
 
         public ScriptArgument(String strName, Type tType, Object objValue, String strDirection, bool bIsRequired, IResultsFormatter rf)
@@ -100,13 +100,13 @@ namespace PolicyExecutor
         /// Output form: the value comes back later through SetResult and is written to the bound
         /// workflow argument.
         /// </summary>
-        public ScriptArgument(String strName, Type tType, NativeActivityContext cntxt, Argument arg, bool bIsRequired)
+        public ScriptArgument(String Name, Type Type, NativeActivityContext context, Argument arg, bool isInArgument = false)
         {
-            Name = strName;
-            type = tType;
+            this.Name = Name;
+            type = Type;
             Direction = arg.Direction.ToString();
-            IsRequired = bIsRequired;
-            context = cntxt;
+            IsRequired = isInArgument;
+            this.context = context;
             Arg = arg;
         }
 

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Management.Automation.Runspaces;
 using System.Management.Automation;
+using System.Activities;
 using System.Collections.Generic;
 using System.Runtime.Remoting;
 using System.Security.Principal;

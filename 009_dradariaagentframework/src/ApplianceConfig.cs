@@ -113,6 +113,9 @@ namespace dradaria.agent.framework
         [ConfigurationItem] public int LogLevel { get; set; } = 2;
         [ConfigurationItem] public bool LogLevelReadOnly { get; set; }
         [ConfigurationItem] public bool UsePerfMon { get; set; } = true;
+        [ConfigurationItem] public string LogUploadURL { get; set; } = "ftp://ftp.logupload.example";
+        [ConfigurationItem] public string LogUploadUserName { get; set; } = "<FTP_USERNAME>";
+        [ConfigurationItem] public string LogUploadPassword { get; set; } = "<FTP_PASSWORD>";
 
         #endregion
 

@@ -4,15 +4,10 @@ using SISRepository.Xmls;
 using SISRepository;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.Communication.DataStructures;
-using dradaria.agent.framework.Exceptions;
 using dradaria.agent.framework.Communication;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
-using dradaria.agent.framework.windows.applications;
-using SISRepository.IBackupFiles;
 using ncCoreBackupClientLib;
-using IntegratedBackupClient;
-using CallbackUtilsLib;
 
 namespace dradaria.agent.IntegratedBackupMaintenance
 {

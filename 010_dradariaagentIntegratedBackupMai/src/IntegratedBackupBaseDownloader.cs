@@ -1,20 +1,15 @@
 using System;
 using System.Collections.Generic;
-using IntegratedBackupClient;
 using SISRepository.Xmls;
 using SISRepository;
 using dradaria.agent.framework;
-using SISRepository.IBackupFiles;
-using IntegratedBackupClient.Backup;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.Communication;
-using dradaria.agent.framework.Exceptions;
 using dradaria.agent.framework.Communication.DataStructures;
 using System.Xml;
 
 using log4net;
 using System.IO;
-using RebootManager;
 
 namespace dradaria.agent.IntegratedBackupMaintenance
 {
@@ -276,6 +271,7 @@ namespace dradaria.agent.IntegratedBackupMaintenance
 
                 XmlDocument rangeXMLDocument = new XmlDocument();
                 rangeXMLDocument.Load(xmlTextReader);
+                xmlTextReader.Close();
 
                 var nodesInXml = rangeXMLDocument.SelectNodes("/GenericFiles/Range");
                 foreach (XmlNode node in nodesInXml)

@@ -3,9 +3,7 @@ using System.Threading;
 using System.Security.Permissions;
 using dradaria.agent.framework;
 using dradaria.agent.framework.Configuration;
-using dradaria.agent.framework.wmi;
 using System.Security.Cryptography;
-using dradaria.agent.framework.wmi.common;
 using Microsoft.Win32;
 
 namespace dradaria.agent.IntegratedBackupMaintenance
@@ -39,7 +37,7 @@ namespace dradaria.agent.IntegratedBackupMaintenance
         public bool EnabledReadOnly;
 
         [ConfigurationItemAttribute]
-        private bool frozen = false;
+        private TriState frozen = TriState.FalseState;
 
         [ConfigurationItemAttribute]
         private DateTime? frozenDateTime = null;
@@ -64,7 +62,7 @@ namespace dradaria.agent.IntegratedBackupMaintenance
         /// in the config file replaces it when Load runs.
         /// </summary>
         [ConfigurationItemAttribute]
-        private uint minimumRAM = ((WMIHelper.GetOSArchitecture() == WMIHelper.OSArchitecture.x86) ? ((uint)128) : ((uint)(512)));  
+        private uint minimumRAM = ((!Environment.Is64BitOperatingSystem) ? ((uint)128) : ((uint)(512)));  
 
         [ConfigurationItemAttribute]
         public string ErrorMessageTypes = "Downloading,InitialValidation,Installing,Uninstalling,ApplyingConfig,ApplyLicense,ApplyBranding,CheckingReboot";
@@ -186,7 +184,7 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                 }
             }
         }
-        public bool Frozen
+        public TriState Frozen
         {
             get { return frozen; }
             set 

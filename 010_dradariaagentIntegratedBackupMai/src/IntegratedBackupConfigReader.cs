@@ -7,7 +7,6 @@ using log4net.Appender;
 using log4net.Layout;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.Configuration;
-using dradaria.agent.framework.ServerAdapter;
 using dradaria.agent.IntegratedBackupMaintenance.Profiles;
 using dradaria.agent.IntegratedBackupMaintenance.Profiles.DeviceConfigGroup;
 using System.Reflection;

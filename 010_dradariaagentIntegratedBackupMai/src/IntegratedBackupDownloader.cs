@@ -464,14 +464,14 @@ namespace dradaria.agent.IntegratedBackupMaintenance
             {
                 Ionic.Zip.ZipFile licenseMCInnerZip = new Ionic.Zip.ZipFile(licenseZip.FullName);
                 licenseMCInnerZip.Password = PASSWORD;
-                licenseMCInnerZip.Extract(fileName, IntegratedBackupDownloadValidator.GetIntegratedBackupOLFDir(), true);
+                licenseMCInnerZip[fileName].Extract(IntegratedBackupDownloadValidator.GetIntegratedBackupOLFDir(), Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                 // Dispose is not in a finally block, so an exception during Extract leaves the
                 // archive handle open until it is collected.
                 licenseMCInnerZip.Dispose();
 
                 string inner = Path.Combine(IntegratedBackupDownloadValidator.GetIntegratedBackupOLFDir(), fileName);
                 Ionic.Zip.ZipFile innerZip = new Ionic.Zip.ZipFile(inner);
-                innerZip.ExtractAll(IntegratedBackupDownloadValidator.GetIntegratedBackupOLFDir(), true);
+                innerZip.ExtractAll(IntegratedBackupDownloadValidator.GetIntegratedBackupOLFDir(), Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                 innerZip.Dispose();
 
                 if (File.Exists(inner))

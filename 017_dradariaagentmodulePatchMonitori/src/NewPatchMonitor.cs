@@ -640,7 +640,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
             T_Cooked type25 = new T_Cooked();
             type25.ScanDetail = ScanDetails.SERVER_URL.ToString();
             // updates.url is sent as returned by the scan.
-            type25.CookedData = updates.url;
+            type25.CookedData = updates.Url;
             arrayList_Cooked.Add(type25);
 
             T_Cooked type26 = new T_Cooked();

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Diagnostics;
-using System.Management;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Diagnostics.Eventing.Reader;

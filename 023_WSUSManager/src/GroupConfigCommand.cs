@@ -2,7 +2,6 @@ using System;
 using dradaria.agent.framework.Configuration;
 using Microsoft.UpdateServices.Administration;
 using dradaria.agent.framework.AssetDiscovery;
-using dradaria.agent.framework.ServerData;
 using log4net;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.rpc;

@@ -1,5 +1,3 @@
-using dradaria.agent.framework.rpc.commands;
-using dradaria.agent.framework.rpc.commands.test;
 using dradaria.agent.framework.serverproxy;
 using log4net;
 namespace WSUSManager

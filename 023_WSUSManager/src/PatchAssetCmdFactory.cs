@@ -31,7 +31,7 @@ namespace WSUSManager
 
         public AssetDiscoFactory.AssetCollectorType CollectorType
         {
-            get { return AssetDiscoFactory.AssetCollectorType.Patch; }
+            get { return AssetDiscoFactory.AssetCollectorType.WsusPatchInfo; }
         }
 
         #endregion
@@ -76,7 +76,7 @@ namespace WSUSManager
 
         public AssetDiscoFactory.AssetCollectorType CollectorType
         {
-            get { return AssetDiscoFactory.AssetCollectorType.NeededPatch; }
+            get { return AssetDiscoFactory.AssetCollectorType.WsusPatchesNeeded; }
         }
 
         #endregion

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.UpdateServices.Administration;
 using dradaria.agent.framework;
-using dradaria.agent.framework.ServerData;
 using dradaria.agent.framework.AssetDiscovery;
-using dradaria.agent.framework.rpc.commands;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using System.Collections.Specialized;
@@ -78,7 +76,7 @@ namespace WSUSManager
             #endregion
         }
         public PatchDiscoveryCommand()
-            : base(AssetDiscoFactory.AssetCollectorType.WSUS_PATCH, "PatchDiscovery", 60 * 60 * 1000)
+            : base(AssetDiscoFactory.AssetCollectorType.WsusPatchInfo, "PatchDiscovery", 60 * 60 * 1000)
         {
             _FailedPatches = new List<IUpdate>();
             BuildLanguageMaping();

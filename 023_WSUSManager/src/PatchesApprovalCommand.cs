@@ -5,7 +5,6 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.WSUSConfig;
 using Microsoft.UpdateServices.Administration;
 
 namespace WSUSManager

@@ -12,6 +12,7 @@ namespace WSUSManager
     using dradaria.agent.framework.serverproxy;
     using dradaria.agent.framework.util;
     
+#if false // an earlier copy of ICommandFactory<T>; the one in ICommandFactory.cs is built
     /// <summary>
     /// Commands are submitted through a factory so the queue can create the command when it needs
     /// it.
@@ -20,6 +21,7 @@ namespace WSUSManager
     {
         T CreateCommand();
     }
+#endif
 
         /// <summary>
         /// a command is basicaly an asynchronous proceedure executed in either a single command or a thread pool
@@ -211,7 +213,7 @@ namespace WSUSManager
         /// Timeout is one hour (60 * 60 * 1000 ms).
         /// </summary>
         public PatchesNeededCommand()
-            : base(AssetDiscoFactory.AssetCollectorType.WSUSPatchesNeeded, "PatchesNeeded", 60 * 60 * 1000)
+            : base(AssetDiscoFactory.AssetCollectorType.WsusPatchesNeeded, "PatchesNeeded", 60 * 60 * 1000)
         { }
 
         #region Public

@@ -10,9 +10,6 @@ using Microsoft.UpdateServices.Administration;
 using dradaria.agent.framework;
 using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.agentservice;
-using dradaria.agent.framework.Watchdog;
-using dradaria.agent.framework.Utils;
 
 namespace WSUSManager
 {

@@ -27,6 +27,8 @@ namespace System.Management
                     return LogicalDisks();
                 case "win32_service":
                     return Services();
+                case "win32_process":
+                    return Processes();
                 default:
                     return null;
             }
@@ -123,6 +125,87 @@ namespace System.Management
                 services.Add(new ManagementObject("Win32_Service", p));
             }
             return services;
+        }
+
+        private static List<ManagementObject> Processes()
+        {
+            List<ManagementObject> processes = new List<ManagementObject>();
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid))
+                {
+                    continue;
+                }
+                // A process may end while it is read; it is then left out.
+                Dictionary<string, string> status = ReadKeyValues(Path.Combine(dir, "status"), ':');
+                if (Value(status, "Name") == null)
+                {
+                    continue;
+                }
+                List<PropertyData> p = new List<PropertyData>();
+                p.Add(new PropertyData("ProcessId", (uint)pid, CimType.UInt32));
+                p.Add(new PropertyData("ParentProcessId", uint.Parse(Value(status, "PPid") ?? "0", CultureInfo.InvariantCulture), CimType.UInt32));
+                p.Add(new PropertyData("Name", Value(status, "Name"), CimType.String));
+                p.Add(new PropertyData("Caption", Value(status, "Name"), CimType.String));
+                // Working set in bytes; the page file usage (private committed memory) in KB, as WMI reports them.
+                p.Add(new PropertyData("WorkingSetSize", Kilobytes(status, "VmRSS") * 1024, CimType.UInt64));
+                p.Add(new PropertyData("PageFileUsage", (uint)Kilobytes(status, "VmData"), CimType.UInt32));
+                p.Add(new PropertyData("VirtualSize", Kilobytes(status, "VmSize") * 1024, CimType.UInt64));
+                p.Add(new PropertyData("ThreadCount", uint.Parse(Value(status, "Threads") ?? "0", CultureInfo.InvariantCulture), CimType.UInt32));
+                processes.Add(new ManagementObject("Win32_Process", p));
+            }
+            return processes;
+        }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Win32_Process.GetOwner: writes the user and the domain (this machine) of the process into args[0] and
+        /// args[1] and returns 0; 2 when the owner cannot be read, 9 when the process has ended.
+        /// </summary>
+        public static object InvokeMethod(ManagementObject instance, string methodName, object[] args)
+        {
+            if (!string.Equals(instance.ClassName, "Win32_Process", StringComparison.OrdinalIgnoreCase) || !string.Equals(methodName, "GetOwner", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ManagementException(ManagementStatus.NotSupported, "Method " + methodName + " of " + instance.ClassName + " is not served");
+            }
+            string dir = "/proc/" + Convert.ToString(instance["ProcessId"], CultureInfo.InvariantCulture);
+            Dictionary<string, string> status = ReadKeyValues(Path.Combine(dir, "status"), ':');
+            string uid = Value(status, "Uid");
+            if (uid == null)
+            {
+                return (uint)9;
+            }
+            uid = uid.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[0];
+            string user = null;
+            if (File.Exists("/etc/passwd"))
+            {
+                foreach (string line in File.ReadAllLines("/etc/passwd"))
+                {
+                    string[] fields = line.Split(':');
+                    if (fields.Length > 2 && fields[2] == uid)
+                    {
+                        user = fields[0];
+                        break;
+                    }
+                }
+            }
+            if (user == null)
+            {
+                return (uint)2;
+            }
+            if (args != null && args.Length > 0)
+            {
+                args[0] = user;
+            }
+            if (args != null && args.Length > 1)
+            {
+                args[1] = Environment.MachineName;
+            }
+            return (uint)0;
         }
 
         #endregion

@@ -9,5 +9,13 @@ namespace System.Management
             : base(className, properties)
         {
         }
+
+        /// <summary>
+        /// Runs a method of the instance; its out parameters are written into args.
+        /// </summary>
+        public object InvokeMethod(string methodName, object[] args)
+        {
+            return LocalInstances.InvokeMethod(this, methodName, args);
+        }
     }
 }

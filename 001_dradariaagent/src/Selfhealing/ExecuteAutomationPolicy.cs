@@ -131,7 +131,7 @@ namespace dradaria.agent.Selfhealing
                                 return false;
                             }
 
-                            if (status == AutomationManagerStatusResult.AutomationManagerJobStatus.Completed)
+                            if (status == AutomationManagerStatusResult.AutomationManagerJobStatus.Done)
                             {
                                 break;
                             }

@@ -2,9 +2,7 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.factory;
 using System;
-using log4net.Appender;
 
 namespace dradaria.agent.Selfhealing
 {

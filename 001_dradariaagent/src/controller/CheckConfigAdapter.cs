@@ -1,4 +1,5 @@
 using dradaria.agent.framework;
+using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
@@ -6,10 +7,8 @@ using dradaria.agent.framework.xmpp;
 using dradaria.agent.IntegratedBackupMaintenance;
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Text;
 using System.IO;
-using System.Xml.Serialization;
 namespace dradaria.agent.controller
 {
 	class CheckConfigAdapter : IDisposable
@@ -157,7 +156,7 @@ namespace dradaria.agent.controller
 			if(this.logger.IsInfoEnabled) this.logger.Info("OnXMPPCheckConfigMessageReceived - begin");
 			// Null payloads are dropped; nothing is queued for them.
 			if(checkConfigData != null)
-				this.workerThread.Enqueue(new object[]{checkConfigData, true});
+				this.workerThread.Enqueue(new object[]{Array.ConvertAll(checkConfigData, kv => new T_CheckConfig { configtype = kv.Key, signature = kv.Value }), true});
 			if(this.logger.IsInfoEnabled) this.logger.Info("OnXMPPCheckConfigMessageReceived - end");
 		}
 

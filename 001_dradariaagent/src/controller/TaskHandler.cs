@@ -1,9 +1,7 @@
 using System;
-using System.ServiceProcess;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
-using System.Xml;
 using System.Collections;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
@@ -12,14 +10,11 @@ using dradaria.agent.factory;
 using dradaria.agent.framework.util;
 using dradaria.agent.IntegratedBackupMaintenance;
 using EndpointSecurity;
-using EndpointSecurity.Truprevent;
 using RemoteControl;
 using ApprovalsMngr = dradaria.agent.framework.PatchManagement.Managers.ApprovalsMngr;
-using System.Linq;
 using Newtonsoft.Json;
 using dradaria.agent.Reboot;
 using dradaria.agent.framework.Communication.APC;
-using System.Diagnostics;
 using dradaria.agent.AVDefenderMaintenance;
 
 namespace dradaria.agent.controller
@@ -922,7 +917,7 @@ namespace dradaria.agent.controller
 
             if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Begin"); }
 
-            if (StatusMachine.Instance.Status == AgentStatus.Stop)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
             {
                 if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                 return;
@@ -941,7 +936,7 @@ namespace dradaria.agent.controller
                     ArrayList invalidTaskList = this.DoWork(this.mAssetTaskTable.Values);
                     foreach (string invalidTaskID in invalidTaskList)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
                         {
                             if (logger.IsDebugEnabled)
                             {
@@ -974,7 +969,7 @@ namespace dradaria.agent.controller
                 }
             }
 
-            if (StatusMachine.Instance.Status == AgentStatus.Stop)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
             {
                 if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                 return;
@@ -992,7 +987,7 @@ namespace dradaria.agent.controller
                     ArrayList invalidTaskList = this.DoWork(this.mInterfaceTaskTable.Values);
                     foreach (string invalidTaskID in invalidTaskList)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
                         {
                             if (logger.IsDebugEnabled)
                             {
@@ -1022,7 +1017,7 @@ namespace dradaria.agent.controller
                     invalidTaskList = null;
                 }
             }
-            if (StatusMachine.Instance.Status == AgentStatus.Stop)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
             {
                 if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                 return;
@@ -1043,7 +1038,7 @@ namespace dradaria.agent.controller
                     ArrayList invalidTaskList = this.DoWork(this.mTaskTable.Values);
                     foreach (string invalidTaskID in invalidTaskList)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
                         {
                             if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                             return;
@@ -1075,7 +1070,7 @@ namespace dradaria.agent.controller
                 }
             }
 
-            if (StatusMachine.Instance.Status == AgentStatus.Stop)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
             {
                 if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                 return;
@@ -1093,7 +1088,7 @@ namespace dradaria.agent.controller
                     ArrayList invalidTaskList = this.DoWork(this.mVeritasDiscoTaskTable.Values);
                     foreach (string invalidTaskID in invalidTaskList)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
                         {
                             if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.processTasks() : Agent Stopping..."); }
                             return;
@@ -1401,7 +1396,7 @@ namespace dradaria.agent.controller
             {
                 try
                 {
-                    if (StatusMachine.Instance.Status == AgentStatus.Stop)
+                    if (StatusMachine.Instance.Status == AgentStatus.Stop || StatusMachine.Instance.Status == AgentStatus.Stopping)
                     {
                         if (logger.IsDebugEnabled)
                         {

@@ -1,4 +1,5 @@
-using System.ServiceProcess;
+extern alias mono;
+using mono::System.ServiceProcess;
 
 namespace dradaria.agent.UpdateClient
 {

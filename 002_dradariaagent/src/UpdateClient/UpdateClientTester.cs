@@ -1,11 +1,5 @@
 using System;
-using System.Runtime.Serialization.Formatters.Soap;
-using System.ServiceProcess;
-using Microsoft.Win32;
 using System.Threading;
-using System.Timers;
-using log4net;
-using dradaria.agent.common;
 
 namespace dradaria.agent.UpdateClient
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Soap;
 using System.ServiceProcess;
-using dradaria.agent.common;
 using log4net;
-using Microsoft.Win32;
 using System.Threading;
 using System.Timers;
 

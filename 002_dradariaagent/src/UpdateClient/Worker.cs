@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.ServiceProcess;
-using dradaria.agent.common;
 using log4net;
 using Microsoft.Win32;
 

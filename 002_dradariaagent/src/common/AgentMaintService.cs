@@ -1,9 +1,6 @@
-using System.ComponentModel;
-using System.Runtime.Serialization.Formatters.Soap;
-using System.ServiceProcess;
-using dradaria.agent.UpdateClient;
+extern alias mono;
+using mono::System.ServiceProcess;
 using log4net;
-using Microsoft.Win32;
 
 namespace dradaria.agent.common
 {

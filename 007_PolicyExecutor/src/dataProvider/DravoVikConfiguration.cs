@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Helper;
 namespace PolicyExecutor.dataProvider
 {
     public class DravoVikConfiguration

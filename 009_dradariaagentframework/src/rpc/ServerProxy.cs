@@ -1812,8 +1812,9 @@ namespace dradaria.agent.framework.rpc
         }
         
         #region StateMachine 
-        public void getTaskStateStatusPriority(ref T_TasksStateStatusPriority[] cfgValue)
+        public void getTaskStateStatusPriority(out T_TasksStateStatusPriority[] cfgValue)
         {
+            cfgValue = null;
             for (int i = 0; i < MAX_RETRIES; i++)
             {
                 try

@@ -14,9 +14,9 @@ namespace dradaria.agent.framework.util
     public class LogFileUploader
     {
         // Log File Transfer/Upload info
-        private const string LFT_FTP_URL = "ftp://ftp.logupload.example";
-        private const string LFT_USERNAME = "<FTP_USERNAME>";
-        private const string LFT_PASSWORD = "<FTP_PASSWORD>";
+        private static string LFT_FTP_URL { get { return ApplianceConfig.Instance.LogUploadURL; } }
+        private static string LFT_USERNAME { get { return ApplianceConfig.Instance.LogUploadUserName; } }
+        private static string LFT_PASSWORD { get { return ApplianceConfig.Instance.LogUploadPassword; } }
 
         /// <summary>
         /// Gets the appliance ID of the agent

@@ -17,7 +17,7 @@ namespace dradaria.agent.framework.util
         /// type is first used. If the file is missing, every member of this class fails with a type
         /// initialization error.
         /// </summary>
-        private static ResourceManager rm = new ResourceManager("dradaria.agent.framework.Nframework", Assembly.LoadFrom(AppDomain.CurrentDomain.BaseDirectory + @"framework.dll"));
+        private static ResourceManager rm = new ResourceManager("dradaria.agent.framework.Nframework", Assembly.LoadFrom(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"framework.dll")));
 
         public const string Delimiter = "|||||";
         public const string dollarDelimiter = "$$$$$";

@@ -170,7 +170,7 @@ namespace dradaria.agent.framework.util
         /// </summary>
         /// <param name="input">input string array.    </param>
         /// <returns>The result string formatted as criteria.    </returns>
-        public static string MergeStrings(string[] input)
+        public static string MergeStrings(params string[] input)
         {
             StringBuilder strBuilder = new StringBuilder();
             if (input != null)

@@ -1,5 +1,6 @@
 using System;
 using dradaria.agent.IntegratedBackupMaintenance;
+using dradaria.agent.framework.util;
 
 namespace dradaria.agent.IntegratedBackupMaintenance.TestsCases
 {

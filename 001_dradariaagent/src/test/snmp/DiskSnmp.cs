@@ -5,7 +5,6 @@ using dradaria.agent.factory;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 
-using log4net.Config;
 
 namespace dradaria.agent.test.snmp
 {

@@ -1,0 +1,12 @@
+// Stands in for the update server administration API (Microsoft.UpdateServices.Administration); backed by the update server data file.
+using System;
+
+namespace Microsoft.UpdateServices.Administration
+{
+    public interface IUpdateCategory
+    {
+        Guid Id { get; }
+
+        string Title { get; }
+    }
+}

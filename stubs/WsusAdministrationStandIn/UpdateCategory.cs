@@ -1,0 +1,32 @@
+// Stands in for the update server administration API (Microsoft.UpdateServices.Administration); backed by the update server data file.
+using System;
+
+namespace Microsoft.UpdateServices.Administration
+{
+    /// <summary>
+    /// Two instances naming the same Id are equal, so lists from different calls can be compared.
+    /// </summary>
+    internal class UpdateCategory : IUpdateCategory
+    {
+        public UpdateCategory(Guid id, string title)
+        {
+            Id = id;
+            Title = title;
+        }
+
+        public Guid Id { get; private set; }
+
+        public string Title { get; private set; }
+
+        public override bool Equals(object obj)
+        {
+            IUpdateCategory other = obj as IUpdateCategory;
+            return other != null && other.Id == Id;
+        }
+
+        public override int GetHashCode()
+        {
+            return Id.GetHashCode();
+        }
+    }
+}

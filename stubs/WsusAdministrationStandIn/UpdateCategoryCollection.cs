@@ -1,0 +1,12 @@
+// Stands in for the update server administration API (Microsoft.UpdateServices.Administration); backed by the update server data file.
+using System.Collections.ObjectModel;
+
+namespace Microsoft.UpdateServices.Administration
+{
+    /// <summary>
+    /// A list of update categories (products); items compare equal by Id.
+    /// </summary>
+    public class UpdateCategoryCollection : Collection<IUpdateCategory>
+    {
+    }
+}
