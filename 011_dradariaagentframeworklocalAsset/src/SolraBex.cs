@@ -20,7 +20,7 @@ namespace dradaria.agent.framework.localAssetScanner
         private DTORequest _TaskParams;
 
         private SolraBex(DTORequest taskParameters)
-            : base(AssetDiscoFactory.AssetCollectorType.AssetDiscovery_Backup)
+            : base(AssetDiscoFactory.AssetCollectorType.Backup)
         {
             _TaskParams = taskParameters;
         }
@@ -525,7 +525,7 @@ namespace dradaria.agent.framework.localAssetScanner
             {
                 get
                 {
-                    return AssetDiscoFactory.AssetCollectorType.AssetDiscovery_Backup;
+                    return AssetDiscoFactory.AssetCollectorType.Backup;
                 }
             }
 

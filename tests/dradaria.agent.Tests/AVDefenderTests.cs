@@ -137,7 +137,14 @@ namespace dradaria.agent.Tests
         Assert.Empty(bridge.GetEventItems(Request("QUARANTINE_EVENTS")).AvDefenderEvents);
         Assert.False(bridge.DeletePersistedEvents(delete).ServerWorkRequestSucceeded);
 
-        bridge.ExitServer(Request("EXIT"));
+        try
+        {
+          bridge.ExitServer(Request("EXIT"));
+        }
+        catch (System.Runtime.Remoting.RemotingException)
+        {
+          // The bridge may end before its reply to the exit request is read.
+        }
         Assert.True(bridgeProcess.WaitForExit(20000));
       }
       finally

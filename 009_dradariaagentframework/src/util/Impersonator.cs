@@ -231,9 +231,9 @@ namespace dradaria.agent.framework.util
             }
             catch (Exception ex)
             {
-                // logger is set only by Launch or LaunchNotImpersonated. Calling this first would
-                // raise a NullReferenceException from this catch.
-                logger.WarnFormat("IsAuthenticated failed for user:{0} {1}", uid, ex.Message);
+                // logger is set only by Launch or LaunchNotImpersonated; before either ran the
+                // failed check is not logged.
+                if (logger != null) { logger.WarnFormat("IsAuthenticated failed for user:{0} {1}", uid, ex.Message); }
             }
 
             return false;            

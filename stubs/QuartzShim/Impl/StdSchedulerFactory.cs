@@ -14,6 +14,19 @@ namespace Quartz.Impl
     {
         private readonly Q3.Impl.StdSchedulerFactory _factory;
 
+        static StdSchedulerFactory()
+        {
+            // Quartz 1.x ran its scheduler threads in the background; Quartz 3's keep an unloading
+            // application domain waiting, so every scheduler is shut down with the domain.
+            System.AppDomain.CurrentDomain.DomainUnload += delegate
+            {
+                foreach (Q3.IScheduler scheduler in new Q3.Impl.StdSchedulerFactory().GetAllSchedulers().GetAwaiter().GetResult())
+                {
+                    scheduler.Shutdown(false).GetAwaiter().GetResult();
+                }
+            };
+        }
+
         public StdSchedulerFactory()
         {
             _factory = new Q3.Impl.StdSchedulerFactory();
