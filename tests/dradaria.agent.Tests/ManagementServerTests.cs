@@ -31,7 +31,7 @@ namespace dradaria.agent.Tests
         string message;
         int[] invalid = proxy.submitTask(new[] { new T_DataWithState { TaskID = tasks[0].TaskID, LocalScanTime = "2024-01-01 10:00:00", Cooked = new[] { new T_CookedWithState { CookedData = "cpu=7" } } } }, out malformed, out status, out message);
         return string.Join("|", check.First(c => c.configtype == "ApplianceID").signature, check.Any(c => c.configtype == "ScanTask"),
-          config.First().key1, tasks.Length, tasks[0].TaskID, invalid.Length, status, message);
+          config.First().complexValues.First().key1, tasks.Length, tasks[0].TaskID, invalid.Length, status, message);
       }
 
       public string StaleSession()

@@ -48,6 +48,9 @@ namespace dradaria.agent.controller
             Patch,
             AVDUpdateServer,
             AVDefender,
+            WSUSServerConfig,
+            WSUSGroupConfig,
+            WSUSPatchApproval,
 			ApplianceID
 		};
 
