@@ -87,6 +87,8 @@ namespace dradaria.agent.Tests
       {
         try
         {
+          // Checks less than a second apart share one sample: let the busy process run into a new one.
+          System.Threading.Thread.Sleep(2000);
           var cooked = Cooked(Run("LocalResourceModule.dll", LocalResource, "ServiceID", "111").Single());
           Assert.Contains(busy.Id.ToString(), Enumerable.Range(1, 5).Select(i => cooked.TryGetValue("TOP5_PID_PROCESS" + i, out var pid) ? pid : null));
           Assert.InRange(int.Parse(cooked["CPU_USAGE"]), 1, 100);

@@ -7,7 +7,6 @@ using log4net;
 
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework;
-using dradaria.agent.framework.logging;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
@@ -502,7 +501,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
 
                                 if (automationManagerStatusResult.GetStatus() ==
                                     AutomationManager.AutomationManagerStatusResult
-                                        .AutomationManagerJobStatus.COMPLETED
+                                        .AutomationManagerJobStatus.Done
                                     || !automationManagerStatusResult.IsSuccess())
                                 {
                                     running = false;

@@ -5,12 +5,10 @@ using System.IO;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.resultdataclass;
+using dradaria.agent.framework.Configuration;
 using dradaria.agent.IntegratedBackupMaintenance;
 using dradaria.agent.IntegratedBackupD2DClient;
 using System.Threading;
-using dradaria.agent.framework.tools;
-using dradaria.agent.framework.ftp;
 using dradaria.agent.framework.rpc;
 
 namespace dradaria.agent.module.RemoteExecutionModule.D2DManagementTask

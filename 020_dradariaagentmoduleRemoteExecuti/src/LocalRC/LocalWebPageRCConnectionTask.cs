@@ -3,8 +3,6 @@ using dradaria.agent.module.RemoteExecutionModule.NTRCloud;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.PartnerConfig.Query;
-using LogCategories = dradaria.agent.framework.LogCategories;
 
 namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
 {
