@@ -8,9 +8,12 @@ namespace dradaria.agent.framework.rpc
     {
         Startup,
         AGENT_STARTED,
-        Registered,
         CONNECTED,
         Normal,
+        /// <summary>
+        /// Registered with the server and holding a session: the same state as Normal.
+        /// </summary>
+        Registered = Normal,
         /// <summary>
         /// Normal again after a re-hello; treated the same as Normal.
         /// </summary>
