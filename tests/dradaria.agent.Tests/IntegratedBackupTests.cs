@@ -28,17 +28,17 @@ namespace dradaria.agent.Tests
   public class IntegratedBackupTests : IClassFixture<IntegratedBackupTests.Sis>
   {
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "IntegratedBackupTests-" + Guid.NewGuid().ToString("N"));
-    private static readonly string SisFolder = Path.Combine(Root, "sis");
+    private static readonly string SisFolder = Path.Combine(Root, "server", "files");
     private static readonly AgentLog Log = AgentLog.GetLogger(AgentLog.LoggerType.AGENT);
 
     /// <summary>
-    /// The stand-ins' state folders and an HTTP listener serving SisFolder as the SIS.
+    /// The stand-ins' state folders and the management server stand-in serving SisFolder as the SIS.
     /// </summary>
     public class Sis : IDisposable
     {
       private static readonly string[] StandInFolders = { "D2D_ENGINE_STANDIN_DIR", "DSCLIENT_STANDIN_DIR", "SERVICE_CONTROL_STANDIN_DIR" };
       private readonly string[] previousFolders = Array.ConvertAll(StandInFolders, Environment.GetEnvironmentVariable);
-      private readonly HttpListener listener = new HttpListener();
+      private ManagementServer.StandInServer server;
 
       public Sis()
       {
@@ -50,11 +50,11 @@ namespace dradaria.agent.Tests
 
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
-        string prefix = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+        int free = ((IPEndPoint)port.LocalEndpoint).Port;
         port.Stop();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        listener.BeginGetContext(Serve, null);
+        server = new ManagementServer.StandInServer(free, Path.Combine(Root, "server"));
+        server.Start();
+        string prefix = "http://127.0.0.1:" + free + "/";
 
         ApplianceConfig.Instance.SISServerURL = prefix.TrimEnd('/');
         ApplianceConfig.Instance.SISDownloadTimeoutMilliseconds = 30000;
@@ -63,32 +63,10 @@ namespace dradaria.agent.Tests
         IntegratedBackupConfig.Instance.Frozen = TriState.FalseState;
       }
 
-      private void Serve(IAsyncResult result)
-      {
-        HttpListenerContext context;
-        try
-        {
-          context = listener.EndGetContext(result);
-          listener.BeginGetContext(Serve, null);
-        }
-        catch (Exception)
-        {
-          return;
-        }
-        string file = Path.Combine(SisFolder, context.Request.Url.AbsolutePath.TrimStart('/'));
-        context.Response.StatusCode = File.Exists(file) ? 200 : 404;
-        if (File.Exists(file))
-        {
-          byte[] body = File.ReadAllBytes(file);
-          context.Response.OutputStream.Write(body, 0, body.Length);
-        }
-        context.Response.Close();
-      }
-
       public void Dispose()
       {
         SISClient.Instance.Stop();
-        listener.Close();
+        server.Stop();
         for (int i = 0; i < StandInFolders.Length; i++)
         {
           Environment.SetEnvironmentVariable(StandInFolders[i], previousFolders[i]);
