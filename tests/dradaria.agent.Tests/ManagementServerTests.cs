@@ -31,7 +31,7 @@ namespace dradaria.agent.Tests
         string message;
         int[] invalid = proxy.submitTask(new[] { new T_DataWithState { TaskID = tasks[0].TaskID, LocalScanTime = "2024-01-01 10:00:00", Cooked = new[] { new T_CookedWithState { CookedData = "cpu=7" } } } }, out malformed, out status, out message);
         return string.Join("|", check.First(c => c.configtype == "ApplianceID").signature, check.Any(c => c.configtype == "ScanTask"),
-          config.First().complexValues.First().key1, tasks.Length, tasks[0].TaskID, invalid.Length, status, message);
+          config.First().complexValues.First().key1, tasks.Length, tasks[0].TaskID, invalid.Length, status == AgentStatus.Normal, message);
       }
 
       public string StaleSession()
@@ -83,7 +83,7 @@ namespace dradaria.agent.Tests
       Run(agent => agent.RoundTrip(), "0", (answer, data) =>
       {
         string[] result = answer.Split('|');
-        Assert.Equal(new[] { "1001", "True", "ServerPoll", "1", "5001", "0", "Normal" }, result.Take(7).ToArray());
+        Assert.Equal(new[] { "1001", "True", "ServerPoll", "1", "5001", "0", "True" }, result.Take(7).ToArray());
         string stored = result[7].Substring("Stored as ".Length);
         string submission = File.ReadAllText(Path.Combine(data, "appliances", "1001", "received", stored));
         Assert.Contains("<TaskID>5001</TaskID>", submission);
