@@ -1,10 +1,21 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Xml.Linq;
 using dradaria.agent.framework;
+using dradaria.agent.framework.AssetDiscovery;
+using dradaria.agent.framework.cache;
 using dradaria.agent.framework.Configuration;
+using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
+using ManagementServer;
 using QTaskScheduler;
 using Quartz;
 using Xunit;
@@ -78,6 +89,103 @@ namespace dradaria.agent.Tests
       {
         QuartzExtended.Instance.StopSchedular(false);
       }
+    }
+  }
+
+  /// <summary>
+  /// Framework jobs that talk to the management server, run against the stand-in in an
+  /// application domain whose base folder is a temp bin, so the config singletons read the
+  /// ..\config written here and every test gets its own.
+  /// </summary>
+  public class ServerFrameworkTests
+  {
+    public class Agent : MarshalByRefObject
+    {
+      public string SpoolAndResend()
+      {
+        Queue queue = new Queue();
+        queue.Enqueue(new DTOResponse(new[] { new T_Data { TaskID = 5001, LocalScanTime = "2024-01-01 10:00:00", Cooked = new[] { new T_Cooked { CookedData = "disk=42" } } } }));
+        queue.Enqueue(new DTOResponse(new T_RemoteExecutionTaskResult[0], 9));
+        DataPersistenceManager cache = DataPersistenceManager.getInstance();
+        cache.submitToCache(ref queue);
+        bool spooled = cache.HasCacheFiles("Cache_*.xml");
+        StatusMachine.Instance.GetSessionId(ServerProxyType.ScanTask);
+        return string.Join("|", spooled, queue.Count, StatusMachine.Instance.Status == AgentStatus.Normal, cache.SendPersistedData(), cache.HasCacheFiles("Cache_*.xml"));
+      }
+
+      public bool SubmitAssets(string process)
+      {
+        T_CimData disks = CimHelper.MakeTable("LogicalDisk", new[] { "DeviceID", "Size" }, new[] { "DeviceID" }, new[] { new Dictionary<string, string> { { "DeviceID", "C:" }, { "Size", "100" } } });
+        T_CimData processes = CimHelper.MakeTable("Process", new[] { "Name" }, new[] { "Name" }, new[] { new Dictionary<string, string> { { "Name", process } } });
+        bool sent;
+        ServerProxy.Instance.submitAssetDiscoTask(new[] { new T_AssetData { name = "host1", primaryIP = "10.0.0.5", cimData = new[] { disks, processes } } },
+          1001, 77, true, null, true, Keys.SCHEDULER_INTERVAL_BASED, out sent);
+        return sent;
+      }
+    }
+
+    /// <summary>
+    /// Runs the agent calls against a stand-in serving appliance 1001 (an asset-only agent, so
+    /// asset data goes under its one session) and hands the appliance's received\ folder on.
+    /// </summary>
+    private static void Run(Action<Agent, string> test)
+    {
+      string root = Path.Combine(Path.GetTempPath(), "fw-test-" + Guid.NewGuid().ToString("N"));
+      string received = Path.Combine(root, "data", "appliances", "1001", "received");
+      Directory.CreateDirectory(Path.Combine(root, "data", "appliances", "1001"));
+      Directory.CreateDirectory(Path.Combine(root, "bin"));
+      Directory.CreateDirectory(Path.Combine(root, "config"));
+      foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+      {
+        File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
+      }
+      TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      File.WriteAllText(Path.Combine(root, "config", "ServerConfig.xml"),
+        "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol><AgentSessionId>0</AgentSessionId></ServerConfig>");
+      File.WriteAllText(Path.Combine(root, "config", "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>Simple</DeployType></ApplianceConfig>");
+      StandInServer server = new StandInServer(port, Path.Combine(root, "data"));
+      server.Start();
+      AppDomain domain = AppDomain.CreateDomain("fw-agent", null, new AppDomainSetup { ApplicationBase = Path.Combine(root, "bin") });
+      try
+      {
+        test((Agent)domain.CreateInstanceAndUnwrap(typeof(Agent).Assembly.FullName, typeof(Agent).FullName), received);
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+        server.Stop();
+        Directory.Delete(root, true);
+      }
+    }
+
+    [Fact]
+    public void SpooledScanResultIsResentToTheServerAndItsCacheFileDeleted()
+    {
+      Run((agent, received) =>
+      {
+        // The remote execution response stays queued; the scan result goes to a cache file.
+        Assert.Equal("True|1|True|True|False", agent.SpoolAndResend());
+        string submission = Directory.GetFiles(received, "*TaskSubmit*.xml").Select(File.ReadAllText).Single();
+        Assert.Contains("<TaskID>5001</TaskID>", submission);
+        Assert.Contains("disk=42", submission);
+      });
+    }
+
+    [Fact]
+    public void RecurringAssetSubmissionSendsOnlyTheChangedTableWithRecords()
+    {
+      Run((agent, received) =>
+      {
+        Assert.True(agent.SubmitAssets("init"));
+        Assert.True(agent.SubmitAssets("sshd"));
+        string[] sent = Directory.GetFiles(received, "*AssetDiscoJobSubmit.xml").OrderBy(f => f, StringComparer.Ordinal).Select(f =>
+          string.Join(",", XDocument.Load(f).Descendants().Where(e => e.Name.LocalName == "cimTableName").Select(e =>
+            e.Value + "=" + e.Parent.Elements().Where(r => r.Name.LocalName == "cimRecords").SelectMany(r => r.Descendants()).Count(d => d.Name.LocalName == "recordid")))).ToArray();
+        Assert.Equal(new[] { "LogicalDisk=1,Process=1", "LogicalDisk=0,Process=1" }, sent);
+      });
     }
   }
 }
