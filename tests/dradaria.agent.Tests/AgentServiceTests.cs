@@ -1,6 +1,10 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Threading;
@@ -10,6 +14,7 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.UpdateClient;
+using ManagementServer;
 using Xunit;
 using Keys = dradaria.agent.framework.util.Keys;
 
@@ -36,6 +41,81 @@ namespace dradaria.agent.Tests
     {
       Environment.SetEnvironmentVariable("SERVICE_CONTROL_STANDIN_DIR", _savedServiceDir);
       Directory.Delete(_dir, true);
+    }
+
+    /// <summary>
+    /// The agent service in an application domain whose base directory is a temp bin folder, so
+    /// its settings singletons read that folder's ..\config and it loads modules from ..\modules.
+    /// </summary>
+    public class AgentInItsDomain : MarshalByRefObject
+    {
+      private readonly object _service = Activator.CreateInstance(typeof(AgentController).Assembly.GetType("dradaria.agent.AgentService"));
+
+      public void Call(string serviceMethod, params object[] args)
+      {
+        _service.GetType().GetMethod(serviceMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_service, args);
+      }
+    }
+
+    [Fact]
+    public void AgentServiceRunsTheServersScanTaskThroughItsModuleAndSaysSessionQuitOnStop()
+    {
+      string here = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
+      CopyFiles(Path.Combine(here, "SampleData"), data, SearchOption.AllDirectories);
+      CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
+      CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
+      Directory.CreateDirectory(Path.Combine(root, "persistence"));
+      TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      string config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
+      File.WriteAllText(Path.Combine(config, "ServerConfig.xml"), "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol></ServerConfig>");
+      File.WriteAllText(Path.Combine(config, "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>agent</DeployType><IsManaged>true</IsManaged></ApplianceConfig>");
+      File.WriteAllText(Path.Combine(config, "log4net.config"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"../log/agent.log\" />"
+        + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%date %-5level %logger - %message%newline\" /></layout></appender><root><level value=\"DEBUG\" /><appender-ref ref=\"f\" /></root></log4net>");
+      string received = Path.Combine(data, "appliances", "1001", "received"), submission = null;
+      StandInServer server = new StandInServer(port, data);
+      server.Start();
+      AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = Path.Combine(root, "bin") + Path.DirectorySeparatorChar });
+      try
+      {
+        var agent = (AgentInItsDomain)domain.CreateInstanceAndUnwrap(typeof(AgentInItsDomain).Assembly.FullName, typeof(AgentInItsDomain).FullName);
+        agent.Call("OnStart", new object[] { new string[0] });
+        try
+        {
+          for (var clock = Stopwatch.StartNew(); submission == null && clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(500))
+          {
+            submission = Directory.Exists(received)
+              ? Directory.GetFiles(received, "*-TaskSubmit1.xml").FirstOrDefault(f => File.ReadAllText(f).Contains("<TaskID>5001</TaskID>")) : null;
+          }
+        }
+        finally
+        {
+          agent.Call("OnStop");
+        }
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+        server.Stop();
+      }
+
+      string calls = File.ReadAllText(Path.Combine(data, "calls.log"));
+      Assert.True(submission != null, "no TaskSubmit1 of task 5001; calls:\n" + calls);
+      Assert.Contains("ServerMMS SessionHello", calls);
+      Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
+    }
+
+    private static void CopyFiles(string source, string target, SearchOption depth)
+    {
+      source = Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar);
+      foreach (string file in Directory.GetFiles(source, "*", depth))
+      {
+        string copy = Path.Combine(target, file.Substring(source.Length + 1));
+        Directory.CreateDirectory(Path.GetDirectoryName(copy));
+        File.Copy(file, copy);
+      }
     }
 
     [Fact]
