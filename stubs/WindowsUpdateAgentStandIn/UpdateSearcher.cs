@@ -1,5 +1,6 @@
 // Stands in for the Windows Update Agent API (WUApiLib COM); backed by the update catalog file.
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace WUApiLib
 {
@@ -46,7 +47,8 @@ namespace WUApiLib
             job.Wait();
             if (job.Error != null)
             {
-                throw job.Error;
+                // The COM API reports every failure as a COMException.
+                throw job.Error as COMException ?? new COMException(job.Error.Message, job.Error);
             }
             return job.Result;
         }

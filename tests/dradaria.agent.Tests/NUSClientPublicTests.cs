@@ -15,17 +15,20 @@ namespace dradaria.agent.Tests
     private readonly string _root = Path.Combine(Path.GetTempPath(), "nus-" + Guid.NewGuid().ToString("N"));
     private readonly TcpChannel _channel;
     private readonly int _port;
+    private readonly NUSPublic.UpdateService _service;
 
     public NUSClientPublicTests()
     {
       _channel = new TcpChannel(new Hashtable { { "port", 0 }, { "bindTo", "127.0.0.1" }, { "name", "nus" + Guid.NewGuid().ToString("N") } }, null, null);
       ChannelServices.RegisterChannel(_channel, false);
       _port = new Uri(_channel.GetUrlsForUri("UpdateService")[0]).Port;
-      RemotingServices.Marshal(new NUSPublic.UpdateService(_root), "UpdateService");
+      _service = new NUSPublic.UpdateService(_root);
+      RemotingServices.Marshal(_service, "UpdateService");
     }
 
     public void Dispose()
     {
+      RemotingServices.Disconnect(_service);
       ChannelServices.UnregisterChannel(_channel);
       if (Directory.Exists(_root))
         Directory.Delete(_root, true);

@@ -1,12 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using dradaria.agent.framework;
+using dradaria.agent.framework.Communication.APC;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.PatchManagement.Managers;
+using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.util;
 using dradaria.agent.Reboot;
 using Newtonsoft.Json;
@@ -44,6 +51,116 @@ namespace dradaria.agent.Tests
       DateTime next = PatchManager.PatchManager.Instance.NextInstallEvent.Value;
       Assert.Equal(4, next.Hour);
       Assert.Equal(30, next.Minute);
+    }
+
+    private static string CatalogUpdate(string id, string file, string reboot)
+    {
+      return "<Update UpdateID='" + id + "' Title='Update " + id + "' Type='Software' RebootBehavior='" + reboot + "' LastDeploymentChangeTime='2024-01-02T00:00:00'>"
+        + "<Description>fix</Description><KB>" + id.Substring(0, 6) + "</KB><Category ID='0fa1201d-4330-4fa8-8ae9-b877473b6441' Name='Security Updates' Type='UpdateClassification'/>"
+        + "<Update UpdateID='" + id + "-file' Title='file'><DownloadContent Url='" + new Uri(file).AbsoluteUri + "'/></Update></Update>";
+    }
+
+    /// <summary>
+    /// The agent's side of detection and install: an update catalog, the update service, the
+    /// management server stand-in for appliance 1001 (with the given patch approvals), patch
+    /// management enabled by a profile. Hands the folder and the server's data folder to the job.
+    /// </summary>
+    private static void WithPatchManagement(string approvedUpdate, Func<string, string> catalog, Action<string, string> job)
+    {
+      string dir = Path.Combine(Path.GetTempPath(), "pm-patch-" + Guid.NewGuid().ToString("N"));
+      string data = Path.Combine(dir, "server");
+      Directory.CreateDirectory(Path.Combine(data, "appliances", "1001", "config"));
+      File.WriteAllText(Path.Combine(data, "appliances", "1001", "config", "PatchApproval.xml"),
+        "<ArrayOfT_Config><T_Config><key1>PatchApproval</key1><complexValues><T_Config><key1>" + approvedUpdate + "</key1><key2>false</key2><values><string>Install</string></values></T_Config></complexValues></T_Config></ArrayOfT_Config>");
+      Environment.SetEnvironmentVariable("WUA_CATALOG_FILE", Path.Combine(dir, "catalog.xml"));
+      File.WriteAllText(Path.Combine(dir, "catalog.xml"), "<UpdateCatalog>" + catalog(dir) + "</UpdateCatalog>");
+      Environment.SetEnvironmentVariable("SERVICE_CONTROL_STANDIN_DIR", dir);
+      File.WriteAllText(Path.Combine(dir, "services.txt"), "wuauserv|Update service|Running|Automatic|Win32ShareProcess|||\n");
+      var probe = new TcpListener(IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      var server = new ManagementServer.StandInServer(port, data);
+      server.Start();
+      try
+      {
+        ServerConfig.Instance.Protocol = "http";
+        ServerConfig.Instance.ServerIP = "127.0.0.1";
+        ServerConfig.Instance.Port = port;
+        ServerConfig.Instance.AgentSessionId = 0;
+        ApplianceConfig.Instance.ApplianceID = 1001;
+        PatchManager.PatchManager.Instance.ApplyProfile(new[] { new T_Config { complexValues = new[] {
+          Option("patchenabled", "true"), Option("detectionfrequency", "0 0 3 * * ? *"), Option("enablescheduledpatchinstallation", "true"),
+          Option("scheduledinstalltime", "0 30 4 * * ? *"), Option("installnowpopupadmin", "false"), Option("installnowpopupnonadmin", "false") } } });
+        job(dir, Path.Combine(data, "appliances", "1001", "received"));
+      }
+      finally
+      {
+        server.Stop();
+      }
+    }
+
+    [Fact]
+    public void DetectionTriggerScansTheUpdateCatalogAndReportsItsUpdatesToTheServer()
+    {
+      string missing = Guid.NewGuid().ToString(), installed = Guid.NewGuid().ToString();
+      Func<string, string> installedUpdate = dir => CatalogUpdate(installed, Path.Combine(dir, "b.cab"), "NeverReboots").Replace("Type='Software'", "Type='Software' IsInstalled='true'");
+      WithPatchManagement(Guid.NewGuid().ToString(), installedUpdate, (dir, received) =>
+      {
+        // An update the machine misses appears after patch management started.
+        File.WriteAllText(Environment.GetEnvironmentVariable("WUA_CATALOG_FILE"), "<UpdateCatalog>" + CatalogUpdate(missing, Path.Combine(dir, "a.cab"), "NeverReboots") + installedUpdate(dir) + "</UpdateCatalog>");
+        DateTime next = new DateTime(2030, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+
+        PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, next);
+
+        Assert.Equal(next.ToLocalTime(), PatchManager.PatchManager.Instance.NextDetectionEvent);
+
+        string status = Directory.GetFiles(received, "*PatchSubmitTableData.xml").Select(File.ReadAllText).Last(t => t.Contains("patch_status") && t.Contains(missing));
+        Assert.Matches("<Key>patchguid</Key>\\s*<Value>" + missing + "</Value>\\s*</T_KeyValuePair>\\s*<T_KeyValuePair>\\s*<Key>status</Key>\\s*<Value>Not Installed", status);
+        Assert.Contains(installed, status);
+        Assert.True(File.Exists(Path.Combine(Mngr.PatchMetadataDir, missing + ".xml")));
+      });
+    }
+
+    [Fact]
+    public void InstallTriggerInstallsTheApprovedUpdateThroughTheProbeCacheAndAsksForAReboot()
+    {
+      string approved = Guid.NewGuid().ToString();
+      WithPatchManagement(approved, dir => CatalogUpdate(approved, Path.Combine(dir, "kb.cab"), "AlwaysRequiresReboot"), (dir, received) =>
+      {
+        File.WriteAllText(Path.Combine(dir, "kb.cab"), "patch payload");
+        // The probe's update cache, where the agent looks for it (port 15000).
+        var channel = new TcpChannel(new System.Collections.Hashtable { { "port", 15000 }, { "bindTo", "127.0.0.1" }, { "name", "probe" + Guid.NewGuid().ToString("N") } }, null, null);
+        ChannelServices.RegisterChannel(channel, false);
+        var cache = new NUSPublic.UpdateService(Path.Combine(dir, "probecache"));
+        Directory.CreateDirectory(cache.CacheRoot);
+        RemotingServices.Marshal(cache, "UpdateService");
+        ApplianceConfig.Instance.ProbeVersions = new List<HostVersionPair<string, string>> { new HostVersionPair<string, string>("127.0.0.1", "1.0") };
+        ApplianceConfig.Instance.AllowReboot = true;
+        DateTime asked = DateTime.Now.AddSeconds(-1);
+        try
+        {
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchInstall, DateTime.UtcNow.AddDays(1));
+
+          RebootData reboot = null;
+          for (int i = 0; i < 120 && (reboot == null || reboot.ReqDtTm < asked); i++)
+          {
+            Thread.Sleep(500);
+            RebootDataCache.Instance.CachedRebootData.TryGetValue(RebootDataType.WINDOWS_UPDATE, out reboot);
+          }
+          Assert.True(reboot != null && reboot.ReqDtTm >= asked, "no reboot was asked for");
+          Assert.Contains("IsInstalled=\"true\"", File.ReadAllText(Environment.GetEnvironmentVariable("WUA_CATALOG_FILE")));
+          Assert.Matches("<Guid>" + approved + "</Guid>((?!</Metric>).)*<CurrentState>Deployed</CurrentState>", File.ReadAllText(Approvals.PatchApprovalFile).Replace("\n", ""));
+          Assert.True(File.Exists(Path.Combine(cache.CacheRoot, approved + ".1", "kb.cab")));
+        }
+        finally
+        {
+          RemotingServices.Disconnect(cache);
+          ChannelServices.UnregisterChannel(channel);
+        }
+      });
     }
 
     private class UserPopup : PopupRemoting.IPopupObserver

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 
 namespace NUSPublic
 {
@@ -33,6 +35,9 @@ namespace NUSPublic
 
     public void Submit(string uuid, string url, string filename, string name, string sizeNeededInBytes, string kbs, string version, string architecture, string language, bool recache)
     {
+      // A submission without a file name is cached under the last segment of its URL.
+      if (string.IsNullOrEmpty(filename))
+        filename = Path.GetFileName(new Uri(url).LocalPath);
       var info = new Dictionary<string, string>
       {
         { "uuid", uuid }, { "url", url }, { "filename", filename }, { "name", name }, { "size", sizeNeededInBytes },
@@ -56,10 +61,33 @@ namespace NUSPublic
         return new List<string>(_updates.Keys);
     }
 
+    /// <summary>
+    /// The submitted details plus what a download needs: isupdatepresent, cachedLocation, sizeinbytes and checksum (MD5, lower-case hex).
+    /// An unknown uuid gives only isupdatepresent False.
+    /// </summary>
     public Dictionary<string, string> DownloadInfo(string uuid)
     {
+      Dictionary<string, string> info;
       lock (_updates)
-        return _updates.ContainsKey(uuid) ? new Dictionary<string, string>(_updates[uuid]) : new Dictionary<string, string>();
+      {
+        if (!_updates.ContainsKey(uuid))
+          return new Dictionary<string, string> { { "uuid", uuid }, { "isupdatepresent", bool.FalseString } };
+        info = new Dictionary<string, string>(_updates[uuid]);
+      }
+      var path = Path.Combine(Path.Combine(CacheRoot, uuid), info["filename"]);
+      var present = File.Exists(path);
+      info["isupdatepresent"] = present.ToString();
+      info["cachedLocation"] = info["filename"];
+      info["sizeinbytes"] = present ? new FileInfo(path).Length.ToString(CultureInfo.InvariantCulture) : "0";
+      info["checksum"] = present ? Md5(path) : string.Empty;
+      return info;
+    }
+
+    private static string Md5(string path)
+    {
+      using (var md5 = MD5.Create())
+      using (var stream = File.OpenRead(path))
+        return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant();
     }
 
     public byte[] Download(string uuid, string location, long offset, int size, out bool lastBlock)
