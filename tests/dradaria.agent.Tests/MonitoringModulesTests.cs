@@ -151,6 +151,8 @@ namespace dradaria.agent.Tests
       File.WriteAllText(Environment.GetEnvironmentVariable("WUA_CATALOG_FILE"), "<UpdateCatalog>" +
         Update("a1", "old security", "Security Updates", false, 40) + Update("a2", "new critical", "Critical Updates", false, 3) +
         Update("a3", "old tool", "Tools", false, 50) + Update("a4", "installed security", "Security Updates", true, 90) + "</UpdateCatalog>");
+      // The agent shares one search result between its clients for a while; a forced search takes this catalog.
+      dradaria.agent.framework.WindowsUpdate.WindowsUpdate.Instance.Updates(dradaria.agent.framework.WindowsUpdate.WindowsUpdateClient.Agent, true);
 
       var cooked = Cooked(Run("PatchMonitoringModule.dll", PatchMonitor, "Patch_Type_List", "Security Updates,Critical Updates", "age_limit", "30").Single());
       Assert.Equal("2", cooked["PATCH_MISSING_COUNT"]);
