@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Xml.Linq;
 using AutomationManager;
 using dradaria.agent.framework;
@@ -69,34 +66,16 @@ namespace dradaria.agent.Tests
     private XElement RunThroughAutomationManager(string[] parameters, string variables, string steps, params string[] values)
     {
       string policyId = Guid.NewGuid().ToString();
-      Directory.CreateDirectory(Path.Combine(_root, "server", "appliances", "1001"));
-      Directory.CreateDirectory(Path.Combine(_root, "server", "policies"));
-      File.WriteAllText(Path.Combine(_root, "server", "policies", policyId + ".amp"), Amp(policyId, parameters, variables, steps));
-      var listener = new TcpListener(IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      var server = new ManagementServer.StandInServer(port, Path.Combine(_root, "server"));
-      server.Start();
+      var server = PolicyTests.ServePolicy(_root, policyId, Amp(policyId, parameters, variables, steps));
       try
       {
-        ServerConfig.Instance.Protocol = "http";
-        ServerConfig.Instance.ServerIP = "127.0.0.1";
-        ServerConfig.Instance.Port = port;
-        ApplianceConfig.Instance.ApplianceID = 1001;
         string xml = new XElement("Parameters", parameters.Select((name, i) =>
           new XElement("Parameter", new XAttribute("ParameterName", name), new XAttribute("Value", values[i])))).ToString();
 
         AutomationManagerExecutionResult exec = AutomationManager.AutomationManager.Instance.Execute(new AMExecutionParameters(policyId, xml));
         Assert.True(exec.IsSuccess(), "Execute: " + exec.ReturnCode() + " " + exec.getException());
         string instance = exec.GetPolicyInstanceID();
-        AutomationManagerStatusResult status = null;
-        for (DateTime end = DateTime.Now.AddMinutes(3); DateTime.Now < end; Thread.Sleep(500))
-        {
-          status = AutomationManager.AutomationManager.Instance.GetStatus(instance);
-          if (status.GetStatus() == AutomationManagerStatusResult.AutomationManagerJobStatus.Done)
-            break;
-        }
+        AutomationManagerStatusResult status = PolicyTests.WaitUntilDone(instance);
         Assert.Equal(AutomationManagerStatusResult.AutomationManagerJobStatus.Done, status.GetStatus());
         AutomationManagerLogResult log = AutomationManager.AutomationManager.Instance.GetLog(instance);
         Assert.True(log.IsSuccess(), "GetLog: " + log.getException());

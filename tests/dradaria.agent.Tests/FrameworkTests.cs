@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.Linq;
@@ -139,10 +137,7 @@ namespace dradaria.agent.Tests
       {
         File.Copy(file, Path.Combine(root, "bin", Path.GetFileName(file)));
       }
-      TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
+      int port = ManagementServerTests.FreePort();
       File.WriteAllText(Path.Combine(root, "config", "ServerConfig.xml"),
         "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol><AgentSessionId>0</AgentSessionId></ServerConfig>");
       File.WriteAllText(Path.Combine(root, "config", "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>Simple</DeployType></ApplianceConfig>");

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -48,10 +46,7 @@ namespace dradaria.agent.Tests
           Environment.SetEnvironmentVariable(folder, Path.Combine(Root, folder));
         }
 
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        int free = ((IPEndPoint)port.LocalEndpoint).Port;
-        port.Stop();
+        int free = ManagementServerTests.FreePort();
         server = new ManagementServer.StandInServer(free, Path.Combine(Root, "server"));
         server.Start();
         string prefix = "http://127.0.0.1:" + free + "/";

@@ -50,10 +50,7 @@ namespace dradaria.agent.Tests
       string root = Path.Combine(Path.GetTempPath(), "ms-test-" + Guid.NewGuid().ToString("N"));
       string dataFolder = Path.Combine(root, "data");
       CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData"), dataFolder);
-      TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
+      int port = ManagementServerTests.FreePort();
       StandInServer server = new StandInServer(port, dataFolder);
       server.Start();
 
@@ -75,6 +72,18 @@ namespace dradaria.agent.Tests
         server.Stop();
         Directory.Delete(root, true);
       }
+    }
+
+    /// <summary>
+    /// A loopback port no one listens on, for a stand-in server.
+    /// </summary>
+    internal static int FreePort()
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
     }
 
     [Fact]

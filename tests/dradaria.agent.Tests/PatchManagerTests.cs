@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
@@ -76,10 +74,7 @@ namespace dradaria.agent.Tests
       File.WriteAllText(Path.Combine(dir, "catalog.xml"), "<UpdateCatalog>" + catalog(dir) + "</UpdateCatalog>");
       Environment.SetEnvironmentVariable("SERVICE_CONTROL_STANDIN_DIR", dir);
       File.WriteAllText(Path.Combine(dir, "services.txt"), "wuauserv|Update service|Running|Automatic|Win32ShareProcess|||\n");
-      var probe = new TcpListener(IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
+      int port = ManagementServerTests.FreePort();
       var server = new ManagementServer.StandInServer(port, data);
       server.Start();
       try

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -112,13 +110,38 @@ namespace dradaria.agent.Tests
         new XElement("Parameter", new XAttribute("ParameterName", "Greeting"), new XAttribute("Value", greeting))).ToString();
     }
 
-    private static int FreePort()
+    /// <summary>
+    /// Serves the policy from a management server stand-in for appliance 1001 on a free port, and
+    /// points the agent's server settings at it.
+    /// </summary>
+    internal static ManagementServer.StandInServer ServePolicy(string root, string policyId, string amp)
     {
-      var listener = new TcpListener(IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
+      Directory.CreateDirectory(Path.Combine(root, "server", "appliances", "1001"));
+      Directory.CreateDirectory(Path.Combine(root, "server", "policies"));
+      File.WriteAllText(Path.Combine(root, "server", "policies", policyId + ".amp"), amp);
+      int port = ManagementServerTests.FreePort();
+      var server = new ManagementServer.StandInServer(port, Path.Combine(root, "server"));
+      server.Start();
+      ServerConfig.Instance.Protocol = "http";
+      ServerConfig.Instance.ServerIP = "127.0.0.1";
+      ServerConfig.Instance.Port = port;
+      ApplianceConfig.Instance.ApplianceID = 1001;
+      return server;
+    }
+
+    /// <summary>
+    /// Polls AutomationManager until the policy instance is Done (three minutes at most).
+    /// </summary>
+    internal static AutomationManagerStatusResult WaitUntilDone(string instance)
+    {
+      AutomationManagerStatusResult status = null;
+      for (DateTime end = DateTime.Now.AddMinutes(3); DateTime.Now < end; Thread.Sleep(500))
+      {
+        status = AutomationManager.AutomationManager.Instance.GetStatus(instance);
+        if (status.GetStatus() == AutomationManagerStatusResult.AutomationManagerJobStatus.Done)
+          break;
+      }
+      return status;
     }
 
     /// <summary>
@@ -136,31 +159,16 @@ namespace dradaria.agent.Tests
     public void PolicyRunsThroughAutomationManagerAndItsLogHoldsTheOutputs()
     {
       string policyId = Guid.NewGuid().ToString();
-      Directory.CreateDirectory(Path.Combine(_root, "server", "appliances", "1001"));
-      Directory.CreateDirectory(Path.Combine(_root, "server", "policies"));
-      File.WriteAllText(Path.Combine(_root, "server", "policies", policyId + ".amp"), SamplePolicy(policyId, "1.1.22.0", true));
-      int port = FreePort();
-      var server = new ManagementServer.StandInServer(port, Path.Combine(_root, "server"));
-      server.Start();
+      var server = ServePolicy(_root, policyId, SamplePolicy(policyId, "1.1.22.0", true));
       try
       {
-        ServerConfig.Instance.Protocol = "http";
-        ServerConfig.Instance.ServerIP = "127.0.0.1";
-        ServerConfig.Instance.Port = port;
-        ApplianceConfig.Instance.ApplianceID = 1001;
         string outFile = Path.Combine(_root, "written.txt");
 
         AutomationManagerExecutionResult exec = AutomationManager.AutomationManager.Instance.Execute(new AMExecutionParameters(policyId, Parameters(outFile, "hello")));
         Assert.True(exec.IsSuccess(), "Execute: " + exec.ReturnCode() + " " + exec.getException());
         string instance = exec.GetPolicyInstanceID();
 
-        AutomationManagerStatusResult status = null;
-        for (DateTime end = DateTime.Now.AddMinutes(3); DateTime.Now < end; Thread.Sleep(500))
-        {
-          status = AutomationManager.AutomationManager.Instance.GetStatus(instance);
-          if (status.GetStatus() == AutomationManagerStatusResult.AutomationManagerJobStatus.Done)
-            break;
-        }
+        AutomationManagerStatusResult status = WaitUntilDone(instance);
         Assert.Equal(AutomationManagerStatusResult.AutomationManagerJobStatus.Done, status.GetStatus());
         Assert.Equal("Greeting: hello, world", File.ReadAllText(outFile).Trim());
 

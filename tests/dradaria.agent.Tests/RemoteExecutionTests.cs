@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using dradaria.agent.factory;
@@ -70,15 +69,6 @@ namespace dradaria.agent.Tests
       return results[0];
     }
 
-    private static int FreePort()
-    {
-      var listener = new TcpListener(IPAddress.Loopback, 0);
-      listener.Start();
-      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-      listener.Stop();
-      return port;
-    }
-
     [Fact]
     public void AutomationTaskWithFailingCredentialsRunsThePolicyAsSystemAndReportsItsOutput()
     {
@@ -86,18 +76,9 @@ namespace dradaria.agent.Tests
       using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine")) key.SetValue("PowerShellVersion", "2.0");
       using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full")) key.SetValue("Install", 1, RegistryValueKind.DWord);
       string policyId = Guid.NewGuid().ToString();
-      Directory.CreateDirectory(Path.Combine(_root, "server", "appliances", "1001"));
-      Directory.CreateDirectory(Path.Combine(_root, "server", "policies"));
-      File.WriteAllText(Path.Combine(_root, "server", "policies", policyId + ".amp"), PolicyTests.SamplePolicy(policyId, "1.1.22.0", true));
-      int port = FreePort();
-      var server = new ManagementServer.StandInServer(port, Path.Combine(_root, "server"));
-      server.Start();
+      var server = PolicyTests.ServePolicy(_root, policyId, PolicyTests.SamplePolicy(policyId, "1.1.22.0", true));
       try
       {
-        ServerConfig.Instance.Protocol = "http";
-        ServerConfig.Instance.ServerIP = "127.0.0.1";
-        ServerConfig.Instance.Port = port;
-        ApplianceConfig.Instance.ApplianceID = 1001;
         string outFile = Path.Combine(_root, "written.txt");
         string parameters = "<Parameters><Parameter ParameterName=\"OutFile\" Value=\"" + outFile + "\" /><Parameter ParameterName=\"Greeting\" Value=\"hello\" /></Parameters>";
 
@@ -163,7 +144,7 @@ namespace dradaria.agent.Tests
       string ntrDir = Path.Combine(Utility.ApplianceBaseDirectory, "Temp", "NTR");
       Directory.CreateDirectory(ntrDir);
       foreach (string file in Directory.GetFiles(ntrDir, "*", SearchOption.AllDirectories)) File.Delete(file);
-      string prefix = "http://127.0.0.1:" + FreePort() + "/";
+      string prefix = "http://127.0.0.1:" + ManagementServerTests.FreePort() + "/";
       var listener = new HttpListener();
       listener.Prefixes.Add(prefix);
       listener.Start();

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using dradaria.agent.framework;
@@ -97,10 +95,7 @@ namespace dradaria.agent.Tests
         Root = Path.Combine(Path.GetTempPath(), "wsus-test-" + Guid.NewGuid().ToString("N"));
         DataFolder = Path.Combine(Root, "data");
         CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData"), DataFolder);
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = ManagementServerTests.FreePort();
         server = new StandInServer(port, DataFolder);
         server.Start();
 
