@@ -228,15 +228,33 @@ namespace dradaria.agent.Tests
       Assert.Contains("REBOOT PATCH_MANAGEMENT", File.ReadAllText(record));
     }
 
-    [Fact]
-    public void ConfigureServiceWritesTheSettingsIntoRSMSettingsOnlyWhenTheyChange()
+    /// <summary>
+    /// The remote-support package as the install receives it: the service stand-in, its web host
+    /// and the settings file, under NRM\ (the archive is extracted one level above that folder).
+    /// </summary>
+    private static string RemoteSupportPackage(string dir)
     {
-      string settingsPath = Path.Combine(Utility.ApplianceBaseDirectory, "..", "NRM", "RSMWeb", "RSMSettings.xml");
-      Directory.CreateDirectory(Path.GetDirectoryName(settingsPath));
-      File.WriteAllText(settingsPath, "<Settings>"
-        + "<Group Name=\"RemoteControl\"><Item Key=\"Active\" Value=\"No\" /><Item Key=\"WarningDuration\" Value=\"0\" /></Group>"
-        + "<Group Name=\"RSMWinServiceSetting\"><Item Key=\"TargetRSMPort\" Value=\"0\" /></Group>"
-        + "<Group Name=\"Login\"><Item Key=\"Active\" Value=\"\" /><Item Key=\"Username\" Value=\"\" /><Item Key=\"Domain\" Value=\"\" /><Item Key=\"Password\" Value=\"\" /></Group></Settings>");
+      string package = Path.Combine(dir, "RSM.zip");
+      using (var zip = new Ionic.Zip.ZipFile())
+      {
+        zip.AddFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RSMWinService.exe"), "NRM");
+        zip.AddFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RSMWebHost.dll"), "NRM");
+        zip.AddEntry("NRM/RSMWeb/RSMSettings.xml", "<Settings>"
+          + "<Group Name=\"RemoteControl\"><Item Key=\"Active\" Value=\"No\" /><Item Key=\"WarningDuration\" Value=\"0\" /></Group>"
+          + "<Group Name=\"RSMWinServiceSetting\"><Item Key=\"TargetRSMPort\" Value=\"0\" /></Group>"
+          + "<Group Name=\"Login\"><Item Key=\"Active\" Value=\"\" /><Item Key=\"Username\" Value=\"\" /><Item Key=\"Domain\" Value=\"\" /><Item Key=\"Password\" Value=\"\" /></Group></Settings>");
+        zip.Save(package);
+      }
+      return package;
+    }
+
+    [Fact]
+    public void InstallNRMInstallsTheServiceAndConfigureServiceRewritesRSMSettingsOnlyWhenTheyChange()
+    {
+      string dir = Path.Combine(Path.GetTempPath(), "nrm-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(dir);
+      Environment.SetEnvironmentVariable("SERVICE_CONTROL_STANDIN_DIR", dir);
+      Environment.SetEnvironmentVariable("GAC_STANDIN_DIR", dir);
       RCConfig.Instance.RSMEnabled = true;
       RCConfig.Instance.RSM_TargetPort = 5901;
       RCConfig.Instance.RSMAutoLogin = true;
@@ -244,7 +262,10 @@ namespace dradaria.agent.Tests
       RCConfig.Instance.RSMLoginPassword = "pa55word";
 
       string message;
-      Assert.True(NRMInterface.ConfigureService(out message), message);
+      Assert.True(new NRMInterface(RemoteSupportPackage(dir)).InstallNRM(out message), message);
+      Assert.Contains("RSMWebServer|Remote Support Web Server|Running|", File.ReadAllText(Path.Combine(dir, "services.txt")));
+      Assert.Contains("RSMWebHost, Version=", File.ReadAllText(Path.Combine(dir, "gac.txt")));
+      string settingsPath = Path.Combine(Utility.ApplianceBaseDirectory, "..", "NRM", "RSMWeb", "RSMSettings.xml");
       string text = File.ReadAllText(settingsPath);
       Assert.Contains("Key=\"Active\" Value=\"Yes\"", text);
       Assert.Contains("Key=\"TargetRSMPort\" Value=\"5901\"", text);
@@ -252,7 +273,8 @@ namespace dradaria.agent.Tests
       Assert.Contains("Key=\"Domain\" Value=\"CORP\"", text);
       Assert.DoesNotContain("pa55word", text);
 
-      // Nothing changed: the file is left alone, so the services are not restarted.
+      // Nothing changed since the install applied them: the file is left alone, so the services
+      // are not restarted.
       Assert.False(NRMInterface.ConfigureService(out message));
       Assert.Null(message);
     }
