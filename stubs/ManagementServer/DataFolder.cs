@@ -29,6 +29,11 @@ namespace ManagementServer
     {
         private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
+        /// <summary>
+        /// The remote tunnel push (7) names its remote-control task in this element, not as a parameter.
+        /// </summary>
+        private const string RemoteControlTaskIdElement = "REMOTE-CONTROL-TASK-ID";
+
         private readonly object writeLock = new object();
         private readonly Dictionary<Type, XmlSerializer> serializers = new Dictionary<Type, XmlSerializer>();
         private readonly Dictionary<string, DateTime> served = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
@@ -229,7 +234,7 @@ namespace ManagementServer
 
         /// <summary>
         /// Queues a push for an appliance: a call with the message id, the next sequence number and
-        /// the parameters, written to push\ where the push channel picks it up. Returns the file.
+        /// the parameters (a REMOTE-CONTROL-TASK-ID one as its own element), written to push\ where the push channel picks it up. Returns the file.
         /// </summary>
         public string QueuePush(int applianceId, string messageId, IList<KeyValuePair<string, string>> parameters)
         {
@@ -242,6 +247,11 @@ namespace ManagementServer
                 message.AppendFormat(CultureInfo.InvariantCulture, "<message><call><sequencenumber>{0}</sequencenumber><messageid>{1}</messageid><parameters>", number, SecurityElement.Escape(messageId));
                 foreach (KeyValuePair<string, string> parameter in parameters)
                 {
+                    if (parameter.Key == RemoteControlTaskIdElement)
+                    {
+                        message.AppendFormat("<{0}>{1}</{0}>", RemoteControlTaskIdElement, SecurityElement.Escape(parameter.Value));
+                        continue;
+                    }
                     message.Append("<parameter><name>").Append(SecurityElement.Escape(parameter.Key)).Append("</name><value>").Append(SecurityElement.Escape(parameter.Value)).Append("</value></parameter>");
                 }
                 message.Append("</parameters></call></message>");

@@ -2,8 +2,11 @@ using System;
 using System.Collections;
 
 using dradaria.agent.framework;
+using dradaria.agent.framework.exception;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
+using dradaria.agent.framework.xmpp;
+using dradaria.agent.module.tunnel_common.io;
 using dradaria.agent.module.RemoteExecutionModule.NTRCloud;
 using dradaria.agent.module.RemoteExecutionModule.NTRCloud.Session;
 
@@ -59,6 +62,31 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
         }
 
         /// <summary>
+        /// The run of the remote-control connection tasks: hands the task's id and its target (the
+        /// task's device and "port") to the tunnel, which starts once the UI's answer for this task
+        /// arrives (push message 7).
+        /// </summary>
+        protected T_RemoteExecutionTaskResult SubmitTunnelProperties(Hashtable taskParameter)
+        {
+            ParseParameter(taskParameter);
+            int port = 0;
+            ParseParameter(taskParameter, Keys.PORT, ref port);
+            if (port <= 0)
+            {
+                throw new InvalidParameterException("The task has no valid " + Keys.PORT + ".");
+            }
+            RemoteExecutionTaskInfo info = NewTaskInfo();
+            UIMessageExchange.tunnelPropertiesSubmit(new TunnelProperties { RemoteControlTaskId = m_taskID.ToString(),
+                TargetHost = info.getTargetIP(), TargetPort = port, RemoteControlType = GetType().Name });
+            info.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS);
+            info.setReturnCode(RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS_CODE);
+            info.setDescription(string.Format("Tunnel to {0}:{1} handed on; it starts when the remote control session of task {2} answers.", info.getTargetIP(), port, m_taskID));
+            info.setFinishTime(DateTime.Now);
+            CreateActivityResultData(info);
+            return GenerateTaskResult();
+        }
+
+        /// <summary>
         /// The session code of the task, else the one configured for this agent.
         /// </summary>
         protected override void DoBeforeLaunch()
@@ -71,13 +99,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
 
         protected override void Launch()
         {
-            RemoteExecutionTarget target = m_Target2List[0];
-            RemoteExecutionTaskInfo info = new RemoteExecutionTaskInfo(Logger);
-            info.setTaskId(m_taskID);
-            info.setTargetIP(target.URI);
-            info.setUserName(m_domain_and_user);
-            info.setStartTime(startTime);
-
+            RemoteExecutionTaskInfo info = NewTaskInfo();
             if (string.IsNullOrEmpty(sessionCode))
             {
                 info.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
@@ -103,6 +125,19 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
             }
             info.setFinishTime(DateTime.Now);
             CreateActivityResultData(info);
+        }
+
+        /// <summary>
+        /// The result record of the task's (first) target.
+        /// </summary>
+        private RemoteExecutionTaskInfo NewTaskInfo()
+        {
+            RemoteExecutionTaskInfo info = new RemoteExecutionTaskInfo(Logger);
+            info.setTaskId(m_taskID);
+            info.setTargetIP(m_Target2List[0].URI);
+            info.setUserName(m_domain_and_user);
+            info.setStartTime(startTime);
+            return info;
         }
 
         protected override void DoAfterLaunch()
