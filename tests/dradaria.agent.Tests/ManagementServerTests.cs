@@ -45,7 +45,7 @@ namespace dradaria.agent.Tests
     /// Starts the stand-in on a copy of its sample data folder, runs the agent call, and hands
     /// its result and the data folder to the check.
     /// </summary>
-    private static void Run(Func<AgentSide, string> agentCall, string agentSessionId, Action<string, string> check)
+    internal static void Run<T>(Func<T, string> agentCall, string agentSessionId, Action<string, string> check) where T : MarshalByRefObject
     {
       string root = Path.Combine(Path.GetTempPath(), "ms-test-" + Guid.NewGuid().ToString("N"));
       string dataFolder = Path.Combine(root, "data");
@@ -63,7 +63,7 @@ namespace dradaria.agent.Tests
       AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = bin });
       try
       {
-        AgentSide agent = (AgentSide)domain.CreateInstanceAndUnwrap(typeof(AgentSide).Assembly.FullName, typeof(AgentSide).FullName);
+        T agent = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         check(agentCall(agent), dataFolder);
       }
       finally
@@ -89,7 +89,7 @@ namespace dradaria.agent.Tests
     [Fact]
     public void ServerProxyGetsTheDataFolderAnswersAndItsSubmissionLandsInTheFolder()
     {
-      Run(agent => agent.RoundTrip(), "0", (answer, data) =>
+      Run((AgentSide agent) => agent.RoundTrip(), "0", (answer, data) =>
       {
         string[] result = answer.Split('|');
         Assert.Equal(new[] { "1001", "True", "ServerPoll", "1", "5001", "0", "True" }, result.Take(7).ToArray());
@@ -105,7 +105,7 @@ namespace dradaria.agent.Tests
     public void AnUnknownSessionGetsTheFaultTheAgentTurnsIntoInvalidSession()
     {
       // The agent drops the stale id (-1) so its next call says hello again.
-      Run(agent => agent.StaleSession(), "777", (answer, data) => Assert.Equal("True|InvalidSession|-1", answer));
+      Run((AgentSide agent) => agent.StaleSession(), "777", (answer, data) => Assert.Equal("True|InvalidSession|-1", answer));
     }
 
     private static void CopyFolder(string source, string target)

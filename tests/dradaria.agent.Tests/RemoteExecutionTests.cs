@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using dradaria.agent.factory;
 using dradaria.agent.framework;
 using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.util;
+using dradaria.agent.framework.xmpp;
 using dradaria.agent.IntegratedBackupMaintenance;
 using dradaria.agent.module.RemoteExecutionModule;
 using dradaria.agent.module.RemoteExecutionModule.Automation;
@@ -17,6 +20,7 @@ using dradaria.agent.module.RemoteExecutionModule.D2DManagementTask;
 using dradaria.agent.module.RemoteExecutionModule.LocalRC;
 using dradaria.agent.module.RemoteExecutionModule.NTRCloud;
 using dradaria.agent.module.RemoteExecutionModule.ScriptableAMTPowerControl;
+using ManagementServer;
 using Microsoft.Win32;
 using ncCoreBackupClientLib;
 using Xunit;
@@ -173,6 +177,57 @@ namespace dradaria.agent.Tests
       finally
       {
         listener.Stop();
+      }
+    }
+
+    /// <summary>
+    /// The agent's side of the tunnel: its push channel up, as the agent starts it once the server
+    /// allows it, and a remote-control connection task run as its worker runs a module.
+    /// </summary>
+    public class TunnelAgent : MarshalByRefObject
+    {
+      public string RunConnectionTask(int targetPort)
+      {
+        ApplianceConfig.Instance.IsXMPPAllowed = true;
+        StatusMachine.Instance.Status = AgentStatus.Normal;
+        HttpBindClient.Instance.Start();
+        string className = typeof(LocalRCConnectionTask).Namespace + ".LocalWebPageRCConnectionTask";
+        var task = (NBaseModule)Activator.CreateInstance(typeof(LocalRCConnectionTask).Assembly.GetType(className));
+        return Run(task, ServerTask(7005, "remotecontrol", className, Keys.PORT, targetPort.ToString())).Status;
+      }
+    }
+
+    [Fact]
+    public void ConnectionTaskAndTheUIsPushMeetInATunnelRelayingToTheTarget()
+    {
+      var target = new TcpListener(IPAddress.Loopback, 0);
+      target.Start();
+      target.BeginAcceptTcpClient(ar =>
+      {
+        NetworkStream stream = target.EndAcceptTcpClient(ar).GetStream();
+        var buffer = new byte[64];
+        stream.Write(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+      }, null);
+      var ui = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+      ui.Client.ReceiveTimeout = 30000;
+      try
+      {
+        ManagementServerTests.Run((TunnelAgent agent) => agent.RunConnectionTask(((IPEndPoint)target.LocalEndpoint).Port), "0", (status, data) =>
+        {
+          Assert.Equal(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED, status);
+          new DataFolder(data).QueuePush(1001, "7", new[] { new KeyValuePair<string, string>("REMOTE-CONTROL-TASK-ID", "7005"),
+            new KeyValuePair<string, string>("message", "UIMessageExchange open-tunnel"), new KeyValuePair<string, string>("udpendpoint", ui.Client.LocalEndPoint.ToString()) });
+          IPEndPoint agentEndpoint = null;
+          ui.Receive(ref agentEndpoint);
+          ui.Send(Encoding.ASCII.GetBytes("ping"), 4, agentEndpoint);
+          Assert.Equal("ping", Encoding.ASCII.GetString(ui.Receive(ref agentEndpoint)));
+          Assert.Contains("message: UIMessageExchange open-tunnel", File.ReadAllText(Path.Combine(data, "calls.log")));
+        });
+      }
+      finally
+      {
+        ui.Close();
+        target.Stop();
       }
     }
 
