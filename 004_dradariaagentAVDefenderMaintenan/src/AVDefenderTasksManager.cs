@@ -9,6 +9,7 @@ using dradaria.agent.AVDefender.AVDefenderEventServer;
 using dradaria.agent.AVDefenderUtil;
 using dradaria.agent.AVDefenderUtil.ServerWorkResults;
 using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
 using log4net;
 
 namespace dradaria.agent.AVDefenderMaintenance
@@ -17,6 +18,8 @@ namespace dradaria.agent.AVDefenderMaintenance
 	/// Agent side of the AV Defender bridge. Keeps the bridge program running and asks it over
 	/// IPC, every check interval, for the events the AV events service submits; when any are
 	/// waiting it raises NewEventItemAvailable, on which the task handler runs that service at once.
+	/// It also hands the server's AV Defender profile and update server to AVDefenderConfig and on
+	/// to the bridge.
 	/// </summary>
 	public class AVDefenderTasksManager
 	{
@@ -37,9 +40,12 @@ namespace dradaria.agent.AVDefenderMaintenance
 		private readonly object newEventItemLock = new object();
 		private bool newEventItemAvailable;
 		private IAvDefenderEvents bridge;
+		private bool managed = true;
 
 		private AVDefenderTasksManager()
 		{
+			// The AV1 timestamp of every check-config reply asks for a new events scan.
+			AgentConfigManager.RegisterConfigItem("AV1Timestamp", delegate { NewEventItemAvailable = true; });
 		}
 
 		public static AVDefenderTasksManager Instance
@@ -60,11 +66,12 @@ namespace dradaria.agent.AVDefenderMaintenance
 		public void Start(bool managed)
 		{
 			if (logger.IsInfoEnabled) logger.InfoFormat("AV Defender tasks manager started. Managed: {0}", managed);
+			this.managed = managed;
 			while (true)
 			{
 				try
 				{
-					CheckForEvents(managed);
+					CheckForEvents();
 				}
 				catch (ThreadAbortException)
 				{
@@ -78,9 +85,84 @@ namespace dradaria.agent.AVDefenderMaintenance
 			}
 		}
 
-		private void CheckForEvents(bool managed)
+		/// <summary>
+		/// Stores the AV Defender profile (keys Profile, ProfileName, DefaultProfileSettings; the
+		/// profile's first value is the policy) and the scan schedule in AVDefenderConfig, then has
+		/// the bridge apply the profile as policy.
+		/// </summary>
+		public void ApplyProfile(T_Config[] configData)
 		{
-			IAvDefenderEvents events = ConnectToBridge(managed);
+			AVDefenderConfig config = AVDefenderConfig.Instance;
+			config.TConfigProfile = Find(configData, "Profile") ?? config.TConfigProfile;
+			config.TConfigProfileName = Find(configData, "ProfileName") ?? config.TConfigProfileName;
+			config.TConfigDefalutProfileSettings = Find(configData, "DefaultProfileSettings") ?? config.TConfigDefalutProfileSettings;
+			config.ScheduleType = Value(configData, "ScheduleType") ?? config.ScheduleType;
+			config.ScheduleWeekDays = Value(configData, "ScheduleWeekDays") ?? config.ScheduleWeekDays;
+			config.StartTime = Value(configData, "StartTime") ?? config.StartTime;
+			config.EndTimeDurationHours = int.Parse(Value(configData, "EndTimeDurationHours") ?? config.EndTimeDurationHours.ToString());
+			config.IsProfileApplied = false;
+			config.Save();
+			if (config.TConfigProfile == null || config.TConfigProfileName == null || !config.EnableProfileApply)
+			{
+				if (logger.IsInfoEnabled) logger.Info("AV Defender profile is not applied: no profile and name, or profile apply is off.");
+				return;
+			}
+
+			string name = config.TConfigProfileName.values[0];
+			AVDefenderRequestWorkItem workItem = NewWorkItem("POLICY_STATUS");
+			workItem.PolicyName = name;
+			workItem.PolicyFullNameFileLocation = Path.Combine(AVDefenderIOUtil.Instance.AVDefenderPoliciesDirectory(), name + ".json");
+			workItem.PolicyTimeOut = config.UpdatePolicyTimeOut;
+			File.WriteAllText(workItem.PolicyFullNameFileLocation, config.TConfigProfile.values[0]);
+			Check(ConnectToBridge().AddPolicy(workItem), "apply profile " + name);
+			config.IsProfileApplied = true;
+			config.LastProfileAppliedTime = DateTime.UtcNow.Ticks;
+		}
+
+		/// <summary>
+		/// Stores the update server settings (keys UpdateServer, AllowExternalUpdateServer,
+		/// ProxyServer, ProxyPort, ProxyUser, ProxyPassword) in AVDefenderConfig and hands the update
+		/// server to the bridge as the engine's server address.
+		/// </summary>
+		public void ApplyUpdateServer(T_Config[] configData)
+		{
+			AVDefenderConfig config = AVDefenderConfig.Instance;
+			config.ExternalUpdateServerLocation = Value(configData, "UpdateServer") ?? config.ExternalUpdateServerLocation;
+			config.AllowExternalUpdateServer = bool.Parse(Value(configData, "AllowExternalUpdateServer") ?? config.AllowExternalUpdateServer.ToString());
+			config.ProxyServer = Value(configData, "ProxyServer") ?? config.ProxyServer;
+			config.ProxyPort = int.Parse(Value(configData, "ProxyPort") ?? config.ProxyPort.ToString());
+			config.ProxyUser = Value(configData, "ProxyUser") ?? config.ProxyUser;
+			config.ProxyPassword = Value(configData, "ProxyPassword") ?? config.ProxyPassword;
+			config.Save();
+
+			AVDefenderRequestWorkItem workItem = NewWorkItem("SET_SERVER_ADDRESS");
+			workItem.JsonString = config.ExternalUpdateServerLocation;
+			Check(ConnectToBridge().SetServerAddress(workItem), "set update server " + workItem.JsonString);
+		}
+
+		private void Check(ServerWorkResult result, string what)
+		{
+			if (!result.ServerWorkRequestSucceeded)
+			{
+				throw new RemotingException("AV Defender bridge failed to " + what + ": " + result.WorkResultError);
+			}
+			if (logger.IsInfoEnabled) logger.InfoFormat("AV Defender bridge did {0}.", what);
+		}
+
+		private static T_Config Find(T_Config[] configData, string key)
+		{
+			return Array.Find(configData, item => item != null && string.Equals(item.key1, key, StringComparison.OrdinalIgnoreCase) && item.values != null && item.values.Length > 0);
+		}
+
+		private static string Value(T_Config[] configData, string key)
+		{
+			T_Config item = Find(configData, key);
+			return item == null ? null : item.values[0];
+		}
+
+		private void CheckForEvents()
+		{
+			IAvDefenderEvents events = ConnectToBridge();
 			foreach (string type in EventTypes)
 			{
 				ServerWorkResult result = events.GetEventItems(NewWorkItem(type));
@@ -93,21 +175,35 @@ namespace dradaria.agent.AVDefenderMaintenance
 		}
 
 		/// <summary>
+		/// The bridge's remote object, whether or not the bridge runs; its calls then fail.
+		/// </summary>
+		public IAvDefenderEvents Bridge
+		{
+			get
+			{
+				lock (newEventItemLock)
+				{
+					if (bridge == null)
+					{
+						if (ChannelServices.GetChannel(ClientChannelName) == null)
+						{
+							ChannelServices.RegisterChannel(new IpcClientChannel(ClientChannelName, new BinaryClientFormatterSinkProvider()), false);
+						}
+						bridge = (IAvDefenderEvents)Activator.GetObject(typeof(IAvDefenderEvents), BridgeUrl);
+					}
+					return bridge;
+				}
+			}
+		}
+
+		/// <summary>
 		/// The bridge's remote object; a bridge that does not answer is started and waited for.
 		/// </summary>
-		private IAvDefenderEvents ConnectToBridge(bool managed)
+		private IAvDefenderEvents ConnectToBridge()
 		{
-			if (bridge == null)
-			{
-				if (ChannelServices.GetChannel(ClientChannelName) == null)
-				{
-					ChannelServices.RegisterChannel(new IpcClientChannel(ClientChannelName, new BinaryClientFormatterSinkProvider()), false);
-				}
-				bridge = (IAvDefenderEvents)Activator.GetObject(typeof(IAvDefenderEvents), BridgeUrl);
-			}
 			if (BridgeAnswers())
 			{
-				return bridge;
+				return Bridge;
 			}
 
 			string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BridgeProgram);
@@ -120,7 +216,7 @@ namespace dradaria.agent.AVDefenderMaintenance
 				Thread.Sleep(1000);
 				if (BridgeAnswers())
 				{
-					return bridge;
+					return Bridge;
 				}
 			}
 			throw new RemotingException("AV Defender bridge did not start within " + BridgeStartTimeoutMilliseconds + " ms.");
@@ -130,7 +226,7 @@ namespace dradaria.agent.AVDefenderMaintenance
 		{
 			try
 			{
-				return bridge.GetLastUpdateStatus(NewWorkItem("LAST_UPDATE_STATUS")).ServerWorkRequestSucceeded;
+				return Bridge.GetLastUpdateStatus(NewWorkItem("LAST_UPDATE_STATUS")).ServerWorkRequestSucceeded;
 			}
 			catch (Exception ex)
 			{
@@ -139,7 +235,10 @@ namespace dradaria.agent.AVDefenderMaintenance
 			return false;
 		}
 
-		private static AVDefenderRequestWorkItem NewWorkItem(string type)
+		/// <summary>
+		/// A request of the given type carrying the bridge's communication key.
+		/// </summary>
+		public static AVDefenderRequestWorkItem NewWorkItem(string type)
 		{
 			AVDefenderRequestWorkItem workItem = new AVDefenderRequestWorkItem();
 			workItem.CommunicationKey = AVDefenderConstants.COMMUNICATION_KEY;

@@ -8,7 +8,7 @@ namespace EndpointSecurity
     /// Takes the EndpointSecurity configuration of the server: the installation status and state
     /// (keys InstallationStatus and InstallationState). A change of either is stamped with the
     /// time, so the installation report tasks run again, and tells the maintenance that new
-    /// report data is due.
+    /// report data is due; an installed product has its AV Defender tasks manager started.
     /// </summary>
     public static class EndPointSecurityConfiguration
     {
@@ -55,6 +55,7 @@ namespace EndpointSecurity
                 EndpointSecurityMaintenance.Instance.NewReportAvailable = true;
             }
             config.Save();
+            EndpointSecurityMaintenance.Instance.StartAVDefenderTasksManager();
             if (Logger.IsInfoEnabled) { Logger.InfoFormat("EndPointSecurityConfiguration: status {0}, state {1}, changed {2}", config.EndpointSecurityInstallationStatus, config.InstallationState, changed); }
         }
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using dradaria.agent.AVDefenderMaintenance;
 using dradaria.agent.framework;
 
 namespace EndpointSecurity
@@ -6,7 +8,8 @@ namespace EndpointSecurity
     /// <summary>
     /// The agent side of the endpoint security product: while started, it tells the scan tasks
     /// when new report data is due (NewReportAvailable, cleared by the task that reports it) and
-    /// whether the installation settings changed since a given time.
+    /// whether the installation settings changed since a given time. While the product is
+    /// installed it runs the AV Defender tasks manager, which keeps the product's bridge running.
     /// </summary>
     public class EndpointSecurityMaintenance
     {
@@ -17,6 +20,7 @@ namespace EndpointSecurity
 
         private volatile bool started;
         private volatile bool newReportAvailable;
+        private Thread avDefenderTasksThread;
 
         private EndpointSecurityMaintenance()
         {
@@ -56,13 +60,43 @@ namespace EndpointSecurity
             {
                 this.newReportAvailable = true;
             }
+            StartAVDefenderTasksManager();
             if (Logger.IsInfoEnabled) { Logger.InfoFormat("EndpointSecurityMaintenance started, installation status {0}.", AV1Config.Instance.EndpointSecurityInstallationStatus); }
         }
 
         public void Stop()
         {
             this.started = false;
+            lock (instanceLock)
+            {
+                if (this.avDefenderTasksThread != null)
+                {
+                    this.avDefenderTasksThread.Abort();
+                    this.avDefenderTasksThread = null;
+                }
+            }
             if (Logger.IsInfoEnabled) { Logger.Info("EndpointSecurityMaintenance stopped."); }
+        }
+
+        /// <summary>
+        /// While started and the product is installed, runs the AV Defender tasks manager on a
+        /// thread of its own (once), for the managed product when the server sent the install.
+        /// </summary>
+        public void StartAVDefenderTasksManager()
+        {
+            EndpointSecurityInstallationStatus status = AV1Config.Instance.EndpointSecurityInstallationStatus;
+            lock (instanceLock)
+            {
+                if (!this.started || status == EndpointSecurityInstallationStatus.NotInstalled || this.avDefenderTasksThread != null)
+                {
+                    return;
+                }
+                bool managed = status == EndpointSecurityInstallationStatus.CentralSentCommand;
+                this.avDefenderTasksThread = new Thread(delegate() { AVDefenderTasksManager.Instance.Start(managed); });
+                this.avDefenderTasksThread.Name = "AVDefenderTasksManager";
+                this.avDefenderTasksThread.IsBackground = true;
+                this.avDefenderTasksThread.Start();
+            }
         }
 
         /// <summary>

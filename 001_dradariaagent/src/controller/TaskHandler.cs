@@ -262,6 +262,10 @@ namespace dradaria.agent.controller
                     WSUSManager.WSUSConfigManager.GenerateWSUSGrpConfig(configData);
                 else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSPatchApproval)
                     WSUSManager.WSUSConfigManager.SubmitPatchApprovals(configData);
+                else if (nextConfigType == CheckConfigAdapter.ConfigType.AV1Protection || nextConfigType == CheckConfigAdapter.ConfigType.AVDefender)
+                    AVDefenderTasksManager.Instance.ApplyProfile(configData);
+                else if (nextConfigType == CheckConfigAdapter.ConfigType.AVDUpdateServer)
+                    AVDefenderTasksManager.Instance.ApplyUpdateServer(configData);
 
 
 
