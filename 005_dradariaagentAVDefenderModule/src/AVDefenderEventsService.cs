@@ -41,7 +41,19 @@ namespace dradaria.agent.AVDefenderModule
         /// </summary>
         private readonly Dictionary<string, long> highWaterMarks = new Dictionary<string, long>();
 
+        /// <summary>
+        /// Runs one task at a time: the instance is shared by all 901 tasks and keeps the task's
+        /// ID and details in its fields.
+        /// </summary>
         public override DTOResponse Execute(DTORequest taskParameter)
+        {
+            lock (highWaterMarks)
+            {
+                return ExecuteTask(taskParameter);
+            }
+        }
+
+        private DTOResponse ExecuteTask(DTORequest taskParameter)
         {
             string scanTime = Utility.GetCurrentTimeString();
             try
@@ -55,10 +67,7 @@ namespace dradaria.agent.AVDefenderModule
                 }
 
                 long mark;
-                lock (highWaterMarks)
-                {
-                    highWaterMarks.TryGetValue(this.taskID, out mark);
-                }
+                highWaterMarks.TryGetValue(this.taskID, out mark);
                 long newMark = mark;
                 ArrayList data = new ArrayList();
                 IAvDefenderEvents bridge = AVDefenderTasksManager.Instance.Bridge;
@@ -90,10 +99,7 @@ namespace dradaria.agent.AVDefenderModule
                         Succeeded(bridge.DeletePersistedEvents(delete), delete.Type);
                     }
                 }
-                lock (highWaterMarks)
-                {
-                    highWaterMarks[this.taskID] = newMark;
-                }
+                highWaterMarks[this.taskID] = newMark;
                 if (Logger.IsInfoEnabled) Logger.InfoFormat("AVDefenderEventsService: task {0} reports {1} events, high-water mark {2}.", this.taskID, data.Count, newMark);
                 return new DTOResponse((T_Data[])data.ToArray(typeof(T_Data)));
             }

@@ -3,13 +3,15 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
 using dradaria.agent.AVDefender.AVDefenderEventServer;
+using dradaria.agent.AVDefenderMaintenance;
 using dradaria.agent.AVDefenderMaintenance.ScanManagement;
 using dradaria.agent.AVDefenderUtil;
 using dradaria.agent.AVDefenderUtil.ServerWorkResults;
+using dradaria.agent.factory;
+using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
 using log4net;
 using Newtonsoft.Json;
 using Xunit;
@@ -18,7 +20,6 @@ namespace dradaria.agent.Tests
 {
   public class AVDefenderTests : IDisposable
   {
-    private const string BridgeUrl = "ipc://AVDefenderBridge/dradaria.agent.AVDefender.AVDefenderEventServer.AvDefenderEventsPoster";
     private static readonly ILog Log = LogManager.GetLogger(typeof(AVDefenderTests));
     private readonly string _root = Path.Combine(Path.GetTempPath(), "avd-" + Guid.NewGuid().ToString("N"));
 
@@ -47,6 +48,32 @@ namespace dradaria.agent.Tests
     private static Process RunBridge(string exe, string arguments)
     {
       return Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = false });
+    }
+
+    /// <summary>
+    /// The agent's proxy of the bridge, once the bridge answers.
+    /// </summary>
+    private static IAvDefenderEvents WaitForBridge()
+    {
+      var bridge = AVDefenderTasksManager.Instance.Bridge;
+      for (int i = 0; ; i++)
+      {
+        try { bridge.GetLastUpdateStatus(Request("LAST_UPDATE_STATUS")); return bridge; }
+        catch (Exception) when (i < 60) { Thread.Sleep(500); }
+      }
+    }
+
+    private static void ExitBridge(IAvDefenderEvents bridge, Process bridgeProcess)
+    {
+      try
+      {
+        bridge.ExitServer(Request("EXIT"));
+      }
+      catch (System.Runtime.Remoting.RemotingException)
+      {
+        // The bridge may end before its reply to the exit request is read.
+      }
+      Assert.True(bridgeProcess.WaitForExit(20000));
     }
 
     private static AVDefenderRequestWorkItem Request(string type)
@@ -81,14 +108,7 @@ namespace dradaria.agent.Tests
       Process bridgeProcess = RunBridge(exe, "Agent Managed");
       try
       {
-        if (ChannelServices.GetChannel("AVDefenderTestClient") == null)
-          ChannelServices.RegisterChannel(new IpcClientChannel("AVDefenderTestClient", new BinaryClientFormatterSinkProvider()), false);
-        var bridge = (IAvDefenderEvents)Activator.GetObject(typeof(IAvDefenderEvents), BridgeUrl);
-        for (int i = 0; ; i++)
-        {
-          try { bridge.GetLastUpdateStatus(Request("LAST_UPDATE_STATUS")); break; }
-          catch (Exception) when (i < 60) { Thread.Sleep(500); }
-        }
+        var bridge = WaitForBridge();
 
         var wrongKey = Request("PRODUCT_STATUS");
         wrongKey.CommunicationKey = "other";
@@ -137,15 +157,45 @@ namespace dradaria.agent.Tests
         Assert.Empty(bridge.GetEventItems(Request("QUARANTINE_EVENTS")).AvDefenderEvents);
         Assert.False(bridge.DeletePersistedEvents(delete).ServerWorkRequestSucceeded);
 
-        try
-        {
-          bridge.ExitServer(Request("EXIT"));
-        }
-        catch (System.Runtime.Remoting.RemotingException)
-        {
-          // The bridge may end before its reply to the exit request is read.
-        }
-        Assert.True(bridgeProcess.WaitForExit(20000));
+        ExitBridge(bridge, bridgeProcess);
+      }
+      finally
+      {
+        if (!bridgeProcess.HasExited)
+          bridgeProcess.Kill();
+      }
+    }
+
+    [Fact]
+    public void ServersProfileBecomesTheBridgesPolicyAndService901ReportsItsEventsOnceAndTheBridgeDown()
+    {
+      string exe = InstallBridge();
+      string sigs = Directory.CreateDirectory(Path.Combine(_root, "sigs")).FullName;
+      string scan = Directory.CreateDirectory(Path.Combine(_root, "scan")).FullName;
+      File.WriteAllText(Path.Combine(sigs, "main.sig"), "AVD-TEST-SIGNATURE-0815\n");
+      File.WriteAllText(Path.Combine(scan, "bad.txt"), "payload AVD-TEST-SIGNATURE-0815 here");
+      string policy = JsonConvert.SerializeObject(new { name = "EndpointSettings", update = new { source = sigs }, scan = new { name = "Quick Scan", paths = new[] { scan } } });
+
+      Process bridgeProcess = RunBridge(exe, "Agent Managed");
+      try
+      {
+        var bridge = WaitForBridge();
+        AVDefenderTasksManager.Instance.ApplyProfile(new[] { new T_Config { key1 = "ProfileName", values = new[] { "EndpointSettings" } }, new T_Config { key1 = "Profile", values = new[] { policy } } });
+        var appliedPolicy = Request("APPLIED_POLICY");
+        appliedPolicy.StringToBeMachedInBitdefenderEvent = "EndpointSettings";
+        Assert.Equal(policy, bridge.GetAppliedPolicy(appliedPolicy).WorkResultDataAsJSONString);
+
+        NBaseModule service = InstanceFactory.GetInstanceOfClass("AVDefenderModule.dll", "dradaria.agent.AVDefenderModule.AVDefenderEventsService");
+        var task = new Hashtable { { "TaskID", "901" }, { "Detection_Type_List", "MALWARE_EVENTS,QUARANTINE_EVENTS,SCAN_LOG" },
+          { "Failed_Actions_List", "" }, { "Warning_Actions_List", "" }, { "Normal_Actions_List", "2" } };
+        T_Data[] events = service.Execute(new DTORequest(task)).getVeritasDiscoJobResult();
+        Assert.Equal(3, events.Length);
+        Assert.All(events.Take(2), e => Assert.Contains(e.Cooked, c => c.CookedData == Path.Combine(scan, "bad.txt")));
+        Assert.Contains(events[2].Cooked, c => c.CookedData.StartsWith("Scanned: 1, infected: 1"));
+        Assert.Empty(service.Execute(new DTORequest(task)).getVeritasDiscoJobResult());
+
+        ExitBridge(bridge, bridgeProcess);
+        Assert.StartsWith("201 ", service.Execute(new DTORequest(task)).getErrorMessage());
       }
       finally
       {
