@@ -201,6 +201,7 @@ namespace dradaria.agent.Tests
       {
         if (!bridgeProcess.HasExited)
           bridgeProcess.Kill();
+        File.Delete(Path.Combine(AVDefenderIOUtil.Instance.AVDefenderPoliciesDirectory(), "EndpointSettings.json"));
       }
     }
 
