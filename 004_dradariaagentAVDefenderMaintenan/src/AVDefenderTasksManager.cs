@@ -121,8 +121,8 @@ namespace dradaria.agent.AVDefenderMaintenance
 
 		/// <summary>
 		/// Stores the update server settings (keys UpdateServer, AllowExternalUpdateServer,
-		/// ProxyServer, ProxyPort, ProxyUser, ProxyPassword) in AVDefenderConfig and hands the update
-		/// server to the bridge as the engine's server address.
+		/// ProxyServer, ProxyPort, ProxyUser, ProxyPassword) in AVDefenderConfig and hands a given
+		/// update server to the bridge as the engine's server address.
 		/// </summary>
 		public void ApplyUpdateServer(T_Config[] configData)
 		{
@@ -134,10 +134,12 @@ namespace dradaria.agent.AVDefenderMaintenance
 			config.ProxyUser = Value(configData, "ProxyUser") ?? config.ProxyUser;
 			config.ProxyPassword = Value(configData, "ProxyPassword") ?? config.ProxyPassword;
 			config.Save();
-
-			AVDefenderRequestWorkItem workItem = NewWorkItem("SET_SERVER_ADDRESS");
-			workItem.JsonString = config.ExternalUpdateServerLocation;
-			Check(ConnectToBridge().SetServerAddress(workItem), "set update server " + workItem.JsonString);
+			if (Value(configData, "UpdateServer") != null)
+			{
+				AVDefenderRequestWorkItem workItem = NewWorkItem("SET_SERVER_ADDRESS");
+				workItem.JsonString = config.ExternalUpdateServerLocation;
+				Check(ConnectToBridge().SetServerAddress(workItem), "set update server " + workItem.JsonString);
+			}
 		}
 
 		private void Check(ServerWorkResult result, string what)

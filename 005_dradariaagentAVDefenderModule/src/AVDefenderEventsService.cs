@@ -21,7 +21,7 @@ namespace dradaria.agent.AVDefenderModule
     /// The AV events service (901). For every detection type of the task (MALWARE_EVENTS,
     /// QUARANTINE_EVENTS, SCAN_LOG) it reads the events the bridge stored, returns one T_Data per
     /// event that is above the task's high-water mark (the newest record reported so far), moves
-    /// the mark and has the bridge delete the reported records. A bridge that does not answer or
+    /// the mark and, once all types are read, has the bridge delete the reported records. A bridge that does not answer or
     /// fails gives a "201" reply, a bad parameter a "102" reply.
     /// </summary>
     public class AVDefenderEventsService : AVDefenderAbstractStatusService<string>
@@ -70,6 +70,7 @@ namespace dradaria.agent.AVDefenderModule
                 highWaterMarks.TryGetValue(this.taskID, out mark);
                 long newMark = mark;
                 ArrayList data = new ArrayList();
+                List<AVDefenderRequestWorkItem> deletes = new List<AVDefenderRequestWorkItem>();
                 IAvDefenderEvents bridge = AVDefenderTasksManager.Instance.Bridge;
                 foreach (string type in parameters.DetectionTypesList)
                 {
@@ -96,8 +97,13 @@ namespace dradaria.agent.AVDefenderModule
                     {
                         AVDefenderRequestWorkItem delete = AVDefenderTasksManager.NewWorkItem(DeleteRequests[type]);
                         delete.SubmittedEventIDs = string.Join(":", reported.ToArray());
-                        Succeeded(bridge.DeletePersistedEvents(delete), delete.Type);
+                        deletes.Add(delete);
                     }
+                }
+                // Records are deleted only once every type was read and reported.
+                foreach (AVDefenderRequestWorkItem delete in deletes)
+                {
+                    Succeeded(bridge.DeletePersistedEvents(delete), delete.Type);
                 }
                 highWaterMarks[this.taskID] = newMark;
                 if (Logger.IsInfoEnabled) Logger.InfoFormat("AVDefenderEventsService: task {0} reports {1} events, high-water mark {2}.", this.taskID, data.Count, newMark);
