@@ -7,9 +7,9 @@ namespace dradaria.agent.IntegratedBackupMaintenance
 {
     /// <summary>
     /// Keeps the last error of each Backup Manager action (Downloading, Installing, ...) with the
-    /// time it first occurred. IntegratedBackupConfig gives per action how many hours an error
-    /// may persist (ErrorMessageThresholdByHours) and the state it reaches after that
-    /// (ErrorMessageThresholdState: WARN or FAILED).
+    /// time it first occurred, for the Backup Manager status (service 406). IntegratedBackupConfig
+    /// gives per action how many hours an error may persist (ErrorMessageThresholdByHours) and the
+    /// state it reaches after that (ErrorMessageThresholdState: WARN or FAILED).
     /// </summary>
     public class IntegratedBackupErrorManager
     {
@@ -70,10 +70,22 @@ namespace dradaria.agent.IntegratedBackupMaintenance
         }
 
         /// <summary>
+        /// The error of an action, or null when it has none.
+        /// </summary>
+        public string GetErrorMessage(string errorType)
+        {
+            lock (errors)
+            {
+                KeyValuePair<DateTime, string> error;
+                return errors.TryGetValue(errorType, out error) ? error.Value : null;
+            }
+        }
+
+        /// <summary>
         /// OK without an error; once the error is older than the action's threshold, the
         /// action's threshold state; before that WARN.
         /// </summary>
-        private string GetErrorState(string errorType)
+        public string GetErrorState(string errorType)
         {
             DateTime since;
             lock (errors)

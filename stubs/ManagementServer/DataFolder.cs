@@ -18,6 +18,7 @@ namespace ManagementServer
     /// appliances\&lt;id&gt;\ holds one appliance: appliance.xml (T_Appliance) and
     /// applianceconfig.xml (T_ConfigValue[]) for ApplianceConfig; config\&lt;ConfigType&gt;.xml
     /// (T_Config[]) for ApplianceGetConfig, its last write time being the CheckConfig signature;
+    /// checkconfig\&lt;ConfigType&gt;.xml (T_CheckConfig) the properties and complexValues of its entry;
     /// the lists modules.xml, tasks.xml, remoteexecution.xml, managementtasks.xml, assetjobs.xml,
     /// discoveryjobs.xml, interfacejobs.xml, remediations.xml, taskstates.xml; push\ for messages
     /// waiting for the push channel; received\ for everything the appliance submitted.

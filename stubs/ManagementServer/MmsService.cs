@@ -285,7 +285,8 @@ namespace ManagementServer
         }
 
         /// <summary>
-        /// The appliance id, then one signature per config\ file and per list file present.
+        /// The appliance id, then one signature per config\ file, with the properties and complex
+        /// values of checkconfig\&lt;ConfigType&gt;.xml (T_CheckConfig) if present, and per list file.
         /// </summary>
         private T_CheckConfig[] CheckConfig(int appliance)
         {
@@ -299,7 +300,10 @@ namespace ManagementServer
                 foreach (string file in files)
                 {
                     string relative = Path.Combine("config", Path.GetFileName(file));
-                    items.Add(new T_CheckConfig { configtype = Path.GetFileNameWithoutExtension(file), signature = this.data.Signature(appliance, relative).ToString() });
+                    T_CheckConfig item = this.data.Read<T_CheckConfig>(appliance, Path.Combine("checkconfig", Path.GetFileName(file))) ?? new T_CheckConfig();
+                    item.configtype = Path.GetFileNameWithoutExtension(file);
+                    item.signature = this.data.Signature(appliance, relative).ToString();
+                    items.Add(item);
                 }
             }
             for (int i = 0; i < ListConfigTypes.GetLength(0); i++)

@@ -58,20 +58,44 @@ namespace dradaria.agent.Tests
     [Fact]
     public void AgentServiceRunsTheServersScanTaskThroughItsModuleAndSaysSessionQuitOnStop()
     {
-      string here = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
-      CopyFiles(Path.Combine(here, "SampleData"), data, SearchOption.AllDirectories);
-      CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
-      CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
-      Directory.CreateDirectory(Path.Combine(root, "persistence"));
+      string data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
+      CopyFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData"), data, SearchOption.AllDirectories);
       int port = ManagementServerTests.FreePort();
-      string config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
-      File.WriteAllText(Path.Combine(config, "ServerConfig.xml"), "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol></ServerConfig>");
-      File.WriteAllText(Path.Combine(config, "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>agent</DeployType><IsManaged>true</IsManaged></ApplianceConfig>");
-      File.WriteAllText(Path.Combine(config, "log4net.config"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"../log/agent.log\" />"
-        + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%date %-5level %logger - %message%newline\" /></layout></appender><root><level value=\"DEBUG\" /><appender-ref ref=\"f\" /></root></log4net>");
       string received = Path.Combine(data, "appliances", "1001", "received"), submission = null;
       StandInServer server = new StandInServer(port, data);
       server.Start();
+      try
+      {
+        RunAgent(root, port, "agent", () => (submission = Directory.Exists(received)
+          ? Directory.GetFiles(received, "*-TaskSubmit1.xml").FirstOrDefault(f => File.ReadAllText(f).Contains("<TaskID>5001</TaskID>")) : null) != null);
+      }
+      finally
+      {
+        server.Stop();
+      }
+
+      string calls = File.ReadAllText(Path.Combine(data, "calls.log"));
+      Assert.True(submission != null, "no TaskSubmit1 of task 5001; calls:\n" + calls);
+      Assert.Contains("ServerMMS SessionHello", calls);
+      Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
+    }
+
+    /// <summary>
+    /// Lays out the agent of the deploy type under root (bin, modules, config pointing at the
+    /// stand-in on port, also as its SIS), runs the agent service in its own domain until done or 60 s, and stops it.
+    /// </summary>
+    internal static void RunAgent(string root, int port, string deployType, Func<bool> done)
+    {
+      string here = AppDomain.CurrentDomain.BaseDirectory;
+      CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
+      CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
+      Directory.CreateDirectory(Path.Combine(root, "persistence"));
+      string config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
+      File.WriteAllText(Path.Combine(config, "ServerConfig.xml"), "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol></ServerConfig>");
+      File.WriteAllText(Path.Combine(config, "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>" + deployType + "</DeployType><IsManaged>true</IsManaged>"
+        + "<SISServerURL>http://127.0.0.1:" + port + "</SISServerURL></ApplianceConfig>");
+      File.WriteAllText(Path.Combine(config, "log4net.config"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"../log/agent.log\" />"
+        + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%date %-5level %logger - %message%newline\" /></layout></appender><root><level value=\"DEBUG\" /><appender-ref ref=\"f\" /></root></log4net>");
       AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = Path.Combine(root, "bin") + Path.DirectorySeparatorChar });
       try
       {
@@ -79,10 +103,10 @@ namespace dradaria.agent.Tests
         agent.Call("OnStart", new object[] { new string[0] });
         try
         {
-          for (var clock = Stopwatch.StartNew(); submission == null && clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(500))
+          var clock = Stopwatch.StartNew();
+          while (!done() && clock.Elapsed < TimeSpan.FromSeconds(60))
           {
-            submission = Directory.Exists(received)
-              ? Directory.GetFiles(received, "*-TaskSubmit1.xml").FirstOrDefault(f => File.ReadAllText(f).Contains("<TaskID>5001</TaskID>")) : null;
+            Thread.Sleep(500);
           }
         }
         finally
@@ -93,16 +117,10 @@ namespace dradaria.agent.Tests
       finally
       {
         AppDomain.Unload(domain);
-        server.Stop();
       }
-
-      string calls = File.ReadAllText(Path.Combine(data, "calls.log"));
-      Assert.True(submission != null, "no TaskSubmit1 of task 5001; calls:\n" + calls);
-      Assert.Contains("ServerMMS SessionHello", calls);
-      Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
     }
 
-    private static void CopyFiles(string source, string target, SearchOption depth)
+    internal static void CopyFiles(string source, string target, SearchOption depth)
     {
       source = Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar);
       foreach (string file in Directory.GetFiles(source, "*", depth))

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml.Serialization;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.Communication.SIS;
@@ -38,6 +39,8 @@ namespace dradaria.agent.Tests
       private readonly string[] previousFolders = Array.ConvertAll(StandInFolders, Environment.GetEnvironmentVariable);
       private ManagementServer.StandInServer server;
 
+      public static int Port { get; private set; }
+
       public Sis()
       {
         Directory.CreateDirectory(SisFolder);
@@ -46,10 +49,10 @@ namespace dradaria.agent.Tests
           Environment.SetEnvironmentVariable(folder, Path.Combine(Root, folder));
         }
 
-        int free = ManagementServerTests.FreePort();
-        server = new ManagementServer.StandInServer(free, Path.Combine(Root, "server"));
+        Port = ManagementServerTests.FreePort();
+        server = new ManagementServer.StandInServer(Port, Path.Combine(Root, "server"));
         server.Start();
-        string prefix = "http://127.0.0.1:" + free + "/";
+        string prefix = "http://127.0.0.1:" + Port + "/";
 
         ApplianceConfig.Instance.SISServerURL = prefix.TrimEnd('/');
         ApplianceConfig.Instance.SISDownloadTimeoutMilliseconds = 30000;
@@ -229,6 +232,44 @@ namespace dradaria.agent.Tests
 
       Assert.Equal(IntegratedBackupDownloadValidator.DownLoadStatus.Failed, status);
       Assert.False(File.Exists(Path.Combine(IntegratedBackupDownloadValidator.GetIntegratedBackupDir(), IntegratedBackupClient.InstallerZIPFileName)));
+    }
+
+    private static void Write<T>(string path, T value)
+    {
+      Directory.CreateDirectory(Path.GetDirectoryName(path));
+      using (var stream = File.Create(path))
+      {
+        new XmlSerializer(typeof(T)).Serialize(stream, value);
+      }
+    }
+
+    /// <summary>
+    /// The agent service against the stand-in: the server enables BackupManager through its check
+    /// config and runs the status service 406; the agent installs Backup Manager from the SIS
+    /// catalog (kept in Temp whatever the deploy type), applies the profile and submits the status.
+    /// </summary>
+    [Fact]
+    public void AgentEnabledByTheServerInstallsBackupManagerAndSubmitsItsStatusThroughService406()
+    {
+      new BackupClient().Uninstall();
+      PublishCatalog(null);
+      string server = Path.Combine(Root, "server"), appliance = Path.Combine(server, "appliances", "1001");
+      AgentServiceTests.CopyFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData"), server, SearchOption.AllDirectories);
+      Write(Path.Combine(appliance, "checkconfig", "BackupManager.xml"), new T_CheckConfig { properties = new[] { "enabled" } });
+      Write(Path.Combine(appliance, "config", "BackupManager.xml"), ServerConfig(@"\\127.0.0.1\agent"));
+      Write(Path.Combine(appliance, "modules.xml"), new[] { new T_MMS_Module { ServiceID = 406, Filename = "dradaria.agent.IntegratedBackupMaintenance.dll",
+        Classname = "dradaria.agent.IntegratedBackupMaintenance.IntegratedBackupStatusService", SchedulerType = "interval" } });
+      Write(Path.Combine(appliance, "tasks.xml"), new[] { new T_TaskConfig2 { TaskID = 5046, ServiceID = 406, TargetURI = "127.0.0.1",
+        Parameter = new[] { new T_ConfigValue { pKey = Keys.SCAN_INTERVAL, pValue = "3600" } } } });
+      string received = Path.Combine(appliance, "received");
+      Func<bool> installedReported = () => Directory.Exists(received) && Directory.GetFiles(received, "*-TaskSubmit1.xml")
+        .Select(File.ReadAllText).Any(f => f.Contains("<TaskID>5046</TaskID>") && f.Contains("<CookedData>Installed</CookedData>"));
+
+      AgentServiceTests.RunAgent(Path.Combine(Root, "agent"), Sis.Port, "EndpointAgent", () => installedReported() && new BackupClient().GetConfiguration() != null);
+
+      Assert.True(installedReported(), "no status of service 406 with Backup Manager installed");
+      Assert.Equal(new Version(16, 0, 1128, 0), new BackupClient().ProductVersion);
+      Assert.Equal(@"\\127.0.0.1\agent", new BackupClient().GetConfiguration().GetValue("MachineBackupSettings.Profile.Destination"));
     }
 
     private class Request : IDTORequestProvider

@@ -112,15 +112,12 @@ namespace dradaria.agent.framework.util
         }
 
         /// <summary>
-        /// Deletes the local copy of the SIS generic files catalog (in Temp for an agent, in the
-        /// repository otherwise), so that it is downloaded again. Returns its path.
+        /// Deletes the local copy of the SIS generic files catalog (in Temp, where downloads are
+        /// kept), so that it is downloaded again. Returns its path.
         /// </summary>
         public static string DeleteSISGenericFilesMetaFile()
         {
-            string folder = ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent
-                ? GetRepositoryFolder()
-                : GetTempFolder();
-            string metaFile = Path.Combine(folder, GENERIC_FILES_META_FILE);
+            string metaFile = Path.Combine(GetTempFolder(), GENERIC_FILES_META_FILE);
             File.Delete(metaFile);
             return metaFile;
         }

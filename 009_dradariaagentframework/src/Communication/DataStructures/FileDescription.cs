@@ -76,15 +76,14 @@ namespace dradaria.agent.framework.Communication.DataStructures
         }
 
         /// <summary>
-        /// The resource's place on this machine: the repository folder outside agent deployments
-        /// (probes serve from it), the temp folder on agents. A third-party resource given as a
-        /// full URL is kept under its host name and path.
+        /// The resource's place on this machine: the temp folder, where the catalog readers look.
+        /// A third-party resource given as a full URL is kept under its host name and path.
         /// </summary>
         public string LocalPath
         {
             get
             {
-                string folder = ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.agent ? Utility.GetRepositoryFolder() : Utility.GetTempFolder();
+                string folder = Utility.GetTempFolder();
                 string relativePath = resourcePath;
                 Uri uri;
                 if (Uri.TryCreate(resourcePath, UriKind.Absolute, out uri) && !uri.IsFile)
