@@ -34,8 +34,10 @@ namespace dradaria.agent.framework
             Disabled,
             Service,
             MemoryReboot,
-            AlwaysAllowReboot,
-            RebootIsScheduled
+            // Names the reboot manager uses for the members above: the windows of the
+            // maintenance schedule, and a reboot at once.
+            RebootIsScheduled = Service,
+            AlwaysAllowReboot = MemoryReboot
         }
 
         private static readonly ApplianceConfig instance = new ApplianceConfig();

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
 using log4net;
 using dradaria.agent.framework;
@@ -7,14 +6,11 @@ using dradaria.agent.framework;
 namespace PatchManager
 {
     /// <summary>
-    /// Wakes the machine from sleep at a set time so a scheduled install can run. On Windows this
-    /// is a waitable timer armed with resume; elsewhere the real-time clock's wake alarm. One
-    /// wake-up is set at a time.
+    /// Wakes the machine from sleep at a set time so a scheduled install can run: a waitable timer
+    /// armed with resume. One wake-up is set at a time.
     /// </summary>
     class SystemWakeUp
     {
-        private const string RtcWakeAlarm = "/sys/class/rtc/rtc0/wakealarm";
-
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr CreateWaitableTimer(IntPtr lpTimerAttributes, bool bManualReset, string lpTimerName);
 
@@ -53,21 +49,11 @@ namespace PatchManager
             if (IsWakeUp) CancelWakeUp();
             try
             {
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                _timer = CreateWaitableTimer(IntPtr.Zero, true, null);
+                long dueTime = wakeUpTimeLocal.ToFileTime();
+                if (_timer == IntPtr.Zero || !SetWaitableTimer(_timer, ref dueTime, 0, IntPtr.Zero, IntPtr.Zero, true))
                 {
-                    _timer = CreateWaitableTimer(IntPtr.Zero, true, null);
-                    long dueTime = wakeUpTimeLocal.ToFileTime();
-                    if (_timer == IntPtr.Zero || !SetWaitableTimer(_timer, ref dueTime, 0, IntPtr.Zero, IntPtr.Zero, true))
-                    {
-                        throw new InvalidOperationException("Waitable timer failed with error " + Marshal.GetLastWin32Error());
-                    }
-                }
-                else
-                {
-                    // The alarm must be cleared before a new time is accepted.
-                    File.WriteAllText(RtcWakeAlarm, "0");
-                    long epochSeconds = (long)(wakeUpTimeLocal.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-                    File.WriteAllText(RtcWakeAlarm, epochSeconds.ToString());
+                    throw new InvalidOperationException("Waitable timer failed with error " + Marshal.GetLastWin32Error());
                 }
                 _wakeUpTime = wakeUpTimeLocal;
                 _logger.TraceFormat("System wake up set for [{0}]", wakeUpTimeLocal);
@@ -89,10 +75,6 @@ namespace PatchManager
                 if (_timer != IntPtr.Zero)
                 {
                     CancelWaitableTimer(_timer);
-                }
-                else if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                {
-                    File.WriteAllText(RtcWakeAlarm, "0");
                 }
                 _logger.TraceFormat("System wake up for [{0}] cancelled", _wakeUpTime);
             }

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
+using dradaria.agent.controller;
 using dradaria.agent.framework;
 using dradaria.agent.framework.Communication.APC;
 using dradaria.agent.framework.serverproxy;
@@ -14,7 +16,6 @@ using dradaria.agent.framework.PatchManagement.Managers;
 using dradaria.agent.framework.PatchManagement.Objects;
 using dradaria.agent.framework.util;
 using dradaria.agent.Reboot;
-using Newtonsoft.Json;
 using QTaskScheduler;
 using RemoteControl;
 using Xunit;
@@ -198,10 +199,16 @@ namespace dradaria.agent.Tests
       }
     }
 
-    private static void ScheduleRebootWindow(string cron, int minutes)
+    /// <summary>
+    /// The server's maintenance schedule with one reboot window, through the agent's handling of
+    /// the appliance config.
+    /// </summary>
+    private static void ScheduleRebootWindow(TaskHandler handler, string cron, int minutes)
     {
-      var schedules = new AgentRebootSchedules { Schedules = new List<Schedule> { new Schedule { ScheduleID = "w1", RebootWindow = cron, RebootDuration = minutes } } };
-      ApplianceConfig.Instance.RebootSchedules = JsonConvert.SerializeObject(schedules);
+      var schedule = new T_Config { key1 = "MaintenanceScheduleList", complexValues = new[] { new T_Config { complexValues = new[] {
+        Option("RecordID", "w1"), Option("RebootWindow", cron), Option("RebootDuration", minutes.ToString()) } } } };
+      typeof(TaskHandler).GetMethod("DealWithApplianceData", BindingFlags.NonPublic | BindingFlags.Instance)
+        .Invoke(handler, new object[] { new[] { new T_Config { complexValues = new[] { schedule } } } });
     }
 
     [Fact]
@@ -210,19 +217,18 @@ namespace dradaria.agent.Tests
       string folder = Path.Combine(Path.GetTempPath(), "pm-reboot-" + Guid.NewGuid().ToString("N"));
       Environment.SetEnvironmentVariable("REBOOT_STANDIN_DIR", folder);
       string record = Path.Combine(folder, "reboots.txt");
-      ApplianceConfig.Instance.RebootType = ApplianceConfig.RebootManagerType.RebootIsScheduled;
-      ApplianceConfig.Instance.RebootDelayMinutes = 0;
+      var handler = new TaskHandler(null);
       RebootManager.Instance.SetReboot(new RebootData(RebootDataType.WINDOWS_UPDATE, RebootDataAction.RESTART));
       Assert.True(RebootManager.Instance.IsRebootPending(RebootDataType.PATCH_MANAGEMENT));
 
       // A daily one-minute window twelve hours away: nothing is started.
-      ScheduleRebootWindow(string.Format("0 0 {0} * * ? *", (DateTime.Now.Hour + 12) % 24), 1);
+      ScheduleRebootWindow(handler, string.Format("0 0 {0} * * ? *", (DateTime.Now.Hour + 12) % 24), 1);
       new RebootManager.RebootTask().Execute(null);
       Thread.Sleep(3000);
       Assert.False(File.Exists(record));
 
       // A window opening every minute and lasting five: the reboot is carried out.
-      ScheduleRebootWindow("0 0/1 * * * ? *", 5);
+      ScheduleRebootWindow(handler, "0 0/1 * * * ? *", 5);
       new RebootManager.RebootTask().Execute(null);
       for (int i = 0; i < 40 && !File.Exists(record); i++) Thread.Sleep(500);
       Assert.Contains("REBOOT PATCH_MANAGEMENT", File.ReadAllText(record));

@@ -48,8 +48,6 @@ namespace dradaria.agent.controller
             Patch,
             AVDUpdateServer,
             AVDefender,
-            WSUSServerConfig,
-            WSUSGroupConfig,
             WSUSPatchApproval,
 			ApplianceID
 		};

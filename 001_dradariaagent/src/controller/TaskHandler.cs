@@ -256,10 +256,6 @@ namespace dradaria.agent.controller
                 {
                     DealWithIntegratedBackupMaintenaceConfig(configData);
                 }
-                else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSServerConfig)
-                    WSUSManager.WSUSConfigManager.GenerateWSUSServerConfig(configData);
-                else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSGroupConfig)
-                    WSUSManager.WSUSConfigManager.GenerateWSUSGrpConfig(configData);
                 else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSPatchApproval)
                     WSUSManager.WSUSConfigManager.SubmitPatchApprovals(configData);
 
