@@ -124,7 +124,8 @@ namespace AutomationManager
                     // A failed initialize is followed by a shutdown, so the next call starts again
                     // from a clean runtime state.
                     agentImpl.Shutdown();
-                    return new AutomationManagerResult(AutomationManagerResult.Type.FAIL, new Exception(errMessage));
+                    m_Logger.Error(errMessage);
+                    return new AutomationManagerResult(AutomationManagerResult.Type.FAIL, status);
                 }
             }
             catch (Exception e)
@@ -309,7 +310,7 @@ namespace AutomationManager
                     AutomationManagerResult result = Initialize();
                     if (!result.IsSuccess())
                     {
-                        return new AutomationManagerExecutionResult(AutomationManagerResult.Type.FAIL, result.getException());
+                        return new AutomationManagerExecutionResult(AutomationManagerResult.Type.FAIL, result.ReturnCode());
                     }
 
                     String userName = null;

@@ -157,7 +157,7 @@ namespace PolicyExecutor
                     if (string.Compare("In", arg.Direction, true) == 0)
                     {
 
-                        if (!string.IsNullOrEmpty(arg.LinkedPropertyName) && string.IsNullOrEmpty((string)arg.Value))
+                        if (!string.IsNullOrEmpty(arg.LinkedPropertyName) && string.IsNullOrEmpty(arg.Value as string))
                         {
                             Script = Script.Replace("$%id%" + arg.Name + "%id%", "$_" + id + "_" + arg.Name + "." + arg.LinkedPropertyName.ToString());
                         }
@@ -246,7 +246,7 @@ namespace PolicyExecutor
                     if (string.Compare("In", arg.Direction, true) == 0)
                     {
 
-                        if (!string.IsNullOrEmpty(arg.LinkedPropertyName) && string.IsNullOrEmpty((string)arg.Value))
+                        if (!string.IsNullOrEmpty(arg.LinkedPropertyName) && string.IsNullOrEmpty(arg.Value as string))
                         {
                             Script = Script.Replace("$%id%" + arg.Name + "%id%", "$_" + id + "_" + arg.Name + "." + arg.LinkedPropertyName.ToString());
                         }

@@ -53,13 +53,21 @@ namespace dradaria.agent.Tests
       {
         _service.GetType().GetMethod(serviceMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_service, args);
       }
+
+      public Hashtable ActionTaskTable()
+      {
+        return new RemotingObject().GetActionTaskTable();
+      }
     }
 
     [Fact]
-    public void AgentServiceRunsTheServersScanTaskThroughItsModuleAndSaysSessionQuitOnStop()
+    public void AgentServiceRunsTheServersScanTaskThroughItsModuleFetchesItsActionsAndSaysSessionQuitOnStop()
     {
       string here = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
       CopyFiles(Path.Combine(here, "SampleData"), data, SearchOption.AllDirectories);
+      File.WriteAllText(Path.Combine(data, "appliances", "1001", "remediations.xml"),
+        "<ArrayOfT_Action><T_Action><ActionID>7001</ActionID><ActionName>Restart spooler</ActionName><ActionType>restartservice</ActionType></T_Action></ArrayOfT_Action>");
+      Hashtable actions = null;
       CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
       CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
       Directory.CreateDirectory(Path.Combine(root, "persistence"));
@@ -84,6 +92,7 @@ namespace dradaria.agent.Tests
             submission = Directory.Exists(received)
               ? Directory.GetFiles(received, "*-TaskSubmit1.xml").FirstOrDefault(f => File.ReadAllText(f).Contains("<TaskID>5001</TaskID>")) : null;
           }
+          actions = agent.ActionTaskTable();
         }
         finally
         {
@@ -99,6 +108,8 @@ namespace dradaria.agent.Tests
       string calls = File.ReadAllText(Path.Combine(data, "calls.log"));
       Assert.True(submission != null, "no TaskSubmit1 of task 5001; calls:\n" + calls);
       Assert.Contains("ServerMMS SessionHello", calls);
+      Assert.Contains("ServerMMS RemediationActionList", calls);
+      Assert.Equal("Restart spooler", ((DTORequest)actions["7001"]).getTaskParameter()[DTORequestBuilder.KEY_ACTION_NAME]);
       Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
     }
 

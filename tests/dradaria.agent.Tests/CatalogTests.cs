@@ -117,6 +117,27 @@ namespace dradaria.agent.Tests
     }
 
     [Fact]
+    public void WaitTakesItsTimeFromAPropertyOfTheLoopItem()
+    {
+      XElement output = RunThroughAutomationManager(new string[0],
+@"<Variable x:TypeArguments=""scg:IEnumerable(x:Object)"" Name=""Tokens"" />
+        <Variable x:TypeArguments=""x:Object"" Name=""Item"" />",
+@"<p:SplitString StringToSplit=""abcdefgh"" StringToSplit_DisplayArg=""abcdefgh"" Separator="";"" Separator_DisplayArg="";"" Tokens=""[Tokens]"" />
+        <p:ForEachLoop CollectionName=""[Tokens]"" CollectionDisplayName=""Tokens"" ItemValue=""[Item]"">
+          <p:ForEachLoop.Each>
+            <p:ForEachSequence DisplayName=""Each"">
+              <p:ForEachSequence.Activities>
+                <p:Wait WaitTime=""0"" WaitTime_DisplayArg=""Item.Length"" WaitTime_Item=""[Item]"" WaitTime_ItemProp=""Length"" />
+              </p:ForEachSequence.Activities>
+            </p:ForEachSequence>
+          </p:ForEachLoop.Each>
+        </p:ForEachLoop>");
+
+      Assert.Equal("0", output.Element("ExitCode").Value);
+      Assert.True(DateTime.Parse(output.Element("FinishTime").Value) - DateTime.Parse(output.Element("StartTime").Value) >= TimeSpan.FromSeconds(7), output.ToString());
+    }
+
+    [Fact]
     public void FailingScriptEndsThePolicyDoneWithExitCode1AndItsError()
     {
       string missing = Path.Combine(_root, "missing");

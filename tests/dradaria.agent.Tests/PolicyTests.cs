@@ -5,6 +5,7 @@ using System.Threading;
 using System.Xml.Linq;
 using AutomationManager;
 using dradaria.agent.framework;
+using dradaria.agent.Selfhealing;
 using Microsoft.Win32;
 using PolicyExecutionEngine;
 using PolicyExecutor;
@@ -181,6 +182,28 @@ namespace dradaria.agent.Tests
         Assert.Contains("FormattedString:", report);
         Assert.Contains("Written:", report);
         Assert.Contains("Greeting: hello, world", report);
+      }
+      finally
+      {
+        server.Stop();
+      }
+    }
+
+    [Fact]
+    public void SelfHealByPolicyReportsTheResultOfThePolicysRun()
+    {
+      string good = Guid.NewGuid().ToString(), bad = Guid.NewGuid().ToString(), error;
+      var server = ServePolicy(_root, good, SamplePolicy(good, "1.1.22.0", true));
+      File.WriteAllText(Path.Combine(_root, "server", "policies", bad + ".amp"), SamplePolicy(bad, "1.1.22.0", false));
+      using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\PowerShell\1"))
+        key.SetValue("Install", 1);
+      using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PsKey))
+        key.SetValue("PowerShellVersion", "2.0");
+      try
+      {
+        Assert.True(new ExecuteAutomationPolicy().Execute("1", new AMExecutionParameters(good, Parameters(Path.Combine(_root, "healed.txt"), "hello")), out error), error);
+        Assert.False(new ExecuteAutomationPolicy().Execute("2", new AMExecutionParameters(bad, Parameters(Path.Combine(_root, "never.txt"), "hello")), out error));
+        Assert.Contains("required argument 'Message'", error);
       }
       finally
       {

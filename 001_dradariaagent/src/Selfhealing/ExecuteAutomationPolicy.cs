@@ -52,7 +52,7 @@ namespace dradaria.agent.Selfhealing
                     }
                     return false;
                 }
-                return true;
+                return MonitorExecution(TaskID, result.GetPolicyInstanceID(), ref ErrorMsg);
               
 
             }
@@ -159,7 +159,7 @@ namespace dradaria.agent.Selfhealing
                             Logger.InfoFormat("TaskID: {0}, ExecuteAutomationPolicy: Policy finished.API returnCode:{1}", TaskID, returnCode);
                         }
                         //Results...
-                        return GetResultsFromGVExecutionLog(policyInstanceID);
+                        return GetResultsFromGVExecutionLog(policyInstanceID, ref ErrorMsg);
                     }
                     else
                     {
@@ -202,7 +202,7 @@ namespace dradaria.agent.Selfhealing
             return true;
         }
 
-        private Boolean GetResultsFromGVExecutionLog(String policyInstanceID)
+        private Boolean GetResultsFromGVExecutionLog(String policyInstanceID, ref String ErrorMsg)
         {
             AutomationManagerLogResult logResult = AutomationManager.AutomationManager.Instance.GetLog(policyInstanceID); //Get the status
             //Check to see if we can retrieve the log or not
@@ -210,8 +210,15 @@ namespace dradaria.agent.Selfhealing
             {
                 try
                 {
-                    //returns a string which is the GV Policy Execution Log
-                    logResult.GetLog();
+                    //returns the GV Policy Execution Log file: the policy failed when its exit code is not 0
+                    System.Xml.XmlDocument log = new System.Xml.XmlDocument();
+                    log.Load(logResult.GetLog().FullName);
+                    String exitCode = log.SelectSingleNode("//ExitCode").InnerText.Trim();
+                    if (exitCode != "0")
+                    {
+                        ErrorMsg = "Policy failed. ExitCode:" + exitCode + " " + log.SelectSingleNode("//ErrorOutput").InnerText;
+                        return false;
+                    }
                 }
                 catch (Exception ex)
                 {

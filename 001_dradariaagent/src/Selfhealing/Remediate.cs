@@ -173,10 +173,8 @@ namespace dradaria.agent.Selfhealing
                 else
                 {
                     if (Logger.IsDebugEnabled)
-                        Logger.DebugFormat("TaskId : {0}, Set the scan interval(PauseAfterSH) to {1}", TaskID, m_dtoRequest.PauseAfterSH * 60);
-                    // PauseAfterSH is multiplied by 60 here, so it is in different units from the
-                    // 1 passed for restarts.
-                    m_dtoRequest.setScanInterval(m_dtoRequest.PauseAfterSH * 60);
+                        Logger.DebugFormat("TaskId : {0}, Set the scan interval(PauseAfterSH) to {1}", TaskID, m_dtoRequest.PauseAfterSH);
+                    m_dtoRequest.setScanInterval(m_dtoRequest.PauseAfterSH);
                 }
             }
             else

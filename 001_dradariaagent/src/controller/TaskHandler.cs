@@ -1358,6 +1358,16 @@ namespace dradaria.agent.controller
                 }
             }
 
+            // Update action task list
+            if (!mActionTaskStarted || mActiontaskUpdate)
+            {
+                if (this.UpdateActionTask(mActionTaskStarted))
+                {
+                    mActionTaskStarted = true;
+                    mActiontaskUpdate = false;
+                }
+            }
+
             mStarted = true;
             if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.ExecuteUpdateTasks() : End"); }
         }

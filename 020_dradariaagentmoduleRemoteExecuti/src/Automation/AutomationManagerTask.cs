@@ -389,7 +389,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 executionTaskInfo.setFinishTime(DateTime.Now);
                 executionTaskInfo.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
                 executionTaskInfo.setDescription(
-                    AutomationManagerErrorMapping.Instance.GetErrorDescription(executionTaskInfo.getReturnCode(),
+                    AutomationManagerErrorMapping.Instance.GetErrorDescription(execResult.ReturnCode(),
                                                                                automationMngLogger));
                 executionTaskInfo.setReturnCode(Keys.EXECUTION_FAILED);
                 executionTaskInfo.setStatusCode(Convert.ToUInt32(Keys.EXECUTION_FAILED));
