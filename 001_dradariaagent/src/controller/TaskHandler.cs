@@ -2553,8 +2553,12 @@ namespace dradaria.agent.controller
         /// </summary>
         private void TaskCleanUp(DTORequest taskParameter)
         {
-            // Clean up resource thru reflection
+            // Clean up resource thru reflection; a task no module runs (a remediation action) has none
             taskParameter.getTaskParameter();
+            if (string.IsNullOrEmpty(taskParameter.DLLName))
+            {
+                return;
+            }
             string className = taskParameter.ImplementationClassName;
             NBaseModule bm = InstanceFactory.GetInstanceOfClass(taskParameter.DLLName, className);
           
