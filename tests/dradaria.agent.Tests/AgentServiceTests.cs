@@ -53,20 +53,28 @@ namespace dradaria.agent.Tests
       {
         _service.GetType().GetMethod(serviceMethod, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_service, args);
       }
+
+      public Hashtable ActionTaskTable()
+      {
+        return new RemotingObject().GetActionTaskTable();
+      }
     }
 
     [Fact]
-    public void AgentServiceRunsTheServersScanTaskThroughItsModuleAndSaysSessionQuitOnStop()
+    public void AgentServiceRunsTheServersScanTaskThroughItsModuleFetchesItsActionsAndSaysSessionQuitOnStop()
     {
       string data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
       CopyFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleData"), data, SearchOption.AllDirectories);
+      File.WriteAllText(Path.Combine(data, "appliances", "1001", "remediations.xml"),
+        "<ArrayOfT_Action><T_Action><ActionID>7001</ActionID><ActionName>Restart spooler</ActionName><ActionType>restartservice</ActionType></T_Action></ArrayOfT_Action>");
+      Hashtable actions;
       int port = ManagementServerTests.FreePort();
       string received = Path.Combine(data, "appliances", "1001", "received"), submission = null;
       StandInServer server = new StandInServer(port, data);
       server.Start();
       try
       {
-        RunAgent(root, port, "agent", () => (submission = Directory.Exists(received)
+        actions = RunAgent(root, port, "agent", () => (submission = Directory.Exists(received)
           ? Directory.GetFiles(received, "*-TaskSubmit1.xml").FirstOrDefault(f => File.ReadAllText(f).Contains("<TaskID>5001</TaskID>")) : null) != null);
       }
       finally
@@ -77,14 +85,17 @@ namespace dradaria.agent.Tests
       string calls = File.ReadAllText(Path.Combine(data, "calls.log"));
       Assert.True(submission != null, "no TaskSubmit1 of task 5001; calls:\n" + calls);
       Assert.Contains("ServerMMS SessionHello", calls);
+      Assert.Contains("ServerMMS RemediationActionList", calls);
+      Assert.Equal("Restart spooler", ((DTORequest)actions["7001"]).getTaskParameter()[DTORequestBuilder.KEY_ACTION_NAME]);
       Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
     }
 
     /// <summary>
     /// Lays out the agent of the deploy type under root (bin, modules, config pointing at the
     /// stand-in on port, also as its SIS), runs the agent service in its own domain until done or 60 s, and stops it.
+    /// Returns the agent's action task table as it was before the stop.
     /// </summary>
-    internal static void RunAgent(string root, int port, string deployType, Func<bool> done)
+    internal static Hashtable RunAgent(string root, int port, string deployType, Func<bool> done)
     {
       string here = AppDomain.CurrentDomain.BaseDirectory;
       CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
@@ -108,6 +119,7 @@ namespace dradaria.agent.Tests
           {
             Thread.Sleep(500);
           }
+          return agent.ActionTaskTable();
         }
         finally
         {

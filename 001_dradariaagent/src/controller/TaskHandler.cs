@@ -1358,6 +1358,16 @@ namespace dradaria.agent.controller
                 }
             }
 
+            // Update action task list
+            if (!mActionTaskStarted || mActiontaskUpdate)
+            {
+                if (this.UpdateActionTask(mActionTaskStarted))
+                {
+                    mActionTaskStarted = true;
+                    mActiontaskUpdate = false;
+                }
+            }
+
             mStarted = true;
             if (logger.IsDebugEnabled) { logger.Debug("TaskHandler.ExecuteUpdateTasks() : End"); }
         }
@@ -2543,8 +2553,12 @@ namespace dradaria.agent.controller
         /// </summary>
         private void TaskCleanUp(DTORequest taskParameter)
         {
-            // Clean up resource thru reflection
+            // Clean up resource thru reflection; a task no module runs (a remediation action) has none
             taskParameter.getTaskParameter();
+            if (string.IsNullOrEmpty(taskParameter.DLLName))
+            {
+                return;
+            }
             string className = taskParameter.ImplementationClassName;
             NBaseModule bm = InstanceFactory.GetInstanceOfClass(taskParameter.DLLName, className);
           
