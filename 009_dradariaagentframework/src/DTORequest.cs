@@ -199,15 +199,15 @@ namespace dradaria.agent.framework
         public int LastState { get; set; }
 
         /// <summary>
-        /// Moves the next run to the given number of minutes after the last run, once; later runs
+        /// Moves the next run to the given number of seconds after the last run, once; later runs
         /// go back to ActualScanInterval.
         /// </summary>
-        public void setScanInterval(int minutes)
+        public void setScanInterval(int seconds)
         {
             lock (this.stateLock)
             {
                 DateTime from = this.lastUTCScanTime == DateTime.MinValue ? DateTime.UtcNow : this.lastUTCScanTime;
-                this.nextStartTime = from.AddMinutes(minutes);
+                this.nextStartTime = from.AddSeconds(seconds);
             }
         }
 
@@ -341,7 +341,7 @@ namespace dradaria.agent.framework
         public int MaxPostRetries { get; set; }
 
         /// <summary>
-        /// Minutes between the checks that follow an action.
+        /// Seconds between the checks that follow an action.
         /// </summary>
         public int PostRetryInterval { get; set; }
         public int PostRetryCount { get; set; }

@@ -166,15 +166,15 @@ namespace dradaria.agent.Selfhealing
                 {
                     // After a restart the next scan is one minute out to check whether the service
                     // came back.
-                    m_dtoRequest.setScanInterval(1); //one minute
+                    m_dtoRequest.setScanInterval(60); //one minute
                     //One minute wait till the service is started, if the service doesnt start next post retry iteration will be evaluated.
 
                 }
                 else
                 {
                     if (Logger.IsDebugEnabled)
-                        Logger.DebugFormat("TaskId : {0}, Set the scan interval(PauseAfterSH) to {1}", TaskID, m_dtoRequest.PauseAfterSH);
-                    m_dtoRequest.setScanInterval(m_dtoRequest.PauseAfterSH);
+                        Logger.DebugFormat("TaskId : {0}, Set the scan interval(PauseAfterSH) to {1}", TaskID, m_dtoRequest.PauseAfterSH * 60);
+                    m_dtoRequest.setScanInterval(m_dtoRequest.PauseAfterSH * 60);
                 }
             }
             else
