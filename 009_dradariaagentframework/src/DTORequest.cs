@@ -172,6 +172,11 @@ namespace dradaria.agent.framework
             this.scheduler = schedulerType;
         }
 
+        public string getScheduler()
+        {
+            return this.scheduler;
+        }
+
         #endregion
 
         #region Run state

@@ -74,7 +74,9 @@ namespace ManagementServer
         public void Handle(SoapCall call)
         {
             int sessionId = call.Arguments.ContainsKey("SessionID") ? call.Arg<int>("SessionID") : 0;
-            int appliance = call.Arguments.ContainsKey("SessionID") ? this.ApplianceOfSession(sessionId) : 0;
+            // Session 0 with an appliance id is the session-less form of the asset discovery calls.
+            int appliance = sessionId == 0 && call.Arg<int>("ApplianceID") != 0 ? call.Arg<int>("ApplianceID")
+                : call.Arguments.ContainsKey("SessionID") ? this.ApplianceOfSession(sessionId) : 0;
             this.data.Log("ServerMMS {0} session={1} appliance={2}", call.Name, sessionId, appliance);
 
             switch (call.Name)
@@ -143,10 +145,10 @@ namespace ManagementServer
                     call.Set("copied", jobs.Length);
                     break;
                 case "AssetDiscoJobCount":
-                    call.Set("AssetDiscoJobCountResult", this.data.Count<T_MMS_AssetJobTask>(call.Arg<int>("ApplianceID"), "assetjobs.xml", call.Arg<bool>("changedOnly")));
+                    call.Set("AssetDiscoJobCountResult", this.data.Count<T_MMS_AssetJobTask>(appliance, "assetjobs.xml", call.Arg<bool>("changedOnly")));
                     break;
                 case "AssetDiscoJobListNew":
-                    T_MMS_AssetJobTask[] assetJobs = this.data.Page<T_MMS_AssetJobTask>(call.Arg<int>("ApplianceID"), "assetjobs.xml", call.Arg<bool>("changedOnly"), call.Arg<int>("start"), call.Arg<int>("count"));
+                    T_MMS_AssetJobTask[] assetJobs = this.data.Page<T_MMS_AssetJobTask>(appliance, "assetjobs.xml", call.Arg<bool>("changedOnly"), call.Arg<int>("start"), call.Arg<int>("count"));
                     call.Set("AssetDiscoJobListNewResult", assetJobs);
                     call.Set("copied", assetJobs.Length);
                     break;

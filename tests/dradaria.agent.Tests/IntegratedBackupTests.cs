@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using dradaria.agent.factory;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.Communication.SIS;
@@ -236,7 +237,11 @@ namespace dradaria.agent.Tests
       public DTORequest RequestDTO { get; set; }
     }
 
-    private static T_CimHolder Discover(string password)
+    /// <summary>
+    /// A DS-Client stand-in with two backup sets and a running DS-Client service; returns the
+    /// asset job properties that ask for its discovery.
+    /// </summary>
+    private static Hashtable DSClient(string password)
     {
       string dsclient = Path.Combine(Root, "DSCLIENT_STANDIN_DIR");
       Directory.CreateDirectory(dsclient);
@@ -255,6 +260,12 @@ namespace dradaria.agent.Tests
         { Keys.ASSET_DISCO_ASIGRA, "true" }, { Keys.ASIGRA_DISCO_PORT, "4404" },
         { Keys.ASIGRA_DISCO_USERNAME, B64("admin") }, { Keys.ASIGRA_DISCO_PASSWORD, B64(password) }
       };
+      return properties;
+    }
+
+    private static T_CimHolder Discover(string password)
+    {
+      var properties = DSClient(password);
       var request = new Request { RequestDTO = new DTORequest(new Hashtable { { Keys.ASSET_DISCO_PROPERTY, properties } }) };
       IAssetCollectorBuilder builder = new SolraBex.SolraBexBuilder(request);
       Assert.Equal(AssetDiscoFactory.AssetCollectorType.Backup, builder.CollectorType);
@@ -277,6 +288,22 @@ namespace dradaria.agent.Tests
       Assert.Equal(Utility.UnixTimeToDateTime(1700000000).ToString("yyyy-MM-dd HH:mm:ss"), files.cimValueFields[schedule]);
       T_CimData config = holder.CimDataArray.Single(t => t.cimTableName == "BackupDiscoConfig");
       Assert.Equal("4404", config.cimRecords[0].cimValueFields[Array.IndexOf(config.cimFieldNames, "Port")]);
+    }
+
+    [Fact]
+    public void AssetJobRunsTheBackupCollectorAndReturnsItsTablesAsTheAssetOfThisMachine()
+    {
+      var job = new T_MMS_AssetJobTask
+      {
+        AssetJobID = 31, JobName = "Backup", Recurring = true,
+        Properties = DSClient("s3cret").Cast<DictionaryEntry>().Select(e => new T_KeyValuePair { Key = (string)e.Key, Value = (string)e.Value }).ToArray()
+      };
+
+      DTOResponse response = new NALocalAssetScanner().Execute(DTORequestBuilder.BuildAssetDiscoRequest(job, "31", 0));
+
+      Assert.Equal(DTOResponse.TYPE_ASSET_TASK, response.getTaskType());
+      Assert.Equal(Keys.SCHEDULER_RECURRING, response.SchedulerType);
+      Assert.Contains(response.getAssetJobResult().Single().cimData, t => t.cimTableName == "BackupJob" && t.cimRecords.Length == 2);
     }
 
     [Fact]

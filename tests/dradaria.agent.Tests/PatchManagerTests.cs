@@ -249,7 +249,7 @@ namespace dradaria.agent.Tests
     }
 
     [Fact]
-    public void InstallNRMInstallsTheServiceAndConfigureServiceRewritesRSMSettingsOnlyWhenTheyChange()
+    public void RemoteControlStartInstallsTheEnabledRemoteSupportAndConfigureServiceRewritesRSMSettingsOnlyWhenTheyChange()
     {
       string dir = Path.Combine(Path.GetTempPath(), "nrm-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(dir);
@@ -262,7 +262,8 @@ namespace dradaria.agent.Tests
       RCConfig.Instance.RSMLoginPassword = "pa55word";
 
       string message;
-      Assert.True(new NRMInterface(RemoteSupportPackage(dir)).InstallNRM(out message), message);
+      File.Copy(RemoteSupportPackage(dir), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RSM.zip"), true);
+      RemoteControlMainentance.Instance.Start();
       Assert.Contains("RSMWebServer|Remote Support Web Server|Running|", File.ReadAllText(Path.Combine(dir, "services.txt")));
       Assert.Contains("RSMWebHost, Version=", File.ReadAllText(Path.Combine(dir, "gac.txt")));
       string settingsPath = Path.Combine(Utility.ApplianceBaseDirectory, "..", "NRM", "RSMWeb", "RSMSettings.xml");

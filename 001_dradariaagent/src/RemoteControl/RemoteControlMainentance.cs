@@ -1,9 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.util;
 
 namespace RemoteControl
 {
@@ -15,6 +17,12 @@ namespace RemoteControl
     /// </summary>
     public class RemoteControlMainentance
     {
+        /// <summary>
+        /// The service the remote-support install registers, and its package.
+        /// </summary>
+        private const string RSMWebServiceName = "RSMWebServer";
+        private const string RSMPackage = "RSM.zip";
+
         private static readonly object instanceLock = new object();
         private static RemoteControlMainentance instance;
 
@@ -82,12 +90,20 @@ namespace RemoteControl
             }
         }
 
+        /// <summary>
+        /// While enabled, installs the remote-support service from its package beside the agent
+        /// program (RSM.zip) when it is not installed yet, the install writing its settings; an
+        /// installed service gets the settings and is restarted.
+        /// </summary>
         private void ApplyRSM()
         {
-            if (RCConfig.Instance.RSMEnabled && !NRMInterface.ApplyConfigAndServiceCheck())
+            if (!RCConfig.Instance.RSMEnabled)
             {
-                if (Logger.IsWarnEnabled) { Logger.Warn("RemoteControlMainentance: the remote support service could not be configured."); }
+                return;
             }
+            string message = null;
+            bool applied = ServiceUtil.ServiceExists(RSMWebServiceName) ? NRMInterface.ApplyConfigAndServiceCheck() : new NRMInterface(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, RSMPackage)).InstallNRM(out message);
+            if (!applied && Logger.IsWarnEnabled) { Logger.WarnFormat("RemoteControlMainentance: the remote support service could not be installed or configured. {0}", message); }
         }
 
         private void ApplyVNC()

@@ -350,19 +350,25 @@ namespace dradaria.agent.factory
             return new DTO_Request_Schedule[] { new DTO_Request_Schedule(type, cron, null) };
         }
 
+        /// <summary>
+        /// The job's properties go under their own keys and, as one table, under "Properties"
+        /// where the asset collectors read them.
+        /// </summary>
         private static DTORequest BuildAssetJobRequest(T_MMS_AssetJobTask job, string taskID, int applianceID, int intervalSeconds)
         {
-            Hashtable table = new Hashtable();
+            Hashtable properties = new Hashtable();
             if (job.Properties != null)
             {
                 foreach (T_KeyValuePair pair in job.Properties)
                 {
                     if (pair != null && pair.Key != null)
                     {
-                        table[pair.Key] = pair.Value;
+                        properties[pair.Key] = pair.Value;
                     }
                 }
             }
+            Hashtable table = new Hashtable(properties);
+            table[Keys.ASSET_DISCO_PROPERTY] = properties;
             table[KEY_JOB_NAME] = job.JobName;
             table[KEY_APPLIANCE_ID] = applianceID.ToString();
             table[KEY_ASSET_JOB] = job;
