@@ -74,8 +74,10 @@ namespace ManagementServer
         public void Handle(SoapCall call)
         {
             int sessionId = call.Arguments.ContainsKey("SessionID") ? call.Arg<int>("SessionID") : 0;
-            // Session 0 with an appliance id is the session-less form of the asset discovery calls.
+            // Session 0 is the session-less form of the asset discovery calls: they name the
+            // appliance, a submit names the asset job of an appliance.
             int appliance = sessionId == 0 && call.Arg<int>("ApplianceID") != 0 ? call.Arg<int>("ApplianceID")
+                : sessionId == 0 && call.Name == "AssetDiscoJobSubmit" ? this.ApplianceOfAssetJob(call.Arg<int>("jobID"))
                 : call.Arguments.ContainsKey("SessionID") ? this.ApplianceOfSession(sessionId) : 0;
             this.data.Log("ServerMMS {0} session={1} appliance={2}", call.Name, sessionId, appliance);
 
@@ -245,6 +247,19 @@ namespace ManagementServer
                 }
                 return appliance;
             }
+        }
+
+        private int ApplianceOfAssetJob(int jobId)
+        {
+            foreach (string folder in Directory.GetDirectories(Path.Combine(this.data.Root, "appliances")))
+            {
+                int appliance;
+                if (int.TryParse(Path.GetFileName(folder), out appliance) && Array.Exists(this.data.Read<T_MMS_AssetJobTask[]>(appliance, "assetjobs.xml") ?? new T_MMS_AssetJobTask[0], job => job.AssetJobID == jobId))
+                {
+                    return appliance;
+                }
+            }
+            throw new SoapFault("Server", SoapFault.InvalidSession + ": 0 for asset job " + jobId);
         }
 
         private string CloseSessions(int sessionId, int appliance, bool quitAll)
