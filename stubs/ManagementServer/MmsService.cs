@@ -118,10 +118,9 @@ namespace ManagementServer
                     call.Set("actiontask", this.data.ChangedSinceServed(appliance, "remediations.xml"));
                     call.Set("discoveryjob", this.data.ChangedSinceServed(appliance, "discoveryjobs.xml"));
                     call.Set("remoteexecutiontask", this.data.ChangedSinceServed(appliance, "remoteexecution.xml"));
-                    // The data folder holds no reload requests, action modules or discovery modules.
-                    call.Set("reload", false);
-                    call.Set("actionmodule", false);
-                    call.Set("discoverymodule", false);
+                    call.Set("reload", this.ChangedOnce(appliance, "applianceconfig.xml"));
+                    call.Set("actionmodule", this.ChangedOnce(appliance, "actionmodules.xml"));
+                    call.Set("discoverymodule", this.ChangedOnce(appliance, "discoverymodules.xml"));
                     break;
                 case "ModuleListAll":
                     call.Set("modules", this.data.Page<T_MMS_Module>(appliance, "modules.xml", false, 0, int.MaxValue));
@@ -217,7 +216,8 @@ namespace ManagementServer
                     call.Set("ComponentStatusUpdateResult", this.Stored(call, appliance, sessionId));
                     break;
                 case "ApplianceRestarted":
-                    call.Set("ApplianceRestartedResult", this.Stored(call, appliance, sessionId));
+                    this.Stored(call, appliance, sessionId);
+                    call.Set("ApplianceRestartedResult", "OK");
                     break;
                 case "QuarantinedItemsSubmit":
                     call.Set("QuarantinedItemsSubmitResult", this.Stored(call, appliance, sessionId));
@@ -260,6 +260,16 @@ namespace ManagementServer
                 closed.ForEach(id => this.sessions.Remove(id));
                 return "Closed sessions " + string.Join(",", closed.ConvertAll(id => id.ToString()).ToArray());
             }
+        }
+
+        /// <summary>
+        /// For the flags no list call serves: true for the first answer after an edit of the file.
+        /// </summary>
+        private bool ChangedOnce(int appliance, string fileName)
+        {
+            bool changed = this.data.ChangedSinceServed(appliance, fileName);
+            this.data.MarkServed(appliance, fileName);
+            return changed;
         }
 
         private string Stored(SoapCall call, int appliance, int sessionId)

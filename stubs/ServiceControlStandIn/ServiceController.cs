@@ -8,8 +8,8 @@
 // Status, StartMode and ServiceType hold enum names (Stopped, Automatic, Win32OwnProcess...);
 // DependsOn is a comma separated list of service names. Command is optional: the program Start
 // runs for the service (one that stays in the foreground, e.g. "mono-service --no-daemon x.exe").
-// Its process id is kept, Stop ends that process, and a service whose process has gone reads as
-// Stopped. Only the local machine is served.
+// Its process id is kept, Stop asks that process to end and returns, the service reads StopPending
+// until the process has gone and Stopped after. Only the local machine is served.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -230,7 +230,8 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Stops the services that depend on this one, then ends its process and marks it Stopped.
+        /// Stops the services that depend on this one, then asks its process to end and marks it
+        /// StopPending (Stopped at once when it has no process), as the service manager does.
         /// </summary>
         public void Stop()
         {
@@ -253,8 +254,10 @@ namespace System.ServiceProcess
                 r[F_STATUS] = ServiceControllerStatus.StopPending.ToString();
                 return true;
             });
-            EndProcess(ParsePid(record));
-            SetState(ServiceControllerStatus.Stopped, 0);
+            if (!EndProcess(ParsePid(record)))
+            {
+                SetState(ServiceControllerStatus.Stopped, 0);
+            }
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
@@ -558,26 +561,21 @@ namespace System.ServiceProcess
 
         /// <summary>
         /// Asks the process to terminate (SIGTERM, which service hosts answer with their stop
-        /// handling) and kills it if it is still there after 30 seconds.
+        /// handling) and leaves it the time its stop takes. False when there is no process to ask.
         /// </summary>
-        private static void EndProcess(int pid)
+        private static bool EndProcess(int pid)
         {
             if (pid <= 0 || !IsProcessAlive(pid))
             {
-                return;
+                return false;
             }
-            Process process = Process.GetProcessById(pid);
             ProcessStartInfo info = new ProcessStartInfo("kill", "-TERM " + pid);
             info.UseShellExecute = false;
             using (Process kill = Process.Start(info))
             {
                 kill.WaitForExit();
             }
-            if (!process.WaitForExit(30000))
-            {
-                process.Kill();
-                process.WaitForExit(5000);
-            }
+            return true;
         }
 
         #endregion

@@ -73,7 +73,9 @@ namespace dradaria.agent.Tests
     public void AutomationTaskWithFailingCredentialsRunsThePolicyAsSystemAndReportsItsOutput()
     {
       using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Powershell\1")) key.SetValue("Install", "1");
-      using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine")) key.SetValue("PowerShellVersion", "2.0");
+      // 003 reads "PowerShellVersion", 014 "PowershellVersion": one value on Windows, two in Mono's registry.
+      using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine"))
+        foreach (string name in new[] { "PowerShellVersion", "PowershellVersion" }) key.SetValue(name, "2.0");
       using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full")) key.SetValue("Install", 1, RegistryValueKind.DWord);
       string policyId = Guid.NewGuid().ToString();
       var server = PolicyTests.ServePolicy(_root, policyId, PolicyTests.SamplePolicy(policyId, "1.1.22.0", true));

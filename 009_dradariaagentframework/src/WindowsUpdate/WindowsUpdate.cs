@@ -215,10 +215,10 @@ namespace dradaria.agent.framework.WindowsUpdate
             _monMgr = new MonitorManager();
             _monMgr.InstallComplete += OnInstallComplete;
             // The monitor runs on its own thread from construction onward. It is started here and
-            // never stopped in this class.
+            // never stopped in this class; as a background thread it ends with the process.
             _monMgrThread = new Thread(_monMgr.StartMonitoring)
             {
-                Name = "MonitorManager"
+                Name = "MonitorManager", IsBackground = true
             };
             _monMgrThread.Start();
 

@@ -169,10 +169,10 @@ namespace dradaria.agent.framework.util {
         /// C:\Agent\bin\ gives C:\Agent\bin\..\persistence\ManagementTaskMaintenanceConfig.xml,
         /// which is C:\Agent\persistence\ManagementTaskMaintenanceConfig.xml.
         /// </summary>
-        private string managementTaskFilename = AppDomain.CurrentDomain.BaseDirectory + "..\\persistence\\ManagementTaskMaintenanceConfig.xml";
-        private string automationManagerTaskFilename = AppDomain.CurrentDomain.BaseDirectory + "..\\persistence\\AutomationManagerTasksMaintConfig.xml";
-        private string backupManagerTaskFilename = AppDomain.CurrentDomain.BaseDirectory + "..\\persistence\\BackupManagerTasksMaintConfig.xml";
-        private string windowsScheduledTaskFilename = AppDomain.CurrentDomain.BaseDirectory + "..\\persistence\\WindowsScheduledTasksMaintConfig.xml";
+        private string managementTaskFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\persistence\\ManagementTaskMaintenanceConfig.xml");
+        private string automationManagerTaskFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\persistence\\AutomationManagerTasksMaintConfig.xml");
+        private string backupManagerTaskFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\persistence\\BackupManagerTasksMaintConfig.xml");
+        private string windowsScheduledTaskFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\persistence\\WindowsScheduledTasksMaintConfig.xml");
 
 
         /// <summary>
@@ -198,8 +198,8 @@ namespace dradaria.agent.framework.util {
 
         /// <summary>
         /// Does nothing when the file already exists, so an existing file's records and permissions
-        /// are kept. Only a SecurityException from SetRule is caught here; any other exception from
-        /// it reaches the caller.
+        /// are kept. A SecurityException or PlatformNotSupportedException (no file access rules, as
+        /// on Mono) from SetRule is logged here; any other exception from it reaches the caller.
         /// </summary>
         private void CreateFileLocal(string IN_fileName, string rootElementName, AgentLog logger)
         {
@@ -225,7 +225,7 @@ namespace dradaria.agent.framework.util {
                     SetRule(IN_fileName, "Everyone", FileSystemRights.Read,
                                           AccessControlType.Allow);
                 }
-                catch (SecurityException se)
+                catch (Exception se) when (se is SecurityException || se is PlatformNotSupportedException)
                 {
                     logger.Error("ManagementTaskMaintenanceConfig: FileIOPermission failed", se);
                 }
@@ -404,7 +404,7 @@ namespace dradaria.agent.framework.util {
                                           AccessControlType.Allow);
                         }
                     }
-                    catch (SecurityException se)
+                    catch (Exception se) when (se is SecurityException || se is PlatformNotSupportedException)
                     {
                         logger.Error("ManagementTaskMaintenanceConfig:AddRecords FileIOPermission failed", se);
                     }
@@ -525,9 +525,10 @@ namespace dradaria.agent.framework.util {
 
                     doc.Save(backupManagerTaskFilename);
 
-                    // At this point the record is already on disk. Only a SecurityException is
-                    // caught here; any other exception from SetRule reaches the outer catch and
-                    // makes the method return false even though the save succeeded.
+                    // At this point the record is already on disk. Only a SecurityException or
+                    // PlatformNotSupportedException is caught here; any other exception from SetRule
+                    // reaches the outer catch and makes the method return false even though the
+                    // save succeeded.
                     try
                     {
                         if (fileNotExists)
@@ -536,7 +537,7 @@ namespace dradaria.agent.framework.util {
                                           AccessControlType.Allow);
                         }
                     }
-                    catch (SecurityException se)
+                    catch (Exception se) when (se is SecurityException || se is PlatformNotSupportedException)
                     {
                         logger.Error("AddBackupManagerTaskRecord: AddAutomationManagerTaskRecord FileIOPermission failed", se);
                     }
@@ -614,7 +615,7 @@ namespace dradaria.agent.framework.util {
                                           AccessControlType.Allow);
                         }
                     }
-                    catch (SecurityException se)
+                    catch (Exception se) when (se is SecurityException || se is PlatformNotSupportedException)
                     {
                         // Unlike most other methods here, this one tolerates a null logger in its
                         // error paths.
@@ -708,7 +709,7 @@ namespace dradaria.agent.framework.util {
                                           AccessControlType.Allow);
                         }
                     }
-                    catch (SecurityException se)
+                    catch (Exception se) when (se is SecurityException || se is PlatformNotSupportedException)
                     {
                         logger.Error("AutomationManagerTaskMaintenanceConfig: AddAutomationManagerTaskRecord FileIOPermission failed", se);
                     }
