@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Soap;
+using System.Text.RegularExpressions;
 using System.Threading;
 using dradaria.agent.controller;
 using dradaria.agent.factory;
@@ -58,17 +59,8 @@ namespace dradaria.agent.Tests
     [Fact]
     public void AgentServiceRunsTheServersScanTaskThroughItsModuleAndSaysSessionQuitOnStop()
     {
-      string here = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(_dir, "server"), root = Path.Combine(_dir, "agent");
-      CopyFiles(Path.Combine(here, "SampleData"), data, SearchOption.AllDirectories);
-      CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
-      CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
-      Directory.CreateDirectory(Path.Combine(root, "persistence"));
       int port = ManagementServerTests.FreePort();
-      string config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
-      File.WriteAllText(Path.Combine(config, "ServerConfig.xml"), "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol></ServerConfig>");
-      File.WriteAllText(Path.Combine(config, "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>agent</DeployType><IsManaged>true</IsManaged></ApplianceConfig>");
-      File.WriteAllText(Path.Combine(config, "log4net.config"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"../log/agent.log\" />"
-        + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%date %-5level %logger - %message%newline\" /></layout></appender><root><level value=\"DEBUG\" /><appender-ref ref=\"f\" /></root></log4net>");
+      string data = Path.Combine(_dir, "server"), root = LayOutAgent(port);
       string received = Path.Combine(data, "appliances", "1001", "received"), submission = null;
       StandInServer server = new StandInServer(port, data);
       server.Start();
@@ -102,6 +94,25 @@ namespace dradaria.agent.Tests
       Assert.Contains("ServerMMS SessionQuit", calls.Substring(calls.LastIndexOf("ServerMMS TaskSubmit1", StringComparison.Ordinal)));
     }
 
+    /// <summary>
+    /// The agent under _dir\agent (bin, modules, config for the stand-in on the port) and the
+    /// stand-in's sample data under _dir\server; returns the agent folder.
+    /// </summary>
+    private string LayOutAgent(int port)
+    {
+      string here = AppDomain.CurrentDomain.BaseDirectory, root = Path.Combine(_dir, "agent");
+      CopyFiles(Path.Combine(here, "SampleData"), Path.Combine(_dir, "server"), SearchOption.AllDirectories);
+      CopyFiles(here, Path.Combine(root, "bin"), SearchOption.TopDirectoryOnly);
+      CopyFiles(Path.Combine(here, "..", "modules"), Path.Combine(root, "modules"), SearchOption.TopDirectoryOnly);
+      Directory.CreateDirectory(Path.Combine(root, "persistence"));
+      string config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
+      File.WriteAllText(Path.Combine(config, "ServerConfig.xml"), "<ServerConfig><ServerIP>127.0.0.1</ServerIP><Port>" + port + "</Port><Protocol>http</Protocol></ServerConfig>");
+      File.WriteAllText(Path.Combine(config, "ApplianceConfig.xml"), "<ApplianceConfig><ApplianceID>1001</ApplianceID><DeployType>agent</DeployType><IsManaged>true</IsManaged></ApplianceConfig>");
+      File.WriteAllText(Path.Combine(config, "log4net.config"), "<log4net><appender name=\"f\" type=\"log4net.Appender.FileAppender\"><file value=\"../log/agent.log\" />"
+        + "<layout type=\"log4net.Layout.PatternLayout\"><conversionPattern value=\"%date %-5level %logger - %message%newline\" /></layout></appender><root><level value=\"DEBUG\" /><appender-ref ref=\"f\" /></root></log4net>");
+      return root;
+    }
+
     private static void CopyFiles(string source, string target, SearchOption depth)
     {
       source = Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar);
@@ -113,11 +124,19 @@ namespace dradaria.agent.Tests
       }
     }
 
+    /// <summary>
+    /// The agent runs as a service (mono-service, as the README starts it) that the maintenance
+    /// service stops, swaps a module file of and starts again; its stop takes over 30 seconds.
+    /// </summary>
     [Fact]
-    public void MaintenanceServiceSwapsTheModuleFilesOfASharedRequest()
+    public void MaintenanceServiceSwapsTheModuleFilesOfASharedRequestAndBringsTheAgentBack()
     {
+      int port = ManagementServerTests.FreePort();
+      string root = LayOutAgent(port), calls = Path.Combine(_dir, "server", "calls.log");
+      File.WriteAllText(Path.Combine(_dir, "services.txt"), "Windows Agent Service||Stopped|Automatic|Win32OwnProcess||0|mono-service --no-daemon -l:"
+        + Path.Combine(root, "agent.lock") + " -d:" + Path.Combine(root, "bin") + " " + Path.Combine(root, "bin", "agent.exe") + "\n");
       string staging = Directory.CreateDirectory(Path.Combine(_dir, "upgrade")).FullName;
-      string modules = Directory.CreateDirectory(Path.Combine(_dir, "modules")).FullName;
+      string modules = Path.Combine(root, "modules");
       File.WriteAllText(Path.Combine(staging, "X.dll"), "new");
       File.WriteAllText(Path.Combine(modules, "X.dll"), "old");
       var request = new Hashtable
@@ -138,11 +157,69 @@ namespace dradaria.agent.Tests
       }
       Assert.True(info.Validate());
       Assert.Equal(new[] { "Windows Agent Service" }, info.RestartServiceArray);
-      Worker.UpdateModuleDlls(info);
+      StandInServer server = new StandInServer(port, Path.Combine(_dir, "server"));
+      server.Start();
+      try
+      {
+        void WaitForHellos(int count)
+        {
+          for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(500))
+            if (File.Exists(calls) && Regex.Matches(File.ReadAllText(calls), "SessionHello").Count >= count) return;
+        }
+        Worker.StartService(info.RestartServiceArray);
+        WaitForHellos(1);
+        Worker.StopService(info.RestartServiceArray);
+        Worker.UpdateModuleDlls(info);
+        Worker.StartService(info.RestartServiceArray);
+        WaitForHellos(2);
+      }
+      finally
+      {
+        if (new System.ServiceProcess.ServiceController("Windows Agent Service").Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+          Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(_dir, "services.txt")).Split('|')[6])).Kill();
+        server.Stop();
+      }
 
+      Assert.Matches("(?s)SessionHello.*SessionQuit.*SessionHello", File.ReadAllText(calls));
       Assert.Equal("new", File.ReadAllText(Path.Combine(modules, "X.dll")));
       Assert.False(File.Exists(Path.Combine(staging, "X.dll")));
       Assert.False(new UpdateInfo(new Hashtable { { Keys.UPGRADE_SOURCEDIRECTORY, staging }, { Keys.UPGRADE_DESTDIRECTORY, modules } }, xml).Validate());
+    }
+
+    /// <summary>
+    /// An automation task's record, written while the agent runs, is read at its next start: each
+    /// run is an application domain whose base folder has no trailing separator, as under mono-service.
+    /// </summary>
+    [Fact]
+    public void AutomationTaskRecordWrittenBeforeAStopIsReadAtTheNextStart()
+    {
+      string root = LayOutAgent(ManagementServerTests.FreePort());
+      InAgentDomain(root, () => ManagementTaskMaintenanceConfig.Instance.AddAutomationManagerTaskRecord(new ManagementTaskMaintenanceConfig.AutomationManagerTaskStatusInfo
+      {
+        RemoteExecutionID = 7001, AutomationManagerTaskID = "policy", AutomationManagerTaskInstanceID = "run-1", ResultsOutputLimitSize = "2000",
+        ResultsOutputFileUncompressedLimitSize = "0", ProvidedCredsFailed = "False", UserName = "", DeviceURI = "127.0.0.1"
+      }, AgentLog.GetLogger(AgentLog.LoggerType.AGENT)));
+
+      Assert.Equal(new[] { 7001 }, InAgentDomain(root, () => AppDomain.CurrentDomain.SetData("result", ManagementTaskMaintenanceConfig.Instance
+        .GetAutomationManagerTaskRecords(AgentLog.GetLogger(AgentLog.LoggerType.AGENT)).Cast<ManagementTaskMaintenanceConfig.ProcessStatusInfo>().Select(r => r.RemoteExecutionID).ToArray())));
+      Assert.Contains("<RemoteExecutionID>7001</RemoteExecutionID>", File.ReadAllText(Path.Combine(root, "persistence", "AutomationManagerTasksMaintConfig.xml")));
+    }
+
+    /// <summary>
+    /// Runs the call in a domain on the agent's bin folder and returns what it set as "result".
+    /// </summary>
+    private static object InAgentDomain(string root, CrossAppDomainDelegate call)
+    {
+      AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = Path.Combine(root, "bin") });
+      try
+      {
+        domain.DoCallBack(call);
+        return domain.GetData("result");
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+      }
     }
 
     [Fact]
