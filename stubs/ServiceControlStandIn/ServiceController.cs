@@ -230,8 +230,9 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Stops the services that depend on this one, then asks its process to end and marks it
-        /// StopPending (Stopped at once when it has no process), as the service manager does.
+        /// Stops the services that depend on this one (waiting up to 30 seconds for each, as .NET
+        /// does), then asks its process to end and marks it StopPending (Stopped at once when it
+        /// has no process), as the service manager does.
         /// </summary>
         public void Stop()
         {
@@ -246,6 +247,7 @@ namespace System.ServiceProcess
                 if (dependent.Status != ServiceControllerStatus.Stopped)
                 {
                     dependent.Stop();
+                    dependent.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
             }
 
