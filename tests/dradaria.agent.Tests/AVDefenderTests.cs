@@ -88,14 +88,23 @@ namespace dradaria.agent.Tests
       return file;
     }
 
+    /// <summary>
+    /// A signature folder (returned) and a scan folder holding bad.txt, which matches it.
+    /// </summary>
+    private string WriteSignaturesAndInfectedFile(out string scan)
+    {
+      string sigs = Directory.CreateDirectory(Path.Combine(_root, "sigs")).FullName;
+      scan = Directory.CreateDirectory(Path.Combine(_root, "scan")).FullName;
+      File.WriteAllText(Path.Combine(sigs, "main.sig"), "AVD-TEST-SIGNATURE-0815\n");
+      File.WriteAllText(Path.Combine(scan, "bad.txt"), "payload AVD-TEST-SIGNATURE-0815 here");
+      return sigs;
+    }
+
     [Fact]
     public void BridgeServesTheAgentOverIpc()
     {
       string exe = InstallBridge();
-      string sigs = Directory.CreateDirectory(Path.Combine(_root, "sigs")).FullName;
-      string scan = Directory.CreateDirectory(Path.Combine(_root, "scan")).FullName;
-      File.WriteAllText(Path.Combine(sigs, "main.sig"), "AVD-TEST-SIGNATURE-0815\n");
-      File.WriteAllText(Path.Combine(scan, "bad.txt"), "payload AVD-TEST-SIGNATURE-0815 here");
+      string scan, sigs = WriteSignaturesAndInfectedFile(out scan);
       File.WriteAllText(Path.Combine(scan, "good.txt"), "clean");
       string policy = WritePolicy(JsonConvert.SerializeObject(new
       {
@@ -170,10 +179,7 @@ namespace dradaria.agent.Tests
     public void ServersProfileBecomesTheBridgesPolicyAndService901ReportsItsEventsOnceAndTheBridgeDown()
     {
       string exe = InstallBridge();
-      string sigs = Directory.CreateDirectory(Path.Combine(_root, "sigs")).FullName;
-      string scan = Directory.CreateDirectory(Path.Combine(_root, "scan")).FullName;
-      File.WriteAllText(Path.Combine(sigs, "main.sig"), "AVD-TEST-SIGNATURE-0815\n");
-      File.WriteAllText(Path.Combine(scan, "bad.txt"), "payload AVD-TEST-SIGNATURE-0815 here");
+      string scan, sigs = WriteSignaturesAndInfectedFile(out scan);
       string policy = JsonConvert.SerializeObject(new { name = "EndpointSettings", update = new { source = sigs }, scan = new { name = "Quick Scan", paths = new[] { scan } } });
 
       Process bridgeProcess = RunBridge(exe, "Agent Managed");
