@@ -18,8 +18,9 @@ namespace dradaria.agent.AVDefenderMaintenance
 	/// Agent side of the AV Defender bridge. Keeps the bridge program running and asks it over
 	/// IPC, every check interval, for the events the AV events service submits; when any are
 	/// waiting it raises NewEventItemAvailable, on which the task handler runs that service at once.
-	/// It also hands the server's AV Defender profile and update server to AVDefenderConfig and on
-	/// to the bridge.
+	/// It also hands the server's AV Defender profile and update server to AVDefenderConfig and,
+	/// while started for the installed product, on to the bridge; ones that came before the start
+	/// are handed on once it starts.
 	/// </summary>
 	public class AVDefenderTasksManager
 	{
@@ -40,7 +41,16 @@ namespace dradaria.agent.AVDefenderMaintenance
 		private readonly object newEventItemLock = new object();
 		private bool newEventItemAvailable;
 		private IAvDefenderEvents bridge;
-		private bool managed = true;
+		private bool managed;
+		/// <summary>
+		/// The thread running Start; the bridge is started and given configs only while it runs.
+		/// </summary>
+		private Thread runner;
+		/// <summary>
+		/// The last profile and update server configs that came while no tasks manager ran.
+		/// </summary>
+		private T_Config[] waitingProfile;
+		private T_Config[] waitingUpdateServer;
 
 		private AVDefenderTasksManager()
 		{
@@ -67,10 +77,12 @@ namespace dradaria.agent.AVDefenderMaintenance
 		{
 			if (logger.IsInfoEnabled) logger.InfoFormat("AV Defender tasks manager started. Managed: {0}", managed);
 			this.managed = managed;
+			runner = Thread.CurrentThread;
 			while (true)
 			{
 				try
 				{
+					HandOnWaitingConfigs();
 					CheckForEvents();
 				}
 				catch (ThreadAbortException)
@@ -88,7 +100,7 @@ namespace dradaria.agent.AVDefenderMaintenance
 		/// <summary>
 		/// Stores the AV Defender profile (keys Profile, ProfileName, DefaultProfileSettings; the
 		/// profile's first value is the policy) and the scan schedule in AVDefenderConfig, then has
-		/// the bridge apply the profile as policy.
+		/// the bridge apply the profile as policy once the tasks manager runs.
 		/// </summary>
 		public void ApplyProfile(T_Config[] configData)
 		{
@@ -102,6 +114,10 @@ namespace dradaria.agent.AVDefenderMaintenance
 			config.EndTimeDurationHours = int.Parse(Value(configData, "EndTimeDurationHours") ?? config.EndTimeDurationHours.ToString());
 			config.IsProfileApplied = false;
 			config.Save();
+			if (KeptForStart(ref waitingProfile, configData, "profile"))
+			{
+				return;
+			}
 			if (config.TConfigProfile == null || config.TConfigProfileName == null || !config.EnableProfileApply)
 			{
 				if (logger.IsInfoEnabled) logger.Info("AV Defender profile is not applied: no profile and name, or profile apply is off.");
@@ -122,7 +138,7 @@ namespace dradaria.agent.AVDefenderMaintenance
 		/// <summary>
 		/// Stores the update server settings (keys UpdateServer, AllowExternalUpdateServer,
 		/// ProxyServer, ProxyPort, ProxyUser, ProxyPassword) in AVDefenderConfig and hands a given
-		/// update server to the bridge as the engine's server address.
+		/// update server to the bridge as the engine's server address once the tasks manager runs.
 		/// </summary>
 		public void ApplyUpdateServer(T_Config[] configData)
 		{
@@ -134,12 +150,39 @@ namespace dradaria.agent.AVDefenderMaintenance
 			config.ProxyUser = Value(configData, "ProxyUser") ?? config.ProxyUser;
 			config.ProxyPassword = Value(configData, "ProxyPassword") ?? config.ProxyPassword;
 			config.Save();
+			if (KeptForStart(ref waitingUpdateServer, configData, "update server"))
+			{
+				return;
+			}
 			if (Value(configData, "UpdateServer") != null)
 			{
 				AVDefenderRequestWorkItem workItem = NewWorkItem("SET_SERVER_ADDRESS");
 				workItem.JsonString = config.ExternalUpdateServerLocation;
 				Check(ConnectToBridge().SetServerAddress(workItem), "set update server " + workItem.JsonString);
 			}
+		}
+
+		/// <summary>
+		/// True while no tasks manager runs: the config then waits for Start to hand it on.
+		/// </summary>
+		private bool KeptForStart(ref T_Config[] waiting, T_Config[] configData, string what)
+		{
+			Thread started = runner;
+			bool keep = started == null || !started.IsAlive;
+			waiting = keep ? configData : null;
+			if (keep && logger.IsInfoEnabled) logger.InfoFormat("AV Defender {0} stored; the bridge gets it once the tasks manager starts for the installed product.", what);
+			return keep;
+		}
+
+		/// <summary>
+		/// Hands the profile and update server that came before the start to the bridge.
+		/// </summary>
+		private void HandOnWaitingConfigs()
+		{
+			T_Config[] profile = Interlocked.Exchange(ref waitingProfile, null);
+			if (profile != null) ApplyProfile(profile);
+			T_Config[] updateServer = Interlocked.Exchange(ref waitingUpdateServer, null);
+			if (updateServer != null) ApplyUpdateServer(updateServer);
 		}
 
 		private void Check(ServerWorkResult result, string what)

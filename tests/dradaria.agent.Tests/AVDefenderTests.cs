@@ -76,6 +76,18 @@ namespace dradaria.agent.Tests
       Assert.True(bridgeProcess.WaitForExit(20000));
     }
 
+    /// <summary>
+    /// The processes whose command line, its arguments joined by spaces, holds the given text.
+    /// </summary>
+    private static Process[] ProcessesRunning(string commandLine)
+    {
+      return Directory.GetDirectories("/proc").Where(dir =>
+      {
+        try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ').Contains(commandLine); }
+        catch (IOException) { return false; }
+      }).Select(dir => Process.GetProcessById(int.Parse(Path.GetFileName(dir)))).ToArray();
+    }
+
     private static AVDefenderRequestWorkItem Request(string type)
     {
       return new AVDefenderRequestWorkItem { CommunicationKey = AVDefenderConstants.COMMUNICATION_KEY, Type = type, LogLevel = 5 };
@@ -176,17 +188,28 @@ namespace dradaria.agent.Tests
     }
 
     [Fact]
-    public void ServersProfileBecomesTheBridgesPolicyAndService901ReportsItsEventsOnceAndTheBridgeDown()
+    public void ServersProfileWaitsForTheInstalledProductThenBecomesTheBridgesPolicyAndService901ReportsItsEventsOnceAndTheBridgeDown()
     {
-      string exe = InstallBridge();
+      string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AVDefenderBridge.exe");
       string scan, sigs = WriteSignaturesAndInfectedFile(out scan);
       string policy = JsonConvert.SerializeObject(new { name = "EndpointSettings", update = new { source = sigs }, scan = new { name = "Quick Scan", paths = new[] { scan } } });
-
-      Process bridgeProcess = RunBridge(exe, "Agent Managed");
+      var tasksManager = new Thread(() => AVDefenderTasksManager.Instance.Start(true)) { IsBackground = true };
       try
       {
-        var bridge = WaitForBridge();
         AVDefenderTasksManager.Instance.ApplyProfile(new[] { new T_Config { key1 = "ProfileName", values = new[] { "EndpointSettings" } }, new T_Config { key1 = "Profile", values = new[] { policy } } });
+        AVDefenderTasksManager.Instance.ApplyUpdateServer(new[] { new T_Config { key1 = "UpdateServer", values = new[] { sigs } } });
+        Assert.Equal(policy, AVDefenderConfig.Instance.TConfigProfile.values[0]);
+        Assert.False(AVDefenderConfig.Instance.IsProfileApplied);
+        Assert.Empty(ProcessesRunning(exe));
+
+        tasksManager.Start();
+        var bridge = WaitForBridge();
+        Process bridgeProcess = Assert.Single(ProcessesRunning(exe + " Agent Managed"));
+        for (int i = 0; bridge.GetServerAddress(Request("SERVER_ADDRESS")).WorkResultDataAsJSONString != sigs; i++)
+        {
+          Assert.True(i < 120, "The stored update server did not reach the bridge.");
+          Thread.Sleep(500);
+        }
         var appliedPolicy = Request("APPLIED_POLICY");
         appliedPolicy.StringToBeMachedInBitdefenderEvent = "EndpointSettings";
         Assert.Equal(policy, bridge.GetAppliedPolicy(appliedPolicy).WorkResultDataAsJSONString);
@@ -200,14 +223,20 @@ namespace dradaria.agent.Tests
         Assert.Contains(events[2].Cooked, c => c.CookedData.StartsWith("Scanned: 1, infected: 1"));
         Assert.Empty(service.Execute(new DTORequest(task)).getVeritasDiscoJobResult());
 
+        tasksManager.Abort();
+        Assert.True(tasksManager.Join(20000));
         ExitBridge(bridge, bridgeProcess);
         Assert.StartsWith("201 ", service.Execute(new DTORequest(task)).getErrorMessage());
       }
       finally
       {
-        if (!bridgeProcess.HasExited)
+        if (tasksManager.IsAlive)
+          tasksManager.Abort();
+        foreach (Process bridgeProcess in ProcessesRunning(exe))
           bridgeProcess.Kill();
-        File.Delete(Path.Combine(AVDefenderIOUtil.Instance.AVDefenderPoliciesDirectory(), "EndpointSettings.json"));
+        foreach (string state in new[] { AVDefenderIOUtil.Instance.AVDefenderEventsDirectory(), AVDefenderIOUtil.Instance.AVDefenderPoliciesDirectory(), AVDefenderIOUtil.Instance.AVDefenderAppliedPolicy(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EpagEngine") })
+          if (Directory.Exists(state))
+            Directory.Delete(state, true);
       }
     }
 
