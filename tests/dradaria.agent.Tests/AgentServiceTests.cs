@@ -1,15 +1,20 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Soap;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using dradaria.agent.controller;
 using dradaria.agent.factory;
 using dradaria.agent.framework;
+using dradaria.agent.framework.amt;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.UpdateClient;
@@ -161,7 +166,7 @@ namespace dradaria.agent.Tests
       {
         string copy = Path.Combine(target, file.Substring(source.Length + 1));
         Directory.CreateDirectory(Path.GetDirectoryName(copy));
-        File.Copy(file, copy);
+        File.Copy(file, copy, true);
       }
     }
 
@@ -261,6 +266,46 @@ namespace dradaria.agent.Tests
       {
         AppDomain.Unload(domain);
       }
+    }
+
+    /// <summary>
+    /// An endpoint agent with the AMT account set registers with the engine's watchdog (the
+    /// stand-in, heartbeat time 21 s: the agent beats every second), beats with rising sequence
+    /// numbers and keeps its config block in the engine's data storage.
+    /// </summary>
+    [Fact]
+    public void EndpointAgentRegistersWithTheEngineWatchdogBeatsAndKeepsItsConfigInTheEngineStorage()
+    {
+      string root = Path.Combine(_dir, "agent"), store = Path.Combine(_dir, "amt-storage.xml"), description;
+      Assert.False(AMTConstants.IsAMTEnabled("127.0.0.1", out description), description);
+      int port = ManagementServerTests.FreePort();
+      LayOutAgent(root, port, "EndpointAgent");
+      InAgentDomain(root, () => { CredentialsConfig.Instance.AMTUserName = "admin"; CredentialsConfig.Instance.AMTPassword = "secret"; CredentialsConfig.Instance.Save(); });
+      List<string> engine = new List<string>();
+      Environment.SetEnvironmentVariable("AMT_STANDIN_STORE", store);
+      using (Process watchdog = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AmtWatchdogStandIn.exe") + " admin secret 21")
+        { UseShellExecute = false, RedirectStandardOutput = true }))
+      {
+        watchdog.OutputDataReceived += (sender, line) => { lock (engine) engine.Add(line.Data ?? string.Empty); };
+        watchdog.BeginOutputReadLine();
+        try
+        {
+          RunAgent(root, port, "EndpointAgent", () => { lock (engine) return engine.Count(l => l.Contains("AgentWatchdogHeartbeat")) >= 3; });
+        }
+        finally
+        {
+          Environment.SetEnvironmentVariable("AMT_STANDIN_STORE", null);
+          watchdog.Kill();
+          watchdog.WaitForExit();
+        }
+      }
+
+      Assert.Contains("AMT Agent Watchdog successfully registered.", File.ReadAllText(Path.Combine(root, "log", "agent.log")));
+      long first = long.Parse(engine.Select(l => Regex.Match(l, @"AgentWatchdogRegister .* session sequence number (\d+)")).First(m => m.Success).Groups[1].Value);
+      var beats = engine.Select(l => Regex.Match(l, @"AgentWatchdogHeartbeat .*: sequence number (\d+), ([\d.]+) s after")).Where(m => m.Success).Take(3).ToList();
+      Assert.Equal(new[] { first, first + 1, first + 2 }, beats.Select(m => long.Parse(m.Groups[1].Value)));
+      Assert.All(beats.Skip(1), m => Assert.InRange(double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), 0.5, 21));
+      Assert.Contains("ApplianceID=1001", Encoding.ASCII.GetString(Convert.FromBase64String(XDocument.Load(store).Descendants("Data").Single().Value)));
     }
 
     [Fact]

@@ -1107,6 +1107,7 @@ namespace dradaria.agent.controller
 
                 if (m_AMTAgentPresenceManager.Intialize(host,amtuser,amtpasswd,out description))
                 {
+                    Logger.Info(description);
 
                     //Start a heartbeat
                     m_AMTAgentPresenceManager.SendHeartBeat(out description);
