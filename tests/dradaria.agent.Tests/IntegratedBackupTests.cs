@@ -235,7 +235,7 @@ namespace dradaria.agent.Tests
       Assert.False(File.Exists(Path.Combine(IntegratedBackupDownloadValidator.GetIntegratedBackupDir(), IntegratedBackupClient.InstallerZIPFileName)));
     }
 
-    private static void Write<T>(string path, T value)
+    internal static void Write<T>(string path, T value)
     {
       Directory.CreateDirectory(Path.GetDirectoryName(path));
       using (var stream = File.Create(path))

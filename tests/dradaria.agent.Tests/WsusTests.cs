@@ -1,16 +1,18 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
+using dradaria.agent.controller;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using ManagementServer;
-using WSUSManager;
 using WSUSModule;
 using Xunit;
 
@@ -19,7 +21,8 @@ namespace dradaria.agent.Tests
   /// <summary>
   /// One agent, in its own application domain, with an update server data file beside its
   /// binaries and the management server stand-in behind ServerProxy. The server's WSUS settings,
-  /// group layout and approval list go in through WSUSConfigManager; the command manager's first
+  /// group layout and approval list come from the stand-in through the agent's config dispatch
+  /// (TaskHandler), which hands them to WSUSConfigManager; the command manager's first
   /// tick (a minute after the settings enable it) runs the commands; the cleanup task runs after.
   /// </summary>
   public class WsusTests : IClassFixture<WsusTests.Scenario>
@@ -46,23 +49,33 @@ namespace dradaria.agent.Tests
       }
 
       /// <summary>
-      /// The three WSUS configurations, shaped as the server sends them.
+      /// The three WSUS configurations, shaped as the server sends them, put into the stand-in's
+      /// config folder and fetched and handed on by the agent's config dispatch, server config first.
       /// </summary>
-      public void ReceiveConfig()
+      public void ReceiveConfig(string configFolder)
       {
-        ServerProxy.Instance.CheckConfig();
-        WSUSConfigManager.GenerateWSUSServerConfig(new[] { new T_Config { key1 = "WSUSServer", complexValues = new[] {
+        IntegratedBackupTests.Write(Path.Combine(configFolder, "WSUSServerConfig.xml"), new[] { new T_Config { key1 = "WSUSServer", complexValues = new[] {
           Item("url", null, "http://127.0.0.1:8530"), Item("port", null, "8530"),
           Item("SupportedProducts", null, P1 + ",off", P2 + ",on"), Item("UpdateClassifications", null, C1 + ",on"),
           Item("UpdateLanguages", null, "de,on"), Item("FirstSyncStartTime", null, "03:00:00"), Item("NoOfSynsPerDay", null, "4"),
           Item("DownloadFromMicrosoftUpdate", null, "false"), Item("DownloadExpressPackages", null, "true"), Item("Enabled", null, "true") } } });
-        WSUSConfigManager.GenerateWSUSGrpConfig(new[] { Node("SYSTEM", "System",
+        IntegratedBackupTests.Write(Path.Combine(configFolder, "WSUSGroupConfig.xml"), new[] { Node("SYSTEM", "System",
           Node("computergroup_SO", "So1", Node("computergroup_CUSTOMER", "Acme",
             Node("computergroup_FOLDER", "Servers", Node("computer", "pc-1")), Node("computer", "pc-2")))) });
-        WSUSConfigManager.SubmitPatchApprovals(new[] { new T_Config { key1 = "WSUSPatchApproval", complexValues = new[] {
+        IntegratedBackupTests.Write(Path.Combine(configFolder, "WSUSPatchApproval.xml"), new[] { new T_Config { key1 = "WSUSPatchApproval", complexValues = new[] {
           new T_Config { key1 = U1, complexValues = new[] { Item("Acme", "Servers", "Install", "2030-01-02 03:04:05") } },
           new T_Config { key1 = U2, complexValues = new[] { Item("Acme", null, "Uninstall"), Item("Nobody", null, "Install") } },
           Item(U5, null, "Declined") } } });
+        ServerProxy.Instance.CheckConfig();
+        var handler = new TaskHandler(null);
+        MethodInfo dispatch = typeof(TaskHandler).GetMethod("ProcessConfigType", BindingFlags.NonPublic | BindingFlags.Instance);
+        Type configType = dispatch.GetParameters()[0].ParameterType;
+        EventInfo updated = typeof(TaskHandler).GetEvent("ConfigUpdated", BindingFlags.NonPublic | BindingFlags.Instance);
+        updated.GetAddMethod(true).Invoke(handler, new object[] { Delegate.CreateDelegate(updated.EventHandlerType, Activator.CreateInstance(typeof(List<>).MakeGenericType(configType)), "Add") });
+        foreach (string type in new[] { "WSUSServerConfig", "WSUSGroupConfig", "WSUSPatchApproval" })
+        {
+          dispatch.Invoke(handler, new[] { Enum.Parse(configType, type) });
+        }
       }
 
       public void Cleanup(int taskId)
@@ -132,7 +145,7 @@ namespace dradaria.agent.Tests
 
         domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = bin });
         Agent = (AgentSide)domain.CreateInstanceAndUnwrap(typeof(AgentSide).Assembly.FullName, typeof(AgentSide).FullName);
-        Agent.ReceiveConfig();
+        Agent.ReceiveConfig(Path.Combine(DataFolder, "appliances", "1001", "config"));
         // The first tick comes a minute after the settings enabled the manager; it ends with the
         // needed-patches submission, which waits for the group layout.
         DateTime limit = DateTime.Now.AddMinutes(3);

@@ -48,6 +48,8 @@ namespace dradaria.agent.controller
             Patch,
             AVDUpdateServer,
             AVDefender,
+            WSUSServerConfig,
+            WSUSGroupConfig,
             WSUSPatchApproval,
 			ApplianceID
 		};

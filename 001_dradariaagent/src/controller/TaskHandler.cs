@@ -256,6 +256,10 @@ namespace dradaria.agent.controller
                 {
                     DealWithIntegratedBackupMaintenaceConfig(configData);
                 }
+                else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSServerConfig)
+                    WSUSManager.WSUSConfigManager.GenerateWSUSServerConfig(configData);
+                else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSGroupConfig)
+                    WSUSManager.WSUSConfigManager.GenerateWSUSGrpConfig(configData);
                 else if (nextConfigType == CheckConfigAdapter.ConfigType.WSUSPatchApproval)
                     WSUSManager.WSUSConfigManager.SubmitPatchApprovals(configData);
                 else if (nextConfigType == CheckConfigAdapter.ConfigType.AV1Protection || nextConfigType == CheckConfigAdapter.ConfigType.AVDefender)
