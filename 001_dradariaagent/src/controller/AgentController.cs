@@ -1271,11 +1271,11 @@ namespace dradaria.agent.controller
                 SharedObjects.instance.taskThreadPool = taskThreadPool;
                 SharedObjects.instance.remoteTaskThreadPool = remotetaskThreadPool;
 
-                // get World SID
+                // get Administrators SID
                 SecurityIdentifier sid = new SecurityIdentifier(
-                            WellKnownSidType.WorldSid, null);
+                            WellKnownSidType.BuiltinAdministratorsSid, null);
 
-                // get localized World group name
+                // get localized Administrators group name
                 string WorldName = ((NTAccount)sid.Translate(typeof(NTAccount))).ToString();
 
                 System.Collections.IDictionary prop = new System.Collections.Hashtable();
