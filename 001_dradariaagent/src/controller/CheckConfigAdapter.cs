@@ -486,6 +486,8 @@ namespace dradaria.agent.controller
                         {
                             backupManagerServiceFound = true;
 
+                            EvaluateBackupManagerProperties(checkConfig.properties);
+
                             /* let's figure out if we have to enable or disable the service. enabled/disabled setting is separate from the version signature of a ConfigType */
                             bool enabledOrDisabledServiceRequestFound = false;
                             
