@@ -384,7 +384,7 @@ namespace dradaria.agent.controller {
             qListener.NewTriggerReceived +=new QJobListener.NewTriggerReceivedEventHandler(UpdateFromQTrigger);
             logger.WarnFormat("StartQuartzScheduler: RemoteTaskHandlerStartDelayMinutes = {0}", ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes);
             if (ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes > 0) {
-                int millisecondsToWaitInSteps = ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes * 1000 - 10000;
+                int millisecondsToWaitInSteps = ApplianceConfig.Instance.RemoteTaskHandlerStartDelayMinutes * 60000 - 10000;
                 int waitStep = 10000;
                 // Break up the waiting time into shorter steps so we can shutdown faster if we are starting up but then quickly stopped.
                 for (int milliSecondsWaited = millisecondsToWaitInSteps; (milliSecondsWaited > 0) && !mIsStopping; milliSecondsWaited -= waitStep) {
