@@ -57,13 +57,13 @@ namespace dradaria.agent.UpdateClient
 			{
 				foreach (FileInfo fileInfo in files)
 				{
+					if (string.Compare(fileInfo.Extension,".xml", true) != 0)
+					{
+						continue;
+					}
+
 					try
 					{
-						if (string.Compare(fileInfo.Extension,".xml") != 0)
-						{
-							continue;
-						}
-
 						FileStream fs = new FileStream(fileInfo.FullName, FileMode.Open);
 						using (fs)
 						{
