@@ -391,6 +391,7 @@ namespace AutomationManager
             {
                 int status;
                 status = agentImpl.Shutdown();
+                initialized = false;
 
                 if (status != 0)
                 {
@@ -847,7 +848,7 @@ namespace AutomationManager
                 if (String.IsNullOrEmpty(regError) && flag == 1)
                 {
                     isFull = false; //explicitly stating
-                    isInstalled = false;
+                    isInstalled = true;
                 }                
             }
 
