@@ -329,6 +329,7 @@ namespace dradaria.agent.AVDefenderMaintenance.ScanManagement
 				Totalinfected += TS.infected;
 				DisInfectedScannedItems += TS.disinfected;
 				SuspiciousCuttedOff += TS.suspicious;
+				DeletedItems += TS.deleted;
 				// Type 1 is read as boot sectors, 2 as processes, 3 as registry entries; other
 				// types count only toward the totals. A repeated type overwrites earlier values.
 				switch (TS.summaryType)
@@ -351,7 +352,7 @@ namespace dradaria.agent.AVDefenderMaintenance.ScanManagement
 			ResultSummary.infected = Totalinfected;
 			ResultSummary.disinfected = DisInfectedScannedItems;
 			ResultSummary.suspicious = SuspiciousCuttedOff;
-			// DeletedItems is never accumulated, so deleted and "Unresolved Items" stay 0.
+			// DeletedItems sums the TypeSummary deleted counts and also feeds "Unresolved Items".
 			ResultSummary.deleted = DeletedItems;
 			ResultSummary.TimeTaken = Duration;
 			if (ReturnHTML)
