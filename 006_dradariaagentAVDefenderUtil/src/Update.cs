@@ -204,8 +204,8 @@ namespace dradaria.agent.AVDefenderUtil
             try
             {
                 Console.WriteLine("Scan Summary string: " + scanSummarString);
-                // Each character becomes one byte before the XML reader decodes the stream.
-                byte[] ydata = System.Text.Encoding.ASCII.GetBytes(scanSummarString);
+                // The string is encoded as UTF-8 before the XML reader decodes the stream.
+                byte[] ydata = System.Text.Encoding.UTF8.GetBytes(scanSummarString);
                 var stream = new System.IO.MemoryStream(ydata);
 
                 var serializer = new System.Xml.Serialization.XmlSerializer(typeof(ScanSession));
