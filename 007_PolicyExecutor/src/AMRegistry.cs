@@ -58,7 +58,7 @@ namespace PolicyExecutor
                 {
                     // Convert.ToUInt32 throws on text that is not a number or lies outside 0 to
                     // 4294967295.
-                    key.SetValue(ValueName, Convert.ToUInt32(Value), RegistryValueKind.DWord);
+                    key.SetValue(ValueName, unchecked((int)Convert.ToUInt32(Value)), RegistryValueKind.DWord);
                 }
                 else if (String.Equals(ValueType, "Binary"))
                 {
@@ -401,9 +401,9 @@ namespace PolicyExecutor
                         rkSubKey.SetValue(strValueName, "");
                         return true;
                     case RegistryValueKind.Binary:
-                        // Writes back the same bytes it read, so a binary value is left unchanged.
+                        // Replaces a binary value with an empty byte array.
                         byte[] binValue = (byte[]) objValue;
-                        rkSubKey.SetValue(strValueName, binValue);
+                        rkSubKey.SetValue(strValueName, new byte[0], RegistryValueKind.Binary);
                         return true;
                     case RegistryValueKind.DWord:
                         // Remove DWORD value
@@ -411,11 +411,11 @@ namespace PolicyExecutor
                         return true;
                     case RegistryValueKind.QWord:
                         // Remove QDWORD value
-                        rkSubKey.SetValue(strValueName, 0);
+                        rkSubKey.SetValue(strValueName, 0L, RegistryValueKind.QWord);
                         return true;
                     case RegistryValueKind.MultiString:
                         // Remove Multi-String Value
-                        rkSubKey.SetValue(strValueName, "");
+                        rkSubKey.SetValue(strValueName, new string[0], RegistryValueKind.MultiString);
                         return true;
                     default:
                         return false;
