@@ -232,19 +232,19 @@ namespace PolicyExecutor
         {
             if ("equals".Equals(strCondition))
             {
-                return strVariable.Equals(strValue, StringComparison.CurrentCultureIgnoreCase);
+                return string.Equals(strVariable, strValue, StringComparison.CurrentCultureIgnoreCase);
             }
             else if ("does not equal".Equals(strCondition))
             {
-                return !strVariable.Equals(strValue, StringComparison.CurrentCultureIgnoreCase);
+                return !string.Equals(strVariable, strValue, StringComparison.CurrentCultureIgnoreCase);
             }
             else if ("contains".Equals(strCondition))
             {
-                return strVariable.Contains(strValue);
+                return strVariable != null && strValue != null && strVariable.Contains(strValue);
             }
             else if("does not contain".Equals(strCondition))
             {
-                return !strVariable.Contains(strValue);
+                return !(strVariable != null && strValue != null && strVariable.Contains(strValue));
             }
            
             return false;
