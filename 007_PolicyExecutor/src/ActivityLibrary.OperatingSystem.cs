@@ -137,9 +137,9 @@ namespace PolicyExecutor
             m_dicRunParameters.Clear();
             lArgList.Add(new ScriptArgument("Computer", Computer_ItemProp, typeof(string), Computer.Get(context), Computer.Direction.ToString(), true));
             AddLinkedOjbect("Computer", Computer_Item.Get(context));
-            // LogName is added without LogName_ItemProp, so a linked item is passed without a
-            // property selection, unlike the other inputs.
-            lArgList.Add(new ScriptArgument("LogName", typeof(string), LogName.Get(context), LogName.Direction.ToString(), true));
+            // LogName is added with LogName_ItemProp, so a linked item is passed with its
+            // property selection, like the other inputs.
+            lArgList.Add(new ScriptArgument("LogName", LogName_ItemProp, typeof(string), LogName.Get(context), LogName.Direction.ToString(), true));
             AddLinkedOjbect("LogName", LogName_Item.Get(context));
             lArgList.Add(new ScriptArgument("Source", Source_ItemProp, typeof(string), Source.Get(context), Source.Direction.ToString(), true ));
             AddLinkedOjbect("Source", Source_Item.Get(context));
