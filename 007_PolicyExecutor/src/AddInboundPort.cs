@@ -37,7 +37,7 @@ namespace PolicyExecutor
             List<ScriptArgument> user = new List<ScriptArgument>();
             m_dicRunParameters.Clear();
 
-            user.Add(new ScriptArgument("Port", Port_ItemProp, typeof(int), Port.Get(context), Port.Direction.ToString(), true));
+            user.Add(new ScriptArgument("Port", Port_ItemProp, typeof(int), Convert.ToInt32(Port.Get(context)), Port.Direction.ToString(), true));
             AddLinkedOjbect("Port", Port_Item.Get(context));
             user.Add(new ScriptArgument("PortName", PortName_ItemProp, typeof(string), PortName.Get(context), PortName.Direction.ToString(), true));
             AddLinkedOjbect("PortName", PortName_Item.Get(context));
