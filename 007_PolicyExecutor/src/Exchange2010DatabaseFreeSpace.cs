@@ -77,7 +77,7 @@ namespace PolicyExecutor
             // OutPut_64 takes the raw text of the 64-bit run, and FreeSpace and Result are filled
             // from the script.
             psArgs.Add(new ScriptArgument("OutPut_64", typeof(String), context, OutPut_64, false));
-            psArgs.Add(new ScriptArgument("FreeSpace", typeof(System.Int32), context, FreeSpace, false));
+            psArgs.Add(new ScriptArgument("FreeSpace", typeof(String), context, FreeSpace, false));
             psArgs.Add(new ScriptArgument("Result", typeof(System.Int32), context, Result, false));
             // The script is started only when the current process is 64-bit. Otherwise Execute
             // returns without running anything, and the outputs keep whatever values they already
