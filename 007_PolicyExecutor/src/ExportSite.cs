@@ -135,15 +135,14 @@ namespace PolicyExecutor
             // not carry into this one.
             m_dicRunParameters.Clear();
 
-            // Only SiteURL passes its ItemProp; the other inputs use the overload without a linked
-            // property name.
+            // Each linked input passes its ItemProp so the linked property name reaches the script.
             scriptArguments.Add(new ScriptArgument("SiteURL", this.SiteURL_ItemProp, typeof(string), this.SiteURL.Get(context), this.SiteURL.Direction.ToString(), true));
             this.AddLinkedOjbect("SiteURL", this.SiteURL_Item.Get(context));
-            scriptArguments.Add(new ScriptArgument("ItemURL", typeof(string), this.ItemURL.Get(context), this.ItemURL.Direction.ToString(), true));
+            scriptArguments.Add(new ScriptArgument("ItemURL", this.ItemURL_ItemProp, typeof(string), this.ItemURL.Get(context), this.ItemURL.Direction.ToString(), true));
             this.AddLinkedOjbect("ItemURL", this.ItemURL_Item.Get(context));
-            scriptArguments.Add(new ScriptArgument("Path", typeof(string), this.Path.Get(context), this.Path.Direction.ToString(), true));
+            scriptArguments.Add(new ScriptArgument("Path", this.Path_ItemProp, typeof(string), this.Path.Get(context), this.Path.Direction.ToString(), true));
             this.AddLinkedOjbect("Path", this.Path_Item.Get(context));
-            scriptArguments.Add(new ScriptArgument("AdminName", typeof(string), this.AdminName.Get(context), this.AdminName.Direction.ToString(), true));
+            scriptArguments.Add(new ScriptArgument("AdminName", this.AdminName_ItemProp, typeof(string), this.AdminName.Get(context), this.AdminName.Direction.ToString(), true));
             this.AddLinkedOjbect("AdminName", this.AdminName_Item.Get(context));
             // Decryption happens here, so the plain password lives only in the argument list
             // handed to the script.
