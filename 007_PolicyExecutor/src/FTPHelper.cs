@@ -55,10 +55,10 @@ namespace PolicyExecutor
             reqFTP.Method = "LIST";
 
             // Make the request
-            WebResponse response = reqFTP.GetResponse();
-
+            using (WebResponse response = reqFTP.GetResponse())
             // read the response from the server
-            StreamReader ftpstream = new StreamReader(response.GetResponseStream());
+            using (StreamReader ftpstream = new StreamReader(response.GetResponseStream()))
+            {
 
             //Get the targetfile relative to the current path.
             string strTargetFileName = Path.GetFileName(remoteFile);
@@ -69,6 +69,7 @@ namespace PolicyExecutor
             {
                 FileResults.Add(line);
                 line = ftpstream.ReadLine();
+            }
             }
             return FileResults.ToArray();
         }
@@ -115,10 +116,10 @@ namespace PolicyExecutor
             reqFTP.Method = "NLST";
 
             // Make the request
-            WebResponse response = reqFTP.GetResponse();
-
+            using (WebResponse response = reqFTP.GetResponse())
             // read the response from the server
-            StreamReader ftpstream = new StreamReader(response.GetResponseStream());
+            using (StreamReader ftpstream = new StreamReader(response.GetResponseStream()))
+            {
 
             //Get the targetfile relative to the current path.
             string strTargetFileName = Path.GetFileName(remoteFile);
@@ -134,6 +135,7 @@ namespace PolicyExecutor
                     return true;
                 }
                 line = ftpstream.ReadLine();
+            }
             }
             return false;
 
@@ -212,7 +214,7 @@ namespace PolicyExecutor
                 // Make the request
                 using (FtpWebResponse response = (FtpWebResponse)reqFTP.GetResponse())
                 using (Stream ftpStream = response.GetResponseStream())
-                using (Stream fileStream = File.OpenWrite(localFilePath))
+                using (Stream fileStream = File.Create(localFilePath))
                 {
                     CopyStream(ftpStream, fileStream);
                 }
