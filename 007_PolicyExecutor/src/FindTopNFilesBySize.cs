@@ -63,7 +63,7 @@ namespace PolicyExecutor
 
             scriptArgs.Add(new ScriptArgument("Recurse", typeof(string), Recurse.Get(context), Recurse.Direction.ToString(), true));
             scriptArgs.Add(new ScriptArgument("Count", Count_ItemProp, typeof(double), Count.Get(context), Count.Direction.ToString(), true));
-            AddLinkedOjbect("Count", Count.Get(context));
+            AddLinkedOjbect("Count", Count_Item.Get(context));
 
             // FileList and Result are outputs. They carry the context and the OutArgument so the
             // base can write the values back after the run.
