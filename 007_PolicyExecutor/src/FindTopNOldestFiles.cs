@@ -60,7 +60,7 @@ namespace PolicyExecutor
 
             scriptArgs.Add(new ScriptArgument("Recurse", typeof(string), Recurse.Get(context), Recurse.Direction.ToString(), true));
             scriptArgs.Add(new ScriptArgument("Count", Count_ItemProp, typeof(double), Count.Get(context), Count.Direction.ToString(), true));
-            AddLinkedOjbect("Count", Count.Get(context));
+            AddLinkedOjbect("Count", Count_Item.Get(context));
 
             // FileList receives the objects returned by the script, and Result receives the status
             // code.
