@@ -109,22 +109,22 @@ namespace PolicyExecutor
                 foreach (XmlNode node in eachNode.ChildNodes)
                 {
                     XmlAttributeCollection attrs = node.Attributes;
-                    if (Policy.isForeach(eachAttrs))
+                    if (Policy.isForeach(attrs))
                     {
-                        obj = new ForeachObject(m_xmlN, eachNode, eachAttrs, PolicyParameters).Read();
+                        obj = new ForeachObject(m_xmlN, node, attrs, PolicyParameters).Read();
                         setImpersonate(obj);
                         eachObjs.Add(obj);
                     }
                     else if (Policy.isIfElse(attrs))
                     {
-                        obj = new IfElseObject(m_xmlN, eachNode, eachAttrs, PolicyParameters).Read();
+                        obj = new IfElseObject(m_xmlN, node, attrs, PolicyParameters).Read();
                         setImpersonate(obj);
                         obj.ForEachElement = "$Element_" + ElementGuid; ;
                         eachObjs.Add(obj);
                     }
                     else if (Policy.isIf(attrs))
                     {
-                        obj = new IfObj(m_xmlN, eachNode, eachAttrs, PolicyParameters).Read();
+                        obj = new IfObj(m_xmlN, node, attrs, PolicyParameters).Read();
                         setImpersonate(obj);
                         obj.ForEachElement = "$Element_" + ElementGuid;
                         eachObjs.Add(obj);
