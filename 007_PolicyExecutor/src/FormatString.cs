@@ -26,7 +26,7 @@ namespace PolicyExecutor
 		public InArgument<Object> Input1_Item {get; set;}
 		public String Input1_ItemProp {get; set;}
 		/// <summary>
-		/// Text has no item or property binding, so only a direct value reaches the script.
+		/// Text may be a direct value or come from a linked item property.
 		/// </summary>
 		[RequiredArgument]
 		public InArgument<String> Text {get; set;}
@@ -51,9 +51,10 @@ namespace PolicyExecutor
 			AddLinkedOjbect("Input0", this.Input0_Item.Get(context));
 			argList.Add(new ScriptArgument("Input1", this.Input1_ItemProp, typeof(String), this.Input1.Get(context), this.Input1.Direction.ToString(), true));
 			AddLinkedOjbect("Input1", this.Input1_Item.Get(context));
-			// Passed through unchanged, with no property name, because Text cannot come from a
+			// Passed with its property name and linked item, because Text can come from a
 			// linked item.
-			argList.Add(new ScriptArgument("Text", typeof(String), this.Text.Get(context), this.Text.Direction.ToString(), true));
+			argList.Add(new ScriptArgument("Text", this.Text_ItemProp, typeof(String), this.Text.Get(context), this.Text.Direction.ToString(), true));
+			AddLinkedOjbect("Text", this.Text_Item.Get(context));
 			argList.Add(new ScriptArgument("Result", typeof(int), context, base.Result, false));
 			// Result is added before FormattedString here; both are outputs that the script fills.
 			argList.Add(new ScriptArgument("FormattedString", typeof(String), context, FormattedString, false));
