@@ -101,15 +101,15 @@ namespace PolicyExecutor
             // The script is looked up by display name, so the DisplayName attribute must match a
             // script known to ScriptReader.
             string strScript = ScriptReader.getScript(strName);
-            // Selects the first ElseOption anywhere below this node. Because it searches all
-            // descendants, a nested IfElse with no ElseOption of its own could pick up a deeper
-            // one. If nothing matches, the result is null and the foreach throws.
-            XmlNode xnIfNode = m_node.SelectSingleNode("descendant::p:IfElse.ElseOption", m_xmlN);
+            // Selects the ElseOption that is a direct child of this node, so ElseOptions of
+            // nested IfElse blocks are not picked up. If there is none, the else list stays empty.
+            XmlNode xnIfNode = m_node.SelectSingleNode("child::p:IfElse.ElseOption", m_xmlN);
             XmlAttributeCollection xmlIfAttrs = null;
             List<ScriptElement> elseObjs = new List<ScriptElement>();
 
             // Each child of ElseOption is expected to hold a SequenceActivity.Activities list. A
             // child without one yields null, and the inner foreach throws.
+            if (xnIfNode != null)
             foreach ( XmlNode elseNode in xnIfNode )
             {
                 xmlIfAttrs = elseNode.Attributes;
@@ -181,8 +181,8 @@ namespace PolicyExecutor
                     }
                 }
             }
-            // The if branch is also found by descendant search, with the same first-match and null
-            // rules as the else branch.
+            // The if branch is found by descendant search: the first IfOption anywhere below this
+            // node, or null when there is none.
             XmlNode eNode = m_node.SelectSingleNode("descendant::p:IfElse.IfOption", m_xmlN);
             // For a node named exactly "dc:IfElse", the last child is used as the if container
             // instead of the IfOption match. This depends on the if branch being the final child
