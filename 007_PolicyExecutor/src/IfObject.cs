@@ -161,11 +161,11 @@ namespace PolicyExecutor
             }
             else if ("contains".Equals(strCondition))
             {
-                return strVariable.Contains(strValue);
+                return strVariable != null && strValue != null && strVariable.Contains(strValue);
             }
             else if ("does not contain".Equals(strCondition))
             {
-                return !strVariable.Contains(strValue);
+                return !(strVariable != null && strValue != null && strVariable.Contains(strValue));
             }
 
             return false;
@@ -318,7 +318,7 @@ namespace PolicyExecutor
 
         /// <summary>
         /// A linked item under IFVAR or IFVAL takes precedence over the typed argument. A linked
-        /// number or date property must hold a boxed Double or DateTime, or the cast throws.
+        /// number or date property must hold a boxed Double, DateTime or null, or the cast throws.
         /// </summary>
         private bool evaluateCondition(NativeActivityContext context)
         {
@@ -363,7 +363,7 @@ namespace PolicyExecutor
                 {
                     // Unboxing needs an exact Double; for example, a boxed int would throw an
                     // InvalidCastException.
-                    iVariableNum = (Double)getIterationValue("IFVAR", VariableNum_ItemProp);
+                    iVariableNum = (Double?)getIterationValue("IFVAR", VariableNum_ItemProp);
                 }
                 else
                 {
@@ -375,7 +375,7 @@ namespace PolicyExecutor
                 double? iValueNum = null;
                 if (m_dicRunParameters.ContainsKey("IFVAL") && m_dicRunParameters["IFVAL"] != null)
                 {
-                    iValueNum = (Double)getIterationValue("IFVAL", ValueNum_ItemProp);
+                    iValueNum = (Double?)getIterationValue("IFVAL", ValueNum_ItemProp);
                 }
                 else
                 {
@@ -394,7 +394,7 @@ namespace PolicyExecutor
                 DateTime? dtVariableDate = null;
                 if (m_dicRunParameters.ContainsKey("IFVAR") && m_dicRunParameters["IFVAR"] != null)
                 {
-                    dtVariableDate = (DateTime)getIterationValue("IFVAR", VariableDate_ItemProp);
+                    dtVariableDate = (DateTime?)getIterationValue("IFVAR", VariableDate_ItemProp);
                 }
                 else
                 {
@@ -404,7 +404,7 @@ namespace PolicyExecutor
                 DateTime? dtValueDate = null;
                 if (m_dicRunParameters.ContainsKey("IFVAL") && m_dicRunParameters["IFVAL"] != null)
                 {
-                    dtValueDate = (DateTime)getIterationValue("IFVAL", ValueDate_ItemProp);
+                    dtValueDate = (DateTime?)getIterationValue("IFVAL", ValueDate_ItemProp);
                 }
                 else
                 {
