@@ -64,12 +64,12 @@ namespace PolicyExecutor
             this.m_dicRunParameters.Clear();
             iaa.Add(new ScriptArgument("SiteURL", this.SiteURL_ItemProp, typeof(string), this.SiteURL.Get(context), this.SiteURL.Direction.ToString(), true));
             this.AddLinkedOjbect("SiteURL", SiteURL_Item.Get(context));
-            // Path, AdminName and this argument are built without an ItemProp. Only SiteURL passes
-            // its ItemProp.
+            // This argument is built without an ItemProp. SiteURL, Path and AdminName pass
+            // their ItemProp.
             iaa.Add(new ScriptArgument("UpdateVersions", typeof(string), this.UpdateVersions.Get(context), this.UpdateVersions.Direction.ToString(), true));
-            iaa.Add(new ScriptArgument("Path", typeof(string), this.Path.Get(context), this.Path.Direction.ToString(), true));
+            iaa.Add(new ScriptArgument("Path", this.Path_ItemProp, typeof(string), this.Path.Get(context), this.Path.Direction.ToString(), true));
             this.AddLinkedOjbect("Path", Path_Item.Get(context));
-            iaa.Add(new ScriptArgument("AdminName", typeof(string), this.AdminName.Get(context), this.AdminName.Direction.ToString(), true));
+            iaa.Add(new ScriptArgument("AdminName", this.AdminName_ItemProp, typeof(string), this.AdminName.Get(context), this.AdminName.Direction.ToString(), true));
             this.AddLinkedOjbect("AdminName", AdminName_Item.Get(context));
             // The bound password is stored encrypted and is decrypted here, immediately before it
             // is handed to the script.
