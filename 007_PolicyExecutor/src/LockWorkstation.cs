@@ -122,6 +122,11 @@ namespace PolicyExecutor
                                 if (saResult != null) saResult.SetResult(1d);
                             }
                         }
+                        else
+                        {
+                            if (saResult != null) saResult.SetResult(1);
+                            if (saResultString != null) saResultString.SetResult("LockWorkstation could not be launched in the logged-on user's session.");
+                        }
                     }
                 }
                 else
