@@ -37,9 +37,10 @@ namespace PolicyExecutor
         protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
             base.CacheMetadata(metadata);
-            // Assumes FilterType is a string literal; a bound expression makes the cast throw
-            // during validation.
-            if (string.Compare("All", ((Literal<string>)this.FilterType.Expression).Value) != 0)
+            // Checks Filter only when FilterType is a string literal; a bound expression is not
+            // evaluated during validation.
+            Literal<string> filterTypeLiteral = this.FilterType == null ? null : this.FilterType.Expression as Literal<string>;
+            if (filterTypeLiteral != null && string.Compare("All", filterTypeLiteral.Value) != 0)
             {
                 ValidateRequiredString(metadata, "Filter", this.Filter_DisplayArg);
             }
