@@ -96,13 +96,15 @@ namespace PolicyExecutor
         public Version PolicyVersion { get; set; }
 
         /// <summary>
-        /// Params returns a field that no constructor here assigns, so it is null unless set
-        /// elsewhere.
+        /// Params returns a field that no constructor here assigns, so it is null until
+        /// SetParameters is called.
         /// </summary>
         public Parameters Params { get { return m_Parms; } }
         
         public void SetParameters(String strXmlParms)
         {
+            if (m_Parms == null)
+                m_Parms = new Parameters("", String.Empty);
             m_Parms.SetParameters(strXmlParms);
         }
 
