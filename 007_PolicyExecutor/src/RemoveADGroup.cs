@@ -53,7 +53,7 @@ namespace PolicyExecutor
 			AddLinkedOjbect("Domain", this.Domain_Item.Get(context));
 			// The final false marks OrgUnit as not required, unlike CommonName and Domain.
 			argList.Add(new ScriptArgument("OrgUnit", this.OrgUnit_ItemProp, typeof(String), this.OrgUnit.Get(context), this.OrgUnit.Direction.ToString(), false));
-			AddLinkedOjbect("OrgUnit", this.Domain_Item.Get(context));
+			AddLinkedOjbect("OrgUnit", this.OrgUnit_Item.Get(context));
 			// Gives the script the base class's AssemblyName, as GetWindowsFeatures does.
 			argList.Add(new ScriptArgument("AssemblyName", typeof(String), AssemblyName.Get(context), AssemblyName.Direction.ToString(), true, false));
 			argList.Add(new ScriptArgument("Result", typeof(int), context, base.Result, false));
