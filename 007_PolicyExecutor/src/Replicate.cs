@@ -40,9 +40,9 @@ namespace PolicyExecutor
             base.CacheMetadata(metadata);
 
             // Reads the literal text typed into the designer. The check depends on DSAType being a
-            // Literal<string> expression.
-            System.Activities.Expressions.Literal<string> dsaTypeLiteral = (System.Activities.Expressions.Literal<string>)this.DSAType.Expression;
-            if (String.Compare("Site", dsaTypeLiteral.Value) == 0 || String.Compare("DC", dsaTypeLiteral.Value) == 0)
+            // Literal<string> expression and is skipped otherwise.
+            System.Activities.Expressions.Literal<string> dsaTypeLiteral = this.DSAType == null ? null : this.DSAType.Expression as System.Activities.Expressions.Literal<string>;
+            if (dsaTypeLiteral != null && (String.Compare("Site", dsaTypeLiteral.Value) == 0 || String.Compare("DC", dsaTypeLiteral.Value) == 0))
             {
                 ValidateRequiredString(metadata, "DSAList", DSAList_DisplayArg); //Required Argument
             }
