@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Security;
 using System.Text;
 
 namespace PolicyExecutor
@@ -41,7 +42,7 @@ namespace PolicyExecutor
         public string ToXml()
         {
             sb.AppendLine(m_strOutputElement + Indent(4) + m_val.ToString());   
-            return "<arguement><value name=" + m_strOutputElement + " value='" + m_val.ToString() + "'/></arguement>";
+            return "<arguement><value name='" + SecurityElement.Escape(m_strOutputElement) + "' value='" + SecurityElement.Escape(m_val.ToString()) + "'/></arguement>";
         }
             
         public string ToText()
