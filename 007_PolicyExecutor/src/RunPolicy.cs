@@ -200,7 +200,7 @@ namespace PolicyExecutor
                         }
                     }
                 }
-                else if (arg.Arg.Get(context) != null)
+                else if (arg.Arg != null && arg.Arg.Get(context) != null)
                 {
                     //Argument is configured
                     foreach (XElement parameter in docStartProps.Root.Element("Parameters").Elements("Parameter"))
@@ -279,6 +279,7 @@ namespace PolicyExecutor
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
         #endregion
