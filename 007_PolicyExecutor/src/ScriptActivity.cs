@@ -397,9 +397,11 @@ namespace PolicyExecutor
                 }
 
             }
-            // The script is run a second time in-process after the external run, with the same
-            // arguments.
-            ExecuteAppLoader(args);
+            // The step is reported once, with the results of the external run.
+            if (InteractiveProxy.ResultsHandler != null)
+            {
+                InteractiveProxy.ResultsHandler.OutputObjectResults(obj);
+            }
         }
 
         public void ExecuteDebug(List<ScriptArgument> args, string script, bool bRunAsCurrentUser)
