@@ -358,7 +358,7 @@ namespace PolicyExecutor
                 if (m_attrs.GetNamedItem("TypeName") != null)
                 {
                     ScriptName = m_attrs.GetNamedItem("TypeName").Value;
-                    return new ScriptObject(ScriptName, Script.Remove(Script.Length - 1), buildArgumentCollection(m_attrs, true), PolicyParameters);
+                    return new ScriptObject(ScriptName, m_attrs.GetNamedItem("DisplayName").Value, Script.Remove(Script.Length - 1), buildArgumentCollection(m_attrs, true), PolicyParameters);
                 }
             }
             return null;
