@@ -158,12 +158,12 @@ namespace PolicyExecutor
             AddLinkedOjbect("Subject", Subject_Item.Get(context));
             parameters.Add(new ScriptArgument("Body", Body_ItemProp, typeof(string), Body.Get(context), Body.Direction.ToString(), true));
             AddLinkedOjbect("Body", Body_Item.Get(context));
-            // A null display text means no port was entered, so the script gets a null port and
-            // not a default of 0.
-            if (Port_DisplayArg != null)
+            // An empty display text or unset Port means no port was entered, so the script gets a
+            // null port and not a default of 0.
+            if (Port != null && !String.IsNullOrWhiteSpace(Port_DisplayArg))
                 parameters.Add(new ScriptArgument("Port", Port_ItemProp, typeof(int), Port.Get(context), Port.Direction.ToString(), true));
             else
-                parameters.Add(new ScriptArgument("Port", Port_ItemProp, typeof(int), null, Port.Direction.ToString(), true));
+                parameters.Add(new ScriptArgument("Port", Port_ItemProp, typeof(int), null, ArgumentDirection.In.ToString(), true));
             AddLinkedOjbect("Port", Port_Item.Get(context));
             parameters.Add(new ScriptArgument("EnableSsl", typeof(bool), EnableSsl.Get(context), EnableSsl.Direction.ToString(), true));
             parameters.Add(new ScriptArgument("Attachment", Attachment_ItemProp, typeof(string), Attachment.Get(context), Attachment.Direction.ToString(), true));
