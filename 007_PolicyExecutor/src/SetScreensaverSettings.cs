@@ -50,12 +50,14 @@ namespace PolicyExecutor
 
             m_dicRunParameters.Clear();
 
-            // Screensaver and ThreeDText are passed as plain values with no linked item.
+            // Screensaver is passed as a plain value with no linked item.
             // ThreeDText is sent even when another screensaver is chosen.
             scriptArgs.Add(new ScriptArgument("Screensaver", typeof(string), Screensaver.Get(context), Screensaver.Direction.ToString(), true));
             scriptArgs.Add(new ScriptArgument("Wait", Wait_ItemProp, typeof(string), Wait.Get(context), Wait.Direction.ToString(), true));
+            AddLinkedOjbect("Wait", Wait_Item.Get(context));
             scriptArgs.Add(new ScriptArgument("DisplayLoginOnResume", typeof(bool), DisplayLoginOnResume.Get(context), DisplayLoginOnResume.Direction.ToString(), true));
-            scriptArgs.Add(new ScriptArgument("ThreeDText", typeof(string), ThreeDText.Get(context), ThreeDText.Direction.ToString(), true));
+            scriptArgs.Add(new ScriptArgument("ThreeDText", ThreeDText_ItemProp, typeof(string), ThreeDText.Get(context), ThreeDText.Direction.ToString(), true));
+            AddLinkedOjbect("ThreeDText", ThreeDText_Item.Get(context));
             scriptArgs.Add(new ScriptArgument("Result", typeof(int), context, Result, false));
 
             ExecuteDebug(scriptArgs);
