@@ -59,7 +59,7 @@ namespace PolicyExecutor
 			AddLinkedOjbect("Computer", this.Computer_Item.Get(context));
 			// Sent to the script under the name "Ip", so the script parameter must use that name.
 			argList.Add(new ScriptArgument("Ip", this.IPAddress_ItemProp, typeof(String), this.IPAddress.Get(context), this.IPAddress.Direction.ToString(), true));
-			AddLinkedOjbect("Ip", this.Computer_Item.Get(context));
+			AddLinkedOjbect("Ip", this.IPAddress_Item.Get(context));
 			argList.Add(new ScriptArgument("Mask", this.Mask_ItemProp, typeof(String), this.Mask.Get(context), this.Mask.Direction.ToString(), true));
 			AddLinkedOjbect("Mask", this.Mask_Item.Get(context));
 			argList.Add(new ScriptArgument("Gateway", this.Gateway_ItemProp, typeof(String), this.Gateway.Get(context), this.Gateway.Direction.ToString(), true));
