@@ -82,7 +82,7 @@ namespace PolicyExecutor
             using (SqlConnection con = new SqlConnection(connectionString))
             {
                 con.InfoMessage += new SqlInfoMessageEventHandler(conn_InfoMessage);
-                con.FireInfoMessageEventOnUserErrors = true;
+                con.FireInfoMessageEventOnUserErrors = false;
                 con.Open();
                 try
                 {
