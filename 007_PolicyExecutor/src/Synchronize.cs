@@ -44,7 +44,8 @@ namespace PolicyExecutor
         { 
             base.CacheMetadata(metadata);
             System.Activities.Activity<bool> allnc = this.AllNCs.Expression;
-            bool bAllNCs = ((System.Activities.Expressions.Literal<bool>)allnc).Value;
+            System.Activities.Expressions.Literal<bool> allncLiteral = allnc as System.Activities.Expressions.Literal<bool>;
+            bool bAllNCs = allncLiteral == null || allncLiteral.Value;
 
             if (bAllNCs == false)
             { 
