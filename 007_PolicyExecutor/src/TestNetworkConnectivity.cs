@@ -43,7 +43,7 @@ namespace PolicyExecutor
             scriptArgs.Add(new ScriptArgument("Result", typeof(int), context, Result, false));
             // Status is bound as an output together with Result, and the base writes both back
             // after the run.
-            scriptArgs.Add(new ScriptArgument("Status", typeof(int), context, Status, false));
+            scriptArgs.Add(new ScriptArgument("Status", typeof(string), context, Status, false));
 
             ExecuteDebug(scriptArgs);
         }
