@@ -69,8 +69,8 @@ namespace PolicyExecutor
             inputParameters.Add(new ScriptArgument("MaxSample", MaxSample_ItemProp, typeof(string), MaxSample.Get(context), MaxSample.Direction.ToString(), true));
             AddLinkedOjbect("MaxSample", MaxSample_Item.Get(context));
 
-            inputParameters.Add(new ScriptArgument("Count", MaxSample_ItemProp, typeof(double), Count.Get(context), Count.Direction.ToString(), true));
-            AddLinkedOjbect("Count", Count.Get(context));
+            inputParameters.Add(new ScriptArgument("Count", Count_ItemProp, typeof(double), Count.Get(context), Count.Direction.ToString(), true));
+            AddLinkedOjbect("Count", Count_Item.Get(context));
 
             inputParameters.Add(new ScriptArgument("Counter", typeof(IEnumerable<object>), context, Counter));
 
