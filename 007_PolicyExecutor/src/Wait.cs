@@ -49,7 +49,7 @@ namespace PolicyExecutor
             //Require params
           
                 ExecuteParams.Add(new ScriptArgument("WaitTime", this.WaitTime_ItemProp, typeof(double), WaitTime.Get(context), this.WaitTime.Direction.ToString(), true));
-                base.AddLinkedOjbect("WaitTime", this.WaitTime_Item.Get(context));
+                base.AddLinkedOjbect("WaitTime", this.WaitTime_Item == null ? null : this.WaitTime_Item.Get(context));
           
             ExecuteParams.Add(new ScriptArgument("Result", typeof(int), context, this.Result));
 
