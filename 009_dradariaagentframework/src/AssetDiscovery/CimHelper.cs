@@ -393,7 +393,7 @@ namespace dradaria.agent.framework.AssetDiscovery
                 {
                     for (int i = 0; i < record.cimValueFields.Length; i++)
                     {
-                        string value = record.cimValueFields[i].Replace(',', '+');
+                        string value = SanitizeNULL(record.cimValueFields[i]).Replace(',', '+');
                         sb.Append(value);
 
                         if (i < record.cimValueFields.Length - 1)
