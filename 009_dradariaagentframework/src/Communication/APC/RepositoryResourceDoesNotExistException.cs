@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using dradaria.agent.framework.Communication.DataStructures;
 
 namespace dradaria.agent.framework.Communication.APC
@@ -19,6 +20,18 @@ namespace dradaria.agent.framework.Communication.APC
         public RepositoryResourceDoesNotExistException( DownloadStatusInfo downloadStatusInfo )
         {
             downloadStatusinfo = downloadStatusInfo;
+        }
+
+        protected RepositoryResourceDoesNotExistException( SerializationInfo info, StreamingContext context )
+            : base( info, context )
+        {
+            downloadStatusinfo = (DownloadStatusInfo)info.GetValue( "DownloadStatusInfo", typeof( DownloadStatusInfo ) );
+        }
+
+        public override void GetObjectData( SerializationInfo info, StreamingContext context )
+        {
+            base.GetObjectData( info, context );
+            info.AddValue( "DownloadStatusInfo", downloadStatusinfo, typeof( DownloadStatusInfo ) );
         }
 
         public DownloadStatusInfo DownloadStatusinfo
