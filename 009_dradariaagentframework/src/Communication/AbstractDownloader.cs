@@ -303,10 +303,9 @@ namespace dradaria.agent.framework.Communication {
                                         }
                                         break;
                                     }
-                                    // Before the churn deadline the error is rethrown, which ends
-                                    // GetResource with an exception instead of looping to another
+                                    // Before the churn deadline the loop goes on with the next
                                     // probe.
-                                    throw;
+                                    continue;
                                 }
                             }
                         }
@@ -473,8 +472,11 @@ namespace dradaria.agent.framework.Communication {
                     }
                     catch (Exception)
                     {
-                        // After one probe throws, downloadPath is null for every remaining probe.
-                        downloadPath = null;
+                        // After one probe throws, the remaining probes are tried with the same path.
+                        if (logger.IsWarnEnabled)
+                        {
+                            logger.Warn("Agent download from probe failed, trying next probe");
+                        }
                     }
                 }
             }
