@@ -381,12 +381,11 @@ namespace dradaria.agent.framework.Communication.SIS
                     {
                         TimeSpan blockTime = DateTime.Now.Subtract(downloadBlockTime);
                         logger.InfoFormat("DownloadBlockTime:{0},Hr:{1},Min:{2}",DateTime.Now,blockTime.Hours,blockTime.Minutes);
-                        // TimeSpan.Hours is only the hour component (0 to 23), not the total hours
-                        // elapsed.
-                        timeSpan = blockTime.Hours;
-                        // With zero elapsed hours, ResetQuota is skipped and resetSucess stays
-                        // true, so the count resets at once.
-                        if ( timeSpan > 0 )
+                        // TotalHours gives the whole hours elapsed since the block started.
+                        timeSpan = (int)blockTime.TotalHours;
+                        // ResetQuota decides whether the elapsed hours have passed the block
+                        // period, including when no full hour has elapsed yet.
+                        if ( timeSpan >= 0 )
                         {
                             resetSucess = ResetQuota(timeSpan);
                         }
