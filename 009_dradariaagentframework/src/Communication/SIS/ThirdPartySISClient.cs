@@ -225,7 +225,7 @@ namespace dradaria.agent.framework.Communication.SIS
 						TimeSpan timeDifference = DateTime.Now.Subtract(downloadBlockTime);
 						logger.InfoFormat("DownloadBlockTime:{0},Hr:{1},Min:{2}", DateTime.Now, timeDifference.Hours, timeDifference.Minutes);							
 						ts = (int)timeDifference.TotalHours;
-						if(ts > 0) //verify current time with  hour
+						if(ts >= 0) //verify current time with  hour
 						{
 							resetDownloadCount = ResetQuota(ts);
 						}
