@@ -75,12 +75,12 @@ namespace dradaria.agent.framework.Configuration
                 }
                 else if (cfgItem.itemtype.Equals("singlevalue"))
                 {
-                    singleConfigItems.Add(new SingleValueConfigItem(name, displayname, tempComplexItemList, pointerItemList, vals[0]));
+                    singleConfigItems.Add(new SingleValueConfigItem(name, displayname, tempComplexItemList, pointerItemList, (vals != null && vals.Length > 0) ? vals[0] : null));
                     return;
                 }
                 else
                 {
-                    singleConfigItems.Add(new SingleValueConfigItem(name, displayname, tempComplexItemList, pointerItemList, vals[0]));
+                    singleConfigItems.Add(new SingleValueConfigItem(name, displayname, tempComplexItemList, pointerItemList, (vals != null && vals.Length > 0) ? vals[0] : null));
 
                     if (Logger.IsDebugEnabled)
                         Logger.Debug("populateTConfig: itemtype not single/multi for configitem:" + cfgItem.key1);
