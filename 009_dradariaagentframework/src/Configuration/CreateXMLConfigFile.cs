@@ -128,6 +128,7 @@ namespace dradaria.agent.framework.Configuration
                 }
 
                 XmlNode node;
+                if (attrList != null)
                 foreach (KeyValuePair<String, String[]> kvp in attrList)
                 {
                     String[] nameValue = kvp.Value;
@@ -143,6 +144,7 @@ namespace dradaria.agent.framework.Configuration
                 }
 
                 SingleValueConfigItem subConfigItem;
+                if (pointerList != null)
                 foreach (KeyValuePair<String, String> kvp in pointerList)
                 {
                     // A pointer whose ID matches no single or multi-value item is skipped.
