@@ -150,10 +150,10 @@ namespace dradaria.agent.framework.Configuration
                             elements = doc.SelectNodes(parentpath);
                             if (elements.Count == 0)
                             {
-                                // This leaves the whole loop, not just this item, so later
-                                // multi-value items are silently not applied, while the file is
-                                // still saved.
-                                break;
+                                // Neither path matches, so this item is logged and skipped and
+                                // later multi-value items are still applied.
+                                Logger.Error("updateMultiValueItems:error:not found-" + path);
+                                continue;
                             }
                         }
                         else
