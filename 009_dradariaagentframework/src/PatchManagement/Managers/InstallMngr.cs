@@ -68,14 +68,12 @@ namespace dradaria.agent.framework.PatchManagement.Managers
         }
 
         /// <summary>
-        /// The immediate flag is stored in a shared field, not passed to the worker. Calls made
-        /// before a queued pass starts overwrite it, and the worker resets it to false when it
-        /// ends.
+        /// The immediate flag is passed to the worker, which stores it in a shared field when its
+        /// pass starts and resets it to false when it ends.
         /// </summary>
         public void LaunchInstallThread(bool immediate)
         {
-            _immediateAction = immediate;
-            ThreadPool.QueueUserWorkItem(InstallWorkerThread);
+            ThreadPool.QueueUserWorkItem(InstallWorkerThread, immediate);
         }
 
         #endregion
@@ -96,6 +94,7 @@ namespace dradaria.agent.framework.PatchManagement.Managers
             // Serializes whole passes. A second launch waits here until the running one finishes.
             lock (Padlock)
             {
+                _immediateAction = (bool)o;
                 Approvals approvals = null;
                 try
                 {
@@ -184,8 +183,18 @@ namespace dradaria.agent.framework.PatchManagement.Managers
                                 _logger.Trace("Deleting downloaded patch files");
                             }
                             index++;
-                            file.Delete();
-                            _logger.TraceFormat("[{0}] Deleted {1}", index, file.FullName);
+                            try
+                            {
+                                file.Delete();
+                                _logger.TraceFormat("[{0}] Deleted {1}", index, file.FullName);
+                            }
+                            catch (Exception ex)
+                            {
+                                if (_logger.IsErrorEnabled)
+                                {
+                                    _logger.ErrorFormat("InstallWorkerThread => Couldn't delete {0}. {1}", file.FullName, ex);
+                                }
+                            }
                         }
                     }
 
@@ -203,8 +212,18 @@ namespace dradaria.agent.framework.PatchManagement.Managers
                                     _logger.Trace("Deleting downloaded patch files");
                                 }
                                 index++;
-                                File.Delete(ApplicationUpdaterDir + archiveFile);
-                                _logger.TraceFormat("[{0}] Deleted {1}", index, ApplicationUpdaterDir + archiveFile);
+                                try
+                                {
+                                    File.Delete(ApplicationUpdaterDir + archiveFile);
+                                    _logger.TraceFormat("[{0}] Deleted {1}", index, ApplicationUpdaterDir + archiveFile);
+                                }
+                                catch (Exception ex)
+                                {
+                                    if (_logger.IsErrorEnabled)
+                                    {
+                                        _logger.ErrorFormat("InstallWorkerThread => Couldn't delete {0}. {1}", ApplicationUpdaterDir + archiveFile, ex);
+                                    }
+                                }
                             }
                         }
                     }
