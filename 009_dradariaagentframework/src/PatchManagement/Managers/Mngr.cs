@@ -170,10 +170,14 @@ namespace dradaria.agent.framework.PatchManagement.Managers
             InstallMngr.Instance.Logger.Trace("Downloading needed files from cache");
 
             var count = 0;
-            // approvals is not checked for null, unlike in SubmitToCache, and neither is
-            // IndexedFileInfo.
+            // approvals is not checked for null, unlike in SubmitToCache.
             foreach (var metric in approvals)
             {
+                if (metric.IndexedFileInfo == null)
+                {
+                    continue;
+                }
+
                 foreach (var fileInfo in metric.IndexedFileInfo)
                 {
                     string uuid;
@@ -298,6 +302,11 @@ namespace dradaria.agent.framework.PatchManagement.Managers
             var count = 0;
             foreach (var metric in approvals)
             {
+                if (metric.IndexedFileInfo == null)
+                {
+                    continue;
+                }
+
                 foreach (var fileInfo in metric.IndexedFileInfo)
                 {
                     if (string.IsNullOrEmpty(fileInfo.DownloadUrl))
