@@ -126,12 +126,12 @@ namespace dradaria.agent.framework.PatchManagement.Objects
         }
 
         /// <summary>
-        /// Unlike the other reboot predicates, this one also requires exactly one value, so an
-        /// uninstall item with extra values never counts for a reboot.
+        /// Same test as the non-hidden declined reboot predicate; the paired _Key selector groups
+        /// matches by Key1.
         /// </summary>
         private static bool Predicate_NotRejectedAndIsHiddenDeclinedList_RebootPostAction(ConfigItem item)
         {
-            return System.Convert.ToBoolean(item.Key2) && item.Values.Count == 1 && item.Values[0] == Mngr.Uninstall && item.Info2 != Mngr.Rejected;
+            return System.Convert.ToBoolean(item.Key2) && item.Values[0] == Mngr.Uninstall && item.Info2 != Mngr.Rejected;
         }
 
         private static string Predicate_NotRejectedAndIsHiddenDeclinedList_RebootPostAction_Key(ConfigItem item)
