@@ -777,15 +777,24 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
                         success = true;
                         message = "Patch was not installed. Nothing to remove";
                     }
+                    else if (process.ExitCode != 0)
+                    {
+                        message = "Failed to uninstall patch";
+                        metric.Error = message;
+                    }
 
                     var exitCode = "0x" + process.ExitCode.ToString("X").ToUpper();
                     if (success)
                     {
                         if (InstallMngr.Instance.Logger.IsWarnEnabled) InstallMngr.Instance.Logger.WarnFormat("ExitCode[{0}] Message[{1}] EventLogMessage[{2}]{3}", exitCode, message, eventLogMessage, (count != metrics.Count) ? "\n" : "");
                     }
-                    else
+                    else if (process.ExitCode == 0 || process.ExitCode == 3010)
                     {
                         InstallMngr.Instance.Logger.TraceFormat("ExitCode[{0}] Message[{1}] EventLogMessage[{2}]{3}", exitCode, message, eventLogMessage, (count != metrics.Count) ? "\n" : "");
+                    }
+                    else
+                    {
+                        if (InstallMngr.Instance.Logger.IsErrorEnabled) InstallMngr.Instance.Logger.ErrorFormat("ExitCode[{0}] Message[{1}] EventLogMessage[{2}]{3}", exitCode, message, eventLogMessage, (count != metrics.Count) ? "\n" : "");
                     }
                 }
                 catch (Exception e)
