@@ -118,8 +118,8 @@ namespace dradaria.agent.framework.WindowsUpdate.LocalUpdates
         }
 
         /// <summary>
-        /// Always reports success once "SP" is found and drops the final character, so "SP2)" gives
-        /// "SP2".
+        /// Reports success only when the result is a valid Kb; it drops the final character, so "SP2)"
+        /// gives "SP2".
         /// </summary>
         private bool CorrectKbForSp(string str)
         {
@@ -132,7 +132,7 @@ namespace dradaria.agent.framework.WindowsUpdate.LocalUpdates
 
             var temp = str.Substring(spPos);
             Kb = temp.Substring(0, temp.Length - 1);
-            return true;
+            return IsValidKb();
 
         }
     }
