@@ -622,22 +622,27 @@ namespace dradaria.agent.framework.WindowsUpdate
                 }
                 throw;                
             }
-            // These flags are set only after RequestAbort returns. If the abort throws,
-            // _searchOver stays false, and the waiting loop in AsynchronousSearch depends on the
-            // completion callback alone.
-            _timerTimedOut = true;
-            _searchOver = true;
+            finally
+            {
+                // These flags are set whether or not RequestAbort throws, so the waiting loop in
+                // AsynchronousSearch always ends after a timeout.
+                _timerTimedOut = true;
+                _searchOver = true;
+            }
         }
 
         private void OnMultipleQueriesTimer(object sender, ElapsedEventArgs e)
         {
-            _multipleQueriesTimer.Stop();
-            _uiWithinGetUpdateThreshold = false;
-            _ur.Url = null;
-            _ur.Updates = null;
-            if (_logger.IsDebugEnabled)
+            lock (_syncUpdates)
             {
-                _logger.Debug("WU::OnMultipleQueriesTimer => Multiple queries timer STOPPED");
+                _multipleQueriesTimer.Stop();
+                _uiWithinGetUpdateThreshold = false;
+                _ur.Url = null;
+                _ur.Updates = null;
+                if (_logger.IsDebugEnabled)
+                {
+                    _logger.Debug("WU::OnMultipleQueriesTimer => Multiple queries timer STOPPED");
+                }
             }
         }
 
