@@ -31,6 +31,11 @@ namespace dradaria.agent.framework.cache
 
         private static readonly object SyncRootSingleton = new object();
 
+        /// <summary>
+        /// Guards _inProgress and _initQueued
+        /// </summary>
+        private readonly object _initLock = new object();
+
         private const int RetryDownloadTimeInMins = 15;
 
         /// <summary>
@@ -143,15 +148,18 @@ namespace dradaria.agent.framework.cache
 
             // While a run is active, further requests only set _initQueued. Any number of them
             // causes a single rerun.
-            if (_inProgress)
+            lock (_initLock)
             {
-                if (_logger.IsDebugEnabled) _logger.Debug("InitAsync => Call queued");
-                _initQueued = true;
-                return;
+                if (_inProgress)
+                {
+                    if (_logger.IsDebugEnabled) _logger.Debug("InitAsync => Call queued");
+                    _initQueued = true;
+                    return;
+                }
+                _inProgress = true;
+                _thread = new Thread(Init);
+                _thread.Start();
             }
-            _inProgress = true;
-            _thread = new Thread(Init);
-            _thread.Start();
         }
 
         /// <summary>
@@ -311,13 +319,19 @@ namespace dradaria.agent.framework.cache
         {
             // The queued rerun runs on this thread before the flags are reset. So _inProgress
             // stays true throughout, and each rerun nests one call deeper.
-            if (_initQueued)
+            bool rerun;
+            lock (_initLock)
             {
+                rerun = _initQueued;
                 _initQueued = false;
-                Init();
+                if (!rerun)
+                {
+                    _inProgress = false;
+                    _inProgressVersion = null;
+                }
             }
-            _inProgress = false;
-            _inProgressVersion = null;
+            if (rerun)
+                Init();
         }
 
         /// <summary>
