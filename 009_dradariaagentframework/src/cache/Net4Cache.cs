@@ -362,6 +362,7 @@ namespace dradaria.agent.framework.cache
                 if (!IsValid(localPath))
                 {
                     logger.GlobalTraceFormat("Note ****DotNetInstaller at {0} is invalid. Multiple attempts couldn't fix the issue.", localPath);
+                    return false;
                 }
             }
 
