@@ -996,9 +996,9 @@ namespace dradaria.agent.framework.rpc
                             Logger.InfoFormat("The current agent status is {0}. Can not send data to central server.", StatusMachine.Instance.Status);
                         }
                         DataPersistenceManager.getInstance().submitToCacheRemoteExec_WLock(ref RemoteExResult);
-                        // The scan queue, not the non-scan queue, is passed here through the
-                        // remote-execution cache path.
-                        DataPersistenceManager.getInstance().submitToCacheRemoteExec(ref scanTaskQueue);
+                        // The non-scan queue is passed here through the remote-execution cache
+                        // path.
+                        DataPersistenceManager.getInstance().submitToCacheRemoteExec(ref nonScanTaskQueue);
                         if (Logger.IsDebugEnabled)
                         {
                             Logger.DebugFormat("Serialized responses to cache files for task {0}.", taskIdConnection);
@@ -1017,7 +1017,7 @@ namespace dradaria.agent.framework.rpc
                                 Logger.Error("Data submit was failed. Try to save data to cache file...");
                             }
                             DataPersistenceManager.getInstance().submitToCacheRemoteExec_WLock(ref RemoteExResult);//locks the persistency file and copies
-                            DataPersistenceManager.getInstance().submitToCacheRemoteExec(ref scanTaskQueue);//locks queue and copies
+                            DataPersistenceManager.getInstance().submitToCacheRemoteExec(ref nonScanTaskQueue);//locks queue and copies
                             if (Logger.IsDebugEnabled)
                             {
                                 Logger.DebugFormat("Serialized responses to cache files for task {0}.", taskIdConnection);
