@@ -850,6 +850,10 @@ namespace dradaria.agent.framework.rpc
             {
                 throw;
             }
+            catch (InvalidAssetDiscoveryOrInterfaceDiscoverySessionException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 if (log.IsErrorEnabled)
