@@ -203,7 +203,16 @@ namespace dradaria.agent.framework.serverproxy
                         XmlReaderSettings readerSettings = new XmlReaderSettings();
                         readerSettings.DtdProcessing = DtdProcessing.Prohibit;
                         readerSettings.XmlResolver = null;
-                        XPathDocument xPathDoc = new XPathDocument(XmlReader.Create(getResponseStreamFromWebError, readerSettings));
+                        XPathDocument xPathDoc;
+                        try
+                        {
+                            xPathDoc = new XPathDocument(XmlReader.Create(getResponseStreamFromWebError, readerSettings));
+                        }
+                        catch (XmlException)
+                        {
+                            //The error body is not XML, so keep the original WebException
+                            throw we;
+                        }
                         XPathNavigator xPathNav = xPathDoc.CreateNavigator();
                         XPathNodeIterator faultStringXPath = xPathNav.Select(FAULT_STRING_XPATH_EXPRESSION);
                         string faultString = "";
