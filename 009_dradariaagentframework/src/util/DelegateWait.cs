@@ -3,12 +3,12 @@ using System.Threading;
 namespace dradaria.agent.framework.util {
 	public class DelegateWait {
 		private AutoResetEvent eventTrigger = new AutoResetEvent(false);
-		private bool completed = false;
+		private volatile bool completed = false;
 
 
 		public void Completed() {
-			if (eventTrigger != null) eventTrigger.Set();
 			completed = true;
+			if (eventTrigger != null) eventTrigger.Set();
 		}
 		public bool Wait(int millisecondsTimeout) {
 			if (completed) {
@@ -16,6 +16,9 @@ namespace dradaria.agent.framework.util {
 			}
 
 			eventTrigger.Reset();
+			if (completed) {
+				return true;
+			}
 			return eventTrigger.WaitOne(millisecondsTimeout, false);
 		}
 		public bool Wait() {
@@ -23,6 +26,9 @@ namespace dradaria.agent.framework.util {
 				return true;
 			}
 			eventTrigger.Reset();
+			if (completed) {
+				return true;
+			}
 			return eventTrigger.WaitOne(-1, false);
 		}
 
