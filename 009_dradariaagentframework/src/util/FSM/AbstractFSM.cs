@@ -109,7 +109,7 @@ namespace dradaria.agent.framework.util.FSM {
 		}
 
 		public void Stop() {
-			workerThread.Abort();
+			if (workerThread != null) workerThread.Abort();
 		}
 	}
 }
