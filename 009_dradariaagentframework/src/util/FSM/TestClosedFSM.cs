@@ -12,7 +12,9 @@ namespace dradaria.agent.framework.util.FSM
 		private static void Main( string[] args )
 		{
 			MyTestFSM tcf = new MyTestFSM(); 
-			tcf.Start();
+			System.Threading.Thread fsmThread = new System.Threading.Thread( new System.Threading.ThreadStart( delegate() { tcf.Start(); } ) );
+			fsmThread.IsBackground = true;
+			fsmThread.Start();
 
 			System.Threading.Thread.Sleep( 2500 );
 
@@ -31,7 +33,7 @@ namespace dradaria.agent.framework.util.FSM
 		private class MyTestFSM: ClosedFSM<test>
 		{
 			private int x = 1;
-			private int y = 2;
+			private volatile int y = 2;
 
 			public int X
 			{
