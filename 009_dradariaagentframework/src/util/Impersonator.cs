@@ -789,14 +789,18 @@ namespace dradaria.agent.framework.util
                 logger.ErrorFormat("CloseHandle Failed: {0}", Marshal.GetLastWin32Error());
             }
 
-            // Reverts the thread to its prior identity. _Impersonated is not reset here, so
-            // Impersonated can still read true afterwards.
+            _TokenDuplicate = IntPtr.Zero;
+            _Token = IntPtr.Zero;
+
+            // Reverts the thread to its prior identity and resets _Impersonated, so
+            // Impersonated reads false afterwards.
             if (ImpersonationContext != null)
             {
                 ImpersonationContext.Undo();
             }
 
             ImpersonationContext = null;
+            _Impersonated = false;
         }
 
 
