@@ -217,9 +217,10 @@ namespace dradaria.agent.framework.util {
                 catch (Exception ex)
                 {
                     logger.Error("ManagementTaskMaintenanceConfig: create file failed", ex);
+                    return;
                 }
-                // This runs even when the save above failed and was logged. In that case
-                // GetAccessControl has no file to read.
+                // This runs only when the save above succeeded, so
+                // GetAccessControl has a file to read.
                 try
                 {
                     SetRule(IN_fileName, "Everyone", FileSystemRights.Read,
