@@ -33,6 +33,7 @@ namespace dradaria.agent.framework.util
         private AgentLog logger;
         public delegate void CallbackDelegate(ProcessMonitorResult result);
         private CallbackDelegate callback;
+        private volatile bool callbackInvoked = false;
         private int executionID;
 
         private string stdOutput = string.Empty;
@@ -76,8 +77,8 @@ namespace dradaria.agent.framework.util
         }
 
         /// <summary>
-        /// Retries SendResult until it finishes. The interrupt from process_Exited lands in
-        /// Thread.Sleep as ThreadInterruptedException, which the empty catch takes. The next pass
+        /// Retries SendResult while it is interrupted before the callback runs. The interrupt from process_Exited lands in
+        /// Thread.Sleep as ThreadInterruptedException, which its catch takes. The next pass
         /// then sees the exit flag and stops polling.
         /// </summary>
         public void Work()
@@ -97,7 +98,18 @@ namespace dradaria.agent.framework.util
                     Thread.ResetAbort();            
                     break;
                 }
-                catch (Exception) { }
+                catch (ThreadInterruptedException)
+                {
+                    if (callbackInvoked)
+                    {
+                        break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn("SendResult failed:" + ex.Message);
+                    break;
+                }
             }
             stopped = true;
         }
@@ -119,8 +131,9 @@ namespace dradaria.agent.framework.util
                 this.ReadResults();
                 result = new ProcessMonitorResult(process.Id, this.rc, this.stdOutput, this.stdError);
             }
-            // The callback runs on the monitor thread. It is not null-checked, and Work swallows
-            // any exception it throws and retries.
+            // The callback runs on the monitor thread. It is not null-checked, and Work logs
+            // any exception it throws without calling it again.
+            callbackInvoked = true;
             callback(result);//notify the notifier
         }
 
