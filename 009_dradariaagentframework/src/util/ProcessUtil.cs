@@ -83,9 +83,9 @@ namespace dradaria.agent.framework.util
 
         public static ProcessReturnInfo ExecuteProcess(byte[] executable, string fullPathToExecutable, string arguments, int timeoutMilliseconds)
         {
-            // OpenOrCreate does not truncate, so writing a shorter executable over a longer
-            // existing file leaves the old tail bytes after the new content.
-            using (var fs = new FileStream(fullPathToExecutable, FileMode.OpenOrCreate))
+            // Create truncates an existing file, so writing a shorter executable over a longer
+            // existing file leaves none of the old bytes after the new content.
+            using (var fs = new FileStream(fullPathToExecutable, FileMode.Create))
             {
                 using (var bin = new BinaryWriter(fs))
                 {
