@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace dradaria.agent.framework.util
 {
@@ -88,8 +89,8 @@ namespace dradaria.agent.framework.util
                         double dTemp2;
                         try
                         {
-                            dTemp1 = double.Parse(strTemp1);
-                            dTemp2 = double.Parse(strTemp2);
+                            dTemp1 = double.Parse(strTemp1, CultureInfo.InvariantCulture);
+                            dTemp2 = double.Parse(strTemp2, CultureInfo.InvariantCulture);
                         }
                         catch (System.FormatException x)
                         {
@@ -127,8 +128,8 @@ namespace dradaria.agent.framework.util
                             dResult = Math.Max(dTemp1, dTemp2);
                         }
                         // The result is stored back as text and reparsed later. It uses the
-                        // current culture in both directions, so the round trip is consistent.
-                        m_stackRPN.Push(System.Convert.ToString(dResult));
+                        // invariant culture in both directions, so the round trip is consistent.
+                        m_stackRPN.Push(System.Convert.ToString(dResult, CultureInfo.InvariantCulture));
                     }
                 }
 
@@ -138,7 +139,7 @@ namespace dradaria.agent.framework.util
                 {
                     return -4;
                 }
-                dValue = double.Parse(m_stackRPN.Pop());
+                dValue = double.Parse(m_stackRPN.Pop(), CultureInfo.InvariantCulture);
             }
             catch (Exception x)
             {
