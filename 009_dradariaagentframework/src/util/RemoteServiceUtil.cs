@@ -211,8 +211,8 @@ namespace dradaria.agent.framework.util
 		}
 
 		/// <summary>
-		/// Changes only the start type. The service type is passed as Win32OwnProcess instead of
-		/// SERVICE_NO_CHANGE, so every service given to this method ends up with that type.
+		/// Changes only the start type. The service type is passed as SERVICE_NO_CHANGE, so every
+		/// service given to this method keeps its existing type.
 		/// </summary>
 		internal static void SetServiceStartupMode(ServiceController controller, ServiceStartMode mode)
 		{
@@ -224,7 +224,7 @@ namespace dradaria.agent.framework.util
 			bool success;
 
 			success = ChangeServiceConfig(controller.ServiceHandle,
-										  ServiceType.Win32OwnProcess,
+										  unchecked((ServiceType)RemoteServiceUtil.SERVICE_NO_CHANGE),
 										  mode,
 										  RemoteServiceUtil.SERVICE_NO_CHANGE,
 										  null,
