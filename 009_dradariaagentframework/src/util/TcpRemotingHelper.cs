@@ -196,6 +196,7 @@ namespace dradaria.agent.framework.util {
 				}
 				registeredServiceTypes.Clear();
 				#endregion
+				base.CleanUp();
 			}
 			#endregion
 			#endregion
