@@ -105,15 +105,20 @@ namespace dradaria.agent.framework.util
                                 // This always runs after the handler, even if it throws, and
                                 // passes default(TResult). Subscribers receive this call in
                                 // addition to any call the handler makes itself.
-                                if (item.CompleteNotification != null)
-                                    item.CompleteNotification(default(TResult));
-
-                                lock (this.qLock)
+                                try
                                 {
-                                    // Removes the item that was processed. This class has no
-                                    // EnqueueReplace, so the head is always that item.
-                                    if (this.q.Count > 0)
-                                        this.q.Dequeue();
+                                    if (item.CompleteNotification != null)
+                                        item.CompleteNotification(default(TResult));
+                                }
+                                finally
+                                {
+                                    lock (this.qLock)
+                                    {
+                                        // Removes the item that was processed. This class has no
+                                        // EnqueueReplace, so the head is always that item.
+                                        if (this.q.Count > 0)
+                                            this.q.Dequeue();
+                                    }
                                 }
                             }
                         }
@@ -139,6 +144,11 @@ namespace dradaria.agent.framework.util
                     {
                         if (this.logger != null && this.logger.IsErrorEnabled)
                             this.logger.ErrorFormat("ThreadMethod() caught an Exception: {0}", e);
+                        lock (this.qLock)
+                        {
+                            if (this.q.Count > 0)
+                                continue;
+                        }
                     }
                     // Don't proceed until something has been queued.
                     // Then perform that action and immediately go back and check again to
