@@ -97,19 +97,24 @@ namespace dradaria.agent.framework.util
                                 // The notification runs in the finally block, so it fires even
                                 // when ExecuteTask throws. The exception then goes to the outer
                                 // catch and is logged.
-                                if (item.CompleteNotification != null)
+                                try
                                 {
-                                    item.CompleteNotification();
-                                }
-
-                                // Removes the item that was just run. Only EnqueueReplace touches
-                                // the queue meanwhile, and it always puts the head back first, so
-                                // the dequeued item is the one that ran.
-                                lock (this.qLock)
-                                {
-                                    if (this.q.Count > 0)
+                                    if (item.CompleteNotification != null)
                                     {
-                                        this.q.Dequeue();
+                                        item.CompleteNotification();
+                                    }
+                                }
+                                finally
+                                {
+                                    // Removes the item that was just run. Only EnqueueReplace touches
+                                    // the queue meanwhile, and it always puts the head back first, so
+                                    // the dequeued item is the one that ran.
+                                    lock (this.qLock)
+                                    {
+                                        if (this.q.Count > 0)
+                                        {
+                                            this.q.Dequeue();
+                                        }
                                     }
                                 }
                             }
@@ -139,6 +144,11 @@ namespace dradaria.agent.framework.util
                         // queue.
                         if (this.logger != null && this.logger.IsErrorEnabled)
                             this.logger.ErrorFormat("ThreadMethod() caught an Exception: {0}", e);
+                        lock (this.qLock)
+                        {
+                            if (this.q.Count > 0)
+                                continue;
+                        }
                     }                    
                     // Waits at most 5 minutes (1000 * 60 * 5 ms), so the loop still runs and pings
                     // the watcher while idle.
