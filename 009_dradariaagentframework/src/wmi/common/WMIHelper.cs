@@ -278,6 +278,13 @@ namespace dradaria.agent.framework.wmi.common
                 return wmiPropertyData;
             }
 
+            if (propertyData.IsArray && propertyData.Type != CimType.String)
+            {
+                wmiPropertyData.DataValue = null;
+                wmiPropertyData.DataType = AgentDataType.NotSupported;
+                return wmiPropertyData;
+            }
+
             switch (propertyData.Type)
             {
                 // .Net Boolean type
@@ -306,7 +313,7 @@ namespace dradaria.agent.framework.wmi.common
                 case CimType.DateTime:
                     wmiPropertyData.DataType = AgentDataType.Timestamp;
                     // The date text uses the current culture's format.
-                    wmiPropertyData.DataValue = Convert.ToString((DateTime)propertyData.Value);
+                    wmiPropertyData.DataValue = Convert.ToString(ManagementDateTimeConverter.ToDateTime((string)propertyData.Value));
                     break;
                     // .Net float
                 case CimType.Real32:
@@ -356,7 +363,7 @@ namespace dradaria.agent.framework.wmi.common
                         wmiPropertyData.DataType = AgentDataType.String;
                         // Single strings are trimmed here and trimmed again below; both trims give
                         // the same result.
-                        wmiPropertyData.DataValue = ((string)propertyData.Value).Trim();
+                        wmiPropertyData.DataValue = propertyData.Value == null ? null : ((string)propertyData.Value).Trim();
                     }
                     break;
                     // Uint16
