@@ -109,7 +109,7 @@ namespace dradaria.agent.IntegratedBackupMaintenance
             }
 
             // A null patch version means there is no patch, so this returns false.
-            if ((PatchVersionOnSIS != null) && !(currentlyInstalledVersion.Equals(PatchVersionOnSIS)))
+            if ((PatchVersionOnSIS != null) && !(currentlyInstalledUpdateVersion.Equals(PatchVersionOnSIS)))
             {
                 return true;
             }
@@ -313,9 +313,9 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                 if (!string.IsNullOrEmpty(ComponentVersionStringUpdate))
                 {
                     Version versionComponentUpdate = new Version(ComponentVersionStringUpdate);
-                    // Throws FormatException if the installer lookup returned an empty string,
-                    // since this parse is not protected by the try below.
-                    Version versionComponentInstaller = new Version(ComponentVersionStringInstaller);
+                    // An empty installer lookup leaves this null, and any version compares greater
+                    // than null, so the update version is then used.
+                    Version versionComponentInstaller = string.IsNullOrEmpty(ComponentVersionStringInstaller) ? null : new Version(ComponentVersionStringInstaller);
 
                     if (versionComponentUpdate.CompareTo(versionComponentInstaller) > 0)
                     {
