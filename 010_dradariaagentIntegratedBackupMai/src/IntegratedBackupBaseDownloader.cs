@@ -262,16 +262,17 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                 // variable name it is not the agent's version.
                 String agentVersion = GetRangeFromCatalogFile().Name;
                 
-                XmlTextReader xmlTextReader = new XmlTextReader(Utility.GetTempFolder() + @"\GenericFiles.xml");
-                // A null resolver stops the reader from fetching external entities or DTDs named
-                // in the catalog file.
-                xmlTextReader.XmlResolver = null;
-                xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
-                xmlTextReader.Read();
-
                 XmlDocument rangeXMLDocument = new XmlDocument();
-                rangeXMLDocument.Load(xmlTextReader);
-                xmlTextReader.Close();
+                using (XmlTextReader xmlTextReader = new XmlTextReader(Utility.GetTempFolder() + @"\GenericFiles.xml"))
+                {
+                    // A null resolver stops the reader from fetching external entities or DTDs named
+                    // in the catalog file.
+                    xmlTextReader.XmlResolver = null;
+                    xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
+                    xmlTextReader.Read();
+
+                    rangeXMLDocument.Load(xmlTextReader);
+                }
 
                 var nodesInXml = rangeXMLDocument.SelectNodes("/GenericFiles/Range");
                 foreach (XmlNode node in nodesInXml)
