@@ -110,9 +110,9 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                         }
                     }
                     //if CurrentVersion is smaller then SIS, install/upgrade the D2D Agent.
-                    if ((CurrentVersion < new Version(installerFD.Version) 
+                    if ((CurrentVersion == null) || (CurrentVersion < new Version(installerFD.Version) 
                         && UpgradeEnabled)
-                        || (CurrentVersion == new Version("0.0.0.0")) || (CurrentVersion == null))
+                        || (CurrentVersion == new Version("0.0.0.0")))
                     {
                         //proceed to step 2
                         FileInfo fileInfo = VerifyIfLocallyPresent(INSTALLER, installerFD.Checksum);
@@ -163,8 +163,8 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                     {
                         logger.ErrorFormat(e.Message);
                     }
-                    // Only the message is logged, so the stack trace is lost. Any exception,
-                    // including a null CurrentVersion reaching the comparison, gives Failed.
+                    // Only the message is logged, so the stack trace is lost. Any exception
+                    // gives Failed.
                     return IntegratedBackupDownloadValidator.DownLoadStatus.Failed;
                 }
                 return IntegratedBackupDownloadValidator.DownLoadStatus.Success;
@@ -218,9 +218,9 @@ namespace dradaria.agent.IntegratedBackupMaintenance
                         }
                     }
                     //if CurrentVersion is smaller then SIS, install/upgrade the D2D Agent.
-                    if ((CurrentVersion < new Version(installerFD.Version) 
+                    if ((CurrentVersion == null) || (CurrentVersion < new Version(installerFD.Version) 
                         && UpgradeEnabled)
-                        || (CurrentVersion == new Version("0.0.0.0")) || (CurrentVersion == null))
+                        || (CurrentVersion == new Version("0.0.0.0")))
                     {
                         //proceed to step 2
                         if (installerFD.ResourcePath != null)
@@ -304,10 +304,11 @@ namespace dradaria.agent.IntegratedBackupMaintenance
             }
             catch (Exception e)
             {
-                // Errors are swallowed, so callers still report Success even if the installer
+                // Errors are logged and rethrown, so callers report Failed when the installer
                 // never reached the backup directory.
                 if (logger.IsInfoEnabled)
                     logger.InfoFormat(" -- Downloader -- Failed to move the installer to dir:{0}", e.Message);
+                throw;
             }
         }
 
