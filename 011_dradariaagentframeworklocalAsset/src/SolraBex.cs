@@ -379,7 +379,7 @@ namespace dradaria.agent.framework.localAssetScanner
                                     CimHelper.AddDataValue(t, "JobName", dictBackupSet["JobName"]);
                                     CimHelper.AddDataValue(t, "DeviceName", dictBackupSet["DeviceName"]);
                                     CimHelper.AddDataValue(t, "SetDesc", dictBackupSet["SetDesc"]);
-                                    CimHelper.AddDataValue(t, "JobSchedule", dictBackupSet["JobSchedule"]);
+                                    if (dictBackupSet.ContainsKey("JobSchedule")) CimHelper.AddDataValue(t, "JobSchedule", dictBackupSet["JobSchedule"]);
                                     bsKeys.Add(t);
                                 }
                                 catch (Exception ex)
