@@ -714,7 +714,7 @@ namespace dradaria.agent.module.LocalResourceModule {
                             // "alice?alice?bob" and "11?12?20". The count here uses a
                             // case-insensitive match, while the PID loop below uses an exact
                             // match.
-                            for (int loopCount = processListOfSpecifiedProcess.FindAll(it => it.DomainUser.Equals(user, StringComparison.OrdinalIgnoreCase)).Count, loop = 0; loop < loopCount; loop++) {
+                            for (int loopCount = processListOfSpecifiedProcess.FindAll(it => string.Equals(it.DomainUser, user, StringComparison.OrdinalIgnoreCase)).Count, loop = 0; loop < loopCount; loop++) {
                                 if (loop > 0) {
                                     domainUser = domainUser + '?';
                                 }
