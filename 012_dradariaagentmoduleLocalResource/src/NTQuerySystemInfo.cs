@@ -37,6 +37,7 @@ namespace dradaria.agent.module.LocalResourceModule
             Int32 AllocationSize = StartAllocationSize;
             uint RequiredBufferSize = 0x0000;
             uint retVal = 0x0000;
+            iocpuInfoList = new List<IOAndCPUInformation>();
 
             try
             {
@@ -66,8 +67,7 @@ namespace dradaria.agent.module.LocalResourceModule
                 }
             }
 
-            // When retVal is not success, nothing is added and the list comes back as it stood
-            // before the call.
+            // When retVal is not success, nothing is added and the list comes back empty.
             if (retVal == STATUS_SUCCESS)
             {
                 IntPtr ptr = systemInformation;
@@ -93,8 +93,8 @@ namespace dradaria.agent.module.LocalResourceModule
                     iocpuInformation.OtherTransferCount = currentProcess.IoCounters.OtherTransferCount;
                     iocpuInformation.KernelTime = currentProcess.KernelTime;
                     iocpuInformation.UserTime = currentProcess.UserTime;
-                    // Results are appended to a field list that is never cleared, so a second call
-                    // on the same instance returns the first call's entries plus the new ones.
+                    // Results are appended to a field list that is replaced at the start of each
+                    // call, so a second call returns only the new entries.
                     iocpuInfoList.Add(iocpuInformation);
 
                     nextEntryOffset = ((IntPtr)currentProcess.NextEntryDelta).ToInt32();
