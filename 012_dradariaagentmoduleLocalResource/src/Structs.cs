@@ -27,9 +27,9 @@ namespace dradaria.agent.module.LocalResourceModule
         uint LowestPhysicalPageNumber;
         uint HighestPhysicalPageNumber;
         uint AllocationGranularity;
-        uint MinimumUserModeAddress;
-        uint MaximumUserModeAddress;
-        uint ActiveProcessorsAffinityMask;
+        UIntPtr MinimumUserModeAddress;
+        UIntPtr MaximumUserModeAddress;
+        UIntPtr ActiveProcessorsAffinityMask;
         public byte NumberOfProcessors;
     };
 
@@ -64,8 +64,8 @@ namespace dradaria.agent.module.LocalResourceModule
 		/// Pointer-sized fields (IntPtr, UIntPtr) follow the native ULONG_PTR and HANDLE sizes, so
 		/// this layout changes between 32-bit and 64-bit processes.
 		/// </summary>
-		public IntPtr NextEntryDelta;
-		public UIntPtr ThreadCount;
+		public Int32 NextEntryDelta;
+		public UInt32 ThreadCount;
 		public RESERVED1 Reserved1;
 		public Int64 CreateTime;
 		public Int64 UserTime;

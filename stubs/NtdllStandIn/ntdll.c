@@ -27,9 +27,9 @@ typedef struct {
     uint32_t LowestPhysicalPageNumber;
     uint32_t HighestPhysicalPageNumber;
     uint32_t AllocationGranularity;
-    uint32_t MinimumUserModeAddress;
-    uint32_t MaximumUserModeAddress;
-    uint32_t ActiveProcessorsAffinityMask;
+    uintptr_t MinimumUserModeAddress;
+    uintptr_t MaximumUserModeAddress;
+    uintptr_t ActiveProcessorsAffinityMask;
     uint8_t NumberOfProcessors;
 } SYSTEM_BASIC_INFORMATION;
 
@@ -80,8 +80,8 @@ typedef struct {
 } SYSTEM_THREADS;
 
 typedef struct {
-    intptr_t NextEntryDelta;
-    uintptr_t ThreadCount;
+    int32_t NextEntryDelta;
+    uint32_t ThreadCount;
     uint32_t Reserved1[6];
     int64_t CreateTime;
     int64_t UserTime;
@@ -216,7 +216,7 @@ static int read_process(const char *pid, SYSTEM_PROCESSES *record)
     memset(record, 0, sizeof *record);
     record->ProcessId = atol(pid);
     record->InheritedFromProcessId = (uintptr_t)ppid;
-    record->ThreadCount = (uintptr_t)threads;
+    record->ThreadCount = (uint32_t)threads;
     record->BasePriority = priority;
     record->UserTime = ticks_to_100ns(utime);
     record->KernelTime = ticks_to_100ns(stime);
@@ -266,7 +266,7 @@ static uint32_t process_information(void *buffer, uint32_t size, uint32_t *requi
             SYSTEM_PROCESSES *current = (SYSTEM_PROCESSES *)((char *)buffer + used);
             memcpy(current, &record, sizeof record);
             if (previous != NULL) {
-                previous->NextEntryDelta = (intptr_t)((char *)current - (char *)previous);
+                previous->NextEntryDelta = (int32_t)((char *)current - (char *)previous);
             }
             previous = current;
         } else {
