@@ -39,8 +39,8 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
         public void Work() {
             while (true) {
                 try {
-                    // stopping is only rechecked after an item has been processed, so a thread
-                    // blocked on an empty queue stays blocked after Shutdown.
+                    // stopping is rechecked after each item; Shutdown also wakes a thread
+                    // blocked on an empty queue.
                     while (stopping == false) {
                         profileApplyQueue.DequeueAndProcessWorkItem();
                     }
@@ -65,6 +65,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                 logger.Info("BitDefenderEventsManager shutdown called.");
             }
             stopping = true;
+            profileApplyQueue.Stop();
         }
 
         public void SubmitWorkItemIntoProcessingQueue(WorkItem workItem) {
@@ -83,6 +84,14 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
         /// </summary>
         private class ProfileApplyQueue {
             private Queue<WorkItem> queueOfWorkItems = new Queue<WorkItem>();
+            private volatile bool stopped;
+
+            public void Stop() {
+                lock (queueOfWorkItems) {
+                    stopped = true;
+                    Monitor.PulseAll(queueOfWorkItems);
+                }
+            }
 
             public void PrintWorkItemsInQueue() {
                 foreach (WorkItem workItem in queueOfWorkItems) {
@@ -107,6 +116,9 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                     try {
                         // The loop guards against waking while the queue is still empty.
                         while (queueOfWorkItems.Count == 0) {
+                            if (stopped) {
+                                return;
+                            }
                             Monitor.Wait(queueOfWorkItems);
                         }
                         workItem = queueOfWorkItems.Dequeue();
