@@ -128,10 +128,9 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                 {
 				    Logger.Info("BitDefenderEventCatcher shutdown called.");
                 }
-				// The started flag is never cleared, so after a stop every guarded public method
-				// is skipped, both start methods only log, and IsEpegEventListenersInitialized
-				// dereferences a null _bdCom.
+				// The started flag is cleared so either start method can run again later.
 				_bdCom = null;
+				_eventCatchingThreadStarted = false;
 				// Throws NullReferenceException if no start method has run. The catch below then
 				// clears the thread field and logs the error.
 				_thread.Abort();
@@ -249,9 +248,8 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
         /// <returns> true(event listeners initialized) /false(event listeners failed to connect) </returns>
 		public bool IsEpegEventListenersInitialized()
 		{
-		    // Unlike the other forwarders this has no guard, so it throws if no start method has
-		    // been called.
-		    return _bdCom.EpegEventListenersInitialized;
+		    // Returns false when no start method has been called or after a stop.
+		    return (_bdCom != null) && _bdCom.EpegEventListenersInitialized;
 		}
  
         /// <summary>
@@ -576,9 +574,8 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                         foreach (FileInfo tempFile in tempFiles)
                         {
                             // A file matches when its text contains policyName anywhere, so an
-                            // empty name matches the first file read. If nothing matches, the text
-                            // of the last file read is returned and the folder is not cleared, so
-                            // copies build up over later calls.
+                            // empty name matches the first file read. If nothing matches, the
+                            // folder is cleared and an empty string is returned.
                             policy = File.ReadAllText(tempFile.FullName, Encoding.UTF8);
                             if (policy.Contains(policyName))
                             {
@@ -589,7 +586,8 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                             }
                         }
                     }
-                    return policy;
+                    ClearFolder(tempFolder);
+                    return string.Empty;
                 }
                 catch (Exception e)
                 {
@@ -598,8 +596,8 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
                         BdLogger.ErrorFormat(" *** ERROR *** Failed to Copy Policy. Error: {0}", e.Message);
                     }
                 }
-                // Null here means an exception, while an empty string means no files were found
-                // under the subfolders.
+                // Null here means an exception, while an empty string means no matching file was
+                // found under the subfolders.
                 return null;
             }
             #endregion
