@@ -194,7 +194,7 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer
         {
             try
             {
-                System.Security.Principal.SecurityIdentifier everyoneSid = new System.Security.Principal.SecurityIdentifier(WellKnownSidType.WorldSid, (System.Security.Principal.SecurityIdentifier)null);
+                System.Security.Principal.SecurityIdentifier everyoneSid = new System.Security.Principal.SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, (System.Security.Principal.SecurityIdentifier)null);
                 string everyone = ((NTAccount)everyoneSid.Translate(typeof(NTAccount))).ToString();
                 IDictionary authorizedPortProperties = new Hashtable();
                 authorizedPortProperties.Add("authorizedGroup", everyone);
