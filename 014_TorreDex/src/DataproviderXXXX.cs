@@ -12,13 +12,13 @@ namespace TorreDex
         public static extern int Initialize(string strInstallID, string strConfigData, int lRetryCount);
 
         [DllImport(@"DravoVikDataProvider.dll")]
-        public static extern int Enumerate(string strModuleID, string strUserID, string strFolderID, string strObjectType, object pvarOutput);
+        public static extern int Enumerate(string strModuleID, string strUserID, string strFolderID, string strObjectType, ref object pvarOutput);
 
         [DllImport(@"DravoVikDataProvider.dll")]
-        public static extern int Modify(string strModuleID, string strUserID, string strObjectID, string strObjectData, bool bOverwrite, object pvarOutput);
+        public static extern int Modify(string strModuleID, string strUserID, string strObjectID, string strObjectData, bool bOverwrite, ref object pvarOutput);
 
         [DllImport(@"DravoVikDataProvider.dll")]
-        public static extern int Get(string strModuleID, string strUserID, string strObjectID, object pvarOutput);
+        public static extern int Get(string strModuleID, string strUserID, string strObjectID, ref object pvarOutput);
     }
 
 }
