@@ -223,6 +223,10 @@ namespace TorreDex
                 {
                     outputIfElseResults(se);
                 }
+                else if (se is IfObj)
+                {
+                    outputIfResults(se);
+                }
                 else
                 {
                     outputElementResults(se);
@@ -1422,7 +1426,7 @@ namespace TorreDex
                 {
                     foreach (object item in (Array)o)
                     {
-                        Logger.Info(("ZonesList: " + item.GetType().ToString()), MODULE);
+                        Logger.Info(("ZonesList: " + (item != null ? item.GetType().ToString() : "null")), MODULE);
                         // The try is per item, so one malformed zone is logged and the other zones
                         // are still written.
                         try
