@@ -67,7 +67,10 @@ namespace NUSClientPublic
       var blockCount = fileSize / DownloadBlockSize;
       var lastBlockSize = (int)(fileSize % DownloadBlockSize);
       if (lastBlockSize == 0)
+      {
         lastBlockSize = DownloadBlockSize;
+        blockCount--;
+      }
 
       var success = DownloadFileInBlocks(uuid, location, destination, blockCount, lastBlockSize, DownloadBlockSize);
 
