@@ -529,6 +529,8 @@ namespace PatchManager
             if (approvals.InstallNowCount() > 0 || approvals.UninstallNowCount() > 0)
             {
                 _logger.TraceFormat("Cache [{0}] is available. Triggering install", cacheSource);
+                // The cache wait is over, so the pending delayed install is stopped.
+                _noCacheTimer.Enabled = false;
                 // Passes the immediate flag saved when the cache wait began, so the deferred
                 // request keeps its original type.
                 OnInstall(_nextInstallEventUtc, _cacheTimeoutInstallImmediate);
