@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using dradaria.agent.framework.Configuration;
 
 using System.Threading;
+using System.Globalization;
 using dradaria.agent.framework.util;
 
 namespace dradaria.agent.Reboot
@@ -664,7 +665,7 @@ namespace dradaria.agent.Reboot
                                         }
                                         else if (schedule.ForceRebootRequested && !String.IsNullOrEmpty(schedule.ForceRebootRequestedDateUTC))
                                         {
-                                            DateTime reqDateTimeUTC = Convert.ToDateTime(schedule.ForceRebootRequestedDateUTC);
+                                            DateTime reqDateTimeUTC = DateTime.ParseExact(schedule.ForceRebootRequestedDateUTC, DATE_FORMAT, CultureInfo.CurrentCulture);
                                             DateTime systemStartTimeUTC = systemStartupTime.ToUniversalTime();
 
                                             if (DateTime.Compare(systemStartTimeUTC, reqDateTimeUTC) <= 0)
@@ -839,13 +840,11 @@ namespace dradaria.agent.Reboot
 
                     DateTime? fireTimeUTC = cronTrigger.GetNextFireTimeUtc();
                     DateTime? endTimeUTC = cronTrigger.GetFireTimeAfter(fireTimeUTC);
-                    // The window length is taken as the gap between the next two cron fire times,
-                    // and that gap is subtracted from the next fire to get the previous one.
-                    // Example: fires at 02:00 daily, next 02:00 tomorrow, the one after 02:00 the
-                    // day after, a 24h gap, so the previous fire is 02:00 today. This holds only
-                    // for evenly spaced cron expressions.
+                    // The gap between the next two cron fire times is the first search step back
+                    // from now. The step doubles until a fire at or before now is found, and the
+                    // search then walks forward to the latest fire at or before now.
                     TimeSpan rebootDuration = endTimeUTC.Value - fireTimeUTC.Value;
-                    DateTime? previousFireTime = fireTimeUTC.Value.Subtract( rebootDuration );
+                    DateTime? previousFireTime = FindPreviousFireTimeUtc(scheduleAsCron, rebootDuration);
 
                     // The job is scheduled only so the trigger computes its fire times. Deleting
                     // it keeps the fixed job and trigger names free for the next call; without
@@ -865,6 +864,29 @@ namespace dradaria.agent.Reboot
                 // If control reaches here, something went wrong (and error was logged)
                 return null;
             }
+        }
+
+        private static DateTime? FindPreviousFireTimeUtc(string scheduleAsCron, TimeSpan step)
+        {
+            CronExpression cronExpression = new CronExpression(scheduleAsCron);
+            DateTime nowUTC = DateTime.UtcNow;
+            DateTime? candidate = cronExpression.GetTimeAfter(nowUTC - step);
+            while (candidate.HasValue && candidate.Value > nowUTC)
+            {
+                step = step + step;
+                candidate = cronExpression.GetTimeAfter(nowUTC - step);
+            }
+            if (!candidate.HasValue)
+            {
+                return null;
+            }
+            DateTime? next = cronExpression.GetTimeAfter(candidate.Value);
+            while (next.HasValue && next.Value <= nowUTC)
+            {
+                candidate = next;
+                next = cronExpression.GetTimeAfter(candidate.Value);
+            }
+            return candidate;
         }
 
         /// <summary>
