@@ -246,9 +246,9 @@ namespace RemoteControl
             }
             retMessage = InstallReturnInfo.ExitMessage;
             // 0 means success and 999 means the runtime is already installed, as noted in the
-            // code. A negative code means the installer process itself could not be run, and any
-            // positive code is a failure.
-            if (InstallReturnInfo.ExitCode == 0 || InstallReturnInfo.ExitCode == 999) //0=Success, 999= Already Installed
+            // code. 3010 means success with a restart needed. A negative code means the installer
+            // process itself could not be run, and any other positive code is a failure.
+            if (InstallReturnInfo.ExitCode == 0 || InstallReturnInfo.ExitCode == 999 || InstallReturnInfo.ExitCode == 3010) //0=Success, 999= Already Installed, 3010=Success, restart required
             {
                 ret = true;
             }
