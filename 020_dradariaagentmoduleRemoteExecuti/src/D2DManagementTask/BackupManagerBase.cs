@@ -222,8 +222,11 @@ namespace dradaria.agent.module.RemoteExecutionModule.D2DManagementTask
                     // DateTime(ticks) restores the same instant.
                     remoteExecutionTaskInfo.setStartTime(new DateTime(task.StartTime));
                     this.MonitorBackupManagerTaskExecution(d2dManager, backupManagerTaskExecutionInfo, remoteExecutionTaskInfo);
-                    // The record is removed once monitoring returns, however the loop ended.
-                    ManagementTaskMaintenanceConfig.Instance.DeleteBackupManagerTaskRecord(m_taskID, backupManagerLogger);
+                    // The record is removed once monitoring returns, unless the loop ended because of agent drain.
+                    if (StatusMachine.Instance.Status != AgentStatus.QUIESCENCE_DRAIN_COMPLETE)
+                    {
+                        ManagementTaskMaintenanceConfig.Instance.DeleteBackupManagerTaskRecord(m_taskID, backupManagerLogger);
+                    }
                     monitorInitiated = true;
                     break;
                 }
@@ -323,8 +326,12 @@ namespace dradaria.agent.module.RemoteExecutionModule.D2DManagementTask
                 backupManagerTaskExecutionInfo.backupJobMonitorID = Convert.ToInt32(taskStatusInfo.JobMonitorID);
                 this.MonitorBackupManagerTaskExecution(d2dManager, backupManagerTaskExecutionInfo, remoteExecutionTaskInfo);
 
-                // The record is deleted after monitoring even when the loop stopped because of
-                // agent drain.
+                // The record is kept when the loop stopped because of agent drain, so the job is
+                // monitored again after restart.
+                if (StatusMachine.Instance.Status == AgentStatus.QUIESCENCE_DRAIN_COMPLETE)
+                {
+                    return;
+                }
                 bool deleted = ManagementTaskMaintenanceConfig.Instance.DeleteBackupManagerTaskRecord(m_taskID, backupManagerLogger);
                 if (backupManagerLogger.IsInfoEnabled)
                 {
