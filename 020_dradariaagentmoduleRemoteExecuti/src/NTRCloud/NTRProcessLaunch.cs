@@ -19,6 +19,8 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
         Process process;
         private string stdError = string.Empty;
         private string stdOut = string.Empty;
+        private readonly ManualResetEvent stdOutDone = new ManualResetEvent(false);
+        private readonly ManualResetEvent stdErrDone = new ManualResetEvent(false);
         public static string NTR_EXE_NAME = "ntrcloud_https_en.exe";
         private NTRProcessStatus info = new NTRProcessStatus();
 
@@ -60,6 +62,10 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
             {
                 logger.WarnFormat("ReadStdOut StdOut: {0} ", ex.Message);
             }
+            finally
+            {
+                stdOutDone.Set();
+            }
         }
         /// <summary>
         /// Asynchronous read of output's stderror
@@ -83,6 +89,10 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
             {
                 logger.WarnFormat("ReadStdErr Error: {0} ", ex.Message);
             }
+            finally
+            {
+                stdErrDone.Set();
+            }
         }
 
         /// <summary>
@@ -99,8 +109,10 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
                 // stored 0 means either a clean exit or a process still running.
                 this.info.ExitCode = this.process.ExitCode;
                 // Both strings are filled only after the matching reader thread reaches end of
-                // stream, so output that is still being read when the exit event fires is left
-                // out. Lines are appended without separators.
+                // stream, so the handler waits for both reader threads to finish first.
+                // Lines are appended without separators.
+                stdErrDone.WaitOne();
+                stdOutDone.WaitOne();
                 this.info.Output = this.stdError + this.stdOut;
                 this.info.CompletionTime = DateTime.Now.ToString();
                 NTRPersistence.Instance.UpdateRecord(this.info, logger);
@@ -139,7 +151,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
                 }
                 Process proc = Process.GetProcessById(processid);
                 int retry = 6;
-                while ((proc != null) || (retry == 0))
+                while ((proc != null) && (retry > 0))
                 {
                     proc.Kill();
                     // CompletionTime is stamped on each kill attempt, so the stored time is that
