@@ -68,7 +68,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud
             {
                 try
                 {
-                    nTimeOutInSec = Int32.Parse(timeOutInMin);
+                    nTimeOutInSec = Int32.Parse(timeOutInMin) * 60;
                 }
                 catch (FormatException) { }
             }
