@@ -33,8 +33,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.NTRCloud.Session
             }
 
             //If the session code is empty then go to the cloud
-            POST();
-            string sessionResponse = String.Empty;
+            string sessionResponse = POST();
             logger.InfoFormat("\nResponse received was {0}", sessionResponse);
 
             sessionCode = GET(sessionResponse);
