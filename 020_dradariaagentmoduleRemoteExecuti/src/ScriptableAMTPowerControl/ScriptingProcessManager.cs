@@ -173,6 +173,8 @@ namespace dradaria.agent.module.RemoteExecutionModule.ScriptableAMTPowerControl
          }
 
          processes.Clear();
+         completedCount = 0;
+         numProcess = 0;
 
          return true;
       }
