@@ -97,9 +97,11 @@ namespace dradaria.agent.module.WinEventLogModule
         {
             //Determine audit success/failure by checking Keyword bits
             bool b = false;
-            // entryType.Value throws InvalidOperationException when the record has no level. The
-            // exception is caught by the catch in GetNewEvents, which then stops reading the whole
-            // log for this pass.
+            // A record with no level cannot be matched against the configured types and is rejected.
+            if (entryType == null)
+            {
+                return false;
+            }
             int entryTypeInt = entryType.Value;
             // The comparison ignores case, so "Security" and "SECURITY" both turn on the keyword
             // check.
