@@ -528,9 +528,11 @@ namespace WSUSManager
             CountByApprovals["NotApproved"] = new ApprovalStat("NotApproved");
 
             System.Xml.XmlReader ApprovalConfig = System.Xml.XmlReader.Create(DownloadedFilePath);
+            bool readerAdvanced = false;
 
-            while (ApprovalConfig.Read())
+            while (readerAdvanced || ApprovalConfig.Read())
             {
+                readerAdvanced = false;
                 dnPatchId = null;
                 if ((ApprovalConfig.NodeType == System.Xml.XmlNodeType.Element) && (ApprovalConfig.Name.Equals("Patch",StringComparison.OrdinalIgnoreCase)))
                 {
@@ -554,6 +556,7 @@ namespace WSUSManager
                        
                         System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                         System.Xml.XmlNode node = doc.ReadNode(ApprovalConfig);
+                        readerAdvanced = true;
                         foreach (System.Xml.XmlNode GroupNode in node.ChildNodes)
                         {
                             if ((GroupNode.NodeType == System.Xml.XmlNodeType.Element) && GroupNode.Name.Equals("Group", StringComparison.OrdinalIgnoreCase))
