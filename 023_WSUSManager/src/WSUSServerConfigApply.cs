@@ -65,8 +65,7 @@ namespace WSUSManager
 
         /// <summary>
         /// Each section has its own try block, so one failing section does not stop the later ones.
-        /// The returned message is overwritten by each later step, so mostly the last failure (or
-        /// the last section's success) is what the caller sees.
+        /// The returned message holds the last failure, or success when no section failed.
         /// </summary>
         private String SetServerConfig()
         {
@@ -173,17 +172,20 @@ namespace WSUSManager
                 //*************************
                 // Product Category settings
                 //*************************
-                returnMsg = SetProductCategory(server, subscription);
+                string stepMsg = SetProductCategory(server, subscription);
+                if (stepMsg != TASK_SUCCESS_MSG) returnMsg = stepMsg;
 
                 //*************************
                 // Update Language settings
                 //*************************
-                returnMsg = SetLanguages(server, configuration);
+                stepMsg = SetLanguages(server, configuration);
+                if (stepMsg != TASK_SUCCESS_MSG) returnMsg = stepMsg;
 
                 //*************************
                 // Classification settings
                 //*************************
-                returnMsg = SetUpdateClassification(server, subscription);
+                stepMsg = SetUpdateClassification(server, subscription);
+                if (stepMsg != TASK_SUCCESS_MSG) returnMsg = stepMsg;
                 
                 //*************************
                 // Sync settings
@@ -290,6 +292,7 @@ namespace WSUSManager
                                 }
                                 return returnMsg;
                             }
+                            continue;
                         }
                         switch (productItem.Value)
                         {
@@ -434,6 +437,7 @@ namespace WSUSManager
                                     currLanguages.Add(LanguageCode);
                                     isChangeApplied = true;
                                 }
+                                count++;
                                 break;
                         }
                     }
