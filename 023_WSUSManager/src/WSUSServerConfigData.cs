@@ -328,7 +328,7 @@ namespace WSUSManager
             {
                 try
                 {
-                    URL = URL.Trim().ToLower().Replace("http://", "");
+                    URL = URL.Trim().ToLower().Replace("http://", "").Replace("https://", "");
                     if (URL.Contains(":"))
                     {
                         URL = URL.Substring(0, URL.IndexOf(":"));
