@@ -12,6 +12,7 @@ namespace WSUSManager
     static class Wsus
     {
         private static IUpdateServer _Server = null ;
+        private static readonly object _SyncTimeLock = new object();
 
         /// <summary>
         /// Tries the default server first and falls back to the configured address and port;
@@ -93,9 +94,8 @@ namespace WSUSManager
                 subscription = server.GetSubscription();
                 ISynchronizationInfo info = subscription.GetLastSynchronizationInfo();
                 DateTime backupTime = info.EndTime;
-                // Locking a new object each call excludes nothing; concurrent saves are not
-                // serialised by this block.
-                lock (new object())
+                // Locking a shared object serialises concurrent updates and saves of the config.
+                lock (_SyncTimeLock)
                 {
                     // The server reports the end time in UTC; it is stored converted to local
                     // time.
