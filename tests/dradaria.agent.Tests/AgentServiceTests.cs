@@ -15,8 +15,10 @@ using dradaria.agent.controller;
 using dradaria.agent.factory;
 using dradaria.agent.framework;
 using dradaria.agent.framework.amt;
+using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
+using dradaria.agent.IntegratedBackupMaintenance;
 using dradaria.agent.UpdateClient;
 using ManagementServer;
 using Xunit;
@@ -326,6 +328,41 @@ namespace dradaria.agent.Tests
       {
         controller.stop();
       }
+    }
+
+    /// <summary>
+    /// A change in the Shared folder makes the maintenance service read the update requests there;
+    /// the other files, such as the sources of an update, stay.
+    /// </summary>
+    [Fact]
+    public void MaintenanceUpdateLeavesTheSharedFolderFilesThatAreNoRequests()
+    {
+      string root = LayOutAgent(ManagementServerTests.FreePort());
+      string shared = Directory.CreateDirectory(Path.Combine(root, "bin", "Shared")).FullName;
+      File.WriteAllText(Path.Combine(shared, "X.dll"), "new");
+
+      InAgentDomain(root, () => new Worker(null).update());
+
+      Assert.Equal("new", File.ReadAllText(Path.Combine(shared, "X.dll")));
+    }
+
+    /// <summary>
+    /// The server's check config with a Backup Manager entry that reads enabled and frozen freezes
+    /// the backup service.
+    /// </summary>
+    [Fact]
+    public void CheckConfigOfAnEnabledAndFrozenBackupManagerFreezesTheBackupService()
+    {
+      string root = LayOutAgent(ManagementServerTests.FreePort());
+      Assert.Equal("true", InAgentDomain(root, () =>
+      {
+        IntegratedBackupConfig.Instance.Enabled = TriState.TrueState;
+        IntegratedBackupConfig.Instance.Frozen = TriState.FalseState;
+        AgentConfigManager.RegisterConfigItem("BackupManagerFrozen", (key, value) => AppDomain.CurrentDomain.SetData("result", value));
+        Type adapter = typeof(AgentController).Assembly.GetType("dradaria.agent.controller.CheckConfigAdapter");
+        adapter.GetMethod("CheckIfServicesShouldBeEnabledOrDisabled", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(adapter.GetProperty("Instance").GetValue(null),
+          new object[] { new[] { new T_CheckConfig { configtype = "BackupManager", properties = new[] { "enabled", "frozen" } } } });
+      }));
     }
 
     [Fact]
