@@ -415,13 +415,13 @@ namespace PolicyExecutor
             {
                 System.Nullable<double> lVariable = null;
                 if (m_dicRunParameters.ContainsKey("IFVAR") && (m_dicRunParameters["IFVAR"] != null))
-                    lVariable = (Double)getIterationValue("IFVAR",this.VariableNum_ItemProp);
+                    lVariable = (Double?)getIterationValue("IFVAR",this.VariableNum_ItemProp);
                 else
                     lVariable = context.GetValue(this.VariableNum);
 
                 System.Nullable<double> lValue = null;
                 if (m_dicRunParameters.ContainsKey("IFVAL") && (m_dicRunParameters["IFVAL"] != null))
-                    lValue = (Double)getIterationValue("IFVAL", this.ValueNum_ItemProp);
+                    lValue = (Double?)getIterationValue("IFVAL", this.ValueNum_ItemProp);
                 else
                     lValue = context.GetValue(this.ValueNum);
 
@@ -439,13 +439,13 @@ namespace PolicyExecutor
             {
                 System.Nullable<DateTime> dtVariable = null;
                 if (m_dicRunParameters.ContainsKey("IFVAR") && (m_dicRunParameters["IFVAR"] != null))
-                    dtVariable = (System.DateTime)getIterationValue("IFVAR", this.VariableDate_ItemProp);
+                    dtVariable = (System.DateTime?)getIterationValue("IFVAR", this.VariableDate_ItemProp);
                 else
                     dtVariable = context.GetValue(this.VariableDate);
 
                 System.Nullable<DateTime> dtValue = null;
                 if (m_dicRunParameters.ContainsKey("IFVAL") && (m_dicRunParameters["IFVAL"] != null))
-                    dtValue = (DateTime)getIterationValue("IFVAL", this.ValueDate_ItemProp);
+                    dtValue = (DateTime?)getIterationValue("IFVAL", this.ValueDate_ItemProp);
                 else
                     dtValue = context.GetValue(this.ValueDate);
 
