@@ -55,7 +55,7 @@ namespace PolicyExecutor
             scriptArgs.Add(new ScriptArgument("Folder", Folder_ItemProp, typeof(string), Folder.Get(context), Folder.Direction.ToString(), true));
             AddLinkedOjbect("Folder", Folder_Item.Get(context));
 
-            scriptArgs.Add(new ScriptArgument("Filter", typeof(string), Filter.Get(context), Filter.Direction.ToString(), true));
+            scriptArgs.Add(new ScriptArgument("Filter", Filter_ItemProp, typeof(string), Filter.Get(context), Filter.Direction.ToString(), true));
             AddLinkedOjbect("Filter", Filter_Item.Get(context));
 
             scriptArgs.Add(new ScriptArgument("Recurse", typeof(string), Recurse.Get(context), Recurse.Direction.ToString(), true));
