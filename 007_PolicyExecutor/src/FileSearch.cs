@@ -54,7 +54,7 @@ namespace PolicyExecutor
             Arguments.Add(new ScriptArgument("Folder", Folder_ItemProp, typeof(System.String), Folder.Get(context), Folder.Direction.ToString(), true));
             AddLinkedOjbect("Folder", Folder_Item.Get(context));
 
-            Arguments.Add(new ScriptArgument("Filter", typeof(System.String), Filter.Get(context), Filter.Direction.ToString(), true));
+            Arguments.Add(new ScriptArgument("Filter", Filter_ItemProp, typeof(System.String), Filter.Get(context), Filter.Direction.ToString(), true));
             AddLinkedOjbect("Filter", Filter_Item.Get(context));
 
             // The Boolean is declared to the script as a String.
