@@ -58,6 +58,7 @@ namespace PolicyExecutor
             this.AddLinkedOjbect("Folder", this.Folder_Item.Get(context));
             
             lstArgs.Add(new ScriptArgument("Filter",
+                this.Filter_ItemProp,
                 typeof(System.String),
                 Filter.Get(context),
                 Filter.Direction.ToString(),
