@@ -59,11 +59,9 @@ namespace PolicyExecutor
             m_dicRunParameters.Clear();
 
             //INPUT VARIABLES
-            scriptArguments.Add(new ScriptArgument("DatabaseName",  typeof(string),
+            scriptArguments.Add(new ScriptArgument("DatabaseName", DatabaseName_ItemProp, typeof(string),
                     DatabaseName.Get(context),  DatabaseName.Direction.ToString(),  true));
 
-            // DatabaseName is added without DatabaseName_ItemProp, so a linked source property
-            // chosen in the designer is not passed to the script for this argument.
             AddLinkedOjbect("DatabaseName", DatabaseName_Item.Get(context));
             
             // OUTPUT VARIABLES
