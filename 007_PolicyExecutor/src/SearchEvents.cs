@@ -104,10 +104,9 @@ namespace PolicyExecutor
             inputs.Add(new ScriptArgument("EventId", this.EventId_ItemProp, typeof(double), EventId.Get(context), this.EventId.Direction.ToString(), false));
             this.AddLinkedOjbect("EventId", this.EventId_Item.Get(context));
             inputs.Add(new ScriptArgument("Count", this.Count_ItemProp, typeof(double), Count.Get(context), this.Count.Direction.ToString(), true));
-            // Count and EventType link their own values rather than a _Item property.
-            this.AddLinkedOjbect("Count", Count.Get(context));
+            this.AddLinkedOjbect("Count", this.Count_Item.Get(context));
             inputs.Add(new ScriptArgument("EventType", this.EventType_ItemProp, typeof(string), EventType.Get(context), this.EventType.Direction.ToString(), true));
-            this.AddLinkedOjbect("EventType", EventType.Get(context));
+            this.AddLinkedOjbect("EventType", this.EventType_Item.Get(context));
             inputs.Add(new ScriptArgument("Events", typeof(IEnumerable<object>), context, Events, false));
             inputs.Add(new ScriptArgument("Result", typeof(int), context, Result, false));
 
