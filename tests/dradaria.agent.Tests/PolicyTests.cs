@@ -22,6 +22,7 @@ namespace dradaria.agent.Tests
   {
     private const string PsKey = @"Software\Microsoft\PowerShell\1\PowershellEngine";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "policy-" + Guid.NewGuid().ToString("N"));
+    private readonly string _previousResultsDirectory = AmpReader.Instance.ResultsDirectory;
 
     public PolicyTests()
     {
@@ -33,6 +34,7 @@ namespace dradaria.agent.Tests
 
     public void Dispose()
     {
+      AmpReader.Instance.ResultsDirectory = _previousResultsDirectory;
       Directory.Delete(_root, true);
     }
 
@@ -254,6 +256,29 @@ namespace dradaria.agent.Tests
       Assert.True(File.Exists(taken));
       Assert.False(File.Exists(skipped));
       Assert.Contains("Greeting: bye, world - EQUALS - Greeting: hello, world", File.ReadAllText(no.ResultsLocation));
+    }
+
+    [Fact]
+    public void IfObjectContainsOnAnUnsetVariableStillTakesABranch()
+    {
+      string taken = Path.Combine(_root, "taken.txt");
+      string amp = SamplePolicy("p1", "1.1.22.0", true).Replace("Condition=\"equals\" VariableString=\"[Formatted]\"", "Condition=\"does not contain\" VariableString=\"[Written]\"");
+      Policy policy = RunOnEngine(amp, Parameters(taken, "hello"));
+      Assert.Equal(0, policy.ExitCode);
+      Assert.True(File.Exists(taken));
+    }
+
+    [Fact]
+    public void IfElseOnAnUnsetVariableStillTakesABranch()
+    {
+      string taken = Path.Combine(_root, "taken.txt");
+      string elseOption = "<p:IfElse.ElseOption><ActivityAction><p:SequenceActivity DisplayName=\"Else\"><p:SequenceActivity.Activities>" +
+        "<p:Log Message=\"[Greeting]\" Message_DisplayArg=\"Greeting\" /></p:SequenceActivity.Activities></p:SequenceActivity></ActivityAction></p:IfElse.ElseOption>";
+      string amp = SamplePolicy("p1", "1.1.22.0", true).Replace("p:IfObject", "p:IfElse").Replace("</p:IfElse>", elseOption + "</p:IfElse>")
+        .Replace("Condition=\"equals\" VariableString=\"[Formatted]\"", "Condition=\"does not equal\" VariableString=\"[Written]\"");
+      Policy policy = RunOnEngine(amp, Parameters(taken, "hello"));
+      Assert.Equal(0, policy.ExitCode);
+      Assert.True(File.Exists(taken));
     }
   }
 }
