@@ -17,6 +17,7 @@ namespace dradaria.agent.Tests
   public class CatalogTests : IDisposable
   {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "catalog-" + Guid.NewGuid().ToString("N"));
+    private readonly string _previousResultsDirectory = AmpReader.Instance.ResultsDirectory;
 
     public CatalogTests()
     {
@@ -29,6 +30,7 @@ namespace dradaria.agent.Tests
 
     public void Dispose()
     {
+      AmpReader.Instance.ResultsDirectory = _previousResultsDirectory;
       Directory.Delete(_root, true);
     }
 
@@ -149,6 +151,37 @@ namespace dradaria.agent.Tests
 
       Assert.Equal("1", output.Element("ExitCode").Value);
       Assert.Contains("Policy failed:", output.Element("ErrorOutput").Value);
+      Assert.Contains(missing, output.Element("ErrorOutput").Value);
+      Assert.False(Directory.Exists(after));
+    }
+
+    [Fact]
+    public void NetworkStatisticsTakesItsFilterTypeFromAVariable()
+    {
+      XElement output = RunThroughAutomationManager(new[] { "Type", "Filter" },
+@"<Variable x:TypeArguments=""scg:IEnumerable(x:Object)"" Name=""Rows"" />",
+@"<p:NetworkStatistics FilterType=""[Type]"" Filter=""[Filter]"" Filter_DisplayArg=""Filter"" NetworkObjects=""[Rows]"" />",
+        "Protocol", "none");
+
+      Assert.Equal("0", output.Element("ExitCode").Value);
+      Assert.Contains("Network Statistics", File.ReadAllText(output.Element("ConsoleOutput").Value));
+    }
+
+    [Fact]
+    public void FailingLinkedPolicyFailsTheRunPolicyStep()
+    {
+      string missing = Path.Combine(_root, "missing");
+      string after = Path.Combine(_root, "after");
+      string innerId = Guid.NewGuid().ToString();
+      Directory.CreateDirectory(Path.Combine(_root, "server", "policies"));
+      File.WriteAllText(Path.Combine(_root, "server", "policies", innerId + ".amp"), Amp(innerId, new string[0], "",
+        @"<p:DeleteFolder Folder=""" + missing + @""" Folder_DisplayArg=""" + missing + @""" />"));
+      XElement output = RunThroughAutomationManager(new[] { "After" }, "",
+@"<p:RunPolicy RunPolicyId=""" + innerId + @""" RunPolicyName=""Inner"" />
+        <p:CreateFolder Folder=""[After]"" Folder_DisplayArg=""After"" />",
+        after);
+
+      Assert.Equal("1", output.Element("ExitCode").Value);
       Assert.Contains(missing, output.Element("ErrorOutput").Value);
       Assert.False(Directory.Exists(after));
     }
