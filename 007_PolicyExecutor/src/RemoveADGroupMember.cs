@@ -45,13 +45,10 @@ namespace PolicyExecutor
             // Reset the run parameters before adding this run's values.
             m_dicRunParameters.Clear();
 
-            // The script parameters are named "User" and "Group", while the linked object keys
-            // keep the property names "UserDN" and "GroupDN". Each key must match the one its
-            // reader expects.
             scriptArgs.Add(new ScriptArgument("User", UserDN_ItemProp, typeof(string), UserDN.Get(context), UserDN.Direction.ToString(), true));
-            AddLinkedOjbect("UserDN", UserDN_Item.Get(context));
+            AddLinkedOjbect("User", UserDN_Item.Get(context));
             scriptArgs.Add(new ScriptArgument("Group", GroupDN_ItemProp, typeof(string), GroupDN.Get(context), GroupDN.Direction.ToString(), true));
-            AddLinkedOjbect("GroupDN", GroupDN_Item.Get(context));
+            AddLinkedOjbect("Group", GroupDN_Item.Get(context));
             // Spaces in the domain value are cleaned before it reaches the script, so a domain
             // written with spaces in it is passed in normalized form.
             scriptArgs.Add(new ScriptArgument("Domain", Domain_ItemProp, typeof(string), ActiveDirectoryUtil.CleanDNSpaces(Domain.Get(context)), Domain.Direction.ToString(), true));
