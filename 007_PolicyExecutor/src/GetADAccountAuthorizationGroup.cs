@@ -100,15 +100,13 @@ namespace PolicyExecutor
             // clear the dictionary that holds the ef parameters
             m_dicRunParameters.Clear();
 
-            // The script argument is named User while the linked object below is recorded as
-            // UserDN, so the two keys differ for the same input.
             scriptArguments.Add(new ScriptArgument("User", UserDN_ItemProp, typeof(string),
             UserDN.Get(context), UserDN.Direction.ToString(), true));
 
             // Take the Item that was passed in and add it to the linked objects in the base class -
             // would be nice to incorporate addlinkedobject within AddArgument but the procedures
             // are built where some arguments are merely added to the list
-            AddLinkedOjbect("UserDN", UserDN_Item.Get(context));
+            AddLinkedOjbect("User", UserDN_Item.Get(context));
 
             // Spaces in the domain name are cleaned before it is sent, as in the other directory
             // activities.
