@@ -49,7 +49,7 @@ namespace PolicyExecutor
             m_dicRunParameters.Clear();
             // When no Sequence was entered, null is passed so the script can select by Description
             // instead. Sequence is declared int here, although the argument is double.
-            if (Sequence_DisplayArg != null)
+            if (!string.IsNullOrWhiteSpace(Sequence_DisplayArg))
             {
 				objArgs.Add(new ScriptArgument("Sequence", Sequence_ItemProp, typeof(int), Sequence.Get(context), Sequence.Direction.ToString(), true));
 				this.AddLinkedOjbect("Sequence", Sequence_Item.Get(context));
