@@ -285,5 +285,49 @@ namespace dradaria.agent.Tests
       Assert.False(NRMInterface.ConfigureService(out message));
       Assert.Null(message);
     }
+
+    [Fact]
+    public void AnImmediateInstallAskedForDuringAScheduledInstallLeavesTheScheduledInstallToInstallItsUpdate()
+    {
+      string approved = Guid.NewGuid().ToString();
+      WithPatchManagement(approved, dir => CatalogUpdate(approved, Path.Combine(dir, "kb.cab"), "NeverReboots"), (dir, received) =>
+      {
+        File.WriteAllText(Path.Combine(dir, "kb.cab"), "patch payload");
+        var channel = new TcpChannel(new System.Collections.Hashtable { { "port", 15000 }, { "bindTo", "127.0.0.1" }, { "name", "probe" + Guid.NewGuid().ToString("N") } }, null, null);
+        ChannelServices.RegisterChannel(channel, false);
+        var cache = new NUSPublic.UpdateService(Path.Combine(dir, "probecache"));
+        Directory.CreateDirectory(cache.CacheRoot);
+        RemotingServices.Marshal(cache, "UpdateService");
+        ApplianceConfig.Instance.ProbeVersions = new List<HostVersionPair<string, string>> { new HostVersionPair<string, string>("127.0.0.1", "1.0") };
+        int finished = 0;
+        bool asked = false;
+        // The user asks for an immediate install while the scheduled one runs.
+        InstallMngr.StartingInstallHandler askNow = (sender, count) => { if (!asked) { asked = true; InstallMngr.Instance.LaunchInstallThread(true); } };
+        InstallMngr.InstallFinishedHandler done = () => Interlocked.Increment(ref finished);
+        InstallMngr.Instance.StartingInstall += askNow;
+        InstallMngr.Instance.InstallFinished += done;
+        try
+        {
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchInstall, DateTime.UtcNow.AddDays(1));
+
+          for (int i = 0; i < 120 && Volatile.Read(ref finished) < 2; i++)
+          {
+            Thread.Sleep(500);
+          }
+          Assert.True(asked, "the scheduled install did not start");
+          Assert.Equal(2, Volatile.Read(ref finished));
+          Assert.Contains("IsInstalled=\"true\"", File.ReadAllText(Environment.GetEnvironmentVariable("WUA_CATALOG_FILE")));
+        }
+        finally
+        {
+          InstallMngr.Instance.StartingInstall -= askNow;
+          InstallMngr.Instance.InstallFinished -= done;
+          RemotingServices.Disconnect(cache);
+          ChannelServices.UnregisterChannel(channel);
+        }
+      });
+    }
   }
 }
