@@ -171,6 +171,12 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
                 }
 
 
+                if (pendingUpdate.IndexedFileInfo == null)
+                {
+                    pendingUpdate.Error = "Patch is missing install files";
+                    continue;
+                }
+
                 var skip = false;
                 foreach (var ifi in pendingUpdate.IndexedFileInfo)
                 {
