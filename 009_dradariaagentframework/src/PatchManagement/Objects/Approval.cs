@@ -379,7 +379,8 @@ namespace dradaria.agent.framework.PatchManagement.Objects
 
                 _approvals[index].CurrentState = current_state;
 
-                _approvals[index].IndexedFileInfo.Clear();
+                _approvals[index].IndexedFileInfo = new List<IndexedFileInfo>();
+                if (approval.IndexedFileInfo != null)
                 foreach( IndexedFileInfo ifi in approval.IndexedFileInfo )
                 {
                     _approvals[index].IndexedFileInfo.Add( new IndexedFileInfo( ifi ) );
