@@ -329,5 +329,29 @@ namespace dradaria.agent.Tests
         }
       });
     }
+
+    [Fact]
+    public void ApprovalsRefreshedAgainTakeInANewApprovalListedAfterAnUpdateWithoutFiles()
+    {
+      string fileless = Guid.NewGuid().ToString(), added = Guid.NewGuid().ToString();
+      Func<string, string> catalog = dir => System.Text.RegularExpressions.Regex.Replace(CatalogUpdate(fileless, Path.Combine(dir, "none.cab"), "NeverReboots"), "<Update UpdateID='[^']*-file'.*?</Update>", "")
+        + CatalogUpdate(added, Path.Combine(dir, "kb.cab"), "NeverReboots");
+      WithPatchManagement(fileless, catalog, (dir, received) =>
+      {
+        PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+        PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+        Assert.Contains("<Guid>" + fileless + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+
+        // The server now approves a second update as well.
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(received), "config", "PatchApproval.xml"),
+          "<ArrayOfT_Config><T_Config><key1>PatchApproval</key1><complexValues>"
+          + "<T_Config><key1>" + fileless + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+          + "<T_Config><key1>" + added + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+          + "</complexValues></T_Config></ArrayOfT_Config>");
+        PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+
+        Assert.Contains("<Guid>" + added + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+      });
+    }
   }
 }
