@@ -304,6 +304,11 @@ namespace dradaria.agent.Tests
         // The user asks for an immediate install while the scheduled one runs.
         InstallMngr.StartingInstallHandler askNow = (sender, count) => { if (!asked) { asked = true; InstallMngr.Instance.LaunchInstallThread(true); } };
         InstallMngr.InstallFinishedHandler done = () => Interlocked.Increment(ref finished);
+        // A pass left running by an earlier job would make the scheduled install be dropped.
+        for (int i = 0; i < 120 && InstallMngr.Instance.IsBusy; i++)
+        {
+          Thread.Sleep(500);
+        }
         InstallMngr.Instance.StartingInstall += askNow;
         InstallMngr.Instance.InstallFinished += done;
         try
@@ -338,19 +343,32 @@ namespace dradaria.agent.Tests
         + CatalogUpdate(added, Path.Combine(dir, "kb.cab"), "NeverReboots");
       WithPatchManagement(fileless, catalog, (dir, received) =>
       {
-        PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
-        PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
-        Assert.Contains("<Guid>" + fileless + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+        // A pass left running by an earlier job would write the approvals back over this one's.
+        for (int i = 0; i < 120 && InstallMngr.Instance.IsBusy; i++)
+        {
+          Thread.Sleep(500);
+        }
+        try
+        {
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          Assert.Contains("<Guid>" + fileless + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
 
-        // The server now approves a second update as well.
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(received), "config", "PatchApproval.xml"),
-          "<ArrayOfT_Config><T_Config><key1>PatchApproval</key1><complexValues>"
-          + "<T_Config><key1>" + fileless + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
-          + "<T_Config><key1>" + added + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
-          + "</complexValues></T_Config></ArrayOfT_Config>");
-        PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          // The server now approves a second update as well.
+          File.WriteAllText(Path.Combine(Path.GetDirectoryName(received), "config", "PatchApproval.xml"),
+            "<ArrayOfT_Config><T_Config><key1>PatchApproval</key1><complexValues>"
+            + "<T_Config><key1>" + fileless + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+            + "<T_Config><key1>" + added + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+            + "</complexValues></T_Config></ArrayOfT_Config>");
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
 
-        Assert.Contains("<Guid>" + added + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+          Assert.Contains("<Guid>" + added + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+        }
+        finally
+        {
+          // Left behind, these approvals would be installed by later jobs.
+          File.Delete(Approvals.PatchApprovalFile);
+        }
       });
     }
   }
