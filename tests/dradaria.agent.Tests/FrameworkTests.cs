@@ -88,6 +88,49 @@ namespace dradaria.agent.Tests
         QuartzExtended.Instance.StopSchedular(false);
       }
     }
+
+    [Fact]
+    public void TriggeredThreadRunsAnItemOnceWhenItsNotificationThrows()
+    {
+      var ran = new List<object>();
+      var secondRan = new ManualResetEvent(false);
+      var worker = new TriggeredThreadUsingDelegates("FrameworkTests notification throws");
+      worker.ExecuteTask += arg =>
+      {
+        lock (ran) ran.Add(arg);
+        if ("second".Equals(arg)) secondRan.Set();
+      };
+      worker.Enqueue("first", () => { throw new InvalidOperationException("notification failed"); });
+      worker.Enqueue("second");
+      worker.Start();
+      try
+      {
+        Assert.True(secondRan.WaitOne(TimeSpan.FromSeconds(10)));
+        lock (ran) Assert.Equal(new object[] { "first", "second" }, ran);
+      }
+      finally
+      {
+        worker.Stop();
+      }
+    }
+
+    [Fact]
+    public void ExecuteProcessWritesAShorterExecutableOverALongerOneWhole()
+    {
+      string path = Path.Combine(Path.GetTempPath(), "FrameworkTests-" + Guid.NewGuid().ToString("N") + ".sh");
+      File.WriteAllText(path, "#!/bin/sh\necho old-script-output-that-is-long\nexit 7\n");
+      System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
+      try
+      {
+        ProcessReturnInfo info = ProcessUtil.ExecuteProcess(System.Text.Encoding.ASCII.GetBytes("#!/bin/sh\necho new\n"), path, null, 10000);
+        Assert.Equal(0, info.ExitCode);
+        Assert.Equal("new\n", info.StandartOutput);
+      }
+      finally
+      {
+        File.Delete(path);
+      }
+    }
   }
 
   /// <summary>
