@@ -131,6 +131,33 @@ namespace dradaria.agent.Tests
         File.Delete(path);
       }
     }
+
+    [Fact]
+    public void GZipWebRequestKeepsTheHttpErrorWhenItsBodyIsNotXml()
+    {
+      string prefix = "http://127.0.0.1:" + ManagementServerTests.FreePort() + "/";
+      var listener = new System.Net.HttpListener();
+      listener.Prefixes.Add(prefix);
+      listener.Start();
+      listener.BeginGetContext(ar =>
+      {
+        System.Net.HttpListenerContext context = listener.EndGetContext(ar);
+        byte[] body = System.Text.Encoding.ASCII.GetBytes("Service Unavailable");
+        context.Response.StatusCode = 503;
+        context.Response.OutputStream.Write(body, 0, body.Length);
+        context.Response.Close();
+      }, null);
+      try
+      {
+        var request = new GZipWebRequest(System.Net.WebRequest.Create(prefix + "dms/services/ServerMMS"));
+        var error = Assert.Throws<System.Net.WebException>(() => request.GetResponse());
+        Assert.Equal(System.Net.WebExceptionStatus.ProtocolError, error.Status);
+      }
+      finally
+      {
+        listener.Stop();
+      }
+    }
   }
 
   /// <summary>
