@@ -355,6 +355,33 @@ namespace dradaria.agent.Tests
       Assert.Empty(holder.CimDataArray);
       Assert.Contains("Logon failure", holder.ErrorMessage);
     }
+
+    [Fact]
+    public void DownloaderFetchesTheInstallerWhenNoInstalledVersionIsGiven()
+    {
+      byte[] installer = PublishCatalog(null);
+
+      var status = IntegratedBackupDownloader.Instance.DownloadInstaller(null, true, Environment.Is64BitOperatingSystem);
+
+      Assert.Equal(IntegratedBackupDownloadValidator.DownLoadStatus.Success, status);
+      Assert.Equal(installer, File.ReadAllBytes(Path.Combine(IntegratedBackupDownloadValidator.GetIntegratedBackupDir(), IntegratedBackupClient.InstallerZIPFileName)));
+    }
+
+    [Fact]
+    public void CollectorReportsABackupSetThatHasNeverRun()
+    {
+      var properties = DSClient("s3cret");
+      File.WriteAllText(Path.Combine(Root, "DSCLIENT_STANDIN_DIR", "DSClient.xml"),
+        "<DSClient port=\"4404\" user=\"admin\" password=\"s3cret\">"
+        + "<BackupSet id=\"9\" name=\"New\" computer=\"HOST3\" dataType=\"FileSystem\"/>"
+        + "</DSClient>");
+      var request = new Request { RequestDTO = new DTORequest(new Hashtable { { Keys.ASSET_DISCO_PROPERTY, properties } }) };
+
+      T_CimHolder holder = new SolraBex.SolraBexBuilder(request).BuildAssetCollector().GetAssetDiscoData();
+
+      T_CimData jobs = holder.CimDataArray.Single(t => t.cimTableName == "BackupJob");
+      Assert.Equal("New", Assert.Single(jobs.cimRecords).cimValueFields[Array.IndexOf(jobs.cimFieldNames, "JobName")]);
+    }
   }
 
 
