@@ -59,5 +59,22 @@ namespace dradaria.agent.Tests
       target = destination;
       Assert.Equal(NUSClientPublic.DownloadStatus.InvalidCacheLocation, client.Download("u2", "none.msu", "none.msu", 10, md5, ref target));
     }
+
+    [Fact]
+    public void DownloadFetchesAFileOfWholeBlocks()
+    {
+      var data = new byte[2 * 262144];
+      new Random(7).NextBytes(data);
+      Directory.CreateDirectory(Path.Combine(_root, "u3"));
+      File.WriteAllBytes(Path.Combine(_root, "u3", "kb3.msu"), data);
+      var destination = Directory.CreateDirectory(Path.Combine(_root, "out")).FullName;
+      string md5;
+      using (var hash = MD5.Create())
+        md5 = BitConverter.ToString(hash.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+
+      var target = destination;
+      Assert.Equal(NUSClientPublic.DownloadStatus.Complete, new NUSClientPublic.UpdateService(IPAddress.Loopback, _port).Download("u3", "kb3.msu", "kb3.msu", data.Length, md5, ref target));
+      Assert.Equal(data, File.ReadAllBytes(target));
+    }
   }
 }
