@@ -328,5 +328,35 @@ namespace dradaria.agent.Tests
       Assert.Contains("Password-protected items: 2", report);
       Assert.Contains("C:\\&lt;odd&gt;.exe", report);
     }
+
+    [Fact]
+    public void BridgeFindsNoAppliedPolicyForANameThatNoPolicyHolds()
+    {
+      string exe = InstallBridge();
+      string scan, sigs = WriteSignaturesAndInfectedFile(out scan);
+      string policy = WritePolicy(JsonConvert.SerializeObject(new { name = "EndpointSettings", update = new { source = sigs }, scan = new { name = "Quick Scan", paths = new[] { scan } } }));
+
+      Process bridgeProcess = RunBridge(exe, "Agent Managed");
+      try
+      {
+        var bridge = WaitForBridge();
+        var add = Request("POLICY_STATUS");
+        add.PolicyFullNameFileLocation = policy;
+        add.PolicyName = "EndpointSettings";
+        add.PolicyTimeOut = 60000;
+        Assert.True(bridge.AddPolicy(add).ServerWorkRequestSucceeded);
+
+        var appliedPolicy = Request("APPLIED_POLICY");
+        appliedPolicy.StringToBeMachedInBitdefenderEvent = "OfficeSettings";
+        Assert.False(bridge.GetAppliedPolicy(appliedPolicy).ServerWorkRequestSucceeded);
+
+        ExitBridge(bridge, bridgeProcess);
+      }
+      finally
+      {
+        if (!bridgeProcess.HasExited)
+          bridgeProcess.Kill();
+      }
+    }
   }
 }
