@@ -259,5 +259,23 @@ namespace dradaria.agent.Tests
       Assert.Contains("Unknown backup type: Differential", Assert.Single(result.DeviceResults).Message);
       Assert.False(File.Exists(Path.Combine(_root, "engine", "job-2.txt")));
     }
+
+    [Fact]
+    public void ScriptManagerClearedAndGivenANewDeviceWaitsForItsScript()
+    {
+      Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+      string script = Path.Combine(_root, "power.bat");
+      File.WriteAllText(script, "@echo off\r\nsleep 2\r\nexit /b 3\r\n");
+      var manager = new ScriptingProcessManager(1, script, null, 30, 60);
+      manager.Add("10.0.0.1");
+      manager.RunAllProcesses();
+      Assert.True(manager.Clear());
+
+      manager.Add("10.0.0.2");
+      Assert.True(manager.RunAllProcesses());
+      ScriptingProcessStatusInfo status = manager.GetProcessStatus("10.0.0.2");
+      Assert.Equal(ScriptingProcessStatus.Completed, status.ScriptingProcessStatus);
+      Assert.Equal(3, status.ExitCode);
+    }
   }
 }
