@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -86,6 +87,14 @@ namespace dradaria.agent.Tests
           flags[flag] = "true";
         }
         Assert.Null(new WSUSCleanupTask().Execute(new DTORequest(flags) { TaskID = taskId }));
+      }
+
+      /// <summary>
+      /// The approval list as the server sends a long one: the path of a gzipped file to download.
+      /// </summary>
+      public void ReceiveApprovalFile(string path)
+      {
+        global::WSUSManager.WSUSConfigManager.SubmitPatchApprovals(new[] { new T_Config { key1 = "WSUSPatchApproval", values = new[] { path, "" } } });
       }
     }
 
@@ -284,6 +293,38 @@ namespace dradaria.agent.Tests
         server.SetAttributeValue("State", "Ready");
         server.Save(scenario.UpdateServerFile);
       }
+    }
+
+    [Fact]
+    public void ApprovalFileApprovesEveryPatchItListsBackToBack()
+    {
+      const string U6 = "11111111-0000-0000-0000-000000000006";
+      const string U7 = "11111111-0000-0000-0000-000000000007";
+      XElement server = XElement.Load(scenario.UpdateServerFile);
+      foreach (string id in new[] { U6, U7 })
+      {
+        server.Add(new XElement("Update", new XAttribute("Id", id), new XAttribute("Title", "Update " + id), new XAttribute("ArrivalDate", "2024-04-04T00:00:00Z")));
+      }
+      server.Save(scenario.UpdateServerFile);
+      string file = Path.Combine(scenario.DataFolder, "files", "wsus", "approvals.xml.gz");
+      Directory.CreateDirectory(Path.GetDirectoryName(file));
+      using (var gzip = new GZipStream(File.Create(file), CompressionMode.Compress))
+      {
+        byte[] xml = System.Text.Encoding.UTF8.GetBytes("<Approvals><Patch id='" + U6 + "'><Group name='Acme' approval='Install' /></Patch>" +
+          "<Patch id='" + U7 + "'><Group name='Acme' approval='Install' /></Patch></Approvals>");
+        gzip.Write(xml, 0, xml.Length);
+      }
+
+      scenario.Agent.ReceiveApprovalFile("wsus/approvals.xml.gz");
+      DateTime limit = DateTime.Now.AddMinutes(3);
+      do
+      {
+        Thread.Sleep(1000);
+        server = XElement.Load(scenario.UpdateServerFile);
+      }
+      while ((Update(server, U6).Element("Approval") == null || Update(server, U7).Element("Approval") == null) && DateTime.Now < limit);
+      Assert.Equal("Install", (string)Update(server, U6).Element("Approval").Attribute("Action"));
+      Assert.Equal("Install", (string)Update(server, U7).Element("Approval").Attribute("Action"));
     }
 
     /// <summary>
