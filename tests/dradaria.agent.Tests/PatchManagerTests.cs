@@ -285,5 +285,91 @@ namespace dradaria.agent.Tests
       Assert.False(NRMInterface.ConfigureService(out message));
       Assert.Null(message);
     }
+
+    [Fact]
+    public void AnImmediateInstallAskedForDuringAScheduledInstallLeavesTheScheduledInstallToInstallItsUpdate()
+    {
+      string approved = Guid.NewGuid().ToString();
+      WithPatchManagement(approved, dir => CatalogUpdate(approved, Path.Combine(dir, "kb.cab"), "NeverReboots"), (dir, received) =>
+      {
+        File.WriteAllText(Path.Combine(dir, "kb.cab"), "patch payload");
+        var channel = new TcpChannel(new System.Collections.Hashtable { { "port", 15000 }, { "bindTo", "127.0.0.1" }, { "name", "probe" + Guid.NewGuid().ToString("N") } }, null, null);
+        ChannelServices.RegisterChannel(channel, false);
+        var cache = new NUSPublic.UpdateService(Path.Combine(dir, "probecache"));
+        Directory.CreateDirectory(cache.CacheRoot);
+        RemotingServices.Marshal(cache, "UpdateService");
+        ApplianceConfig.Instance.ProbeVersions = new List<HostVersionPair<string, string>> { new HostVersionPair<string, string>("127.0.0.1", "1.0") };
+        int finished = 0;
+        bool asked = false;
+        // The user asks for an immediate install while the scheduled one runs.
+        InstallMngr.StartingInstallHandler askNow = (sender, count) => { if (!asked) { asked = true; InstallMngr.Instance.LaunchInstallThread(true); } };
+        InstallMngr.InstallFinishedHandler done = () => Interlocked.Increment(ref finished);
+        // A pass left running by an earlier job would make the scheduled install be dropped.
+        for (int i = 0; i < 120 && InstallMngr.Instance.IsBusy; i++)
+        {
+          Thread.Sleep(500);
+        }
+        InstallMngr.Instance.StartingInstall += askNow;
+        InstallMngr.Instance.InstallFinished += done;
+        try
+        {
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchInstall, DateTime.UtcNow.AddDays(1));
+
+          for (int i = 0; i < 120 && Volatile.Read(ref finished) < 2; i++)
+          {
+            Thread.Sleep(500);
+          }
+          Assert.True(asked, "the scheduled install did not start");
+          Assert.Equal(2, Volatile.Read(ref finished));
+          Assert.Contains("IsInstalled=\"true\"", File.ReadAllText(Environment.GetEnvironmentVariable("WUA_CATALOG_FILE")));
+        }
+        finally
+        {
+          InstallMngr.Instance.StartingInstall -= askNow;
+          InstallMngr.Instance.InstallFinished -= done;
+          RemotingServices.Disconnect(cache);
+          ChannelServices.UnregisterChannel(channel);
+        }
+      });
+    }
+
+    [Fact]
+    public void ApprovalsRefreshedAgainTakeInANewApprovalListedAfterAnUpdateWithoutFiles()
+    {
+      string fileless = Guid.NewGuid().ToString(), added = Guid.NewGuid().ToString();
+      Func<string, string> catalog = dir => System.Text.RegularExpressions.Regex.Replace(CatalogUpdate(fileless, Path.Combine(dir, "none.cab"), "NeverReboots"), "<Update UpdateID='[^']*-file'.*?</Update>", "")
+        + CatalogUpdate(added, Path.Combine(dir, "kb.cab"), "NeverReboots");
+      WithPatchManagement(fileless, catalog, (dir, received) =>
+      {
+        // A pass left running by an earlier job would write the approvals back over this one's.
+        for (int i = 0; i < 120 && InstallMngr.Instance.IsBusy; i++)
+        {
+          Thread.Sleep(500);
+        }
+        try
+        {
+          PatchManager.PatchManager.Instance.OnQuartzTrigger(PatchManager.PatchManager.PatchDetection, null);
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+          Assert.Contains("<Guid>" + fileless + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+
+          // The server now approves a second update as well.
+          File.WriteAllText(Path.Combine(Path.GetDirectoryName(received), "config", "PatchApproval.xml"),
+            "<ArrayOfT_Config><T_Config><key1>PatchApproval</key1><complexValues>"
+            + "<T_Config><key1>" + fileless + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+            + "<T_Config><key1>" + added + "</key1><key2>false</key2><values><string>Install</string></values></T_Config>"
+            + "</complexValues></T_Config></ArrayOfT_Config>");
+          PatchManager.PatchManager.Instance.OnRefreshPatchApprovals();
+
+          Assert.Contains("<Guid>" + added + "</Guid>", File.ReadAllText(Approvals.PatchApprovalFile));
+        }
+        finally
+        {
+          // Left behind, these approvals would be installed by later jobs.
+          File.Delete(Approvals.PatchApprovalFile);
+        }
+      });
+    }
   }
 }
