@@ -1,142 +1,91 @@
-using System;
 using System.Activities;
 using System.Activities.Validation;
 
-namespace PolicyExecutor
+
+namespace PolicyExecutor 
 {
     /// <summary>
-    /// Holds ResultObject items. Its own cursor (Position, MoveNext, Current, Reset) is separate
-    /// from the enumerators it hands out, so a foreach never moves it.
+    /// Reads performance counters through the script. All four inputs are required at design time.
     /// </summary>
-    internal class ResultsCollection : System.Collections.IEnumerable
-    {// Declare list variable and its size
-        System.Collections.Generic.List<ResultObject> results = new System.Collections.Generic.List<ResultObject>();
-
-        /// <summary>
-        /// -1 means before the first item. Current indexes the list directly, so it throws
-        /// ArgumentOutOfRangeException until MoveNext has returned true, and always throws on an
-        /// empty list.
-        /// </summary>
-        int Position = -1; // Cursor
-
-        public void Add(ResultObject ro)
-        // it is to "Add" details to the collection
-        {
-            results.Add(ro);
-        }
-
-        public void Remove(ResultObject ro)
-        // it is to delete list iteams from the collection
-        {
-            results.Remove(ro);
-        }
-
-        public bool MoveNext()
-        {// Advance the cursor while it has not reached the last element
-            // The cursor stops on the last item instead of moving past it. With 3 items Position
-            // stays at 2, and further calls return false while Current keeps returning the last
-            // item.
-            if (Position < results.Count - 1)
-            {
-                Position++; // to move the cursor in order to traverse Enumerator
-                return true;
-            }
-            else
-            {
-                return false;
-            }
-        }
-
-
-        public void Reset()
-        {
-            Position = -1;
-        }
-
-        public ResultObject Current
-        {
-            get // read only type object 
-            {
-                return results[Position];
-            }
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
-        }
-
-        public ResultsEnum GetEnumerator() // to implement IEnumerator Interface
-        {
-            // Each enumerator gets the same list, not a copy. Add or Remove during a foreach
-            // changes what it sees.
-            return new ResultsEnum(results);
-        }
-    }
-
-    /// <summary>
-    /// Enumerator over a shared list. Current throws InvalidOperationException before the first
-    /// MoveNext and after the end.
-    /// </summary>
-    public class ResultsEnum : System.Collections.IEnumerator
+    public sealed class GetPerformanceCounter : ScriptActivity
     {
-        private System.Collections.Generic.List<ResultObject> results = new System.Collections.Generic.List<ResultObject>();
+        public InArgument<string> Computer { get; set; }
+        public string Computer_DisplayArg { get; set; }
+        public InArgument<object> Computer_Item { get; set; }
+        public string Computer_ItemProp { get; set; }
+        public InArgument<string> PerfCntr { get; set; }
+        public string PerfCntr_DisplayArg { get; set; }
+        public InArgument<object> PerfCntr_Item { get; set; }
+        public string PerfCntr_ItemProp { get; set; }
+        public InArgument<string> SampleInterval { get; set; }
+        public string SampleInterval_DisplayArg { get; set; }
+        public InArgument<object> SampleInterval_Item { get; set; }
+        public string SampleInterval_ItemProp { get; set; }
+        public InArgument<string> MaxSample { get; set; }
+        public string MaxSample_DisplayArg { get; set; }
+        public InArgument<object> MaxSample_Item { get; set; }
+        public string MaxSample_ItemProp { get; set; }
 
-        // Initialise the pointer variable to the top of the List
-        int position = -1;
+        
+        /// <summary>
+        /// Counter values returned by the script, separate from the integer Result.
+        /// </summary>
+        public OutArgument<System.Collections.Generic.IEnumerable<object>> Counter { get; set; }
 
-        public ResultsEnum(System.Collections.Generic.List<ResultObject> list)
+        public GetPerformanceCounter()
+            : base()
         {
-            results = list;
+            this.DisplayName = "Performance Counters";
         }
 
         /// <summary>
-        /// Position keeps increasing past the end. With 2 items the calls return true, true, false,
-        /// false, and Current fails after the second.
+        /// Programmatically set the metadata (arguments and variables)
         /// </summary>
-        public bool MoveNext()
+        protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
-            // Move the position variable to to position of the next
-            // available element in the list
-            position++;
-            //Check weather the list is completed or not
-            return (position < results.Count);
+            base.CacheMetadata(metadata);
+
+            ValidateRequiredString(metadata, @"Computer", this.Computer_DisplayArg);
+
+            ValidateRequiredString(metadata, @"PerfCntr", this.PerfCntr_DisplayArg);
+
+            // SampleInterval and MaxSample are strings. They are only checked for presence here,
+            // not as numbers or ranges, and are passed to the script as text.
+            ValidateRequiredString(metadata, @"SampleInterval", this.SampleInterval_DisplayArg);
+
+            ValidateRequiredString(metadata, @"MaxSample", this.MaxSample_DisplayArg);
+
         }
 
-        public void Reset()
+
+        protected override void Execute(NativeActivityContext context)
         {
-            position = -1;
-        }
-        object System.Collections.IEnumerator.Current
-        {
+            System.Collections.Generic.List<ScriptArgument> lstArgs = new System.Collections.Generic.List<ScriptArgument>();
+            // Clear the run parameters so linked objects from an earlier execution are not reused.
+            base.m_dicRunParameters.Clear();
 
-            get
-            {
-                // the non-generic interface property returns the typed Current
-                return Current;
-            }
-        }
+            // Some custom activities have their own script code that does not use Directory Search - the best ScriptArgument is of type string
+            lstArgs.Add(new ScriptArgument("Computer", this.Computer_ItemProp, typeof(string), this.Computer.Get(context), this.Computer.Direction.ToString(), true));
+            AddLinkedOjbect("Computer", this.Computer_Item.Get(context));
 
-        public ResultObject Current
-        {
+            // PerfCntr is passed as the text the user gave. No check of the counter path happens
+            // in this class.
+            lstArgs.Add(new ScriptArgument("PerfCntr", this.PerfCntr_ItemProp, typeof(string), this.PerfCntr.Get(context), this.PerfCntr.Direction.ToString(), true));
+            AddLinkedOjbect("PerfCntr", this.PerfCntr_Item.Get(context));
 
-            //Return current element from the list based on the position variable's value
-            get
-            {
-                try
-                {
+            lstArgs.Add(new ScriptArgument("SampleInterval", this.SampleInterval_ItemProp, typeof(string), this.SampleInterval.Get(context), this.SampleInterval.Direction.ToString(), true));
+            AddLinkedOjbect("SampleInterval", this.SampleInterval_Item.Get(context));
 
-                    //Return the current element from the list
-                    return results[position];
+            lstArgs.Add(new ScriptArgument("MaxSample", this.MaxSample_ItemProp, typeof(string), this.MaxSample.Get(context), this.MaxSample.Direction.ToString(), true));
+            AddLinkedOjbect("MaxSample", this.MaxSample_Item.Get(context));
 
-                }
-                catch (ArgumentOutOfRangeException)
-                {
-                    // If the position points to an invalid element in the list
-                    // then the current property will throw this exception.
-                    throw new InvalidOperationException();
-                }
-            }
+            // Some custom activities have their own script code that needs to return a value
+            lstArgs.Add(new ScriptArgument("Counter", typeof(System.Collections.Generic.IEnumerable<object>), context, this.Counter));
+            // Result is added after Counter. Both are outputs the script writes back through the
+            // context.
+            lstArgs.Add(new ScriptArgument("Result", typeof(int), context, this.Result));
+    
+            ExecuteDebug(lstArgs);
         }
     }
 }
