@@ -6,7 +6,7 @@ namespace TorreDex
     /// P/Invoke declarations for DravoVikDataProvider.dll. The class keeps no state, so each call
     /// goes straight to the native library and returns its int result.
     /// </summary>
-    public class DataproviderXXXX
+    public class DravoVikDataProvider
     {
         [DllImport("DravoVikDataProvider.dll")]
         public static extern int Initialize(string strInstallID, string strConfigData, int lRetryCount);
