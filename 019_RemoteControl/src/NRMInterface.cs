@@ -248,7 +248,7 @@ namespace RemoteControl
             // 0 means success and 999 means the runtime is already installed, as noted in the
             // code. 3010 means success with a restart needed. A negative code means the installer
             // process itself could not be run, and any other positive code is a failure.
-            if (InstallReturnInfo.ExitCode == 0 || InstallReturnInfo.ExitCode == 999 || InstallReturnInfo.ExitCode == 3010) //0=Success, 999= Already Installed, 3010=Success, restart required
+            if (InstallReturnInfo.ExitCode == 0 || InstallReturnInfo.ExitCode == 999 || InstallReturnInfo.ExitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED) //0=Success, 999= Already Installed, 3010=Success, restart required
             {
                 ret = true;
             }
@@ -1103,7 +1103,7 @@ namespace RemoteControl
                     // 1614 and 3010 are the runtime installer's exit codes that mean a restart is
                     // needed. Whether the reboot is immediate or only pending depends on the
                     // appliance reboot flags.
-                    if (InstallReturnInfo.ExitCode == 1614 || InstallReturnInfo.ExitCode == 3010)
+                    if (InstallReturnInfo.ExitCode == Keys.MSI_EXIT_PRODUCT_UNINSTALLED || InstallReturnInfo.ExitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                     {
                         isRestartNeeded = true;
                     }

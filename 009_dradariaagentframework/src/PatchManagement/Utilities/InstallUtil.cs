@@ -516,14 +516,14 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
 
                 exitCode = process.ExitCode;
                 var reboot = string.Empty;
-                if (exitCode == 3010)
+                if (exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                 {
                     InstallMngr.Instance.RebootRequired = true;
                     reboot = "Reboot required to complete the install";
                 }
 
                 var hresult = "0x" + exitCode.ToString("X").ToUpper();
-                if (exitCode == 0 || exitCode == 3010)
+                if (exitCode == 0 || exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                 {
                     InstallMngr.Instance.Logger.TraceFormat("Finished language pack installation. Exit code [{0}] {1}\n", hresult, reboot);
                 }
@@ -543,7 +543,7 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
                     process.Dispose();
                 }
             }
-            return exitCode == 0 || exitCode == 3010;
+            return exitCode == 0 || exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED;
         }
 
         private void ProcessInstallResult(ref List<Metric> pendingUpdates, ref UpdateCollection updates, ref IInstallationResult result)
@@ -772,7 +772,7 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
 
                     var success = false;
                     var message = string.Empty;
-                    if (process.ExitCode == 3010)
+                    if (process.ExitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                     {
                         InstallMngr.Instance.RebootRequired = true;
                         InstallMngr.Instance.UninstallNeedsReboot = true;
@@ -794,7 +794,7 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
                     {
                         if (InstallMngr.Instance.Logger.IsWarnEnabled) InstallMngr.Instance.Logger.WarnFormat("ExitCode[{0}] Message[{1}] EventLogMessage[{2}]{3}", exitCode, message, eventLogMessage, (count != metrics.Count) ? "\n" : "");
                     }
-                    else if (process.ExitCode == 0 || process.ExitCode == 3010)
+                    else if (process.ExitCode == 0 || process.ExitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                     {
                         InstallMngr.Instance.Logger.TraceFormat("ExitCode[{0}] Message[{1}] EventLogMessage[{2}]{3}", exitCode, message, eventLogMessage, (count != metrics.Count) ? "\n" : "");
                     }
@@ -843,14 +843,14 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
 
                 exitCode = process.ExitCode;
                 var reboot = string.Empty;
-                if (exitCode == 3010)
+                if (exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                 {
                     InstallMngr.Instance.RebootRequired = true;
                     reboot = "Reboot required to complete the uninstall";
                 }
 
                 var exitCodeStr = "0x" + process.ExitCode.ToString("X").ToUpper();
-                if (exitCode == 0 || exitCode == 3010)
+                if (exitCode == 0 || exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED)
                 {
                     InstallMngr.Instance.Logger.TraceFormat("ExitCode[{0}] Message[{1}]\n", exitCodeStr, reboot);
                 }
@@ -871,7 +871,7 @@ namespace dradaria.agent.framework.PatchManagement.Utilities
                 }
             }
 
-            return exitCode == 0 || exitCode == 3010;
+            return exitCode == 0 || exitCode == Keys.MSI_EXIT_SUCCESS_REBOOT_REQUIRED;
         }
 
         private bool GetUninstallArguments(Metric metric, out string workingDir, out string filename, out string arguments)
