@@ -422,6 +422,12 @@ namespace dradaria.agent.framework.rpc
 							T_DiscoveryJobConfig[] jobArray = null;
 							server.DiscoveryJobList(session, counter, 500, out jobArray, out num);
 							counter += num;
+							if (num < 1 || jobArray == null)
+							{
+								if (Logger.IsErrorEnabled)
+									Logger.Error("getVeritasDiscoJobTaskList the jobArray is NULL");
+								break;
+							}
 							AggregateList.AddRange(jobArray);
 						}
 						StatusMachine.Instance.Status = AgentStatus.Normal;
@@ -476,6 +482,12 @@ namespace dradaria.agent.framework.rpc
 							T_MMS_AssetJobTask[] jobArray = null;
 							jobArray = server.AssetDiscoJobListNew(session, applianceID, changedOnly, counter, 500, out curCount);
 							counter += curCount;
+							if (curCount < 1 || jobArray == null)
+							{
+								if (Logger.IsErrorEnabled)
+									Logger.Error("getAssetDiscoJobTaskList the jobArray is NULL");
+								break;
+							}
 							AggregateList.AddRange(jobArray);
 						}
 						StatusMachine.Instance.Status = AgentStatus.Normal;
@@ -599,6 +611,12 @@ namespace dradaria.agent.framework.rpc
 						{
 							T_InterfaceJob[] jobArray = null;
 							jobArray = server.InterfaceJobList(session, counter, 100, out curCount);
+							if (curCount < 1 || jobArray == null)
+							{
+								if (Logger.IsErrorEnabled)
+									Logger.Error("getInterfaceTaskList the jobArray is NULL");
+								break;
+							}
 							AggregateList.AddRange(jobArray);
 							counter += curCount;
 						}
@@ -1473,8 +1491,12 @@ namespace dradaria.agent.framework.rpc
 					if (Logger.IsInfoEnabled)
 						Logger.Info ("Pinging the central server...");
 
-					if (server == null)
+					if (server == null) {
 						server = getServerMMS ();
+						// Building the client may switch the mode, so the rotation ends at the
+						// mode the first attempt really used.
+						savedProxyConfig = currentProxyConfig;
+					}
 
 					server.AppliancePing(StatusMachine.Instance.GetApplianceId(ProxyType));
 				} catch (Exception e) {
@@ -1667,6 +1689,7 @@ namespace dradaria.agent.framework.rpc
 						// builds a plain client only when the server URI changed. Otherwise the
 						// cached client is returned, and compression is still synced to config.
 						server = getServerMMS (false);
+						savedProxyConfig = currentProxyConfig;
 					}
                     // Registration uses a fixed 300000 ms (5 minute) timeout on this client,
                     // overriding the configured one for as long as this client is reused.
