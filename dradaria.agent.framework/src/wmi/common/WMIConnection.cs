@@ -129,14 +129,13 @@ namespace dradaria.agent.framework.wmi.common
             UserName = userName;
             Password = password;
 
-            HostName = hostName;
-
             tryX64 = TryX64;
 
-            // A fresh path is assigned, so whatever server HostName set just above is replaced.
-            // Only the namespace is set on the new path.
+            // A fresh path is assigned first, so HostName sets its server on that path.
             m_wmiScope.Path = new ManagementPath();
             m_wmiScope.Path.NamespacePath = m_targetNamespace;
+
+            HostName = hostName;
         }
 
         public void Disconnect()
