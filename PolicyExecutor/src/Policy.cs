@@ -154,11 +154,10 @@ namespace PolicyExecutor
 
                 foreach (XmlNode e_pss in nlList) 
                 {
-                    // An activities node with no children ends the whole read, including any later
-                    // nodes.
+                    // An activities node with no children is skipped; later nodes are still read.
                     if (!e_pss.HasChildNodes) 
                     {
-                        return;
+                        continue;
                     }
 	                foreach(XmlNode node in e_pss.ChildNodes)
 	                {
