@@ -242,11 +242,9 @@ namespace dradaria.agent.framework.util
             while (!processExitEventHandlerCalled && ((!stopping) && (StatusMachine.Instance.Status != AgentStatus.Stop)))
             {
                 logger.DebugFormat("Evaluating process status.");
-                // The counter is raised before it is checked, so a kill comes after counter - 50 s
-                // of sleeping. For a timeout of 120 s, the counter goes 50 000, 100 000, 150 000
-                // ms, and the kill comes after 100 s of sleep. A timeout of 0 kills on the first
-                // pass.
-                counter += sleepInterval;
+                // The counter holds the time slept so far. For a timeout of 120 s the checks come
+                // after 0, 50, 100 and 150 s, and the kill after 150 s of sleep. A timeout below
+                // 0 kills on the first pass.
                 if (process == null)
                 {
                     this.logger.InfoFormat("Process was null when queried.");
@@ -279,6 +277,7 @@ namespace dradaria.agent.framework.util
                 }                
                 logger.DebugFormat("Before Sleep - RemoteExecutionID:" + this.executionID);
                 Thread.Sleep(sleepInterval);
+                counter += sleepInterval;
             }
             logger.InfoFormat("After Montoring loop done.");
             // The exit code from the event overrides any code from polling.

@@ -125,16 +125,16 @@ namespace dradaria.agent.framework.util
         }
 		public bool Run()
 		{                     
-			// The thread starts before the start tick is recorded, so the measured elapsed time
-			// can be a little shorter than the real one.
+			// The initial result is set before the thread starts, so a worker that finishes at
+			// once keeps its own result.
 			m_currThread = new Thread( new ThreadStart( ExecuteAsynch ) );
             m_currThread.IsBackground = true;
             m_currThread.Name = m_CommandName;
-			m_currThread.Start();
 			m_IsRunning		  = true;
 			m_Success		  = true;
 			m_LastError       = "Success";
 			m_StartTicks = Environment.TickCount; 
+			m_currThread.Start();
 
 			try
 			{

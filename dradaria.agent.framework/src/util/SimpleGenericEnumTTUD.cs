@@ -299,18 +299,17 @@ namespace dradaria.agent.framework.util
         /// </summary>
         public void EnqueueReplace(TEnum arg, Notification completeNotification)
         {
-            // Takes both locks and clears the slot before calling Enqueue, so the new item always
-            // replaces a pending one instead of throwing. Both locks are monitors and can be
-            // re-entered by the same thread, so the nested Enqueue does not deadlock. However, the
-            // 5000 ms wait inside it happens while qLock is held, and the worker cannot take the
-            // new item until that lock is released.
+            // Clears the slot and then calls Enqueue under lockEnqueue, so the new item always
+            // replaces a pending one instead of throwing. The monitor can be re-entered by the
+            // same thread, so the nested Enqueue does not deadlock. qLock is released first, so
+            // the worker can take the new item while Enqueue waits for it to start.
             lock(lockEnqueue)
             {
                 lock (qLock)
                 {
                     queuedItem = null;
-                    Enqueue(arg, completeNotification);
                 }
+                Enqueue(arg, completeNotification);
             }
         }
 

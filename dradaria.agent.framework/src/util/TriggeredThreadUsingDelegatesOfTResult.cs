@@ -95,19 +95,21 @@ namespace dradaria.agent.framework.util
                         }
                         if (hasItem)
                         {
+                            bool reported = false;
+                            Notification<TResult> itemNotification = cn;
                             try
                             {
                                 if (this.ExecuteTask != null)
-                                    this.ExecuteTask(argument, cn);
+                                    this.ExecuteTask(argument, itemNotification == null ? null : (Notification<TResult>)(result => { reported = true; itemNotification(result); }));
                             }
                             finally
                             {
-                                // This always runs after the handler, even if it throws, and
-                                // passes default(TResult). Subscribers receive this call in
-                                // addition to any call the handler makes itself.
+                                // This runs after the handler, even if it throws, and passes
+                                // default(TResult) only when the handler reported no result
+                                // itself, so a reported result is not followed by a default one.
                                 try
                                 {
-                                    if (item.CompleteNotification != null)
+                                    if (item.CompleteNotification != null && !reported)
                                         item.CompleteNotification(default(TResult));
                                 }
                                 finally
