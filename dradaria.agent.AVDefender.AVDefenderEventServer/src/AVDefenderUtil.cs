@@ -264,10 +264,9 @@ namespace dradaria.agent.AVDefender.AVDefenderEventServer {
                     // Wait for event file to be created and stop when time out takes us.
                     while (longestMonitorInterval <= policyApplyTimeOut) {
                         fileWatherFoundFile = eventWaitHandle.WaitOne(monitorIntervalBetweenChecks);
-                        // The handle is only reset after a timed-out wait, so once a signal
-                        // arrives it stays set and later passes go round without the 5 second
-                        // pause.
-                        if (fileWatherFoundFile == false) {
+                        // A signal is taken back once seen, so a file the scan below does not
+                        // accept yet leaves the next pass its 5 second pause.
+                        if (fileWatherFoundFile) {
                             eventWaitHandle.Reset();
                         }
 
