@@ -26,6 +26,17 @@ namespace dradaria.agent.framework.Communication.APC
         }
 
         /// <summary>
+        /// A copy of this sink followed by nextSink: a client channel builds one chain per URL,
+        /// and each chain needs its own next sink.
+        /// </summary>
+        public BaseCustomSink CopyWithNextSink(object nextSink)
+        {
+            BaseCustomSink copy = (BaseCustomSink)MemberwiseClone();
+            copy.SetNextSink(nextSink);
+            return copy;
+        }
+
+        /// <summary>
         /// Sees (and may change) the request before it goes on; throwing rejects the call.
         /// </summary>
         protected abstract void ProcessRequest(IMessage message, ITransportHeaders headers, ref Stream stream, ref object state);

@@ -93,10 +93,9 @@ namespace dradaria.agent.framework.Communication.APC
 
             public IClientChannelSink CreateSink(IChannelSender channel, string url, object remoteChannelData)
             {
-                // Create the next sink in the chain and convert
-                // it to the CustomSink
-                sink.SetNextSink(nextProvider.CreateSink(channel, url, remoteChannelData));
-                return sink;
+                // Create the next sink in the chain and put a copy of the
+                // CustomSink before it, so each URL keeps its own chain
+                return sink.CopyWithNextSink(nextProvider.CreateSink(channel, url, remoteChannelData));
             }
 
             public void GetChannelData(IChannelDataStore channelData) { }

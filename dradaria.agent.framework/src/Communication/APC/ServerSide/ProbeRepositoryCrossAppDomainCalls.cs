@@ -41,7 +41,7 @@ namespace dradaria.agent.framework.Communication.APC.ServerSide
             return ProbeRepositoryContractLocalImplementation.Instance.GetRepositoryResourceDownloadInfo(fileDescription, offset, size, out probeDownloadStatus);
         }
 
-        internal byte[] GetRepositoryResourceDownloadInfoThirdPartySIS(FileDescription fileDescription, int offset, int size, out DownloadStatus probeDownloadStatus)
+        public byte[] GetRepositoryResourceDownloadInfoThirdPartySIS(FileDescription fileDescription, int offset, int size, out DownloadStatus probeDownloadStatus)
         {
             return ProbeRepositoryContractLocalImplementation.Instance.GetRepositoryResourceDownloadInfoThirdPartySIS(fileDescription, offset, size, out probeDownloadStatus);
         }
