@@ -413,10 +413,13 @@ namespace dradaria.agent.framework.util
                     process = new Process();
 
                     ProcessStartInfo info = new ProcessStartInfo();
-                    // UseShellExecute false is needed to redirect the output streams. No user or
-                    // password is set on the start info, so the child gets the agent process's
-                    // token rather than the impersonated one.
+                    // UseShellExecute false is needed to redirect the output streams. The
+                    // impersonated user's account goes on the start info, so the child runs as
+                    // that user rather than with the agent process's token.
                     info.UseShellExecute = false;
+                    info.UserName = this.uid;
+                    info.Domain = this.domain;
+                    info.Password = MakeSecureString(this.pwd);
                     info.CreateNoWindow = true;
                     info.WorkingDirectory = workingDir;
 

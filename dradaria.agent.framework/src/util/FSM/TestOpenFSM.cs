@@ -40,6 +40,8 @@ namespace dradaria.agent.framework.util.FSM
 
 			s1.AddTransition( transitionFromS1ToS2 );
 			fsm.InitialState = s1;
+			fsm.FinalState = s2;
+			fsm.ThreadingMode = FSMThreadingMode.NewThread;
 
 			fsm.StateChanged += new OpenFSM<test>.StateChangedEventHandler(fsm_StateChanged);
 
