@@ -131,10 +131,10 @@ namespace dradaria.agent.module.LocalResourceModule
 	}
 
 	/// <summary>
-	/// Pack = 4 matches the native packing, so PageFaultCount is followed directly by pointer-sized
-	/// fields with no extra padding.
+	/// Default packing, as the native record has: in a 64-bit process PageFaultCount is padded to
+	/// the pointer-sized field after it.
 	/// </summary>
-	[StructLayout(LayoutKind.Sequential, Pack = 4)]
+	[StructLayout(LayoutKind.Sequential)]
 	internal struct VM_COUNTERS
 	{
 		UIntPtr PeakVirtualSize;

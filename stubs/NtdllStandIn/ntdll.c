@@ -39,7 +39,6 @@ typedef struct {
     void *Buffer;
 } UNICODE_STRING;
 
-#pragma pack(push, 4)
 typedef struct {
     uintptr_t PeakVirtualSize;
     uintptr_t VirtualSize;
@@ -53,7 +52,6 @@ typedef struct {
     uintptr_t PagefileUsage;
     uintptr_t PeakPagefileUsage;
 } VM_COUNTERS;
-#pragma pack(pop)
 
 typedef struct {
     int64_t ReadOperationCount;
