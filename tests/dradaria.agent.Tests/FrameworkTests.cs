@@ -8,11 +8,14 @@ using System.Threading;
 using System.Xml.Linq;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
+using dradaria.agent.framework.Communication.APC.ClientSide;
+using dradaria.agent.framework.Communication.APC.ServerSide;
 using dradaria.agent.framework.cache;
 using dradaria.agent.framework.Configuration;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
+using dradaria.agent.framework.wmi.common;
 using ManagementServer;
 using QTaskScheduler;
 using Quartz;
@@ -115,6 +118,68 @@ namespace dradaria.agent.Tests
     }
 
     [Fact]
+    public void TriggeredThreadOfTResultPassesOnOnlyTheResultItsHandlerReports()
+    {
+      var results = new List<int>();
+      var lastDone = new ManualResetEvent(false);
+      var worker = new TriggeredThreadUsingDelegates<int>("FrameworkTests result");
+      worker.ExecuteTask += (arg, notify) => notify(42);
+      worker.Enqueue("first", result => { lock (results) results.Add(result); });
+      worker.Enqueue("last", result => lastDone.Set());
+      worker.Start();
+      try
+      {
+        Assert.True(lastDone.WaitOne(TimeSpan.FromSeconds(10)));
+        lock (results) Assert.Equal(new[] { 42 }, results);
+      }
+      finally
+      {
+        worker.Stop();
+      }
+    }
+
+    public enum Work { Scan }
+
+    [Fact]
+    public void EnqueueReplaceHandsTheItemToAnIdleWorkerWithoutWaitingOutItsStartTimeout()
+    {
+      var ran = new ManualResetEvent(false);
+      var worker = new SimpleGenericEnumTTUD<Work>("FrameworkTests replace");
+      worker.ExecuteTask += arg => ran.Set();
+      worker.Start();
+      try
+      {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        worker.EnqueueReplace(Work.Scan);
+        Assert.True(watch.ElapsedMilliseconds < 4000, watch.ElapsedMilliseconds + " ms");
+        Assert.True(ran.WaitOne(TimeSpan.FromSeconds(10)));
+      }
+      finally
+      {
+        worker.Stop();
+      }
+    }
+
+    [Fact]
+    public void ProcessMonitorLetsAProcessEndWithinItsTimeout()
+    {
+      var process = System.Diagnostics.Process.Start("sleep", "2");
+      var result = new ProcessMonitorResult[1];
+      var done = new ManualResetEvent(false);
+      var monitor = new ProcessMonitor(1, process.Id, 10, new AgentLog(log4net.LogManager.GetLogger(typeof(FrameworkTests))));
+      monitor.StartMonitoring(r => { result[0] = r; done.Set(); });
+      Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)));
+      Assert.Equal(0, result[0].GetExitCode());
+    }
+
+    [Fact]
+    public void WMIConnectionToAnotherHostIsNotAnsweredByThisMachine()
+    {
+      Assert.NotEqual(WMIHelper.OSArchitecture.OSUnknown, WMIHelper.GetOSArchitecture());
+      Assert.Equal(WMIHelper.OSArchitecture.OSUnknown, WMIHelper.GetOSArchitecture("remote-host.example", null, null));
+    }
+
+    [Fact]
     public void ExecuteProcessWritesAShorterExecutableOverALongerOneWhole()
     {
       string path = Path.Combine(Path.GetTempPath(), "FrameworkTests-" + Guid.NewGuid().ToString("N") + ".sh");
@@ -181,6 +246,45 @@ namespace dradaria.agent.Tests
         return string.Join("|", spooled, queue.Count, StatusMachine.Instance.Status == AgentStatus.Normal, cache.SendPersistedData(), cache.HasCacheFiles("Cache_*.xml"));
       }
 
+      /// <summary>
+      /// Pings, or registers, against a port no one listens on; true when the call comes back.
+      /// </summary>
+      public bool CallEndsWithTheServerDown(bool register)
+      {
+        ServerConfig.Instance.Port = ManagementServerTests.FreePort();
+        Thread call = new Thread(() =>
+        {
+          int id, wait;
+          string message;
+          if (register)
+            ServerProxy.Instance.applianceSelfRegistration(new T_ApplianceRegistration(), out id, out wait, out message);
+          else
+            ServerProxy.Instance.Ping(ServerProxyType.ScanTask);
+        });
+        call.IsBackground = true;
+        call.Start();
+        return call.Join(TimeSpan.FromSeconds(60));
+      }
+
+      /// <summary>
+      /// A probe repository on two ports with their own keys and a proxy to each; the first proxy
+      /// is then called with the first port's key.
+      /// </summary>
+      public string FirstProxyAfterASecondOneIsMade()
+      {
+        string name = ProbeRepositoryContractRemotingAdapter.OBJECT_NAME;
+        int first = ManagementServerTests.FreePort(), second = ManagementServerTests.FreePort();
+        var probe = new ProbeRepositoryServerCalls();
+        probe.SetProbeAppDomain(AppDomain.CurrentDomain);
+        probe.AllowBranovikChannel(first, 10000, 5, "key", false, name, typeof(ProbeRepositoryServerCalls));
+        probe.AllowBranovikChannel(second, 10000, 5, "other key", false, name, typeof(ProbeRepositoryServerCalls));
+        var calls = new ProbeRepositoryClientCalls();
+        calls.AllowBranovikChannel(ManagementServerTests.FreePort(), 10000, "key");
+        ProbeRepositoryServerCalls toFirst = calls.GetInterface("127.0.0.1", first, name);
+        calls.GetInterface("127.0.0.1", second, name);
+        return toFirst.GetServerMessage();
+      }
+
       public bool SubmitAssets(string process)
       {
         T_CimData disks = CimHelper.MakeTable("LogicalDisk", new[] { "DeviceID", "Size" }, new[] { "DeviceID" }, new[] { new Dictionary<string, string> { { "DeviceID", "C:" }, { "Size", "100" } } });
@@ -237,6 +341,20 @@ namespace dradaria.agent.Tests
         Assert.Contains("<TaskID>5001</TaskID>", submission);
         Assert.Contains("disk=42", submission);
       });
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PingAndRegistrationEndWhenTheServerCannotBeReached(bool register)
+    {
+      Run((agent, received) => Assert.True(agent.CallEndsWithTheServerDown(register)));
+    }
+
+    [Fact]
+    public void ProbeRepositoryProxiesKeepTheirOwnPort()
+    {
+      Run((agent, received) => Assert.StartsWith("Probe repository on", agent.FirstProxyAfterASecondOneIsMade()));
     }
 
     [Fact]

@@ -280,5 +280,19 @@ namespace dradaria.agent.Tests
       Assert.Equal(0, policy.ExitCode);
       Assert.True(File.Exists(taken));
     }
+
+    [Fact]
+    public void PolicyReadGoesOnPastAnEmptyActivitiesNode()
+    {
+      string amp = "<Activity Name=\"P\" xmlns:p=\"clr-namespace:PolicyExecutor;assembly=PolicyExecutionEngine\">" +
+        "<p:PolicySequence><p:PolicySequence.Activities /></p:PolicySequence><p:PolicySequence><p:PolicySequence.Activities>" +
+        "<p:RemoveDefaultWallpaper TypeName=\"RemoveDefaultWallpaper\" DisplayName=\"Wallpaper\" Result=\"[Result]\" />" +
+        "</p:PolicySequence.Activities></p:PolicySequence></Activity>";
+      var policy = new Policy("p1", "", amp, Guid.NewGuid().ToString());
+      ResultsStore.Add(policy.PolicyInstanceID, policy);
+      policy.Read();
+      // Only the activity of the later node asks for impersonation.
+      Assert.True(policy.Impersonate);
+    }
   }
 }
