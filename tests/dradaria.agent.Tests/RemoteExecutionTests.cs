@@ -41,6 +41,8 @@ namespace dradaria.agent.Tests
     {
       Directory.CreateDirectory(_root);
       Environment.SetEnvironmentVariable("D2D_ENGINE_STANDIN_DIR", Path.Combine(_root, "engine"));
+      // The policy engine's log is process-wide; a class run before may have left it in a folder it deleted.
+      TorreDex.Logger.Init(_root);
     }
 
     public void Dispose()
